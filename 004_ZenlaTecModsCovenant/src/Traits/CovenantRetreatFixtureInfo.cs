@@ -1,0 +1,2 @@
+using ZenlaTec.Traits;
+namespace ZenlaTec.Mods.Covenant.Traits { public class CovenantRetreatFixtureInfo : TraitInfo<CovenantRetreatFixture> { } }
