@@ -1,0 +1,502 @@
+// Stand-in for the engine's common actor traits: health, movement, cargo, vision, conditions,
+// attacks. Each keeps the plain state its callers read and changes it in the plain way
+// (a move steps one cell a tick, damage lowers HP and kills at zero).
+using ZenlaTec.Activities;
+using ZenlaTec.Traits;
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class HealthInfo : TraitInfo
+	{
+		public readonly int HP = 100;
+		public override object Create(ActorInitializer init) => new Health(init, this);
+	}
+
+	public partial class Health : ISync
+	{
+		public readonly HealthInfo Info;
+		public int HP { get; private set; }
+		public int MaxHP => Info.HP;
+		public bool IsDead => HP <= 0;
+
+		public Health(ActorInitializer init, HealthInfo info)
+		{
+			Info = info;
+			var h = init.GetOrDefault<HealthInit>();
+			HP = h != null ? info.HP * h.Value / 100 : info.HP;
+		}
+
+		public void InflictDamage(Actor self, Actor attacker, Damage damage, bool ignoreModifiers)
+		{
+			if (self.IsDead || damage.Value == 0)
+				return;
+			HP = Math.Clamp(HP - damage.Value, 0, MaxHP);
+			var e = new AttackInfo { Attacker = attacker, Damage = damage };
+			self.World.Log($"DAMAGE {self} -{damage.Value} hp={HP}/{MaxHP} by {attacker?.ToString() ?? "none"}");
+			foreach (var n in self.TraitsImplementing<INotifyDamage>().ToArray())
+				n.Damaged(self, e);
+			if (attacker != null)
+				foreach (var n in attacker.Owner.PlayerActor.TraitsImplementing<INotifyDamage>().Concat(self.Owner.PlayerActor.TraitsImplementing<INotifyDamage>()).Distinct().ToArray())
+					n.Damaged(self, e);
+			if (HP == 0)
+				self.Die(e);
+		}
+
+		public void Kill(Actor self, Actor attacker) => InflictDamage(self, attacker, new Damage(Math.Max(1, HP)), true);
+	}
+
+	public partial class MobileInfo : TraitInfo
+	{
+		public readonly int Speed = 1;
+		public readonly HashSet<string> Crushes = new();
+		public override object Create(ActorInitializer init) => new Mobile(init, this);
+
+		/// <summary>A cell inside the map.</summary>
+		public bool CanStayInCell(World world, CPos cell) => world.Map.Contains(cell);
+
+		/// <summary>A cell inside the map with no building on it.</summary>
+		public bool CanEnterCell(World world, Actor self, CPos cell) => world.Map.Contains(cell) &&
+			!world.ActorMap.GetActorsAt(cell).Any(a => a != self && a.Info.HasTraitInfo<BuildingInfo>());
+	}
+
+	public partial class Mobile : IOccupySpace, IResolveOrder, ITick
+	{
+		public readonly MobileInfo Info;
+		readonly Actor self;
+		public WAngle Facing { get; set; }
+		public readonly Locomotor Locomotor;
+		public CPos? Destination { get; private set; }
+
+		public Mobile(ActorInitializer init, MobileInfo info)
+		{
+			Info = info;
+			self = init.Self;
+			Facing = init.GetOrDefault<FacingInit>()?.Value ?? default;
+			Locomotor = new Locomotor(info);
+			self.SubCell = SubCell.FullCell;
+		}
+
+		public (CPos Cell, SubCell SubCell)[] OccupiedCells() => new[] { (self.Location, self.SubCell) };
+		public bool CanStayInCell(CPos cell) => Info.CanStayInCell(self.World, cell);
+
+		/// <summary>Infantry share a cell: the first of five subcells that no other mobile actor holds.</summary>
+		public SubCell GetAvailableSubCell(CPos cell, SubCell preferred = SubCell.Any, Actor ignoreActor = null)
+		{
+			if (!Info.CanEnterCell(self.World, self, cell))
+				return SubCell.Invalid;
+			var taken = self.World.ActorMap.GetActorsAt(cell).Where(a => a != self && a != ignoreActor).Select(a => a.SubCell).ToHashSet();
+			for (var s = SubCell.First; s < SubCell.First + 5; s++)
+				if (!taken.Contains(s))
+					return s;
+			return SubCell.Invalid;
+		}
+
+		public void SetPosition(Actor self, CPos cell, SubCell subCell = SubCell.Any)
+		{
+			self.Location = cell;
+			self.SubCell = subCell == SubCell.Any ? SubCell.FullCell : subCell;
+		}
+
+		public void SetPosition(Actor self, WPos pos) => SetPosition(self, new CPos(pos.X / 1024, pos.Y / 1024));
+
+		public void MoveTo(CPos cell) { Destination = cell; self.QueueActivity(new Move(cell)); }
+
+		void IResolveOrder.ResolveOrder(Actor self, Order order)
+		{
+			if (order.OrderString is "Move" or "AttackMove")
+				MoveTo(order.Target.Cell);
+			else if (order.OrderString == "Stop")
+			{
+				Destination = null;
+				self.CancelActivity();
+			}
+		}
+
+		/// <summary>One cell a tick toward the destination (Speed cells), stopping when blocked.</summary>
+		void ITick.Tick(Actor self)
+		{
+			if (Destination is not { } d || self.CurrentActivity is not Move)
+				return;
+			for (var i = 0; i < Math.Max(1, Info.Speed) && self.Location != d; i++)
+			{
+				var next = self.Location + new CVec(Math.Sign(d.X - self.Location.X), Math.Sign(d.Y - self.Location.Y));
+				if (!Info.CanEnterCell(self.World, self, next))
+					break;
+				self.Location = next;
+			}
+
+			if (self.Location == d || !Info.CanEnterCell(self.World, self, self.Location + new CVec(Math.Sign(d.X - self.Location.X), Math.Sign(d.Y - self.Location.Y))))
+			{
+				Destination = null;
+				self.CancelActivity();
+			}
+		}
+	}
+
+	public enum BlockedByActor { None, Immovable, Stationary, All }
+
+	public partial class Locomotor
+	{
+		readonly MobileInfo info;
+		public Locomotor(MobileInfo info) { this.info = info; }
+		public short MovementCostToEnterCell(Actor actor, CPos srcNode, CPos destNode, BlockedByActor check, Actor ignoreActor, bool ignoreSelf) =>
+			info.CanEnterCell(actor.World, actor, destNode) ? (short)1 : short.MaxValue;
+	}
+
+	public partial class BuildingInfo : TraitInfo
+	{
+		public readonly int Width = 1, Height = 1;
+		public override object Create(ActorInitializer init) => new Building(init.Self, this);
+	}
+
+	public partial class Building : IOccupySpace
+	{
+		readonly Actor self;
+		public readonly BuildingInfo Info;
+		public Building(Actor self, BuildingInfo info) { this.self = self; Info = info; }
+		public (CPos Cell, SubCell SubCell)[] OccupiedCells() =>
+			Enumerable.Range(0, Info.Width * Info.Height).Select(i => (self.Location + new CVec(i % Info.Width, i / Info.Width), SubCell.FullCell)).ToArray();
+	}
+
+	public partial class MustBeDestroyedInfo : TraitInfo<MustBeDestroyed> { }
+	public partial class MustBeDestroyed { }
+	public partial class GuardableInfo : TraitInfo<Guardable> { }
+	public partial class Guardable { }
+
+	public partial class GuardInfo : TraitInfo
+	{
+		public override object Create(ActorInitializer init) => new Guard();
+	}
+
+	/// <summary>A Guard order walks next to the guarded actor.</summary>
+	public partial class Guard : IResolveOrder
+	{
+		void IResolveOrder.ResolveOrder(Actor self, Order order)
+		{
+			if (order.OrderString == "Guard" && order.Target.Type == TargetType.Actor)
+				self.TraitOrDefault<Mobile>()?.MoveTo(order.Target.Actor.Location + new CVec(0, 1));
+		}
+	}
+
+	public partial class ValuedInfo : TraitInfo<Valued> { public readonly int Cost = 0; }
+	public partial class Valued { }
+
+	public partial class RevealsShroudInfo : ConditionalTraitInfo
+	{
+		public readonly WDist Range = WDist.FromCells(5);
+		public override object Create(ActorInitializer init) => new RevealsShroud(this);
+	}
+
+	public partial class RevealsShroud : ConditionalTrait<RevealsShroudInfo> { public RevealsShroud(RevealsShroudInfo info) : base(info) { } }
+
+	public partial class RevealsMapInfo : ConditionalTraitInfo
+	{
+		public override object Create(ActorInitializer init) => new RevealsMap(this);
+	}
+
+	public partial class RevealsMap : ConditionalTrait<RevealsMapInfo> { public RevealsMap(RevealsMapInfo info) : base(info) { } }
+
+	public partial class DetectCloakedInfo : ConditionalTraitInfo
+	{
+		public readonly WDist Range = WDist.FromCells(5);
+		public override object Create(ActorInitializer init) => new DetectCloaked(this);
+	}
+
+	public partial class DetectCloaked : ConditionalTrait<DetectCloakedInfo> { public DetectCloaked(DetectCloakedInfo info) : base(info) { } }
+
+	public partial class TargetableInfo : ConditionalTraitInfo
+	{
+		public readonly HashSet<string> TargetTypes = new();
+		public override object Create(ActorInitializer init) => new Targetable(this);
+	}
+
+	public partial class Targetable : ConditionalTrait<TargetableInfo> { public Targetable(TargetableInfo info) : base(info) { } }
+
+	/// <summary>Grants its condition to the actor when another actor asks, for a number of ticks.</summary>
+	public partial class ExternalConditionInfo : TraitInfo
+	{
+		[FieldLoader.Require]
+		public readonly string Condition = null;
+		public readonly int TotalCap = 0;
+		public override object Create(ActorInitializer init) => new ExternalCondition(this);
+	}
+
+	public partial class ExternalCondition : ITick
+	{
+		public readonly ExternalConditionInfo Info;
+		readonly List<(int Token, int Remaining)> grants = new();
+		public ExternalCondition(ExternalConditionInfo info) { Info = info; }
+		public bool CanGrantCondition(Actor source) => Info.TotalCap <= 0 || grants.Count < Info.TotalCap;
+
+		public int GrantCondition(Actor self, Actor source, int duration = 0, int remaining = 0)
+		{
+			if (!CanGrantCondition(source))
+				return Actor.InvalidConditionToken;
+			var token = self.GrantCondition(Info.Condition);
+			grants.Add((token, duration > 0 ? duration : -1));
+			self.World.Log($"CONDITION {Info.Condition} granted to {self} by {source} for {duration} ticks");
+			return token;
+		}
+
+		void ITick.Tick(Actor self)
+		{
+			for (var i = grants.Count - 1; i >= 0; i--)
+			{
+				var (token, remaining) = grants[i];
+				if (remaining < 0)
+					continue;
+				if (--remaining > 0)
+				{
+					grants[i] = (token, remaining);
+					continue;
+				}
+
+				grants.RemoveAt(i);
+				self.RevokeCondition(token);
+				self.World.Log($"CONDITION {Info.Condition} expired on {self}");
+			}
+		}
+	}
+
+	/// <summary>Grants its condition for the make animation's length after the actor is built.</summary>
+	public partial class WithMakeAnimationInfo : TraitInfo
+	{
+		public readonly string Condition = null;
+		public readonly int Length = 25;
+		public override object Create(ActorInitializer init) => new WithMakeAnimation(init, this);
+	}
+
+	public partial class WithMakeAnimation : INotifyAddedToWorld, ITick
+	{
+		readonly WithMakeAnimationInfo info;
+		readonly bool skip;
+		int token = Actor.InvalidConditionToken, remaining;
+		public WithMakeAnimation(ActorInitializer init, WithMakeAnimationInfo info) { this.info = info; skip = init.Contains<SkipMakeAnimsInit>(); }
+
+		void INotifyAddedToWorld.AddedToWorld(Actor self)
+		{
+			if (skip || info.Condition == null || remaining > 0)
+				return;
+			token = self.GrantCondition(info.Condition);
+			remaining = info.Length;
+		}
+
+		void ITick.Tick(Actor self)
+		{
+			if (token != Actor.InvalidConditionToken && --remaining <= 0)
+				token = self.RevokeCondition(token);
+		}
+	}
+
+	public partial class CargoInfo : TraitInfo
+	{
+		public readonly int MaxWeight = 5;
+		public readonly bool EjectOnDeath = false;
+		public readonly HashSet<string> UnloadTerrainTypes = new();
+		public readonly string[] InitialUnits = Array.Empty<string>();
+		public override object Create(ActorInitializer init) => new Cargo(init, this);
+	}
+
+	/// <summary>Passengers leave the world while inside; Unload takes the last one out (not yet placed).</summary>
+	public partial class Cargo : INotifyAddedToWorld, IResolveOrder
+	{
+		public readonly CargoInfo Info;
+		readonly Actor self;
+		readonly List<Actor> passengers = new();
+		bool initialLoaded;
+		public IEnumerable<Actor> Passengers => passengers;
+		public int PassengerCount => passengers.Count;
+
+		public Cargo(ActorInitializer init, CargoInfo info) { Info = info; self = init.Self; }
+
+		public void Load(Actor self, Actor passenger)
+		{
+			passengers.Add(passenger);
+			if (passenger.IsInWorld)
+				self.World.Remove(passenger);
+			passenger.Trait<Passenger>().Transport = self;
+			self.World.Log($"LOADED {passenger} into {self}");
+		}
+
+		public Actor Unload(Actor self, Actor passenger = null)
+		{
+			passenger ??= passengers.Last();
+			passengers.Remove(passenger);
+			passenger.Trait<Passenger>().Transport = null;
+			return passenger;
+		}
+
+		void INotifyAddedToWorld.AddedToWorld(Actor self)
+		{
+			if (initialLoaded)
+				return;
+			initialLoaded = true;
+			foreach (var name in Info.InitialUnits)
+				Load(self, self.World.CreateActor(false, name, new TypeDictionary(new OwnerInit(self.Owner), new LocationInit(self.Location))));
+		}
+
+		void IResolveOrder.ResolveOrder(Actor self, Order order)
+		{
+			if (order.OrderString == "Unload")
+				while (passengers.Count > 0)
+				{
+					var p = Unload(self);
+					p.Trait<Mobile>().SetPosition(p, self.Location);
+					self.World.Add(p);
+				}
+		}
+	}
+
+	public partial class PassengerInfo : TraitInfo
+	{
+		public readonly int Weight = 1;
+		public override object Create(ActorInitializer init) => new Passenger(this);
+	}
+
+	public partial class Passenger : IResolveOrder, INotifyKilled
+	{
+		public readonly PassengerInfo Info;
+		public Actor Transport { get; internal set; }
+		public Passenger(PassengerInfo info) { Info = info; }
+
+		public void OnEjectedFromKilledCargo(Actor self) => self.World.Log($"EJECTED {self} at {self.Location} subcell {(int)self.SubCell}");
+
+		void IResolveOrder.ResolveOrder(Actor self, Order order)
+		{
+			if (order.OrderString == "EnterTransport" && order.Target.Type == TargetType.Actor && order.Target.Actor.TraitOrDefault<Cargo>() is { } cargo)
+				cargo.Load(order.Target.Actor, self);
+		}
+
+		void INotifyKilled.Killed(Actor self, AttackInfo e) { }
+	}
+
+	public enum UnitStance { HoldFire, ReturnFire, Defend, AttackAnything }
+
+	public partial class AutoTargetInfo : ConditionalTraitInfo
+	{
+		public readonly UnitStance InitialStance = UnitStance.AttackAnything;
+		public readonly bool AllowMovement = true;
+		public readonly WDist ScanRange = WDist.FromCells(6);
+		public override object Create(ActorInitializer init) => new AutoTarget(this);
+	}
+
+	/// <summary>Idle armed actors attack the nearest visible enemy in scan range; an override trait chooses first.</summary>
+	public partial class AutoTarget : ConditionalTrait<AutoTargetInfo>, ITick
+	{
+		public UnitStance Stance;
+		public bool AllowMove => Info.AllowMovement;
+		public AutoTarget(AutoTargetInfo info) : base(info) { Stance = info.InitialStance; }
+		public bool HasValidTargetPriority(Actor self, Player owner, string[] targetTypes) => true;
+
+		void ITick.Tick(Actor self)
+		{
+			if (IsTraitDisabled || Stance != UnitStance.AttackAnything || !self.IsIdle || self.World.WorldTick % 10 != 0)
+				return;
+			var attack = self.TraitsImplementing<AttackBase>().FirstOrDefault(a => !a.IsTraitDisabled);
+			if (attack == null)
+				return;
+			foreach (var o in self.TraitsImplementing<IOverrideAutoTarget>())
+				if (o.TryGetAutoTargetOverride(self, out var t))
+				{
+					attack.AttackTarget(self, t);
+					return;
+				}
+
+			var enemy = self.World.FindActorsInCircle(self.CenterPosition, Info.ScanRange)
+				.Where(a => !a.IsDead && a.Info.HasTraitInfo<HealthInfo>() && a.AppearsHostileTo(self) && a.CanBeViewedByPlayer(self.Owner))
+				.OrderBy(a => (a.CenterPosition - self.CenterPosition).LengthSquared).FirstOrDefault();
+			if (enemy != null)
+				attack.AttackTarget(self, Target.FromActor(enemy));
+		}
+	}
+
+	public partial interface IOverrideAutoTarget { bool TryGetAutoTargetOverride(Actor self, out Target target); }
+	public partial interface IDisableEnemyAutoTarget { bool DisableEnemyAutoTarget(Actor self, Actor attacker); }
+
+	/// <summary>Damage every ReloadDelay ticks to a target within Range; moves closer when out of range.</summary>
+	public partial class AttackBaseInfo : ConditionalTraitInfo
+	{
+		public readonly int Damage = 10;
+		public readonly WDist Range = WDist.FromCells(1);
+		public readonly int ReloadDelay = 15;
+		public readonly HashSet<string> ValidTargets = new() { "Ground" };
+		public override object Create(ActorInitializer init) => new AttackBase(this);
+	}
+
+	public partial class AttackBase : ConditionalTrait<AttackBaseInfo>, IResolveOrder, ITick
+	{
+		Target target;
+		int reload;
+		public AttackBase(AttackBaseInfo info) : base(info) { }
+		public Target CurrentTarget => target;
+
+		public PlayerRelationship UnforcedAttackTargetStances() => PlayerRelationship.Enemy;
+		public bool HasAnyValidWeapons(in Target t, bool checkForCenterTargetingWeapons = false, bool reloadingIsInvalid = false) =>
+			t.Type == TargetType.Actor && t.Actor.GetEnabledTargetTypes().DefaultIfEmpty("Ground").Any(Info.ValidTargets.Contains);
+		public bool HasAnyValidWeapons(ref Target t) => HasAnyValidWeapons(in t, false, false);
+		public WDist GetMaximumRangeVersusTarget(in Target t) => Info.Range;
+
+		public void AttackTarget(Actor self, Target t)
+		{
+			target = t;
+			self.QueueActivity(new Attack(t));
+		}
+
+		void IResolveOrder.ResolveOrder(Actor self, Order order)
+		{
+			if (order.OrderString == "Attack" && !IsTraitDisabled)
+				AttackTarget(self, order.Target);
+			else if (order.OrderString is "Stop" or "Move")
+				target = Target.Invalid;
+		}
+
+		void ITick.Tick(Actor self)
+		{
+			if (reload > 0)
+				reload--;
+			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack)
+				return;
+			var victim = target.Actor;
+			if (victim.IsDead || !victim.IsInWorld)
+			{
+				target = Target.Invalid;
+				self.CancelActivity();
+				return;
+			}
+
+			if ((victim.CenterPosition - self.CenterPosition).HorizontalLengthSquared > (Info.Range.Length + 724L) * (Info.Range.Length + 724L))
+			{
+				var mobile = self.TraitOrDefault<Mobile>();
+				if (mobile != null && mobile.CanStayInCell(victim.Location))
+				{
+					var step = self.Location + new CVec(Math.Sign(victim.Location.X - self.Location.X), Math.Sign(victim.Location.Y - self.Location.Y));
+					if (mobile.Info.CanEnterCell(self.World, self, step))
+						mobile.SetPosition(self, step);
+				}
+
+				return;
+			}
+
+			if (reload > 0)
+				return;
+			reload = Info.ReloadDelay;
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+				n.Attacking(self, target, null, null);
+			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Info.Damage), false);
+		}
+	}
+
+	public partial class Armament { }
+	public partial class Barrel { }
+	public partial interface INotifyAttack
+	{
+		void Attacking(Actor self, in Target target, Armament a, Barrel barrel);
+		void PreparingAttack(Actor self, in Target target, Armament a, Barrel barrel);
+	}
+}
+
+namespace ZenlaTec.Activities
+{
+	public partial class Move : Activity { public readonly CPos Destination; public Move(CPos destination) { Destination = destination; } }
+	public partial class Attack : Activity { public readonly Traits.Target Target; public Attack(Traits.Target target) { Target = target; } }
+}
