@@ -31,12 +31,13 @@ namespace ZenlaTec
 		{
 			World = world;
 			ActorID = world.NextActorID();
-			Info = world.Map.Rules.Actors[name.ToLowerInvariant()];
+			Info = world.Map.Rules.Actors[name];
 			Owner = inits.GetOrDefault<OwnerInit>()?.Value(world) ?? world.WorldActor?.Owner;
 			Location = inits.GetOrDefault<LocationInit>()?.Value ?? default;
 			var init = new ActorInitializer(this, inits);
-			foreach (var info in Info.TraitsInConstructOrder())
-				traits.Add(info.Create(init));
+			foreach (var info in Info.TraitInfos<TraitInfo>())
+				if (info.Create(init) is { } trait)
+					traits.Add(trait);
 			foreach (var t in TraitsImplementing<ConditionalTraitBase>())
 				t.Initialize(this);
 		}
@@ -45,7 +46,7 @@ namespace ZenlaTec
 		public T TraitOrDefault<T>() => traits.OfType<T>().FirstOrDefault();
 		public IEnumerable<T> TraitsImplementing<T>() => traits.OfType<T>();
 
-		public bool HasCondition(string c) => conditions.TryGetValue(c, out var n) && n > 0;
+		internal IReadOnlyDictionary<string, int> Conditions => conditions;
 
 		public int GrantCondition(string condition)
 		{
@@ -152,7 +153,7 @@ namespace ZenlaTec
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
 	}
 
-	public enum SubCell : byte { Invalid = byte.MaxValue, Any = byte.MaxValue - 1, FullCell = 0, First = 1 }
+	public enum SubCell : byte { FullCell = 0, First = 1, Invalid = byte.MaxValue - 1, Any = byte.MaxValue }
 }
 
 namespace ZenlaTec.Traits
@@ -170,12 +171,11 @@ namespace ZenlaTec.Traits
 	{
 		public readonly string InternalName;
 		readonly Player player;
-		public OwnerInit(Player player) { this.player = player; InternalName = player.InternalName; }
 		public OwnerInit(string playerName) { InternalName = playerName; }
+		public OwnerInit(Player player) { this.player = player; InternalName = player.InternalName; }
 		public Player Value(World world) => player ?? world.Players.First(p => p.InternalName == InternalName);
 	}
 
-	public partial class LocationInit : ValueActorInit<CPos> { public LocationInit(CPos value) : base(value) { } }
 	public partial class FacingInit : ValueActorInit<WAngle> { public FacingInit(WAngle value) : base(value) { } }
 	public partial class SkipMakeAnimsInit : ActorInit { }
 	public partial class FactionInit : ValueActorInit<string> { public FactionInit(string value) : base(value) { } }

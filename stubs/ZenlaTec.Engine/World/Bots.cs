@@ -54,16 +54,9 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (!IsEnabled)
 				return;
 			foreach (var t in self.TraitsImplementing<IBotTick>().ToArray())
-				if (t is not ConditionalTraitBase c || c is not IConditional cond || !cond.Disabled)
+				if (t is not ConditionalTraitBase c || !c.Disabled)
 					t.BotTick(this);
 		}
-	}
-
-	public partial interface IConditional { bool Disabled { get; } }
-
-	public abstract partial class ConditionalTrait<InfoType> : IConditional
-	{
-		bool IConditional.Disabled => IsTraitDisabled;
 	}
 
 	/// <summary>Grants Condition to the player actor when its owner is one of the listed bots.</summary>
@@ -79,9 +72,9 @@ namespace ZenlaTec.Mods.Common.Traits
 	{
 		readonly GrantConditionOnBotOwnerInfo info;
 		public GrantConditionOnBotOwner(GrantConditionOnBotOwnerInfo info) { this.info = info; }
-		void IWorldLoaded.WorldLoaded(World w, WorldRenderer wr) { }
-		internal void Grant(Actor self)
+		void IWorldLoaded.WorldLoaded(World w, WorldRenderer wr)
 		{
+			var self = w.Players.Select(p => p.PlayerActor).First(a => a.TraitsImplementing<GrantConditionOnBotOwner>().Contains(this));
 			if (self.Owner.IsBot && info.Bots.Contains(self.Owner.BotType))
 				self.GrantCondition(info.Condition);
 		}
@@ -94,7 +87,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly int RushInterval = 600;
 		public readonly int AssignRolesInterval = 50;
 		public readonly int MinimumAttackForceDelay = 0;
-		public readonly HashSet<string> ExcludeFromSquadsTypes = new();
 		public override object Create(ActorInitializer init) => new SquadManagerBotModule(init.Self, this);
 	}
 
@@ -273,8 +265,6 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class UnitBuilderBotModuleInfo : ConditionalTraitInfo
 	{
-		public readonly HashSet<string> UnitQueues = new() { "Infantry" };
-		public readonly string[] UnitsToBuild = Array.Empty<string>();
 		public readonly int Interval = 50;
 		public override object Create(ActorInitializer init) => new UnitBuilderBotModule(init.Self, this);
 	}
@@ -292,7 +282,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			foreach (var q in self.TraitsImplementing<ProductionQueue>().Where(q => Info.UnitQueues.Contains(q.Info.Type) && !q.AllQueued().Any()))
 			{
-				var unit = Info.UnitsToBuild.Select(n => self.World.Map.Rules.Actors.GetValueOrDefault(n)).Where(a => a != null && q.CanBuild(a))
+				var unit = (Info.UnitsToBuild?.Keys ?? Enumerable.Empty<string>()).Select(n => self.World.Map.Rules.Actors.GetValueOrDefault(n)).Where(a => a != null && q.CanBuild(a))
 					.OrderBy(a => self.World.Actors.Count(x => x.Owner == self.Owner && x.Info == a)).FirstOrDefault();
 				if (unit != null)
 					bot.QueueOrder(Order.StartProduction(self, unit.Name, 1));
@@ -364,7 +354,7 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 	abstract partial class GroundStateBase
 	{
 		/// <summary>The slowest unit leads, then the lowest ActorID.</summary>
-		static Actor NewLeader(Squad squad) => squad.Units.OrderBy(u => u.Info.TraitInfoOrDefault<MobileInfo>()?.Speed ?? 0).ThenBy(u => u.ActorID).FirstOrDefault();
+		protected static Actor NewLeader(Squad squad) => squad.Units.OrderBy(u => u.Info.TraitInfoOrDefault<MobileInfo>()?.Speed ?? 0).ThenBy(u => u.ActorID).FirstOrDefault();
 
 		protected static Actor[] NearbyEnemies(Squad squad) => squad.Units.Count == 0 ? Array.Empty<Actor>() :
 			squad.SquadManager.Player.World.FindActorsInCircle(squad.CenterPosition, WDist.FromCells(8))
@@ -452,7 +442,7 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 		}
 
 		static double Strength(IReadOnlyCollection<Actor> actors) => actors.Sum(a =>
-			(double)(a.TraitOrDefault<Health>()?.HP ?? 0) * a.TraitsImplementing<AttackBase>().Sum(t => t.Info.Damage));
+			(double)(a.TraitOrDefault<Health>()?.HP ?? 0) * a.TraitsImplementing<AttackBase>().Sum(t => t.Damage));
 
 		public bool CanAttack(IReadOnlyCollection<Actor> ownUnits, IReadOnlyCollection<Actor> enemyUnits)
 		{

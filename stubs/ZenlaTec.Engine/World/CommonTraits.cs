@@ -1,14 +1,15 @@
 // Stand-in for the engine's common actor traits: health, movement, cargo, vision, conditions,
 // attacks. Each keeps the plain state its callers read and changes it in the plain way
 // (a move steps one cell a tick, damage lowers HP and kills at zero).
-using ZenlaTec.Activities;
+using ZenlaTec.GameRules;
+using ZenlaTec.Mods.Common.Activities;
+using ZenlaTec.Mods.Common.Warheads;
 using ZenlaTec.Traits;
 
 namespace ZenlaTec.Mods.Common.Traits
 {
 	public partial class HealthInfo : TraitInfo
 	{
-		public readonly int HP = 100;
 		public override object Create(ActorInitializer init) => new Health(init, this);
 	}
 
@@ -45,10 +46,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		public void Kill(Actor self, Actor attacker) => InflictDamage(self, attacker, new Damage(Math.Max(1, HP)), true);
 	}
 
-	public partial class MobileInfo : TraitInfo
+	public partial class MobileInfo
 	{
-		public readonly int Speed = 1;
-		public readonly HashSet<string> Crushes = new();
 		public override object Create(ActorInitializer init) => new Mobile(init, this);
 
 		/// <summary>A cell inside the map.</summary>
@@ -163,7 +162,7 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class GuardableInfo : TraitInfo<Guardable> { }
 	public partial class Guardable { }
 
-	public partial class GuardInfo : TraitInfo
+	public partial class GuardInfo
 	{
 		public override object Create(ActorInitializer init) => new Guard();
 	}
@@ -178,8 +177,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	public partial class ValuedInfo : TraitInfo<Valued> { public readonly int Cost = 0; }
-	public partial class Valued { }
 
 	public partial class RevealsShroudInfo : ConditionalTraitInfo
 	{
@@ -196,7 +193,7 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class RevealsMap : ConditionalTrait<RevealsMapInfo> { public RevealsMap(RevealsMapInfo info) : base(info) { } }
 
-	public partial class DetectCloakedInfo : ConditionalTraitInfo
+	public partial class DetectCloakedInfo
 	{
 		public readonly WDist Range = WDist.FromCells(5);
 		public override object Create(ActorInitializer init) => new DetectCloaked(this);
@@ -213,11 +210,8 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class Targetable : ConditionalTrait<TargetableInfo> { public Targetable(TargetableInfo info) : base(info) { } }
 
 	/// <summary>Grants its condition to the actor when another actor asks, for a number of ticks.</summary>
-	public partial class ExternalConditionInfo : TraitInfo
+	public partial class ExternalConditionInfo
 	{
-		[FieldLoader.Require]
-		public readonly string Condition = null;
-		public readonly int TotalCap = 0;
 		public override object Create(ActorInitializer init) => new ExternalCondition(this);
 	}
 
@@ -288,10 +282,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	public partial class CargoInfo : TraitInfo
+	public partial class CargoInfo
 	{
-		public readonly int MaxWeight = 5;
-		public readonly bool EjectOnDeath = false;
 		public readonly HashSet<string> UnloadTerrainTypes = new();
 		public readonly string[] InitialUnits = Array.Empty<string>();
 		public override object Create(ActorInitializer init) => new Cargo(init, this);
@@ -372,11 +364,11 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public enum UnitStance { HoldFire, ReturnFire, Defend, AttackAnything }
 
-	public partial class AutoTargetInfo : ConditionalTraitInfo
+	public partial class AutoTargetInfo
 	{
 		public readonly UnitStance InitialStance = UnitStance.AttackAnything;
 		public readonly bool AllowMovement = true;
-		public readonly WDist ScanRange = WDist.FromCells(6);
+		public WDist ScanRange => WDist.FromCells(ScanRadius > 0 ? ScanRadius : 6);
 		public override object Create(ActorInitializer init) => new AutoTarget(this);
 	}
 
@@ -413,28 +405,28 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial interface IOverrideAutoTarget { bool TryGetAutoTargetOverride(Actor self, out Target target); }
 	public partial interface IDisableEnemyAutoTarget { bool DisableEnemyAutoTarget(Actor self, Actor attacker); }
 
-	/// <summary>Damage every ReloadDelay ticks to a target within Range; moves closer when out of range.</summary>
+	/// <summary>Fires its first armament's weapon at a target in range every ReloadDelay ticks; steps closer when out of range.</summary>
 	public partial class AttackBaseInfo : ConditionalTraitInfo
 	{
-		public readonly int Damage = 10;
-		public readonly WDist Range = WDist.FromCells(1);
-		public readonly int ReloadDelay = 15;
-		public readonly HashSet<string> ValidTargets = new() { "Ground" };
-		public override object Create(ActorInitializer init) => new AttackBase(this);
+		public override object Create(ActorInitializer init) => new AttackBase(init.Self, this);
 	}
 
 	public partial class AttackBase : ConditionalTrait<AttackBaseInfo>, IResolveOrder, ITick
 	{
+		readonly Armament armament;
 		Target target;
 		int reload;
-		public AttackBase(AttackBaseInfo info) : base(info) { }
+
+		public AttackBase(Actor self, AttackBaseInfo info) : base(info) { armament = self.TraitOrDefault<Armament>(); }
 		public Target CurrentTarget => target;
+		WeaponInfo Weapon => armament?.Info.WeaponInfo;
+		public int Damage => Weapon?.Warheads.OfType<DamageWarhead>().Sum(w => w.Damage) ?? 0;
 
 		public PlayerRelationship UnforcedAttackTargetStances() => PlayerRelationship.Enemy;
 		public bool HasAnyValidWeapons(in Target t, bool checkForCenterTargetingWeapons = false, bool reloadingIsInvalid = false) =>
-			t.Type == TargetType.Actor && t.Actor.GetEnabledTargetTypes().DefaultIfEmpty("Ground").Any(Info.ValidTargets.Contains);
+			Weapon != null && t.Type == TargetType.Actor && t.Actor.Info.HasTraitInfo<HealthInfo>();
 		public bool HasAnyValidWeapons(ref Target t) => HasAnyValidWeapons(in t, false, false);
-		public WDist GetMaximumRangeVersusTarget(in Target t) => Info.Range;
+		public WDist GetMaximumRangeVersusTarget(in Target t) => Weapon?.Range ?? WDist.Zero;
 
 		public void AttackTarget(Actor self, Target t)
 		{
@@ -454,7 +446,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (reload > 0)
 				reload--;
-			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack)
+			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack || Weapon == null)
 				return;
 			var victim = target.Actor;
 			if (victim.IsDead || !victim.IsInWorld)
@@ -464,29 +456,36 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			}
 
-			if ((victim.CenterPosition - self.CenterPosition).HorizontalLengthSquared > (Info.Range.Length + 724L) * (Info.Range.Length + 724L))
+			var reach = Weapon.Range.Length + 724L;
+			if ((victim.CenterPosition - self.CenterPosition).HorizontalLengthSquared > reach * reach)
 			{
 				var mobile = self.TraitOrDefault<Mobile>();
-				if (mobile != null && mobile.CanStayInCell(victim.Location))
-				{
-					var step = self.Location + new CVec(Math.Sign(victim.Location.X - self.Location.X), Math.Sign(victim.Location.Y - self.Location.Y));
-					if (mobile.Info.CanEnterCell(self.World, self, step))
-						mobile.SetPosition(self, step);
-				}
-
+				var step = self.Location + new CVec(Math.Sign(victim.Location.X - self.Location.X), Math.Sign(victim.Location.Y - self.Location.Y));
+				if (mobile != null && mobile.Info.CanEnterCell(self.World, self, step))
+					mobile.SetPosition(self, step);
 				return;
 			}
 
 			if (reload > 0)
 				return;
-			reload = Info.ReloadDelay;
+			reload = Weapon.ReloadDelay;
 			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
-				n.Attacking(self, target, null, null);
-			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Info.Damage), false);
+				n.Attacking(self, target, armament, null);
+			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Damage), false);
 		}
 	}
 
-	public partial class Armament { }
+	public partial class ArmamentInfo
+	{
+		public override object Create(ActorInitializer init) => new Armament(this);
+	}
+
+	public partial class Armament
+	{
+		public readonly ArmamentInfo Info;
+		public Armament(ArmamentInfo info) { Info = info; }
+	}
+
 	public partial class Barrel { }
 	public partial interface INotifyAttack
 	{
@@ -495,8 +494,10 @@ namespace ZenlaTec.Mods.Common.Traits
 	}
 }
 
-namespace ZenlaTec.Activities
+namespace ZenlaTec.Mods.Common.Activities
 {
+	using ZenlaTec.Activities;
+
 	public partial class Move : Activity { public readonly CPos Destination; public Move(CPos destination) { Destination = destination; } }
-	public partial class Attack : Activity { public readonly Traits.Target Target; public Attack(Traits.Target target) { Target = target; } }
+	public partial class Attack : Activity { public readonly ZenlaTec.Traits.Target Target; public Attack(ZenlaTec.Traits.Target target) { Target = target; } }
 }

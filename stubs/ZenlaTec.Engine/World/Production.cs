@@ -5,20 +5,8 @@ using ZenlaTec.Traits;
 
 namespace ZenlaTec.Mods.Common.Traits
 {
-	public partial class BuildableInfo : TraitInfo<Buildable>
-	{
-		public readonly HashSet<string> Queue = new();
-		public readonly string[] Prerequisites = Array.Empty<string>();
-		public readonly int BuildDuration = -1;
-		public readonly int BuildLimit = 0;
-		public readonly string BuildAtProductionType = null;
-	}
-
-	public partial class Buildable { }
-
 	public partial class ProductionInfo : ConditionalTraitInfo
 	{
-		public readonly string[] Produces = Array.Empty<string>();
 		public override object Create(ActorInitializer init) => new Production(this);
 	}
 
@@ -242,9 +230,4 @@ namespace ZenlaTec.Mods.Common.Traits
 	}
 
 	public partial class Power : ConditionalTrait<PowerInfo> { public Power(PowerInfo info) : base(info) { } }
-
-	public partial class ConditionalTraitInfo
-	{
-		public bool EnabledByDefault => RequiresCondition == null;
-	}
 }

@@ -18,9 +18,6 @@ namespace ZenlaTec.Mods.Common.Traits
 {
 	public partial class SupportPowerInfo : ConditionalTraitInfo
 	{
-		[FieldLoader.Require]
-		public readonly string OrderName = null;
-		public readonly int ChargeInterval = 0;
 		public readonly string LaunchSound = null;
 		public override object Create(ActorInitializer init) => new SupportPower(init.Self, this);
 	}
@@ -63,7 +60,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			Key = key;
 			Info = info;
 			Manager = manager;
-			ResetTimer();
+			if (!info.StartFullyCharged)
+				ResetTimer();
 		}
 
 		public bool Active => Instances.Any(i => !i.IsTraitDisabled && !i.IsTraitPaused);

@@ -1,6 +1,7 @@
 // Stand-in for the engine's trait interfaces and conditional traits: the notification
 // interfaces the world calls, and traits that switch on and off with actor conditions.
 using ZenlaTec.Graphics;
+using ZenlaTec.Traits;
 
 namespace ZenlaTec.Traits
 {
@@ -31,6 +32,14 @@ namespace ZenlaTec.Traits
 	}
 
 	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)] public sealed partial class SyncAttribute : Attribute { }
+	[AttributeUsage(AttributeTargets.Field)] public sealed partial class ActorReferenceAttribute : Attribute { }
+	[AttributeUsage(AttributeTargets.Field)] public sealed partial class GrantedConditionReferenceAttribute : Attribute { }
+	public partial interface Requires<T> where T : class { }
+
+	public partial class TraitInfo<T> : TraitInfo where T : new()
+	{
+		public override object Create(ActorInitializer init) => new T();
+	}
 
 	public partial class AttackInfo
 	{
@@ -56,28 +65,17 @@ namespace ZenlaTec.Traits
 
 namespace ZenlaTec.Mods.Common.Traits
 {
-	/// <summary>A trait enabled while its RequiresCondition holds ("a", "!a", "a && b", "a || b").</summary>
+	/// <summary>Paused while PauseOnCondition holds.</summary>
 	public abstract partial class ConditionalTraitInfo : TraitInfo
 	{
-		public readonly string RequiresCondition = null;
-		public readonly string PauseOnCondition = null;
-
-		internal static bool Holds(Actor self, string expression)
-		{
-			if (string.IsNullOrWhiteSpace(expression))
-				return true;
-			return expression.Split("||").Any(any => any.Split("&&").All(term =>
-			{
-				term = term.Trim();
-				return term.StartsWith('!') ? !self.HasCondition(term[1..].Trim()) : self.HasCondition(term);
-			}));
-		}
+		public readonly ZenlaTec.Support.BooleanExpression PauseOnCondition = null;
 	}
 
 	public abstract partial class ConditionalTraitBase
 	{
 		internal abstract void Initialize(Actor self);
 		internal abstract void ConditionsChanged(Actor self);
+		internal abstract bool Disabled { get; }
 	}
 
 	public abstract partial class ConditionalTrait<InfoType> : ConditionalTraitBase where InfoType : ConditionalTraitInfo
@@ -93,6 +91,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 
 		public bool IsTraitEnabled() => !IsTraitDisabled;
+		internal override bool Disabled => IsTraitDisabled;
 
 		internal override void Initialize(Actor self)
 		{
@@ -103,10 +102,10 @@ namespace ZenlaTec.Mods.Common.Traits
 
 		internal override void ConditionsChanged(Actor self)
 		{
-			IsTraitPaused = Info.PauseOnCondition != null && ConditionalTraitInfo.Holds(self, Info.PauseOnCondition);
+			IsTraitPaused = Info.PauseOnCondition != null && Info.PauseOnCondition.Evaluate(self.Conditions);
 			if (Info.RequiresCondition == null)
 				return;
-			var enabled = ConditionalTraitInfo.Holds(self, Info.RequiresCondition);
+			var enabled = Info.RequiresCondition.Evaluate(self.Conditions);
 			if (enabled == !IsTraitDisabled)
 				return;
 			IsTraitDisabled = !enabled;
@@ -118,5 +117,36 @@ namespace ZenlaTec.Mods.Common.Traits
 
 		protected virtual void TraitEnabled(Actor self) { }
 		protected virtual void TraitDisabled(Actor self) { }
+	}
+}
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class CrushClass { }
+
+	public partial interface INotifyCrushed
+	{
+		void WarnCrush(Actor self, Actor crusher, ZenlaTec.Primitives.BitSet<CrushClass> crushClasses);
+		void OnCrush(Actor self, Actor crusher, ZenlaTec.Primitives.BitSet<CrushClass> crushClasses);
+	}
+
+	public partial interface INotifyHarvestAction
+	{
+		void Harvested(Actor self, string resourceType);
+		void MovingToResources(Actor self, CPos targetCell);
+		void MovementCancelled(Actor self);
+	}
+
+	public partial interface INotifyResourceAccepted { void OnResourceAccepted(Actor self, Actor refinery, string resourceType, int count, int value); }
+}
+
+namespace ZenlaTec.Primitives
+{
+	/// <summary>A set of named bits, such as crush classes.</summary>
+	public readonly partial struct BitSet<T> where T : class
+	{
+		readonly string[] names;
+		public BitSet(params string[] names) { this.names = names; }
+		public bool Contains(string name) => names?.Contains(name) == true;
 	}
 }

@@ -250,7 +250,6 @@ namespace ZenlaTec
 	{
 		static readonly List<Action> afterTick = new();
 		static readonly List<(long At, Action Action)> delayed = new();
-		public static ModData ModData;
 		public static OrderManager OrderManager = new();
 		public static Sound Sound = new();
 		public static long RunTime { get; internal set; }
@@ -359,7 +358,6 @@ namespace ZenlaTec
 
 namespace ZenlaTec.Traits
 {
-	[Flags] public enum PlayerRelationship { None = 0, Enemy = 1, Neutral = 2, Ally = 4 }
 	public enum TargetType { Invalid, Actor, Terrain }
 
 	public readonly partial struct Target
