@@ -1,0 +1,24 @@
+// Stand-in for the engine's space occupation of actors on a map: the cells an actor placed at a cell takes,
+// and Immobile, the trait of scenery (trees, rocks) that takes the one cell it stands on.
+namespace ZenlaTec.Traits
+{
+	public enum SubCell : byte { FullCell = 0, Any = byte.MaxValue }
+
+	public partial interface IOccupySpaceInfo
+	{
+		IReadOnlyDictionary<CPos, SubCell> OccupiedCells(ActorInfo info, CPos location, SubCell subCell = SubCell.Any);
+	}
+}
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	using ZenlaTec.Traits;
+
+	public partial class ImmobileInfo : TraitInfo, IOccupySpaceInfo
+	{
+		public readonly bool OccupiesSpace = true;
+
+		public IReadOnlyDictionary<CPos, SubCell> OccupiedCells(ActorInfo info, CPos location, SubCell subCell = SubCell.Any)
+			=> OccupiesSpace ? new Dictionary<CPos, SubCell> { [location] = SubCell.FullCell } : new Dictionary<CPos, SubCell>();
+	}
+}
