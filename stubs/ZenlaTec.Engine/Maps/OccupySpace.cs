@@ -2,7 +2,7 @@
 // and Immobile, the trait of scenery (trees, rocks) that takes the one cell it stands on.
 namespace ZenlaTec.Traits
 {
-	public enum SubCell : byte { FullCell = 0, Any = byte.MaxValue }
+	public enum SubCell : byte { FullCell = 0, First = 1, Invalid = byte.MaxValue - 1, Any = byte.MaxValue }
 
 	public partial interface IOccupySpaceInfo
 	{

@@ -153,7 +153,6 @@ namespace ZenlaTec
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => items.GetEnumerator();
 	}
 
-	public enum SubCell : byte { FullCell = 0, First = 1, Invalid = byte.MaxValue - 1, Any = byte.MaxValue }
 }
 
 namespace ZenlaTec.Traits
