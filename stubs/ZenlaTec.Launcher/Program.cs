@@ -13,8 +13,11 @@ namespace ZenlaTec.Launcher
 			var rest = args.Where(a => !(a.Contains('=') && !a.StartsWith('-'))).ToArray();
 			if (rest.Length >= 3 && rest[0] == "--utility")
 				return RunUtility(rest[1], rest[2..], ModSearchPaths(settings));
+			if (settings.ContainsKey("Game.Mod") && settings.ContainsKey("Launch.Map"))
+				return RunGame(settings, Console.IsInputRedirected ? Console.In.ReadToEnd().Split('\n') : Array.Empty<string>(), Console.Out);
 
 			Console.Error.WriteLine("Usage: [Engine.ModSearchPaths=PATHS] --utility MOD COMMAND [ARGS]");
+			Console.Error.WriteLine("       [Engine.ModSearchPaths=PATHS] Game.Mod=MOD Launch.Map=MAP [Launch.Ticks=N] (see GameLoop.cs)");
 			return 1;
 		}
 

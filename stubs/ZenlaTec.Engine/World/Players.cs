@@ -10,6 +10,7 @@ namespace ZenlaTec
 		public string Faction = "judah";
 		public bool Playable;
 		public bool NonCombatant;
+		public bool AllowBots;
 		public bool OwnsWorld;
 		public bool LockFaction, LockColor;
 		public Color Color = Color.FromArgb(128, 128, 128);

@@ -99,7 +99,7 @@ namespace ZenlaTec.Mods.Common.Traits
 {
 	public partial class CreateMapPlayersInfo : TraitInfo<CreateMapPlayers> { }
 
-	/// <summary>One player per map player reference; a lobby client in its slot picks faction and bot.</summary>
+	/// <summary>One player per map player reference; a lobby client in its slot picks faction and bot, a slot without one stays idle.</summary>
 	public partial class CreateMapPlayers : ICreatePlayers
 	{
 		void ICreatePlayers.CreatePlayers(World w, Support.MersenneTwister playerRandom)
@@ -108,8 +108,6 @@ namespace ZenlaTec.Mods.Common.Traits
 			foreach (var pr in new MapPlayers(w.Map.PlayerDefinitions).Players.Values)
 			{
 				var client = w.LobbyInfo.ClientInSlot(pr.Name);
-				if (pr.Playable && client == null)
-					continue;
 				var p = new Player(w, pr, client?.Faction, client?.Bot, client?.SpawnPoint ?? pr.HomeLocation);
 				players.Add(p);
 				if (client != null && client.Bot == null && w.LocalPlayer == null)

@@ -267,8 +267,16 @@ namespace ZenlaTec
 
 		public static void TakeScreenshot() => World?.Log("SCREENSHOT (the text-mode stand-in draws nothing)");
 
+		/// <summary>One world tick, then the run time moves on by the timestep and the actions due run.</summary>
+		public static void Tick(World world)
+		{
+			world.Tick();
+			RunTime += world.Timestep;
+			RunPendingActions();
+		}
+
 		/// <summary>Runs the after-tick actions and the delayed actions that are due.</summary>
-		public static void RunPendingActions()
+		static void RunPendingActions()
 		{
 			var now = afterTick.ToArray();
 			afterTick.Clear();

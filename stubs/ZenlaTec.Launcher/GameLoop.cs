@@ -1,0 +1,89 @@
+// Stand-in for the engine's game launcher: Game.Mod=<mod> Launch.Map=<map folder or path> starts a game and ticks it.
+//   Launch.Ticks=N       stop after N ticks (default 1000), unless the game exits first (Game.Exit)
+//   Launch.Player=SLOT   the local human's slot (default: the first playable slot)
+//   Launch.Bots=SLOT:TYPE,…  slots played by a bot of that type; other playable slots stay idle
+//   Launch.Server=local|skirmish|multiplayer  the lobby's server type (default local)
+// The human's input is read from standard input, one order a line: "<tick> <player> <command> …", where command is
+//   power <OrderName> <x,y> | build <item> [count] | cancel <item> | place <item> <x,y> | <Order> <actor> [<x,y>|<actor>]
+// and an actor is @<map actor name> or #<actor id>.
+using ZenlaTec.Mods.Common.Traits;
+using ZenlaTec.Traits;
+
+namespace ZenlaTec.Launcher
+{
+	public static partial class Program
+	{
+		public static int RunGame(IReadOnlyDictionary<string, string> settings, IEnumerable<string> input, TextWriter output)
+		{
+			var modData = new ModData(Manifest.Find(settings["Game.Mod"], ModSearchPaths(settings)));
+			Game.ModData = modData;
+			var mapName = settings["Launch.Map"];
+			var mapPath = Directory.Exists(mapName) ? mapName : Path.Combine(modData.Manifest.ModFolder, "maps", mapName);
+			var map = new Map(modData, new FileSystem.Folder(mapPath));
+			var bots = settings.TryGetValue("Launch.Bots", out var b)
+				? b.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => s.Split(':', 2)).ToDictionary(s => s[0], s => s[1])
+				: new Dictionary<string, string>();
+			var serverType = Enum.Parse<Server.ServerType>(settings.GetValueOrDefault("Launch.Server", "local"), true);
+			var world = GameStart.Start(modData, map, settings.GetValueOrDefault("Launch.Player"), bots, serverType, output);
+			var ticks = int.Parse(settings.GetValueOrDefault("Launch.Ticks", "1000"));
+			var orders = input.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//"))
+				.Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToLookup(l => int.Parse(l[0]));
+
+			while (world.WorldTick < ticks && !Game.Exited)
+			{
+				foreach (var line in orders[world.WorldTick + 1])
+					Input(world, line);
+				Game.Tick(world);
+			}
+
+			world.Log("END");
+			foreach (var p in world.Players.Where(p => p.Playable))
+			{
+				var water = p.PlayerActor.Trait<PowerManager>().ExcessPower;
+				world.Log($"PLAYER {p.InternalName}: cash {p.PlayerActor.Trait<PlayerResources>().Cash}, water {water}, " +
+					$"actors {string.Join(" ", world.Actors.Where(a => a.Owner == p && a.IsInWorld && !a.IsDead).GroupBy(a => a.Info.Name).OrderBy(g => g.Key).Select(g => g.Key + "×" + g.Count()))}");
+			}
+
+			return 0;
+		}
+
+		/// <summary>One line of the human's input turned into orders, as the game's input handlers would.</summary>
+		static void Input(World world, string[] line)
+		{
+			var player = world.Players.FirstOrDefault(p => p.InternalName == line[1]) ?? throw new InvalidDataException("Unknown player " + line[1]);
+			var self = player.PlayerActor;
+			Actor ActorRef(string s) => s[0] == '@' ? world.MapActors.GetValueOrDefault(s[1..]) : s[0] == '#' ? world.GetActorById(uint.Parse(s[1..])) : null;
+			CPos Cell(string s) => CPos.TryParse(s, out var c) ? c : throw new InvalidDataException("Not a cell: " + s);
+			switch (line[2])
+			{
+				case "power":
+					if (!self.Trait<SupportPowerManager>().Powers.TryGetValue(line[3], out var power))
+					{
+						world.Log($"INPUT {player.InternalName} has no power {line[3]}");
+						return;
+					}
+
+					world.OrderGenerator = null;
+					power.Target();
+					foreach (var o in world.OrderGenerator?.Order(world, Cell(line[4]), default, new MouseInput()) ?? Enumerable.Empty<Order>())
+						world.IssueOrder(o);
+					world.OrderGenerator = null;
+					break;
+				case "build":
+					world.IssueOrder(Order.StartProduction(self, line[3], line.Length > 4 ? int.Parse(line[4]) : 1));
+					break;
+				case "cancel":
+					world.IssueOrder(Order.CancelProduction(self, line[3], 1));
+					break;
+				case "place":
+					world.IssueOrder(new Order("PlaceBuilding", self, Target.FromCell(world, Cell(line[4])), false) { TargetString = line[3], ExtraData = self.ActorID });
+					break;
+				default:
+					var subject = ActorRef(line[3]) ?? throw new InvalidDataException("Unknown actor " + line[3]);
+					var target = line.Length < 5 ? Target.Invalid : ActorRef(line[4]) is { } a ? Target.FromActor(a) : Target.FromCell(world, Cell(line[4]));
+					world.IssueOrder(new Order(line[2], subject, target, false));
+					break;
+			}
+		}
+	}
+}
