@@ -42,6 +42,13 @@ namespace ZenlaTec.Launcher
 				var water = p.PlayerActor.Trait<PowerManager>().ExcessPower;
 				world.Log($"PLAYER {p.InternalName}: cash {p.PlayerActor.Trait<PlayerResources>().Cash}, water {water}, " +
 					$"actors {string.Join(" ", world.Actors.Where(a => a.Owner == p && a.IsInWorld && !a.IsDead).GroupBy(a => a.Info.Name).OrderBy(g => g.Key).Select(g => g.Key + "×" + g.Count()))}");
+				foreach (var module in p.PlayerActor.TraitsImplementing<IBotTick>().Where(m => p.IsBot))
+				{
+					var counters = module.GetType().GetProperties().Where(pi => pi.PropertyType == typeof(int) || pi.PropertyType == typeof(uint))
+						.Select(pi => $"{pi.Name} {pi.GetValue(module)}").ToArray();
+					if (counters.Length > 0)
+						world.Log($"BOT {p.InternalName} {module.GetType().Name}: {string.Join(", ", counters)}");
+				}
 			}
 
 			return 0;
@@ -65,7 +72,10 @@ namespace ZenlaTec.Launcher
 
 					world.OrderGenerator = null;
 					power.Target();
-					foreach (var o in world.OrderGenerator?.Order(world, Cell(line[4]), default, new MouseInput()) ?? Enumerable.Empty<Order>())
+					var orders = world.OrderGenerator?.Order(world, Cell(line[4]), default, new MouseInput()).ToArray() ?? Array.Empty<Order>();
+					if (orders.Length == 0)
+						world.Log($"INPUT {line[3]} at {line[4]}: the power cannot target that cell");
+					foreach (var o in orders)
 						world.IssueOrder(o);
 					world.OrderGenerator = null;
 					break;
@@ -80,6 +90,8 @@ namespace ZenlaTec.Launcher
 					break;
 				default:
 					var subject = ActorRef(line[3]) ?? throw new InvalidDataException("Unknown actor " + line[3]);
+					if (subject.Owner != player)
+						throw new InvalidDataException($"{subject} does not belong to {player.InternalName}");
 					var target = line.Length < 5 ? Target.Invalid : ActorRef(line[4]) is { } a ? Target.FromActor(a) : Target.FromCell(world, Cell(line[4]));
 					world.IssueOrder(new Order(line[2], subject, target, false));
 					break;

@@ -111,6 +111,8 @@ namespace ZenlaTec
 		{
 			if (Disposed)
 				return;
+			if (IsInWorld && !IsDead)
+				World.Log($"REMOVED {this} ({Owner?.InternalName})");
 			if (IsInWorld)
 				World.Remove(this);
 			foreach (var n in TraitsImplementing<INotifyActorDisposing>().ToArray())

@@ -167,16 +167,34 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new Guard();
 	}
 
-	/// <summary>A Guard order walks next to the guarded actor.</summary>
-	public partial class Guard : IResolveOrder
+	/// <summary>A Guard order keeps the actor next to the guarded actor until another order or the guarded actor's death.</summary>
+	public partial class Guard : IResolveOrder, ITick
 	{
 		void IResolveOrder.ResolveOrder(Actor self, Order order)
 		{
 			if (order.OrderString == "Guard" && order.Target.Type == TargetType.Actor)
-				self.TraitOrDefault<Mobile>()?.MoveTo(order.Target.Actor.Location + new CVec(0, 1));
+				self.QueueActivity(new Guarding(order.Target.Actor));
+		}
+
+		void ITick.Tick(Actor self)
+		{
+			if (self.CurrentActivity is not Guarding g)
+				return;
+			if (g.Guarded.IsDead || !g.Guarded.IsInWorld)
+			{
+				self.CancelActivity();
+				return;
+			}
+
+			var d = g.Guarded.Location - self.Location;
+			if (d.LengthSquared > 2 && self.TraitOrDefault<Mobile>() is { } mobile)
+			{
+				var step = self.Location + new CVec(Math.Sign(d.X), Math.Sign(d.Y));
+				if (mobile.Info.CanEnterCell(self.World, self, step))
+					mobile.SetPosition(self, step);
+			}
 		}
 	}
-
 
 	public partial class RevealsShroudInfo : ConditionalTraitInfo
 	{
@@ -413,11 +431,12 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class AttackBase : ConditionalTrait<AttackBaseInfo>, IResolveOrder, ITick
 	{
-		readonly Armament armament;
+		readonly Actor self;
 		Target target;
 		int reload;
 
-		public AttackBase(Actor self, AttackBaseInfo info) : base(info) { armament = self.TraitOrDefault<Armament>(); }
+		public AttackBase(Actor self, AttackBaseInfo info) : base(info) { this.self = self; }
+		Armament armament => self.TraitOrDefault<Armament>();
 		public Target CurrentTarget => target;
 		WeaponInfo Weapon => armament?.Info.WeaponInfo;
 		public int Damage => Weapon?.Warheads.OfType<DamageWarhead>().Sum(w => w.Damage) ?? 0;
@@ -500,4 +519,5 @@ namespace ZenlaTec.Mods.Common.Activities
 
 	public partial class Move : Activity { public readonly CPos Destination; public Move(CPos destination) { Destination = destination; } }
 	public partial class Attack : Activity { public readonly ZenlaTec.Traits.Target Target; public Attack(ZenlaTec.Traits.Target target) { Target = target; } }
+	public partial class Guarding : Activity { public readonly Actor Guarded; public Guarding(Actor guarded) { Guarded = guarded; } }
 }

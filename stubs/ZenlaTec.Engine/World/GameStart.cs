@@ -29,6 +29,10 @@ namespace ZenlaTec
 					Color = pr.Color, Bot = bots.GetValueOrDefault(pr.Name)
 				});
 			server.State = ServerState.GameStarted;
+			foreach (var (id, option) in server.LobbyInfo.GlobalSettings.LobbyOptions)
+				output.WriteLine($"[0] LOBBY {id} = {option.Value}{(option.IsLocked ? " (locked)" : "")}");
+			foreach (var c in server.LobbyInfo.Clients)
+				output.WriteLine($"[0] CLIENT {c.Index} slot {c.Slot} faction {c.Faction} color {c.Color.R:X2}{c.Color.G:X2}{c.Color.B:X2}{(c.Bot != null ? " bot " + c.Bot : "")}");
 
 			var world = new World(map, server.LobbyInfo) { Output = output };
 			Game.Reset(world);

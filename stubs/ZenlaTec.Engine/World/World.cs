@@ -81,10 +81,10 @@ namespace ZenlaTec
 			a.IsInWorld = true;
 			if (!actors.Contains(a))
 				actors.Add(a);
-			foreach (var n in a.TraitsImplementing<INotifyAddedToWorld>().ToArray())
-				n.AddedToWorld(a);
 			if (a.Owner?.PlayerActor != a && a != WorldActor)
 				Log($"ADDED {a.Info.Name} #{a.ActorID} ({a.Owner?.InternalName}) at {a.Location}");
+			foreach (var n in a.TraitsImplementing<INotifyAddedToWorld>().ToArray())
+				n.AddedToWorld(a);
 			ActorAdded(a);
 		}
 
@@ -311,7 +311,7 @@ namespace ZenlaTec
 
 		public ISound PlayToPlayer(SoundType type, Player player, string name, WPos pos)
 		{
-			if (player == null || player != Game.World?.LocalPlayer && Game.World?.LocalPlayer != null)
+			if (player == null || player != Game.World?.LocalPlayer)
 				return null;
 			Log.Add(name);
 			Game.World?.Log($"SOUND {name} for {player.InternalName}");
