@@ -26,8 +26,7 @@ namespace ZenlaTec.Launcher
 			var serverType = Enum.Parse<Server.ServerType>(settings.GetValueOrDefault("Launch.Server", "local"), true);
 			var world = GameStart.Start(modData, map, settings.GetValueOrDefault("Launch.Player"), bots, serverType, output);
 			var ticks = int.Parse(settings.GetValueOrDefault("Launch.Ticks", "1000"));
-			var orders = input.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//"))
-				.Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).ToLookup(l => int.Parse(l[0]));
+			var orders = input.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//")).ToLookup(l => int.Parse(l.Split(' ')[0]));
 
 			while (world.WorldTick < ticks && !Game.Exited)
 			{
@@ -55,8 +54,9 @@ namespace ZenlaTec.Launcher
 		}
 
 		/// <summary>One line of the human's input turned into orders, as the game's input handlers would.</summary>
-		static void Input(World world, string[] line)
+		public static void Input(World world, string text)
 		{
+			var line = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 			var player = world.Players.FirstOrDefault(p => p.InternalName == line[1]) ?? throw new InvalidDataException("Unknown player " + line[1]);
 			var self = player.PlayerActor;
 			Actor ActorRef(string s) => s[0] == '@' ? world.MapActors.GetValueOrDefault(s[1..]) : s[0] == '#' ? world.GetActorById(uint.Parse(s[1..])) : null;

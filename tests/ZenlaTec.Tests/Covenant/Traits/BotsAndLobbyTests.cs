@@ -1,0 +1,88 @@
+using ZenlaTec.Mods.Common.Traits;
+using ZenlaTec.Mods.Covenant.Traits;
+using static ZenlaTec.Tests.Covenant.Traits.GameFixture;
+
+namespace ZenlaTec.Tests.Covenant.Traits;
+
+[Collection("covenant-game")]
+public class BotsAndLobbyTests
+{
+    [Fact]
+    public void BotModulesChooseObjectivesGuardWithSupportsAndCancelOnWaterDeficit()
+    {
+        var world = Start("covenant-water-lab", bots: "Egypt:egypt");
+        Run(world, 800);
+        var bot = Player(world, "Egypt").PlayerActor;
+        var log = Log(world);
+
+        // Judah's spearmen destroy a well while the levy yard is being built: the yard is cancelled for a new well.
+        Assert.Equal(1, bot.Trait<CovenantWaterRecoveryBotModule>().EmergencyCancellations);
+        Assert.Contains("ORDER CancelProduction player #3 (Egypt) eg_levy_yard", log);
+        Assert.Contains("PRODUCTION Building queued eg_well for Egypt", log);
+        // The squad first goes for the nearest structure; the visible royal camp is worth more.
+        var objective = bot.Trait<CovenantObjectiveBotModule>();
+        Assert.Equal(world.MapActors["ju_hq"].ActorID, objective.LastSelectedActorId);
+        Assert.Equal(1, objective.ObjectivesSelected);
+        // The physician guards the palace until a squad exists, then a squad member.
+        var support = bot.Trait<CovenantSupportBotModule>();
+        Assert.Contains("ORDER Guard eg_physician #16 (Egypt) -> eg_palace", log);
+        Assert.Contains(support.Assignments.Values, id => world.GetActorById(id)?.Info.Name is "eg_spearman" or "eg_archer");
+    }
+
+    [Fact]
+    public void ObjectivePriorityPrefersTheTableThenMustBeDestroyedStructures()
+    {
+        var world = Start("covenant-gameplay-lab");
+        var info = Player(world, "Babylon").PlayerActor.Info.TraitInfo<CovenantObjectiveBotModuleInfo>();
+        Assert.Equal(12, CovenantObjectiveBotModule.TargetPriority(info, world.MapActors["ba_ziggurat"]));
+        Assert.Equal(5, CovenantObjectiveBotModule.TargetPriority(info, world.MapActors["ba_barracks"]));
+        Assert.Equal(0, CovenantObjectiveBotModule.TargetPriority(info, world.MapActors["ba_spear"]));
+    }
+
+    [Fact]
+    public void TheWaterWarningSpeaksOnceAfterTheDebounceAndNotAgainInsideTheCooldown()
+    {
+        var output = Path.Combine(Directory.CreateTempSubdirectory("covenant-water-").FullName, "report.json");
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "water-warning");
+        Environment.SetEnvironmentVariable("COVENANT_TEST_OUTPUT", output);
+        try
+        {
+            var world = Start("covenant-water-lab");
+            Run(world, 400);
+            Assert.True(Game.Exited);
+            Assert.Equal(1, Player(world, "Judah").PlayerActor.Trait<CovenantWaterWarning>().NotificationsPlayed);
+            Assert.Contains("\"success\": true", File.ReadAllText(output));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_OUTPUT", null);
+        }
+    }
+
+    [Fact]
+    public void MatchMapLocksNativeBotsAndMakesTheWestSlotABot()
+    {
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "skirmish-match");
+        Environment.SetEnvironmentVariable("COVENANT_TEST_NATIVE_BOTS", "1");
+        try
+        {
+            var world = Start("covenant-match-test");
+            Assert.True(world.LobbyInfo.GlobalSettings.LobbyOptions["covenant-test-native-bots"].IsLocked);
+            var judah = Player(world, "Judah");
+            Assert.Equal((true, "judah"), (judah.IsBot, judah.BotType));
+            Assert.Null(world.LobbyInfo.ClientInSlot("Judah").Bot);
+            Assert.True(judah.PlayerActor.Trait<ModularBot>().IsEnabled);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_NATIVE_BOTS", null);
+        }
+
+        // Without the option the map's players are created as they stand; elsewhere the trait refuses.
+        Assert.False(Player(Start("covenant-match-test"), "Judah").IsBot);
+        var lab = Start("covenant-gameplay-lab");
+        Assert.Throws<InvalidOperationException>(() => ((ZenlaTec.Traits.ICreatePlayers)new CovenantMatchPlayers()).CreatePlayers(lab, new ZenlaTec.Support.MersenneTwister(0)));
+    }
+}

@@ -1,0 +1,64 @@
+using ZenlaTec.Mods.Covenant.Traits;
+using static ZenlaTec.Tests.Covenant.Traits.GameFixture;
+
+namespace ZenlaTec.Tests.Covenant.Traits;
+
+[Collection("covenant-game")]
+public class GameplayTests
+{
+    [Fact]
+    public void KilledWagonsEjectOrKillTheirPassengers()
+    {
+        var world = Start("covenant-gameplay-lab", "Judah");
+        Run(world, 120, "1 Judah Attack @ju_spear1 @eg_wagon", "1 Judah Attack @ju_spear2 @eg_wagon",
+            "1 Babylon Attack @ba_raider1 @ju_wagon", "1 Babylon Attack @ba_raider2 @ju_wagon");
+        var log = Log(world);
+
+        // Egypt's wagon ejects each passenger into its own free subcell of the wagon's cell.
+        Assert.Contains("EJECTED eg_archer #28 at 24,16 subcell 1", log);
+        Assert.Contains("EJECTED eg_spearman #27 at 24,16 subcell 2", log);
+        // Judah's wagon does not eject: its passengers die with it, credited to its killer.
+        Assert.Contains("KILLED ju_spearman #33 (Judah) by ba_swordsman", log);
+        Assert.Contains("KILLED ju_slinger #34 (Judah) by ba_swordsman", log);
+        Assert.DoesNotContain("EJECTED ju_", log);
+    }
+
+    [Fact]
+    public void FactionStartsReplaceTemplatesAndFollowTheStartSlot()
+    {
+        var world = Start("covenant-match-test");
+        var opposition = Player(world, "Opposition");
+        Assert.Equal(new[] { "eg_archer", "eg_granary", "eg_palace", "eg_servant_cart", "eg_spearman" },
+            world.Actors.Where(a => a.Owner == opposition && a.IsInWorld).Select(a => a.Info.Name).OrderBy(n => n));
+        Assert.Equal("ju_royal_camp", world.MapActors["ju_hq"].Info.Name);
+        // The cart is authored for Judah but tagged with the Opposition start slot.
+        Assert.Equal(opposition, world.MapActors["op_cart"].Owner);
+    }
+
+    [Fact]
+    public void ConstructionSoundsPlayOnceForABuiltBuildingOnly()
+    {
+        var world = Start("covenant-gameplay-lab");
+        Run(world, 300, "2 Babylon build ba_well", "300 Babylon place ba_well 12,2");
+        var well = world.Actors.Single(a => a.Info.Name == "ba_well" && a.Location == new CPos(12, 2));
+        var sounds = well.Trait<CovenantConstructionSounds>();
+        Assert.Equal((1, 0), (sounds.Starts, sounds.Completions));
+        Run(world, 45);
+        Assert.Equal((1, 1, true), (sounds.Starts, sounds.Completions, sounds.CompletionPlaybackAccepted));
+        Assert.Equal(new[] { "cc-build-handtools-v1.wav", "cc-build-finished-v1.wav" }, Game.Sound.Log);
+        // Map actors start built: no sounds.
+        Assert.Equal(0, world.MapActors["ba_well1"].Trait<CovenantConstructionSounds>().Starts);
+    }
+
+    [Fact]
+    public void ConstructionSoundsStopWithoutCompletionWhenTheBuildingDiesFirst()
+    {
+        var world = Start("covenant-gameplay-lab");
+        Run(world, 300, "2 Babylon build ba_well", "300 Babylon place ba_well 12,2");
+        var well = world.Actors.Single(a => a.Info.Name == "ba_well" && a.Location == new CPos(12, 2));
+        well.Kill(null);
+        Run(world, 45);
+        Assert.Equal((1, 0), (well.Trait<CovenantConstructionSounds>().Starts, well.Trait<CovenantConstructionSounds>().Completions));
+        Assert.Contains("SOUND stopped cc-build-handtools-v1.wav", Log(world));
+    }
+}
