@@ -379,7 +379,6 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 				return;
 			}
 
-			var leader = NewLeader(squad);
 			foreach (var u in squad.Units.Where(u => u.IsIdle))
 				squad.Bot.QueueOrder(new Order("Attack", u, Target.FromActor(squad.TargetActor), false));
 		}

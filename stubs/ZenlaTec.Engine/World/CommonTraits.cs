@@ -36,9 +36,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			self.World.Log($"DAMAGE {self} -{damage.Value} hp={HP}/{MaxHP} by {attacker?.ToString() ?? "none"}");
 			foreach (var n in self.TraitsImplementing<INotifyDamage>().ToArray())
 				n.Damaged(self, e);
-			if (attacker != null)
-				foreach (var n in attacker.Owner.PlayerActor.TraitsImplementing<INotifyDamage>().Concat(self.Owner.PlayerActor.TraitsImplementing<INotifyDamage>()).Distinct().ToArray())
-					n.Damaged(self, e);
+			foreach (var n in self.Owner.PlayerActor.TraitsImplementing<INotifyDamage>().ToArray())
+				n.Damaged(self, e);
 			if (HP == 0)
 				self.Die(e);
 		}
@@ -488,6 +487,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (reload > 0)
 				return;
 			reload = Weapon.ReloadDelay;
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+				n.PreparingAttack(self, target, armament, null);
 			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
 				n.Attacking(self, target, armament, null);
 			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Damage), false);
