@@ -2,8 +2,6 @@
 // and Immobile, the trait of scenery (trees, rocks) that takes the one cell it stands on.
 namespace ZenlaTec.Traits
 {
-	public enum SubCell : byte { FullCell = 0, Any = byte.MaxValue }
-
 	public partial interface IOccupySpaceInfo
 	{
 		IReadOnlyDictionary<CPos, SubCell> OccupiedCells(ActorInfo info, CPos location, SubCell subCell = SubCell.Any);
