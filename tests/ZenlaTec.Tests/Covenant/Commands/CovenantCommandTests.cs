@@ -3,6 +3,10 @@ using ZenlaTec.Launcher;
 
 namespace ZenlaTec.Tests.Covenant.Commands;
 
+/// <summary>Runs apart from all other tests, since it captures the process-wide console.</summary>
+[CollectionDefinition("covenant-launcher", DisableParallelization = true)]
+public class CovenantLauncherCollection { }
+
 /// <summary>The covenant utility commands, run through the launcher's --utility path on the mod's data.</summary>
 [Collection("covenant-launcher")]
 public class CovenantCommandTests
