@@ -11,15 +11,15 @@ namespace ZenlaTec.Mods.Covenant.Traits
     }
 
     /// <summary>
-    /// Counters fill only while calibration is set. Nothing shown sets it or enabled, so they stay
-    /// at their defaults unless assigned elsewhere.
+    /// Gathers and deliveries are recorded when COVENANT_RECORD_ECONOMY_TELEMETRY is "1"; the
+    /// counters fill only in an economy calibration playtest.
     /// </summary>
     public class CovenantEconomyTelemetry : INotifyHarvestAction, INotifyResourceAccepted, INotifyProduction, INotifyDamage, INotifyOwnerChanged
     {
-        readonly bool enabled;
+        readonly bool enabled = System.Environment.GetEnvironmentVariable("COVENANT_RECORD_ECONOMY_TELEMETRY") == "1";
         public readonly List<Gather> Gathered = new();
         public readonly List<Delivery> Delivered = new();
-        readonly bool calibration;
+        readonly bool calibration = System.Environment.GetEnvironmentVariable("COVENANT_PLAYTEST") is "economy-calibration-pass" or "economy-calibration-twin";
         public readonly List<object> DeliveryExamples = new();
         public readonly List<object> Produced = new();
         public long AcceptedCount { get; private set; }

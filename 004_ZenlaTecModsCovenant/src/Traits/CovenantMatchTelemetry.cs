@@ -9,7 +9,7 @@ namespace ZenlaTec.Mods.Covenant.Traits;
 [TraitLocation(SystemActors.Player)][Desc("Passive opt-in full-match movement and native damage observations, including destroyed actors.")]
 public class CovenantMatchTelemetryInfo : TraitInfo<CovenantMatchTelemetry> { }
 
-public sealed class CovenantMatchTelemetry : INotifyDamage
+public sealed partial class CovenantMatchTelemetry : INotifyDamage
 {
 	private sealed class Track { public WPos Start, Last; public long Travel; public int SinceActive, MaximumStationary, LastObserved; public string Type; }
 	readonly bool enabled = Environment.GetEnvironmentVariable("COVENANT_PLAYTEST") == "skirmish-match" || (Environment.GetEnvironmentVariable("COVENANT_PLAYTEST")?.StartsWith("commander-siege-", StringComparison.Ordinal) ?? false);

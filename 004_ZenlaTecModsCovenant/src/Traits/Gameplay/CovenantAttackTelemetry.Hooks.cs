@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using ZenlaTec.Mods.Common.Traits;
+using ZenlaTec.Traits;
+
+namespace ZenlaTec.Mods.Covenant.Traits
+{
+	public partial class CovenantAttackTelemetry
+	{
+		/// <summary>
+		/// Records only in a playtest (COVENANT_PLAYTEST set): shots always, the preparation and
+		/// fire-authorization audit for the observer, learning and faction labs, casualties for
+		/// the learning and faction labs.
+		/// </summary>
+		public CovenantAttackTelemetry()
+		{
+			var mode = Environment.GetEnvironmentVariable("COVENANT_PLAYTEST");
+			enabled = !string.IsNullOrEmpty(mode);
+			auditCasualties = mode == "balance-learning" || mode?.StartsWith("faction-", StringComparison.Ordinal) == true;
+			auditAuthorization = auditCasualties || mode == "axeman-observer-qualification";
+			Shots = new();
+			Preparations = new();
+			FireAuthorizations = new();
+			pending = new();
+		}
+
+		Shot Observe(Actor self, in Target target, Armament armament)
+		{
+			var distance = (int)Math.Sqrt((target.CenterPosition - self.CenterPosition).HorizontalLengthSquared);
+			var range = armament?.Info.WeaponInfo?.Range.Length ?? 0;
+			return new Shot(self.World.WorldTick, target.Type == TargetType.Actor ? target.Actor.ActorID : null, distance, range, distance <= range, 0);
+		}
+
+		void INotifyAttack.PreparingAttack(Actor self, in Target target, Armament armament, Barrel barrel)
+		{
+			if (!auditAuthorization)
+				return;
+			Preparations.Add(Observe(self, target, armament));
+			if (!pending.TryGetValue((armament, barrel), out var queue))
+				pending[(armament, barrel)] = queue = new Queue<int>();
+			queue.Enqueue(Preparations.Count - 1);
+		}
+
+		/// <summary>Each shot is matched with the oldest preparation of the same armament and barrel.</summary>
+		void INotifyAttack.Attacking(Actor self, in Target target, Armament armament, Barrel barrel)
+		{
+			if (!enabled)
+				return;
+			var shot = Observe(self, target, armament);
+			Shots.Add(shot);
+			if (!auditAuthorization)
+				return;
+			var preparation = pending.TryGetValue((armament, barrel), out var queue) && queue.Count > 0 ? queue.Dequeue() : -1;
+			var prepared = preparation >= 0 ? Preparations[preparation] : null;
+			FireAuthorizations.Add(new FireAuthorization(Shots.Count - 1, preparation, shot.Tick,
+				prepared == null ? 0 : shot.Tick - prepared.Tick, prepared != null && prepared.Target == shot.Target));
+		}
+	}
+}
