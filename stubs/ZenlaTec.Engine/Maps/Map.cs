@@ -9,7 +9,7 @@ using ZenlaTec.Primitives;
 namespace ZenlaTec
 {
 	[Flags]
-	public enum MapVisibility { Lobby = 1, Shellmap = 2, MissionSelector = 4 }
+	public enum MapVisibility { Lobby = 1 }
 
 	public readonly partial struct TerrainTile
 	{
@@ -207,7 +207,8 @@ namespace ZenlaTec
 			return PngWriter.Rgb(Bounds.Width, Bounds.Height, pixels);
 		}
 
-		public void Dispose() { }
+		/// <summary>Closes the package the map was loaded from or last saved to.</summary>
+		public void Dispose() => Package?.Dispose();
 
 		void CreateLayers()
 		{
