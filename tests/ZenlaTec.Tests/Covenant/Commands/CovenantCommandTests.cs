@@ -54,6 +54,51 @@ public class CovenantCommandTests
 	}
 
 	[Fact]
+	public void CheckAiPassesAndFailsOnChangedShareUnlessReportOnly()
+	{
+		var (code, output, _) = Run("--utility", "covenant", "--covenant-check-ai");
+		Assert.Equal(0, code);
+		var report = JsonDocument.Parse(output).RootElement;
+		Assert.True(report.GetProperty("passed").GetBoolean());
+		Assert.Equal(3, report.GetProperty("profiles").GetArrayLength());
+
+		var mod = ModWith("rules/world.yaml", "ju_spearman: 30", "ju_spearman: 35");
+		(code, output, var error) = Run(mod, "--utility", "covenant", "--covenant-check-ai");
+		Assert.Equal(1, code);
+		Assert.Contains("Resolved faction production profiles failed", error);
+		var judah = JsonDocument.Parse(output).RootElement.GetProperty("profiles").EnumerateArray().Single(p => p.GetProperty("faction").GetString() == "judah");
+		Assert.False(judah.GetProperty("checks").GetProperty("percentage-total-100").GetBoolean());
+		Assert.Equal(105, judah.GetProperty("totalPercentage").GetInt32());
+		(code, output, _) = Run(mod, "--utility", "covenant", "--covenant-check-ai", "--report-only");
+		Assert.Equal(0, code);
+		Assert.Contains("\"passed\":false", output);
+	}
+
+	[Fact]
+	public void CheckAiFailsWhenSiegeTargetingSpreads()
+	{
+		var mod = ModWith("rules/defaults.yaml", "^Vehicle:\n\tInherits: ^Unit", "^Vehicle:\n\tInherits: ^Unit\n\tCovenantSiegeAutoTarget:");
+		var (code, output, _) = Run(mod, "--utility", "covenant", "--covenant-check-ai");
+		Assert.Equal(1, code);
+		var report = JsonDocument.Parse(output).RootElement;
+		Assert.False(report.GetProperty("passed").GetBoolean());
+		Assert.All(report.GetProperty("profiles").EnumerateArray(), p => Assert.True(p.GetProperty("passed").GetBoolean()));
+	}
+
+	[Fact]
+	public void CheckExpansionPassesAndStopsAtFirstBrokenRule()
+	{
+		var (code, output, _) = Run("--utility", "covenant", "--covenant-check-expansion");
+		Assert.Equal(0, code);
+		Assert.Contains("\"gatesAndAudio\":35", output);
+		var mod = ModWith("rules/world.yaml", "Crushes: wall-rubble", "Crushes: wall-rubble, infantry");
+		(code, output, var error) = Run(mod, "--utility", "covenant", "--covenant-check-expansion");
+		Assert.Equal(1, code);
+		Assert.Equal("", output);
+		Assert.Contains("Military wagons must not inherit tank infantry crushing.", error);
+	}
+
+	[Fact]
 	public void AuditSoundsReportsOriginalCuesAndDecodesFoley()
 	{
 		var (code, output, _) = Run("--utility", "covenant", "--covenant-audit-sounds", "--check");
