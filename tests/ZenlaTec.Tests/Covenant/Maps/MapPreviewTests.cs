@@ -40,14 +40,15 @@ public class MapPreviewTests
         var (width, height, rgb) = ReadPng(File.ReadAllBytes(Path.Combine(folder, "map.png")));
         using var map = MapFixture.Load(folder);
         Assert.Equal((map.Bounds.Width, map.Bounds.Height), (width, height));
-        foreach (var cell in new[] { new CPos(1, 1), new CPos(5, 15), new CPos(16, 15) })
+        var cells = new[] { new CPos(1, 1), new CPos(5, 15), new CPos(16, 15) };
+        Assert.Equal(new[] { "Clear", "Rock", "Road" }, cells.Select(c => map.GetTerrainInfo(c).Type));
+        foreach (var cell in cells)
         {
             var color = map.GetTerrainInfo(cell).Color;
             var i = ((cell.Y - map.Bounds.Top) * width + cell.X - map.Bounds.Left) * 3;
             Assert.Equal(new[] { color.R, color.G, color.B }, rgb[i..(i + 3)]);
         }
 
-        Assert.Equal(new[] { "Clear", "Rock", "Road" }, new[] { new CPos(1, 1), new CPos(5, 15), new CPos(16, 15) }.Select(c => map.GetTerrainInfo(c).Type));
         Assert.Equal(yaml, File.ReadAllText(Path.Combine(folder, "map.yaml")));
     }
 }
