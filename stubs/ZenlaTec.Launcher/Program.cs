@@ -9,8 +9,10 @@ namespace ZenlaTec.Launcher
 	{
 		public static int Main(string[] args)
 		{
-			var settings = args.Where(a => a.Contains('=') && !a.StartsWith('-')).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
-			var rest = args.Where(a => !(a.Contains('=') && !a.StartsWith('-'))).ToArray();
+			// Key=Value settings come first; everything from "--utility" on is the command line, passed as given.
+			var utility = Array.IndexOf(args, "--utility");
+			var settings = args.Take(utility < 0 ? args.Length : utility).Where(a => a.Contains('=')).Select(a => a.Split('=', 2)).ToDictionary(a => a[0], a => a[1]);
+			var rest = utility < 0 ? Array.Empty<string>() : args[utility..];
 			if (rest.Length >= 3 && rest[0] == "--utility")
 				return RunUtility(rest[1], rest[2..], ModSearchPaths(settings));
 

@@ -117,7 +117,7 @@ namespace ZenlaTec
 	{
 		/// <summary>The field must be given in the YAML.</summary>
 		[AttributeUsage(AttributeTargets.Field)]
-		public sealed class RequireAttribute : Attribute { }
+		public sealed partial class RequireAttribute : Attribute { }
 
 		public static void Load(object target, MiniYaml yaml, Func<string, bool> handledElsewhere = null)
 		{
