@@ -49,7 +49,6 @@ namespace ZenlaTec.Mods.Common.Traits
 	{
 		public readonly string Name = "default";
 		public readonly HashSet<string> Crushes = new();
-		public readonly Dictionary<string, int> TerrainSpeeds = new();
 	}
 
 	public partial class ArmamentInfo : ConditionalTraitInfo, IRulesetLoaded
@@ -74,7 +73,6 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class AutoTargetPriorityInfo : ConditionalTraitInfo
 	{
 		public readonly int Priority = 1;
-		public readonly HashSet<string> ValidTargets = new();
 	}
 
 	public partial class GuardInfo : TraitInfo { }

@@ -34,8 +34,6 @@ namespace ZenlaTec.FileSystem
 		readonly List<IReadOnlyPackage> mounted = new();
 		readonly Dictionary<string, IReadOnlyPackage> explicitNames = new();
 
-		public IEnumerable<IReadOnlyPackage> MountedPackages => mounted;
-
 		public void Mount(IReadOnlyPackage package, string explicitName = null)
 		{
 			mounted.Add(package);

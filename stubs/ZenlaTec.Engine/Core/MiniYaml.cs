@@ -28,7 +28,6 @@ namespace ZenlaTec
 		}
 
 		public MiniYamlNode NodeWithKeyOrDefault(string key) => Nodes.LastOrDefault(n => n.Key == key);
-		public MiniYamlNode NodeWithKey(string key) => NodeWithKeyOrDefault(key) ?? throw new InvalidDataException($"Missing node '{key}'");
 
 		/// <summary>The child nodes by key (a later duplicate key wins).</summary>
 		public Dictionary<string, MiniYaml> ToDictionary()

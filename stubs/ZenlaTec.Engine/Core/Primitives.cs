@@ -87,8 +87,6 @@ namespace ZenlaTec.Support
 				throw new InvalidDataException("Invalid condition expression: " + expression);
 		}
 
-		public IEnumerable<string> Variables => tokens.Where(t => char.IsLetter(t[0]) || t[0] == '_').Where(t => t is not "true" and not "false").Distinct();
-
 		public bool Evaluate(IReadOnlyDictionary<string, int> symbols)
 		{
 			var position = 0;

@@ -20,11 +20,13 @@ namespace ZenlaTec
 			Name = name;
 			foreach (var t in node.Nodes.Where(n => !n.Key.StartsWith('-')))
 			{
-				var type = modData.FindType(t.Key.Split('@')[0] + "Info", typeof(TraitInfo));
-				var info = (TraitInfo)Activator.CreateInstance(type);
-				try { FieldLoader.Load(info, t.Value); }
+				try
+				{
+					var info = (TraitInfo)Activator.CreateInstance(modData.FindType(t.Key.Split('@')[0] + "Info", typeof(TraitInfo)));
+					FieldLoader.Load(info, t.Value);
+					traits.Add(info);
+				}
 				catch (InvalidDataException e) { throw new InvalidDataException($"Actor {name}, trait {t.Key}: {e.Message}", e); }
-				traits.Add(info);
 			}
 		}
 
