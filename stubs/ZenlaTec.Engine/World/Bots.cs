@@ -269,7 +269,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new UnitBuilderBotModule(init.Self, this);
 	}
 
-	/// <summary>Every Interval ticks, queues the listed unit the bot has fewest of in an idle queue.</summary>
+	/// <summary>Every Interval ticks, queues in each idle queue the listed unit furthest below its share, within its limit.</summary>
 	public partial class UnitBuilderBotModule : ConditionalTrait<UnitBuilderBotModuleInfo>, IBotTick
 	{
 		readonly Actor self;
@@ -282,8 +282,10 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			foreach (var q in self.TraitsImplementing<ProductionQueue>().Where(q => Info.UnitQueues.Contains(q.Info.Type) && !q.AllQueued().Any()))
 			{
-				var unit = (Info.UnitsToBuild?.Keys ?? Enumerable.Empty<string>()).Select(n => self.World.Map.Rules.Actors.GetValueOrDefault(n)).Where(a => a != null && q.CanBuild(a))
-					.OrderBy(a => self.World.Actors.Count(x => x.Owner == self.Owner && x.Info == a)).FirstOrDefault();
+				int Owned(ActorInfo a) => self.World.Actors.Count(x => x.Owner == self.Owner && x.Info == a && !x.IsDead);
+				var unit = (Info.UnitsToBuild ?? new Dictionary<string, int>()).Select(kv => (Info: self.World.Map.Rules.Actors.GetValueOrDefault(kv.Key), Share: kv.Value))
+					.Where(u => u.Info != null && q.CanBuild(u.Info) && (Info.UnitLimits == null || !Info.UnitLimits.TryGetValue(u.Info.Name, out var limit) || Owned(u.Info) < limit))
+					.OrderBy(u => Owned(u.Info) * 100 / Math.Max(1, u.Share)).Select(u => u.Info).FirstOrDefault();
 				if (unit != null)
 					bot.QueueOrder(Order.StartProduction(self, unit.Name, 1));
 			}

@@ -110,22 +110,35 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		/// <summary>One cell a tick toward the destination (Speed cells), stopping when blocked.</summary>
+		/// <summary>
+		/// Moves Speed world units a tick toward the cell, a cell (1024 units) at a time; false when the next cell is
+		/// blocked. A destination reached or blocked ends the move.
+		/// </summary>
+		public bool StepToward(CPos cell)
+		{
+			var next = self.Location + new CVec(Math.Sign(cell.X - self.Location.X), Math.Sign(cell.Y - self.Location.Y));
+			if (next == self.Location || !Info.CanEnterCell(self.World, self, next))
+				return false;
+			progress += Math.Max(1, Info.Speed);
+			if (progress >= 1024)
+			{
+				progress -= 1024;
+				self.Location = next;
+			}
+
+			return true;
+		}
+
+		int progress;
+
 		void ITick.Tick(Actor self)
 		{
 			if (Destination is not { } d || self.CurrentActivity is not Move)
 				return;
-			for (var i = 0; i < Math.Max(1, Info.Speed) && self.Location != d; i++)
-			{
-				var next = self.Location + new CVec(Math.Sign(d.X - self.Location.X), Math.Sign(d.Y - self.Location.Y));
-				if (!Info.CanEnterCell(self.World, self, next))
-					break;
-				self.Location = next;
-			}
-
-			if (self.Location == d || !Info.CanEnterCell(self.World, self, self.Location + new CVec(Math.Sign(d.X - self.Location.X), Math.Sign(d.Y - self.Location.Y))))
+			if (!StepToward(d) || self.Location == d)
 			{
 				Destination = null;
+				progress = 0;
 				self.CancelActivity();
 			}
 		}
@@ -185,13 +198,8 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			}
 
-			var d = g.Guarded.Location - self.Location;
-			if (d.LengthSquared > 2 && self.TraitOrDefault<Mobile>() is { } mobile)
-			{
-				var step = self.Location + new CVec(Math.Sign(d.X), Math.Sign(d.Y));
-				if (mobile.Info.CanEnterCell(self.World, self, step))
-					mobile.SetPosition(self, step);
-			}
+			if ((g.Guarded.Location - self.Location).LengthSquared > 2)
+				self.TraitOrDefault<Mobile>()?.StepToward(g.Guarded.Location);
 		}
 	}
 
@@ -412,7 +420,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				}
 
 			var enemy = self.World.FindActorsInCircle(self.CenterPosition, Info.ScanRange)
-				.Where(a => !a.IsDead && a.Info.HasTraitInfo<HealthInfo>() && a.AppearsHostileTo(self) && a.CanBeViewedByPlayer(self.Owner))
+				.Where(a => !a.IsDead && a.AppearsHostileTo(self) && a.CanBeViewedByPlayer(self.Owner) && attack.HasAnyValidWeapons(Target.FromActor(a)))
 				.OrderBy(a => (a.CenterPosition - self.CenterPosition).LengthSquared).FirstOrDefault();
 			if (enemy != null)
 				attack.AttackTarget(self, Target.FromActor(enemy));
@@ -441,8 +449,14 @@ namespace ZenlaTec.Mods.Common.Traits
 		public int Damage => Weapon?.Warheads.OfType<DamageWarhead>().Sum(w => w.Damage) ?? 0;
 
 		public PlayerRelationship UnforcedAttackTargetStances() => PlayerRelationship.Enemy;
-		public bool HasAnyValidWeapons(in Target t, bool checkForCenterTargetingWeapons = false, bool reloadingIsInvalid = false) =>
-			Weapon != null && t.Type == TargetType.Actor && t.Actor.Info.HasTraitInfo<HealthInfo>();
+		/// <summary>A weapon whose warheads may hit the target's owner (healing weapons hit allies only).</summary>
+		public bool HasAnyValidWeapons(in Target t, bool checkForCenterTargetingWeapons = false, bool reloadingIsInvalid = false)
+		{
+			if (Weapon == null || t.Type != TargetType.Actor || !t.Actor.Info.HasTraitInfo<HealthInfo>())
+				return false;
+			var relationship = self.Owner.RelationshipWith(t.Actor.Owner);
+			return Weapon.Warheads.OfType<Warhead>().Any(w => w.ValidRelationships.HasFlag(relationship));
+		}
 		public bool HasAnyValidWeapons(ref Target t) => HasAnyValidWeapons(in t, false, false);
 		public WDist GetMaximumRangeVersusTarget(in Target t) => Weapon?.Range ?? WDist.Zero;
 
@@ -477,10 +491,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			var reach = Weapon.Range.Length + 724L;
 			if ((victim.CenterPosition - self.CenterPosition).HorizontalLengthSquared > reach * reach)
 			{
-				var mobile = self.TraitOrDefault<Mobile>();
-				var step = self.Location + new CVec(Math.Sign(victim.Location.X - self.Location.X), Math.Sign(victim.Location.Y - self.Location.Y));
-				if (mobile != null && mobile.Info.CanEnterCell(self.World, self, step))
-					mobile.SetPosition(self, step);
+				self.TraitOrDefault<Mobile>()?.StepToward(victim.Location);
 				return;
 			}
 

@@ -12,6 +12,22 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class Production : ConditionalTrait<ProductionInfo> { public Production(ProductionInfo info) : base(info) { } }
 
+	/// <summary>A prerequisite its actor provides, for owners of the listed factions (any when none are listed).</summary>
+	public partial class ProvidesPrerequisiteInfo : TraitInfo
+	{
+		[FieldLoader.Require]
+		public readonly string Prerequisite = null;
+		public readonly HashSet<string> Factions = new();
+		public override object Create(ActorInitializer init) => new ProvidesPrerequisite(this);
+	}
+
+	public partial class ProvidesPrerequisite
+	{
+		public readonly ProvidesPrerequisiteInfo Info;
+		public ProvidesPrerequisite(ProvidesPrerequisiteInfo info) { Info = info; }
+		public bool Provides(Player owner) => Info.Factions.Count == 0 || Info.Factions.Contains(owner.Faction.InternalName);
+	}
+
 	public partial class PrimaryBuildingInfo : TraitInfo<PrimaryBuilding> { }
 	public partial class PrimaryBuilding { public bool IsPrimary { get; set; } }
 
@@ -70,7 +86,9 @@ namespace ZenlaTec.Mods.Common.Traits
 			var owned = Actor.World.Actors.Where(a => a.Owner == Owner && a.IsInWorld && !a.IsDead).Select(a => a.Info.Name).ToList();
 			if (b.BuildLimit > 0 && owned.Count(n => n == actor.Name) + queue.Count(q => q.Item == actor.Name) >= b.BuildLimit)
 				return false;
-			return b.Prerequisites.All(p => p.StartsWith('~') || owned.Contains(p));
+			var provided = Actor.World.Actors.Where(a => a.Owner == Owner && (a.IsInWorld || a == Owner.PlayerActor))
+				.SelectMany(a => a.TraitsImplementing<ProvidesPrerequisite>()).Where(p => p.Provides(Owner)).Select(p => p.Info.Prerequisite);
+			return b.Prerequisites.Select(p => p.TrimStart('~')).All(p => owned.Contains(p) || provided.Contains(p));
 		}
 
 		public virtual int GetBuildTime(ActorInfo unit, BuildableInfo buildable)
@@ -122,7 +140,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			var item = queue.FirstOrDefault();
 			if (item == null || IsTraitDisabled || item.Done || item.Paused)
 				return;
-			var costThisTick = item.RemainingTime <= 1 ? item.RemainingCost : item.TotalCost / item.TotalTime;
+			// The cost is spent in step with the time: after n of T ticks, n/T of it.
+			var costThisTick = item.TotalCost * (item.TotalTime - item.RemainingTime + 1) / item.TotalTime - (item.TotalCost - item.RemainingCost);
 			if (costThisTick > 0 && (resources == null || !resources.TakeCash(costThisTick)))
 				return;
 			item.Started = true;

@@ -130,7 +130,8 @@ namespace ZenlaTec
 			foreach (var a in new[] { WorldActor }.Concat(Players.Select(p => p.PlayerActor)).Concat(actors.ToArray()))
 				if (!a.Disposed && (a.IsInWorld || a == WorldActor || a.Owner?.PlayerActor == a))
 					foreach (var t in a.TraitsImplementing<ITick>().ToArray())
-						t.Tick(a);
+						if (!a.IsDead)
+							t.Tick(a);
 
 			RunFrameEndTasks();
 		}

@@ -10,17 +10,17 @@ public class GameplayTests
     public void KilledWagonsEjectOrKillTheirPassengers()
     {
         var world = Start("covenant-gameplay-lab", "Judah");
-        Run(world, 120, "1 Judah Attack @ju_spear1 @eg_wagon", "1 Judah Attack @ju_spear2 @eg_wagon",
+        Run(world, 340, "1 Judah Attack @ju_spear1 @eg_wagon", "1 Judah Attack @ju_spear2 @eg_wagon",
             "1 Babylon Attack @ba_raider1 @ju_wagon", "1 Babylon Attack @ba_raider2 @ju_wagon");
         var log = Log(world);
 
-        // Egypt's wagon ejects each passenger into its own free subcell of the wagon's cell.
-        Assert.Contains("EJECTED eg_archer #28 at 24,16 subcell 1", log);
-        Assert.Contains("EJECTED eg_spearman #27 at 24,16 subcell 2", log);
-        // Judah's wagon does not eject: its passengers die with it, credited to its killer.
-        Assert.Contains("KILLED ju_spearman #33 (Judah) by ba_swordsman", log);
-        Assert.Contains("KILLED ju_slinger #34 (Judah) by ba_swordsman", log);
-        Assert.DoesNotContain("EJECTED ju_", log);
+        // Judah's covered wagon ejects each passenger into its own free subcell of the wagon's cell.
+        Assert.Contains("EJECTED ju_slinger #34 at 20,34 subcell 1", log);
+        Assert.Contains("EJECTED ju_spearman #33 at 20,34 subcell 2", log);
+        // Egypt's supply wagon does not eject: its passengers die with it, credited to its killer.
+        Assert.Contains("KILLED eg_archer #28 (Egypt) by ju_spearman", log);
+        Assert.Contains("KILLED eg_spearman #27 (Egypt) by ju_spearman", log);
+        Assert.DoesNotContain("EJECTED eg_", log);
     }
 
     [Fact]
@@ -39,7 +39,7 @@ public class GameplayTests
     public void ConstructionSoundsPlayOnceForABuiltBuildingOnly()
     {
         var world = Start("covenant-gameplay-lab");
-        Run(world, 300, "2 Babylon build ba_well", "300 Babylon place ba_well 12,2");
+        Run(world, 510, "2 Babylon build ba_well", "510 Babylon place ba_well 12,2");
         var well = world.Actors.Single(a => a.Info.Name == "ba_well" && a.Location == new CPos(12, 2));
         var sounds = well.Trait<CovenantConstructionSounds>();
         Assert.Equal((1, 0), (sounds.Starts, sounds.Completions));
@@ -54,7 +54,7 @@ public class GameplayTests
     public void ConstructionSoundsStopWithoutCompletionWhenTheBuildingDiesFirst()
     {
         var world = Start("covenant-gameplay-lab");
-        Run(world, 300, "2 Babylon build ba_well", "300 Babylon place ba_well 12,2");
+        Run(world, 510, "2 Babylon build ba_well", "510 Babylon place ba_well 12,2");
         var well = world.Actors.Single(a => a.Info.Name == "ba_well" && a.Location == new CPos(12, 2));
         well.Kill(null);
         Run(world, 45);

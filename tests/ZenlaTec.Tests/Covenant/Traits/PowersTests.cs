@@ -55,19 +55,18 @@ public class PowersTests
         var queue = Player(world, "Babylon").PlayerActor.Trait<CovenantDecreeProductionQueue>();
         var bowman = world.Map.Rules.Actors["ba_bowman"];
         int BuildTime() => queue.GetBuildTime(bowman, bowman.TraitInfo<BuildableInfo>());
-        Assert.Equal(120, BuildTime());
+        Assert.Equal(250, BuildTime());
 
         Run(world, 1);
         Charge(world, "Babylon", "BabylonRoyalDecree");
         Run(world, 2, "2 Babylon power BabylonRoyalDecree 2,5", "3 Babylon build ba_bowman");
-        Assert.Equal(96, BuildTime());
-        Run(world, 100);
-        Assert.Contains("PRODUCED ba_bowman", Log(world));
-        Assert.Contains("after 96 ticks", Log(world));
+        Assert.Equal(200, BuildTime());
+        Run(world, 200);
+        Assert.Contains("PRODUCED ba_bowman #39 at ba_barracks #9 after 200 ticks", Log(world));
 
         // A captured producer loses the decree; the decree also ends after its 750 ticks.
         world.MapActors["ba_barracks"].ChangeOwner(Player(world, "Egypt"));
-        Assert.Equal(120, BuildTime());
+        Assert.Equal(250, BuildTime());
     }
 
     [Fact]
