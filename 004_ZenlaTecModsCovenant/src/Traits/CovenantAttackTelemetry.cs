@@ -12,7 +12,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 
 	public partial class CovenantAttackTelemetry : INotifyAttack, INotifyKilled, INotifyCrushed, INotifyDamage
 	{
-		public record Shot(int Tick, uint? Target, int Distance, int MaximumRange, bool InRange, int FacingError);
+		public partial record Shot(int Tick, uint? Target, int Distance, int MaximumRange, bool InRange, int FacingError);
 		public record FireAuthorization(int ShotIndex, int PreparationIndex, int LaunchTick, int FireDelay, bool Matched);
 		readonly bool enabled;
 		public readonly List<Shot> Shots;

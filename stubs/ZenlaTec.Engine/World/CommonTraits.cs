@@ -326,13 +326,18 @@ namespace ZenlaTec.Mods.Common.Traits
 
 		public Cargo(ActorInitializer init, CargoInfo info) { Info = info; self = init.Self; }
 
-		public void Load(Actor self, Actor passenger)
+		/// <summary>Takes the passenger in while the weights stay within MaxWeight.</summary>
+		public bool Load(Actor self, Actor passenger)
 		{
+			var weight = passenger.Trait<Passenger>().Info.Weight;
+			if (passengers.Sum(p => p.Trait<Passenger>().Info.Weight) + weight > Info.MaxWeight)
+				return false;
 			passengers.Add(passenger);
 			if (passenger.IsInWorld)
 				self.World.Remove(passenger);
 			passenger.Trait<Passenger>().Transport = self;
 			self.World.Log($"LOADED {passenger} into {self}");
+			return true;
 		}
 
 		public Actor Unload(Actor self, Actor passenger = null)
@@ -349,7 +354,11 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			initialLoaded = true;
 			foreach (var name in Info.InitialUnits)
-				Load(self, self.World.CreateActor(false, name, new TypeDictionary(new OwnerInit(self.Owner), new LocationInit(self.Location))));
+			{
+				var passenger = self.World.CreateActor(false, name, new TypeDictionary(new OwnerInit(self.Owner), new LocationInit(self.Location)));
+				if (!Load(self, passenger))
+					passenger.Dispose();
+			}
 		}
 
 		void IResolveOrder.ResolveOrder(Actor self, Order order)

@@ -90,7 +90,9 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (!Ready)
 				return;
-			var power = Instances.FirstOrDefault(i => !i.IsTraitDisabled && !i.IsTraitPaused);
+			// The power of the actor the order names, else the first one that can fire.
+			var ready = Instances.Where(i => !i.IsTraitDisabled && !i.IsTraitPaused).ToArray();
+			var power = ready.FirstOrDefault(i => order.Target.Type == TargetType.Actor && order.Target.Actor == i.Self) ?? ready.FirstOrDefault();
 			power?.Activate(power.Self, order, Manager);
 		}
 

@@ -28,7 +28,18 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		{
 			var distance = (int)Math.Sqrt((target.CenterPosition - self.CenterPosition).HorizontalLengthSquared);
 			var range = armament?.Info.WeaponInfo?.Range.Length ?? 0;
-			return new Shot(self.World.WorldTick, target.Type == TargetType.Actor ? target.Actor.ActorID : null, distance, range, distance <= range, 0);
+			return new Shot(self.World.WorldTick, target.Type == TargetType.Actor ? target.Actor.ActorID : null, distance, range, distance <= range, 0)
+			{
+				PrimaryOwner = target.Type == TargetType.Actor ? target.Actor.Owner : null,
+				TargetLocation = self.World.Map.CellContaining(target.CenterPosition)
+			};
+		}
+
+		/// <summary>Also kept for each shot: the owner of the actor aimed at, and the cell aimed at.</summary>
+		public partial record Shot
+		{
+			public Player PrimaryOwner { get; init; }
+			public CPos TargetLocation { get; init; }
 		}
 
 		void INotifyAttack.PreparingAttack(Actor self, in Target target, Armament armament, Barrel barrel)
