@@ -15,7 +15,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 	using System.Reflection;
 	using System.Text.Json;
 
-	internal sealed class CovenantAnimationProbe
+	internal sealed partial class CovenantAnimationProbe
 	{
 		static readonly CVec[] Directions =
 		{

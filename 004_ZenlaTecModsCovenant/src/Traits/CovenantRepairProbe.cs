@@ -8,7 +8,7 @@ using ZenlaTec.Primitives;
 using ZenlaTec.Traits;
 namespace ZenlaTec.Mods.Covenant.Traits
 {
-    internal sealed class CovenantRepairProbe
+    internal sealed partial class CovenantRepairProbe
     {
         readonly World world;
         readonly Player player;

@@ -12,7 +12,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 	/// Scripted check that water shortage slows production, holds repair and supply, and is
 	/// accounted on capture, recapture and bot rebuild; Passed needs every flag and tick window.
 	/// </summary>
-	sealed class CovenantWaterProbe
+	sealed partial class CovenantWaterProbe
 	{
 		readonly World world;
 		readonly Player player;

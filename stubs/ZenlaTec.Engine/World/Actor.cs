@@ -180,8 +180,11 @@ namespace ZenlaTec.Traits
 	public partial class FacingInit : ValueActorInit<WAngle> { public FacingInit(WAngle value) : base(value) { } }
 	public partial class SkipMakeAnimsInit : ActorInit { }
 	public partial class FactionInit : ValueActorInit<string> { public FactionInit(string value) : base(value) { } }
+}
 
-	public partial class HealthInit : ActorInit
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class HealthInit : ZenlaTec.Traits.ActorInit
 	{
 		public readonly int Value;
 		public HealthInit(int value, bool allowZero = false) { Value = value; }

@@ -119,6 +119,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			var next = self.Location + new CVec(Math.Sign(cell.X - self.Location.X), Math.Sign(cell.Y - self.Location.Y));
 			if (next == self.Location || !Info.CanEnterCell(self.World, self, next))
 				return false;
+			Facing = FacingOf(next - self.Location);
 			progress += Math.Max(1, Info.Speed);
 			if (progress >= 1024)
 			{
@@ -403,7 +404,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly UnitStance InitialStance = UnitStance.AttackAnything;
 		public readonly bool AllowMovement = true;
 		public WDist ScanRange => WDist.FromCells(ScanRadius > 0 ? ScanRadius : 6);
-		public override object Create(ActorInitializer init) => new AutoTarget(this);
+		public override object Create(ActorInitializer init) => new AutoTarget(this) { Stance = init.GetOrDefault<StanceInit>()?.Value ?? InitialStance };
 	}
 
 	/// <summary>Idle armed actors attack the nearest visible enemy in scan range; an override trait chooses first.</summary>

@@ -1,0 +1,1 @@
+namespace ZenlaTec.Mods.Covenant.Traits { public class CovenantHarvestGateFixture { } }

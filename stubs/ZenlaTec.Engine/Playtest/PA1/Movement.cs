@@ -1,0 +1,183 @@
+// Stand-in for the engine's movement, placement and exit surface that the playtest probes call:
+// the move/position/facing interfaces on Mobile, a breadth-first path finder over the cells a
+// mobile may enter, building placement checks and production exits.
+using ZenlaTec.Mods.Common.Pathfinder;
+using ZenlaTec.Traits;
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial interface IMove { CPos NearestMoveableCell(CPos target); }
+
+	public partial interface IPositionable
+	{
+		void SetPosition(Actor self, CPos cell, SubCell subCell = SubCell.Any);
+		void SetPosition(Actor self, WPos pos);
+	}
+
+	public partial interface IFacing { WAngle Facing { get; set; } }
+
+	public partial class MobileInfo
+	{
+		/// <summary>In the map, no building there, and no other mobile actor there unless check is None.</summary>
+		public bool CanEnterCell(World world, Actor self, CPos cell, SubCell subCell, Actor ignoreActor, BlockedByActor check)
+		{
+			if (!CanEnterCell(world, self, cell))
+				return false;
+			return check == BlockedByActor.None || !world.ActorMap.GetActorsAt(cell).Any(a => a != self && a != ignoreActor);
+		}
+	}
+
+	public partial class Mobile : IMove, IPositionable, IFacing
+	{
+		/// <summary>The eight step directions, counter-clockwise from north; a step's facing is its index times 128.</summary>
+		public static readonly CVec[] Directions = { new(0, -1), new(-1, -1), new(-1, 0), new(-1, 1), new(0, 1), new(1, 1), new(1, 0), new(1, -1) };
+
+		public static WAngle FacingOf(CVec step) => new(Array.IndexOf(Directions, new CVec(Math.Sign(step.X), Math.Sign(step.Y))) * 128);
+
+		public IPathFinder PathFinder => self.World.WorldActor.TraitOrDefault<PathFinder>() ?? new PathFinder();
+
+		public bool CanEnterCell(CPos cell, Actor ignoreActor = null, BlockedByActor check = BlockedByActor.All) =>
+			Info.CanEnterCell(self.World, self, cell, SubCell.Any, ignoreActor, check);
+
+		/// <summary>The target when free, else the nearest free cell within 10 cells, else where the actor stands.</summary>
+		public CPos NearestMoveableCell(CPos target)
+		{
+			if (CanEnterCell(target))
+				return target;
+			foreach (var cell in self.World.Map.FindTilesInCircle(target, 10))
+				if (CanEnterCell(cell))
+					return cell;
+			return self.Location;
+		}
+
+		/// <summary>An actor target is enterable from a cell next to its footprint.</summary>
+		public bool CanEnterTargetNow(Actor self, in Target target)
+		{
+			if (target.Type != TargetType.Actor)
+				return false;
+			var cells = target.Actor.OccupiesSpace?.OccupiedCells().Select(c => c.Cell) ?? new[] { target.Actor.Location };
+			return cells.Any(c => (c - self.Location).LengthSquared <= 2);
+		}
+	}
+
+	/// <summary>Breadth-first search over the cells the actor's Mobile may enter (8 neighbours).</summary>
+	public partial class PathFinder : IPathFinder
+	{
+		public List<CPos> FindPathToTargetCell(Actor self, IEnumerable<CPos> sources, CPos target, BlockedByActor check, Func<CPos, int> customCost = null, Actor ignoreActor = null, bool laneBias = true)
+		{
+			var mobile = self.Trait<Mobile>();
+			var from = new Dictionary<CPos, CPos>();
+			var open = new Queue<CPos>();
+			foreach (var s in sources)
+				if (from.TryAdd(s, s))
+					open.Enqueue(s);
+			while (open.Count > 0)
+			{
+				var c = open.Dequeue();
+				if (c == target)
+				{
+					var path = new List<CPos> { c };
+					while (from[c] != c)
+						path.Add(c = from[c]);
+					return path;
+				}
+
+				for (var dy = -1; dy <= 1; dy++)
+					for (var dx = -1; dx <= 1; dx++)
+					{
+						var n = c + new CVec(dx, dy);
+						if (!from.ContainsKey(n) && self.World.Map.Contains(n) && (n == target || mobile.CanEnterCell(n, ignoreActor, check)) && mobile.Info.CanEnterCell(self.World, self, n))
+						{
+							from[n] = c;
+							open.Enqueue(n);
+						}
+					}
+			}
+
+			return new List<CPos>();
+		}
+	}
+
+	public static partial class BuildingUtils
+	{
+		/// <summary>Every footprint cell inside the map with no actor standing on it.</summary>
+		public static bool CanPlaceBuilding(World world, CPos cell, ActorInfo ai, BuildingInfo bi, Actor toIgnore)
+		{
+			for (var y = 0; y < bi.Height; y++)
+				for (var x = 0; x < bi.Width; x++)
+				{
+					var c = cell + new CVec(x, y);
+					if (!world.Map.Contains(c) || world.ActorMap.GetActorsAt(c).Any(a => a != toIgnore))
+						return false;
+				}
+
+			return true;
+		}
+	}
+
+	public partial class BuildingInfo
+	{
+		public readonly int Adjacent = 2;
+
+		/// <summary>Some footprint cell lies within Adjacent cells of a building the player owns.</summary>
+		public bool IsCloseEnoughToBase(World world, Player p, ActorInfo ai, CPos topLeft)
+		{
+			var near = world.Actors.Where(a => a.Owner == p && a.IsInWorld && !a.IsDead && a.TraitOrDefault<Building>() != null)
+				.SelectMany(a => a.Trait<Building>().OccupiedCells().Select(c => c.Cell)).ToArray();
+			for (var y = 0; y < Height; y++)
+				for (var x = 0; x < Width; x++)
+				{
+					var c = topLeft + new CVec(x, y);
+					if (near.Any(n => Math.Max(Math.Abs(n.X - c.X), Math.Abs(n.Y - c.Y)) <= Adjacent))
+						return true;
+				}
+
+			return false;
+		}
+	}
+
+	/// <summary>A cell relative to the producer's top-left cell where produced units appear.</summary>
+	public partial class ExitInfo : TraitInfo
+	{
+		public readonly CVec ExitCell = new(0, 1);
+		public override object Create(ActorInitializer init) => null;
+	}
+}
+
+namespace ZenlaTec.Mods.Common.Pathfinder
+{
+	public partial interface IPathFinder
+	{
+		List<CPos> FindPathToTargetCell(Actor self, IEnumerable<CPos> sources, CPos target, ZenlaTec.Mods.Common.Traits.BlockedByActor check,
+			Func<CPos, int> customCost = null, Actor ignoreActor = null, bool laneBias = true);
+	}
+}
+
+namespace ZenlaTec
+{
+	public partial class Actor
+	{
+		public void InflictDamage(Actor attacker, Damage damage) => TraitOrDefault<ZenlaTec.Mods.Common.Traits.Health>()?.InflictDamage(this, attacker, damage, false);
+	}
+
+	public readonly partial struct CVec
+	{
+		public static CVec operator *(CVec a, int b) => new(a.X * b, a.Y * b);
+
+		/// <summary>Reads "x,y" (an exit or dock offset in the rules).</summary>
+		public static bool TryParse(string value, out CVec result)
+		{
+			var ok = CPos.TryParse(value, out var c);
+			result = new CVec(c.X, c.Y);
+			return ok;
+		}
+	}
+}
+
+namespace ZenlaTec.Traits
+{
+	public readonly partial struct Target
+	{
+		public bool IsInRange(WPos origin, WDist range) => Type != TargetType.Invalid && (CenterPosition - origin).HorizontalLengthSquared <= range.LengthSquared;
+	}
+}
