@@ -497,10 +497,11 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			}
 
-			var reach = Weapon.Range.Length + 724L;
-			if ((victim.CenterPosition - self.CenterPosition).HorizontalLengthSquared > reach * reach)
+			// Range is measured to the nearest cell the victim takes.
+			var aim = victim.OccupiesSpace?.OccupiedCells().Select(c => c.Cell).OrderBy(c => (c - self.Location).LengthSquared).First() ?? victim.Location;
+			if ((self.World.Map.CenterOfCell(aim) - self.CenterPosition).HorizontalLengthSquared > Weapon.Range.LengthSquared)
 			{
-				self.TraitOrDefault<Mobile>()?.StepToward(victim.Location);
+				self.TraitOrDefault<Mobile>()?.StepToward(aim);
 				return;
 			}
 

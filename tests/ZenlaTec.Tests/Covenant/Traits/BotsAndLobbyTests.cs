@@ -86,3 +86,35 @@ public class BotsAndLobbyTests
         Assert.Throws<InvalidOperationException>(() => ((ZenlaTec.Traits.ICreatePlayers)new CovenantMatchPlayers()).CreatePlayers(lab, new ZenlaTec.Support.MersenneTwister(0)));
     }
 }
+
+[Collection("covenant-game")]
+public class TelemetryTests
+{
+    [Fact]
+    public void TelemetryRecordsShotsAndMatchDamageOnlyInPlaytests()
+    {
+        string[] input = { "1 Judah Attack @ju_spear1 @eg_wagon" };
+        var quiet = Start("covenant-gameplay-lab", "Judah");
+        Run(quiet, 360, input);
+        Assert.Empty(quiet.MapActors["ju_spear1"].Trait<CovenantAttackTelemetry>().Shots);
+
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "skirmish-match");
+        try
+        {
+            var world = Start("covenant-gameplay-lab", "Judah");
+            var judah = Player(world, "Judah").PlayerActor.Trait<CovenantMatchTelemetry>();
+            judah.Observe(world, Player(world, "Judah"), Array.Empty<ZenlaTec.Mods.Common.Traits.BotModules.Squads.Squad>());
+            Run(world, 360, input);
+            var shot = world.MapActors["ju_spear1"].Trait<CovenantAttackTelemetry>().Shots.First();
+            Assert.Equal((Player(world, "Egypt"), new CPos(24, 16), true), (shot.PrimaryOwner, shot.TargetLocation, shot.InRange));
+            // The wagon's 1000 damage and its two passengers' are credited to Judah, the attacker.
+            var report = System.Text.Json.JsonSerializer.SerializeToElement(judah.Report);
+            Assert.Equal(3000, report.GetProperty("hostileDamage").GetInt64());
+            Assert.Equal(1, report.GetProperty("water").GetProperty("samples").GetInt32());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+        }
+    }
+}

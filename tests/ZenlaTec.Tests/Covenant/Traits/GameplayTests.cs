@@ -10,7 +10,7 @@ public class GameplayTests
     public void KilledWagonsEjectOrKillTheirPassengers()
     {
         var world = Start("covenant-gameplay-lab", "Judah");
-        Run(world, 340, "1 Judah Attack @ju_spear1 @eg_wagon", "1 Judah Attack @ju_spear2 @eg_wagon",
+        Run(world, 360, "1 Judah Attack @ju_spear1 @eg_wagon", "1 Judah Attack @ju_spear2 @eg_wagon",
             "1 Babylon Attack @ba_raider1 @ju_wagon", "1 Babylon Attack @ba_raider2 @ju_wagon");
         var log = Log(world);
 
