@@ -29,6 +29,8 @@ static class TextDevice
 	internal static void Run(UIApplicationDelegate appDelegate)
 	{
 		SynchronizationContext.SetSynchronizationContext(new MainQueueSynchronizationContext());
+		// Every iOS app has its own Documents folder.
+		Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
 		var application = new UIApplication();
 		if (!appDelegate.FinishedLaunching(application, new NSDictionary()))
 			return;
