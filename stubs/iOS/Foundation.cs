@@ -63,13 +63,10 @@ public class NSLocale : NSObject
 	{
 		get
 		{
-			var posix = new[] { "LC_ALL", "LC_MESSAGES", "LANG" }
-				.Select(Environment.GetEnvironmentVariable)
-				.FirstOrDefault(v => !string.IsNullOrEmpty(v) && v != "C" && v != "POSIX");
-			if (posix == null)
-				return ["en"];
-			var tag = posix.Split('.', '@')[0].Replace('_', '-');
-			return [tag];
+			var tag = new[] { "LC_ALL", "LC_MESSAGES", "LANG" }
+				.Select(name => Environment.GetEnvironmentVariable(name)?.Split('.', '@')[0].Replace('_', '-'))
+				.FirstOrDefault(value => !string.IsNullOrEmpty(value) && value != "C" && value != "POSIX");
+			return [tag ?? "en"];
 		}
 	}
 }
