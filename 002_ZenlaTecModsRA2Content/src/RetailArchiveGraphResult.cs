@@ -28,10 +28,10 @@ namespace ZenlaTec.Mods.RA2.Content
 				if (groups is null || groups.Count != expectedGroups.Length
 					|| !groups.Keys.SequenceEqual(expectedGroups.OrderBy(group => group)))
 					throw new ArgumentException("The graph result must contain exactly the five content groups.", nameof(groups));
-				// Recognition must still be NotConfigured, and only an Invalid group may carry a
+				// Recognition must still be NotApplicable, and only an Invalid group may carry a
 				// diagnostic.
 				if (groups.Any(pair => pair.Value is null || !IsAllowedStatus(pair.Key, pair.Value) ||
-					pair.Value.Recognition != RetailGroupRecognition.NotConfigured ||
+					pair.Value.Recognition != RetailEditionRecognition.NotApplicable ||
 					(pair.Value.Validation != RetailGroupValidation.Invalid && pair.Value.Diagnostic != RetailImportDiagnosticCode.None)))
 					throw new ArgumentException("Task 2 group states must use the closed structural status matrix.", nameof(groups));
 
@@ -100,11 +100,11 @@ namespace ZenlaTec.Mods.RA2.Content
 		/// </summary>
 		static bool IsAllowedStatus(RetailContentGroup group, RetailGroupStatus status) => group switch
 		{
-			RetailContentGroup.Base or RetailContentGroup.Yuri => status.Validation is RetailGroupValidation.Initialized
+			RetailContentGroup.Base or RetailContentGroup.Yuri => status.Validation is RetailGroupValidation.Missing
 				or RetailGroupValidation.Invalid or RetailGroupValidation.Ready,
-			RetailContentGroup.Ra2Music or RetailContentGroup.YuriMusic => status.Validation is RetailGroupValidation.Initialized
-				or RetailGroupValidation.Invalid or RetailGroupValidation.Partial,
-			RetailContentGroup.Maps => status.Validation is RetailGroupValidation.Initialized or RetailGroupValidation.Unavailable,
+			RetailContentGroup.Ra2Music or RetailContentGroup.YuriMusic => status.Validation is RetailGroupValidation.Missing
+				or RetailGroupValidation.Invalid or RetailGroupValidation.Ready,
+			RetailContentGroup.Maps => status.Validation is RetailGroupValidation.Missing or RetailGroupValidation.Ready,
 			_ => false
 		};
 
@@ -147,7 +147,7 @@ namespace ZenlaTec.Mods.RA2.Content
 				failure.Code == RetailImportErrorCode.InvalidAudio &&
 				failure.SafeBasename == (group == RetailContentGroup.Base ? "language.mix" : "langmd.mix") &&
 				failure.Diagnostic is RetailImportDiagnosticCode.MalformedEnvelope or RetailImportDiagnosticCode.MalformedAudio
-					or RetailImportDiagnosticCode.ArithmeticOverflow;
+					or RetailImportDiagnosticCode.ArithmeticOverflow or RetailImportDiagnosticCode.MissingRequiredArchive;
 		}
 
 		public void Dispose()

@@ -109,11 +109,10 @@ public sealed class RetailArchiveGraphValidator
             // Groups are processed in this order, but the builders are sorted, so the result is
             // ordered by group key.
             ProcessBase(owned, context, deadline, maps, groups, failures, ref currentGroup, ref currentRoot);
-            // A valid music archive is reported with the supplied state Unavailable, not Ready.
-            ProcessSingleton(RetailContentGroup.Ra2Music, "theme.mix", RetailGroupValidation.Unavailable, owned,
+            ProcessSingleton(RetailContentGroup.Ra2Music, "theme.mix", RetailGroupValidation.Ready, owned,
                 context, deadline, maps, groups, failures, ref currentGroup, ref currentRoot);
             ProcessYuri(owned, context, deadline, maps, groups, failures, ref currentGroup, ref currentRoot);
-            ProcessSingleton(RetailContentGroup.YuriMusic, "thememd.mix", RetailGroupValidation.Unavailable, owned,
+            ProcessSingleton(RetailContentGroup.YuriMusic, "thememd.mix", RetailGroupValidation.Ready, owned,
                 context, deadline, maps, groups, failures, ref currentGroup, ref currentRoot);
             // Maps is Ready only if some map survived. Maps from failed groups have already been
             // removed.
@@ -493,7 +492,7 @@ public sealed class RetailArchiveGraphValidator
                 throw new FatalGraphException(new RetailImportFailure(RetailImportErrorCode.SourceChanged,
                     group, rootName, RetailImportDiagnosticCode.LengthMismatch));
             }
-            return new ValidatedEmbeddedMapSource(name, source.Length, digest, source);
+            return new ValidatedEmbeddedMapSource(name, source.Length, digest, source) { Group = group };
         }
         catch
         {

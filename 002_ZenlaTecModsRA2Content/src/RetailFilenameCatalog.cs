@@ -39,7 +39,7 @@ public sealed class RetailFilenameCatalog : IMixFilenameResolver
         // Each hash type gets its own index, so a collision under one type does not block the
         // other.
         classicNames = BuildIndex(names, PackageHashType.Classic);
-        crc32Names = BuildIndex(names, PackageHashType.Crc32);
+        crc32Names = BuildIndex(names, PackageHashType.CRC32);
         Version = version;
         // The digest covers the version and all 60 rows, including the dropped suffix rows.
         // Editing, reordering or adding any row needs a new V1DigestSha256 as well.
@@ -57,7 +57,7 @@ public sealed class RetailFilenameCatalog : IMixFilenameResolver
         {
             case PackageHashType.Classic:
                 return classicNames.TryGetValue(hash, out canonicalName);
-            case PackageHashType.Crc32:
+            case PackageHashType.CRC32:
                 return crc32Names.TryGetValue(hash, out canonicalName);
             default:
                 canonicalName = null;

@@ -105,7 +105,7 @@ public sealed class RetailProfileValidation
 		return status.Validation switch
 		{
 			RetailGroupValidation.Missing =>
-				status.Recognition == RetailEditionRecognition.Unrecognized &&
+				status.Recognition == RetailEditionRecognition.NotApplicable &&
 				status.Diagnostic == RetailImportDiagnosticCode.None,
 			RetailGroupValidation.Invalid => status.Recognition == RetailEditionRecognition.NotApplicable,
 			RetailGroupValidation.Unavailable =>
@@ -135,6 +135,6 @@ public sealed class RetailProfileValidation
 		return group == RetailContentGroup.Yuri && failure.Code == RetailImportErrorCode.InvalidAudio &&
 			failure.SafeBasename == "langmd.mix" &&
 			failure.Diagnostic is RetailImportDiagnosticCode.MalformedEnvelope or RetailImportDiagnosticCode.ArithmeticOverflow
-				or RetailImportDiagnosticCode.LengthMismatch;
+				or RetailImportDiagnosticCode.LengthMismatch or RetailImportDiagnosticCode.MissingRequiredArchive;
 	}
 }

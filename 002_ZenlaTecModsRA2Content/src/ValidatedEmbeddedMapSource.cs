@@ -12,7 +12,7 @@ namespace ZenlaTec.Mods.RA2.Content;
 /// Takes ownership of the entry source. If validation fails, the source is disposed before the
 /// constructor throws.
 /// </summary>
-public sealed class ValidatedEmbeddedMapSource : IRa2MapSourceHandle, IDisposable
+public sealed partial class ValidatedEmbeddedMapSource : IRa2MapSourceHandle, IDisposable
 {
 	private ValidatedMixEntrySource? source;
 
