@@ -72,11 +72,6 @@ namespace ZenlaTec
 
 namespace ZenlaTec.FileSystem
 {
-	/// <summary>Reads one package format (MIX, audio bag, …); its members stand with the MIX reader.</summary>
-	public partial interface IPackageLoader
-	{
-	}
-
 	/// <summary>Mounts a mod's packages into its file system, parsing them with the given package loaders.</summary>
 	public partial interface IFileSystemLoader
 	{

@@ -1,14 +1,6 @@
 // Stand-in for the engine's virtual file system: folders mounted as packages, opened by "name|path" or searched in mount order.
 namespace ZenlaTec.FileSystem
 {
-	public partial interface IReadOnlyPackage : IDisposable
-	{
-		string Name { get; }
-		IEnumerable<string> Contents { get; }
-		Stream GetStream(string filename);
-		bool Contains(string filename);
-	}
-
 	/// <summary>A folder on disk as a package.</summary>
 	public sealed partial class Folder : IReadOnlyPackage
 	{
