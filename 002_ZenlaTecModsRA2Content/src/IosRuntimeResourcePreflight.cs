@@ -353,7 +353,7 @@ namespace ZenlaTec.Mods.RA2.Content
 
 		private static RetailImportFailure RuntimeResourcesMissing()
 		{
-			return new RetailImportFailure(RetailImportErrorCode.RuntimeResourcesMissing, null, null, RetailImportDiagnosticCode.InvalidMapPackage);
+			return RetailRuntimeContractFailures.RuntimeMissing();
 		}
 
 		private static readonly ImmutableArray<string> BaseFragments = ImmutableArray.Create("manifest/common.yaml", "manifest/gameplay-base.yaml", "manifest/filesystem-ios-base.yaml");

@@ -596,12 +596,12 @@ namespace ZenlaTec.Mods.RA2.Content
 		{
 			if (value is null)
 				throw new ArgumentNullException(nameof(value));
-			// Exactly 64 characters from 0-9 and a-f are required, so uppercase hex is rejected.
-			if (value.Length != 64 || value.Any(character =>
+			// Exactly 40 characters from 0-9 and a-f are required, so uppercase hex is rejected.
+			if (value.Length != 40 || value.Any(character =>
 				(character < '0' || character > '9') &&
 				(character < 'a' || character > 'f')))
 				throw new ArgumentException(
-					"The map UID must be 64 lowercase hexadecimal characters.",
+					"The map UID must be 40 lowercase hexadecimal characters.",
 					nameof(value));
 			return value;
 		}

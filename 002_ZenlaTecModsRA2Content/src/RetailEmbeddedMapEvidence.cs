@@ -10,30 +10,41 @@ using ZenlaTec.Primitives;
 
 namespace ZenlaTec.Mods.RA2.Content;
 
+internal sealed record RetailValidatedMap(IRa2MapSourceHandle Source, ValidatedMapMetadata Metadata, RetailMapProfileEvidence Evidence);
+
 /// <summary>
 /// Gives profile evidence for the maps the archive graph found: each map's own text is read into
 /// <see cref="ValidatedMapMetadata"/>, and a map that validates stands for the profile of the group
-/// it came from, under its source SHA-256 as UID.
+/// it came from.
 /// </summary>
 internal static class RetailEmbeddedMapEvidence
 {
 	internal static ImmutableArray<RetailMapProfileEvidence> Read(RetailArchiveGraphResult archives,
+		CancellationToken cancellationToken) =>
+		ReadMaps(archives, cancellationToken).Select(map => map.Evidence).ToImmutableArray();
+
+	/// <summary>The maps that validate, with their metadata; the UID is the SHA-1 of the map's bytes.</summary>
+	internal static ImmutableArray<RetailValidatedMap> ReadMaps(RetailArchiveGraphResult archives,
 		CancellationToken cancellationToken)
 	{
-		var evidence = ImmutableArray.CreateBuilder<RetailMapProfileEvidence>();
+		var maps = ImmutableArray.CreateBuilder<RetailValidatedMap>();
 		foreach (var map in archives.EmbeddedMaps)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
 			using var stream = map.OpenVerifiedRead();
-			if (TryReadMetadata(stream, map.SafeName) is null)
+			var bytes = new MemoryStream();
+			stream.CopyTo(bytes);
+			bytes.Position = 0;
+			if (TryReadMetadata(bytes, map.SafeName) is not { } metadata)
 				continue;
-			evidence.Add(RetailMapProfileEvidence.FromValidatedMap(map.SourceSha256,
+			maps.Add(new RetailValidatedMap(map, metadata, RetailMapProfileEvidence.FromValidatedMap(
+				Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(bytes.ToArray())).ToLowerInvariant(),
 				map.Group is RetailContentGroup.Yuri or RetailContentGroup.YuriMusic
 					? Ra2MapCompatibleProfiles.Yuri
-					: Ra2MapCompatibleProfiles.Base));
+					: Ra2MapCompatibleProfiles.Base)));
 		}
 
-		return evidence.ToImmutable();
+		return maps.ToImmutable();
 	}
 
 	/// <summary>

@@ -149,7 +149,8 @@ internal static class RetailMetadataValidation
 			RetailImportErrorCode.InvalidAudio => group == RetailContentGroup.Yuri && failure.SafeBasename == "langmd.mix"
 				&& failure.Diagnostic is RetailImportDiagnosticCode.MalformedEnvelope
 					or RetailImportDiagnosticCode.AudioMetadataInvalid
-					or RetailImportDiagnosticCode.AudioPayloadInvalid,
+					or RetailImportDiagnosticCode.AudioPayloadInvalid
+					or RetailImportDiagnosticCode.MissingRequiredArchive,
 			_ => false
 		};
 		if (!valid)

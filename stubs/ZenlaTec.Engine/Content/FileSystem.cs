@@ -2,11 +2,6 @@
 // only the types and members the RA2 content import (002) calls.
 using System.Collections.Immutable;
 
-namespace ZenlaTec
-{
-	public partial class Manifest { }
-}
-
 namespace ZenlaTec.FileSystem
 {
 	public partial interface IReadOnlyPackage : IDisposable
@@ -17,6 +12,8 @@ namespace ZenlaTec.FileSystem
 		bool Contains(string filename);
 		IReadOnlyPackage? OpenPackage(string filename, FileSystem context);
 	}
+
+	public partial interface IReadWritePackage : IReadOnlyPackage { }
 
 	public partial interface IPackageLoader
 	{

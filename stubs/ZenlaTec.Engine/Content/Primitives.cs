@@ -47,6 +47,7 @@ namespace ZenlaTec.Primitives
 	{
 		public readonly byte R, G, B, A;
 		public Color(byte r, byte g, byte b, byte a = 255) { R = r; G = g; B = b; A = a; }
+		public static Color FromArgb(int a, int r, int g, int b) => new((byte)r, (byte)g, (byte)b, (byte)a);
 	}
 
 	public readonly partial struct Rectangle
