@@ -208,7 +208,7 @@ internal static class RetailDurableUnixNative
 	internal static int UnlinkAt(int directory, string name, int flags) => NativeUnlinkAt(directory, name, flags);
 	internal static int Sync(int descriptor) => NativeSync(descriptor);
 
-	/// <summary>Every name in the directory, "." and ".." included, read through a duplicate descriptor.</summary>
+	/// <summary>The names in the directory, without "." and "..", read through a duplicate descriptor.</summary>
 	internal static List<string> EnumerateDirectoryNames(int directory)
 	{
 		var duplicate = IosRuntimeUnixNative.Dup(directory);
@@ -228,7 +228,8 @@ internal static class RetailDurableUnixNative
 			var nameOffset = Layout.Darwin ? 21 : 19;
 			var names = new List<string>();
 			for (var entry = NativeReadDirectory(stream); entry != IntPtr.Zero; entry = NativeReadDirectory(stream))
-				names.Add(Marshal.PtrToStringUTF8(entry + nameOffset)!);
+				if (Marshal.PtrToStringUTF8(entry + nameOffset) is { } name and not ("." or ".."))
+					names.Add(name);
 			return names;
 		}
 		finally

@@ -349,7 +349,7 @@ internal sealed partial class RetailImportDurableFileSystem
 			new RetailImportDirectoryEntry(directory, RetailImportDirectoryEntryKind.Directory, parent, entry));
 	}
 
-	/// <summary>The names in a stored directory, "." and ".." left out.</summary>
+	/// <summary>The names in a stored directory.</summary>
 	internal RetailOperationResult<string[]> ListDirectory(RetailImportProcessLockLease liveLease, RetailImportPaths.V1PathToken directory)
 	{
 		if (!HasLiveTypedLease(liveLease) || !IsDirectoryToken(directory) || !useUnixDescriptors ||
@@ -357,8 +357,7 @@ internal sealed partial class RetailImportDurableFileSystem
 			return RetailOperationResult<string[]>.Failed(TypedIoFailure());
 		try
 		{
-			return RetailOperationResult<string[]>.Success(RetailDurableUnixNative.EnumerateDirectoryNames(descriptor)
-				.Where(name => name is not ("." or "..")).ToArray());
+			return RetailOperationResult<string[]>.Success(RetailDurableUnixNative.EnumerateDirectoryNames(descriptor).ToArray());
 		}
 		catch (Exception exception) when (IsBoundaryException(exception))
 		{
