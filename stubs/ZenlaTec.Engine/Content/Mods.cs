@@ -8,7 +8,6 @@ namespace ZenlaTec
 
 	public partial class Manifest
 	{
-		public string Id { get; }
 		public string EntryName { get; }
 		public ImmutableArray<string> IncludedFiles { get; }
 		public ImmutableArray<string> RuntimeContractCultures { get; }
