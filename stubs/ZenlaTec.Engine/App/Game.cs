@@ -10,14 +10,12 @@ namespace ZenlaTec
 		/// <summary>A host's own platform (the iOS app hands in IosPlatform).</summary>
 		public static Func<PlatformType, IPlatform>? PlatformFactoryOverride { get; set; }
 		public static IPlatform? HostPlatform { get; private set; }
-		public static IReadOnlyDictionary<string, string> LaunchArguments { get; private set; } = new Dictionary<string, string>();
 
 		public static void InitializeAndRun(string[] args)
 		{
 			// A later Key=Value wins over an earlier one; an argument without '=' is ignored.
 			var arguments = args.Select(a => a.Split('=', 2)).Where(p => p.Length == 2)
 				.GroupBy(p => p[0].Trim()).ToDictionary(g => g.Key, g => g.Last()[1].Trim());
-			LaunchArguments = arguments;
 			string? Arg(string key) => arguments.TryGetValue(key, out var value) && value.Length > 0 ? value : null;
 
 			Platform.SupportDir = Arg("Engine.SupportDir") ?? Platform.SupportDir;
@@ -29,6 +27,9 @@ namespace ZenlaTec
 				$" ({HostPlatform?.GetType().Name ?? "default platform"}), support folder {Platform.SupportDir}");
 			Console.WriteLine($"[engine] object registry {ObjectCreator.AotRegistryIdentity ?? "none"}, display {Arg("Graphics.FullscreenSize") ?? "default"} at UI scale {Arg("Graphics.UIScale") ?? "1"}," +
 				$" system language {Arg("Engine.SystemLanguage") ?? "unknown"}");
+
+			foreach (var launch in arguments.Where(a => a.Key.StartsWith("Launch.", StringComparison.Ordinal)))
+				Console.WriteLine($"[engine] launch option {launch.Key}={launch.Value}");
 
 			ModData = new ModData(manifest);
 			MountContent(ModData);
