@@ -16,9 +16,7 @@ public sealed partial class IosContentImportCoordinator
 	readonly Action startGame;
 	readonly IosNativeStrings strings;
 	readonly IosRetailContentPicker picker = new();
-	IosContentImportState state = IosContentImportState.Checking;
 	ImportedContent imported = ImportedContent.None;
-	string? message;
 
 	public IosContentImportCoordinator(ViewController viewController, string bundlePath, string supportPath, Action startGame, IosNativeStrings strings)
 	{
@@ -28,8 +26,6 @@ public sealed partial class IosContentImportCoordinator
 		this.startGame = startGame ?? throw new ArgumentNullException(nameof(startGame));
 		this.strings = strings ?? throw new ArgumentNullException(nameof(strings));
 	}
-
-	public IosContentImportState State => state;
 
 	/// <summary>Shows the check, then runs it on the next main-loop turn.</summary>
 	public void Start()
@@ -95,8 +91,7 @@ public sealed partial class IosContentImportCoordinator
 
 	void Show(IosContentImportState newState, string? overrideMessage)
 	{
-		state = newState;
-		message = overrideMessage ?? newState switch
+		var message = overrideMessage ?? newState switch
 		{
 			IosContentImportState.Checking => strings.CheckingMessage,
 			IosContentImportState.NeedsBase => strings.NeedsBaseMessage,

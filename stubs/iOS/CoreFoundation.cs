@@ -33,7 +33,12 @@ public sealed class DispatchQueue
 		}
 	}
 
-	/// <summary>True while async work (an async void handler, say) has not finished.</summary>
+	internal bool HasWork
+	{
+		get { lock (work) return work.Count > 0; }
+	}
+
+	/// <summary>True while work is queued or async work (an async void handler, say) has not finished.</summary>
 	internal bool Busy
 	{
 		get { lock (work) return work.Count > 0 || pendingOperations > 0; }

@@ -73,7 +73,7 @@ static class TextDevice
 			}
 		}
 
-		if (DispatchQueue.MainQueue.Busy)
+		if (DispatchQueue.MainQueue.HasWork)
 			return;
 		var screen = Screen();
 		if (screen != lastScreen)

@@ -20,6 +20,7 @@ public class IosAppSessionTests
 			("became active", "Enter Game"),
 			("[engine] mounted", ""));
 		Assert.Contains("Import Game Content", first);
+		Assert.Contains("| Importing\n| Validating and copying", first.Replace("\r", ""));
 		Assert.Contains("● ra2.mix  已导入", first);
 		Assert.Contains("● language.mix  已导入", first);
 		Assert.Contains("Base game: Ready", first);
