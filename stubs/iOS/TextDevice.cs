@@ -56,6 +56,8 @@ static class TextDevice
 			if (echo)
 				Console.WriteLine("> " + line);
 			Handle(line, appDelegate, application);
+			// Handling the input is a turn of its own: its screen shows before queued work runs.
+			Print();
 		}
 	}
 
@@ -73,8 +75,12 @@ static class TextDevice
 			}
 		}
 
-		if (DispatchQueue.MainQueue.HasWork)
-			return;
+		if (!DispatchQueue.MainQueue.HasWork)
+			Print();
+	}
+
+	static void Print()
+	{
 		var screen = Screen();
 		if (screen != lastScreen)
 			Console.Write(screen);

@@ -10,6 +10,7 @@ public class IosAppSessionTests
 	{
 		var folder = Ra2ContentFixtures.TempFolder();
 		Ra2ContentFixtures.WriteContentFolder(folder);
+		File.WriteAllBytes(Path.Combine(folder, "theme.mix"), new byte[10]);
 		var app = new IosAppSession();
 
 		var first = app.Run(
@@ -21,8 +22,10 @@ public class IosAppSessionTests
 			("[engine] mounted", ""));
 		Assert.Contains("Import Game Content", first);
 		Assert.Contains("| Importing\n| Validating and copying", first.Replace("\r", ""));
+		Assert.Contains("| Ready\n| The legally owned game content check is complete.", first.Replace("\r", ""));
 		Assert.Contains("● ra2.mix  已导入", first);
 		Assert.Contains("● language.mix  已导入", first);
+		Assert.Contains("● theme.mix（RA2 背景音乐）  已导入", first);
 		Assert.Contains("Base game: Ready", first);
 		Assert.Contains("[engine] nearby game service suspended", first);
 		Assert.Contains("[engine] nearby game service active", first);
