@@ -8,6 +8,9 @@ namespace ZenlaTec.FileSystem
 		public FileSystem() : this("default", new Dictionary<string, Manifest>())
 		{
 		}
+
+		/// <summary>The packages in mount order.</summary>
+		public IEnumerable<IReadOnlyPackage> MountedPackages => mounted;
 	}
 
 	public sealed partial class Folder
@@ -15,5 +18,11 @@ namespace ZenlaTec.FileSystem
 		/// <summary>A sub-folder as a package; null when there is none.</summary>
 		public IReadOnlyPackage? OpenPackage(string filename, FileSystem context) =>
 			Directory.Exists(Path.Combine(Name, filename)) ? new Folder(Path.Combine(Name, filename)) : null;
+	}
+
+	public sealed partial class ZipPackage
+	{
+		/// <summary>A zip holds no nested packages here.</summary>
+		public IReadOnlyPackage? OpenPackage(string filename, FileSystem context) => null;
 	}
 }

@@ -22,9 +22,6 @@ namespace ZenlaTec
 		public static PlatformType CurrentPlatform => hostOverride ?? (OperatingSystem.IsWindows() ? PlatformType.Windows
 			: OperatingSystem.IsMacOS() ? PlatformType.OSX : OperatingSystem.IsLinux() ? PlatformType.Linux : PlatformType.Unknown);
 
-		/// <summary>The folder for settings, logs and imported content (Engine.SupportDir).</summary>
-		public static string? SupportDir { get; internal set; }
-
 		public static void OverrideHostPlatform(PlatformType platform) => hostOverride = platform;
 	}
 
