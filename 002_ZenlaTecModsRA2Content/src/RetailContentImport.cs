@@ -131,8 +131,12 @@ public sealed class RetailContentImporter
 		}
 	}
 
-	public async Task<RetailImportResult> ImportAsync(IReadOnlyList<string> pickedPaths, CancellationToken cancellationToken)
+	/// <param name="progress">Told after each of the four steps: discovery, validation, copy, publication.</param>
+	public async Task<RetailImportResult> ImportAsync(IReadOnlyList<string> pickedPaths, CancellationToken cancellationToken,
+		IProgress<RetailImportProgress>? progress = null)
 	{
+		void Report(RetailImportPhase phase) =>
+			progress?.Report(new RetailImportProgress(phase, null, (int)phase + 1, 4, 0, null, null));
 		try
 		{
 			var session = new RetailFolderImportSourceSession(pickedPaths);
@@ -140,6 +144,7 @@ public sealed class RetailContentImporter
 			var plan = await RetailSourceDiscovery.DiscoverAsync(session, clock, deadline, cancellationToken);
 			if (!plan.Succeeded)
 				return RetailImportResult.Failed(plan.Failure!);
+			Report(RetailImportPhase.Discovery);
 			var archives = plan.Value.Candidates.Where(candidate => candidate.Group != RetailContentGroup.Maps)
 				.Select(candidate => Measure(candidate, session.ResolvePath(candidate.SourceId))).ToImmutableArray();
 			if (archives.Select(archive => archive.LogicalName).Distinct(StringComparer.Ordinal).Count() != archives.Length)
@@ -157,6 +162,7 @@ public sealed class RetailContentImporter
 				deadline, cancellationToken);
 			if (!profile.Succeeded)
 				return RetailImportResult.Failed(profile.Failure!);
+			Report(RetailImportPhase.Validation);
 			var contract = contractFor(profile.Value.SelectedProfile);
 			if (!contract.Succeeded)
 				return RetailImportResult.Failed(contract.Failure!);
@@ -168,11 +174,13 @@ public sealed class RetailContentImporter
 				var prepared = store.Value.Prepare(profile.Value, contract.Value, archives, maps, cancellationToken);
 				if (!prepared.Succeeded)
 					return RetailImportResult.Failed(prepared.Failure!);
+				Report(RetailImportPhase.Copy);
 				using var generation = prepared.Value;
 				using var published = store.Value.Publish(generation, cancellationToken);
-				return published.Disposition == RetailPublishDisposition.Published
-					? RetailImportResult.From(RetailGenerationImportResult.PublishedSuccess(published.Readiness!))
-					: RetailImportResult.Failed(published.Failure!);
+				if (published.Disposition != RetailPublishDisposition.Published)
+					return RetailImportResult.Failed(published.Failure!);
+				Report(RetailImportPhase.Publication);
+				return RetailImportResult.From(RetailGenerationImportResult.PublishedSuccess(published.Readiness!));
 			}
 		}
 		catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)

@@ -129,8 +129,9 @@ public sealed class RetailGenerationStore : IDisposable
 
 	/// <summary>
 	/// Stages a validated import as a new, unpublished generation: its archives and maps are copied
-	/// and re-hashed, and its catalog and receipts written. The result keeps the process lock until
-	/// it is published or disposed (which removes the staged generation).
+	/// into a pending staging item and sealed, then moved into the generation through hash-checked
+	/// reads, and its catalog and receipts written. The result keeps the process lock until it is
+	/// published or disposed (which removes the staged generation).
 	/// </summary>
 	internal RetailOperationResult<PreparedRetailGeneration> Prepare(RetailProfileValidation validation,
 		Ra2RuntimeContract contract, ImmutableArray<RetailValidatedArchive> archives, ImmutableArray<RetailValidatedMap> maps,
@@ -142,6 +143,7 @@ public sealed class RetailGenerationStore : IDisposable
 		if (!leaseResult.Succeeded)
 			return RetailOperationResult<PreparedRetailGeneration>.Failed(leaseResult.Failure!);
 		var lease = leaseResult.Value;
+		var nonce = Guid.NewGuid();
 		string? stagedId = null;
 		long epoch = 0;
 		try
@@ -149,20 +151,48 @@ public sealed class RetailGenerationStore : IDisposable
 			var previous = ReadPointer(lease, out _);
 			epoch = NextEpoch(lease, previous);
 			stagedId = RetailImportPaths.NewGenerationId(epoch);
-			var generation = BuildGeneration(validation, contract, archives, maps, epoch);
-			foreach (var directory in new[] { RetailImportPaths.GenerationsDirectoryPath(),
-				RetailImportPaths.GenerationDirectoryPath(stagedId, epoch), RetailImportPaths.GenerationContentDirectoryPath(stagedId, epoch) })
+			var pendingId = RetailImportPaths.CreatePendingId(nonce);
+			var generation = BuildGeneration(validation, contract, archives, maps, epoch, pendingId);
+			foreach (var directory in new[] { RetailImportPaths.PendingDirectoryPath(), RetailImportPaths.PendingItemsDirectoryPath(),
+				RetailImportPaths.PendingStagingDirectoryPath(nonce), RetailImportPaths.PendingStagingContentDirectoryPath(nonce),
+				RetailImportPaths.GenerationsDirectoryPath(), RetailImportPaths.GenerationDirectoryPath(stagedId, epoch),
+				RetailImportPaths.GenerationContentDirectoryPath(stagedId, epoch) })
 				if (fileSystem.EnsureDirectory(lease, directory, cancellationToken) is { Succeeded: false } failed)
 					return Fail(failed.Failure!);
-			foreach (var (artifact, open) in generation.Sources)
+
+			var sealedArtifacts = ImmutableArray.CreateBuilder<RetailPendingArtifact>();
+			var candidates = ImmutableArray.CreateBuilder<RetailCandidateArtifact>();
+			foreach (var (artifact, safeBasename, open) in generation.Sources)
 			{
-				using var source = open();
-				var written = fileSystem.WriteArtifact(lease, RetailImportPaths.GenerationArtifactPath(stagedId, epoch,
-					artifact.CanonicalGenerationRelativePath), source, artifact.Length, artifact.Sha256, cancellationToken);
-				if (!written.Succeeded)
-					return Fail(written.Failure!);
+				var stagedPath = artifact.CanonicalGenerationRelativePath;
+				using (var source = open())
+					if (fileSystem.WriteArtifact(lease, RetailImportPaths.PendingStagingArtifactPath(nonce, stagedPath), source,
+						artifact.Length, artifact.Sha256, cancellationToken) is { Succeeded: false } failed)
+						return Fail(failed.Failure!);
+				sealedArtifacts.Add(new RetailPendingArtifact(sealedArtifacts.Count, safeBasename, stagedPath, artifact.Group,
+					artifact.Length, artifact.Sha256));
+				candidates.Add(new RetailCandidateArtifact(artifact.LogicalName, stagedPath, artifact.Group, artifact.Length, artifact.Sha256));
 			}
 
+			var seal = new RetailPendingSeal(RetailImportMetadataCodec.SchemaVersion, pendingId, DateTimeOffset.UtcNow,
+				sealedArtifacts.ToImmutable(), sealedArtifacts.Sum(artifact => artifact.Length));
+			if (fileSystem.WriteAtomic(lease, RetailImportPaths.PendingStagingSealPath(nonce), RetailImportMetadataCodec.Encode(seal),
+				cancellationToken) is { Succeeded: false } sealFailed)
+				return Fail(sealFailed.Failure!);
+			var candidate = RetailCandidateValidation.Create(new RetailCandidateCatalog(validation.SelectedProfile, contract,
+				candidates.ToImmutable(), generation.Catalog.Groups, generation.Catalog.Maps, generation.Catalog.MapResidentUsage),
+				Readiness(generation.Catalog.Groups, generation.Catalog.Maps));
+			using (var staged = new RetailCandidateArtifactSource(pendingId, new RetailCandidateSourceRootCapability(
+				fileSystem.ResolveDirectory(RetailImportPaths.PendingStagingContentDirectoryPath(nonce)))))
+				foreach (var artifact in candidate.Catalog.Artifacts)
+				{
+					using var read = staged.OpenVerifiedRead(artifact);
+					if (fileSystem.WriteArtifact(lease, RetailImportPaths.GenerationArtifactPath(stagedId, epoch,
+						artifact.CanonicalStagedRelativePath), read, artifact.Length, artifact.Sha256, cancellationToken) is { Succeeded: false } failed)
+						return Fail(failed.Failure!);
+				}
+
+			RemoveDirectory(lease, RetailImportPaths.PendingStagingDirectoryPath(nonce));
 			var catalogBytes = RetailImportMetadataCodec.Encode(generation.Catalog);
 			var receiptBytes = RetailImportMetadataCodec.Encode(generation.Receipt);
 			foreach (var (document, bytes) in new[] { (RetailImportPaths.GenerationCatalogPath(stagedId, epoch), catalogBytes),
@@ -184,8 +214,9 @@ public sealed class RetailGenerationStore : IDisposable
 		{
 			if (lease is not null)
 			{
+				RemoveDirectory(lease, RetailImportPaths.PendingStagingDirectoryPath(nonce));
 				if (stagedId is not null)
-					RemoveGeneration(lease, stagedId, epoch);
+					RemoveDirectory(lease, RetailImportPaths.GenerationDirectoryPath(stagedId, epoch));
 				lease.Dispose();
 			}
 		}
@@ -195,10 +226,10 @@ public sealed class RetailGenerationStore : IDisposable
 	}
 
 	sealed record StagedGeneration(RetailGenerationCatalog Catalog, RetailGenerationReceipt Receipt,
-		ImmutableArray<(RetailCatalogArtifact Artifact, Func<Stream> Open)> Sources);
+		ImmutableArray<(RetailCatalogArtifact Artifact, string SafeBasename, Func<Stream> Open)> Sources);
 
 	static StagedGeneration BuildGeneration(RetailProfileValidation validation, Ra2RuntimeContract contract,
-		ImmutableArray<RetailValidatedArchive> archives, ImmutableArray<RetailValidatedMap> maps, long epoch)
+		ImmutableArray<RetailValidatedArchive> archives, ImmutableArray<RetailValidatedMap> maps, long epoch, string pendingId)
 	{
 		var evidence = validation.Maps.Select(map => map.CanonicalMapUid).ToHashSet(StringComparer.Ordinal);
 		var mapReceipts = maps.Where(map => evidence.Contains(map.Evidence.CanonicalMapUid))
@@ -212,7 +243,7 @@ public sealed class RetailGenerationStore : IDisposable
 					map.Metadata, 1, 0, contract.MapFormatVersion, usage.MetadataBytes, usage.StringBytes, usage.StringEntries));
 			}).ToImmutableArray();
 
-		var sources = ImmutableArray.CreateBuilder<(RetailCatalogArtifact, Func<Stream>)>();
+		var sources = ImmutableArray.CreateBuilder<(RetailCatalogArtifact, string, Func<Stream>)>();
 		var groups = ImmutableArray.CreateBuilder<RetailGroupReceipt>();
 		foreach (var group in Enum.GetValues<RetailContentGroup>())
 		{
@@ -224,7 +255,7 @@ public sealed class RetailGenerationStore : IDisposable
 				{
 					var artifact = new RetailCatalogArtifact(receipt.MapUid, RetailImportPaths.MapRelativePath(receipt.MapUid),
 						group, receipt.CompressedBytes, receipt.PackageSha256);
-					sources.Add((artifact, map.Source.OpenVerifiedRead));
+					sources.Add((artifact, map.Source.SafeName, map.Source.OpenVerifiedRead));
 					entries.Add(new RetailReceiptEntry(artifact.CanonicalGenerationRelativePath, artifact.Length, artifact.Sha256, null));
 				}
 			}
@@ -235,7 +266,7 @@ public sealed class RetailGenerationStore : IDisposable
 				{
 					var artifact = new RetailCatalogArtifact(archive.LogicalName,
 						RetailMetadataValidation.GenerationRelativePath(archive.LogicalName, group), group, archive.Length, archive.Sha256);
-					sources.Add((artifact, archive.OpenRead));
+					sources.Add((artifact, archive.LogicalName, archive.OpenRead));
 					entries.Add(new RetailReceiptEntry(artifact.CanonicalGenerationRelativePath, artifact.Length, artifact.Sha256, null));
 				}
 			}
@@ -251,7 +282,7 @@ public sealed class RetailGenerationStore : IDisposable
 		var groupReceipts = groups.ToImmutable();
 		var catalog = new RetailGenerationCatalog(validation.SelectedProfile, contract,
 			sources.Select(source => source.Item1).ToImmutableArray(), groupReceipts, receipts, total);
-		var receiptDocument = new RetailGenerationReceipt(epoch, RetailImportPaths.NewCommitId(), null, validation.SelectedProfile,
+		var receiptDocument = new RetailGenerationReceipt(epoch, RetailImportPaths.NewCommitId(), pendingId, validation.SelectedProfile,
 			contract, RetailFilenameCatalog.V1.DigestSha256, ArchiveValidatorVersion, MapValidatorVersion, groupReceipts, receipts, total);
 		return new StagedGeneration(catalog, receiptDocument, sources.ToImmutable());
 	}
@@ -275,7 +306,7 @@ public sealed class RetailGenerationStore : IDisposable
 		var current = ReadPointer(lease, out _);
 		if (current?.GenerationId != data.Previous?.GenerationId)
 		{
-			RemoveGeneration(lease, data.Proposed.GenerationId, data.Proposed.Epoch);
+			RemoveDirectory(lease, RetailImportPaths.GenerationDirectoryPath(data.Proposed.GenerationId, data.Proposed.Epoch));
 			return RetailPublishResult.RolledBack(new RetailImportFailure(RetailImportErrorCode.SourceChanged, null, null,
 				RetailImportDiagnosticCode.PointerMismatch));
 		}
@@ -290,7 +321,7 @@ public sealed class RetailGenerationStore : IDisposable
 			written = fileSystem.WriteAtomic(lease, RetailImportPaths.ActivePointerPath(), RetailImportMetadataCodec.Encode(data.Proposed), cancellationToken);
 		if (!written.Succeeded && ReadPointer(lease, out _)?.GenerationId != data.Proposed.GenerationId)
 		{
-			RemoveGeneration(lease, data.Proposed.GenerationId, data.Proposed.Epoch);
+			RemoveDirectory(lease, RetailImportPaths.GenerationDirectoryPath(data.Proposed.GenerationId, data.Proposed.Epoch));
 			return RetailPublishResult.RolledBack(written.Failure!);
 		}
 
@@ -299,7 +330,7 @@ public sealed class RetailGenerationStore : IDisposable
 			journal.ProposedGenerationId, journal.CommitId, journal.SourcePendingId, journal.AffectedGroups, journal.AffectedRelativePaths)),
 			CancellationToken.None);
 		if (data.Previous is { } replaced)
-			RemoveGeneration(lease, replaced.GenerationId, replaced.Epoch);
+			RemoveDirectory(lease, RetailImportPaths.GenerationDirectoryPath(replaced.GenerationId, replaced.Epoch));
 
 		var opened = OpenActiveCore(lease);
 		if (!opened.Succeeded)
@@ -492,7 +523,7 @@ public sealed class RetailGenerationStore : IDisposable
 			return RetailOperationResult.Failed(journal.Failure!);
 		var active = ReadPointer(lease, out _);
 		if (journal.Value.State == RetailPublishState.Prepared && active?.GenerationId != journal.Value.ProposedGenerationId)
-			RemoveGeneration(lease, journal.Value.ProposedGenerationId, journal.Value.Epoch);
+			RemoveDirectory(lease, RetailImportPaths.GenerationDirectoryPath(journal.Value.ProposedGenerationId, journal.Value.Epoch));
 		return RetailOperationResult.Success();
 	}
 
@@ -527,12 +558,12 @@ public sealed class RetailGenerationStore : IDisposable
 		return checked(highest + 1);
 	}
 
-	/// <summary>Moves a generation directory into quarantine and purges it; a failure leaves it for a later recovery.</summary>
-	void RemoveGeneration(RetailImportProcessLockLease lease, string generationId, long epoch)
+	/// <summary>Moves a generation or staging directory into quarantine and purges it; a failure leaves it for a later recovery.</summary>
+	void RemoveDirectory(RetailImportProcessLockLease lease, RetailImportPaths.V1PathToken directory)
 	{
 		if (!fileSystem.EnsureDirectory(lease, RetailImportPaths.QuarantineDirectoryPath(), CancellationToken.None).Succeeded)
 			return;
-		var pinned = fileSystem.PinDirectory(lease, RetailImportPaths.GenerationDirectoryPath(generationId, epoch));
+		var pinned = fileSystem.PinDirectory(lease, directory);
 		if (!pinned.Succeeded)
 			return;
 		var quarantined = fileSystem.Quarantine(lease, pinned.Value, Guid.NewGuid(), RetailImportFaultInjection.None);
@@ -587,7 +618,7 @@ public sealed class RetailGenerationStore : IDisposable
 				return;
 			try
 			{
-				store.RemoveGeneration(taken, Data.Proposed.GenerationId, Data.Proposed.Epoch);
+				store.RemoveDirectory(taken, RetailImportPaths.GenerationDirectoryPath(Data.Proposed.GenerationId, Data.Proposed.Epoch));
 			}
 			finally
 			{

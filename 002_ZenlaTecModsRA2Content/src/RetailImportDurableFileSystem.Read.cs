@@ -259,7 +259,8 @@ internal sealed partial class RetailImportDurableFileSystem
 	internal RetailOperationResult WriteArtifact(RetailImportProcessLockLease liveLease, RetailImportPaths.V1PathToken artifact,
 		Stream source, long length, string sha256, CancellationToken cancellationToken)
 	{
-		if (!HasLiveTypedLease(liveLease) || artifact?.Kind is not RetailImportV1PathKind.GenerationArtifact || !useUnixDescriptors)
+		if (!HasLiveTypedLease(liveLease) || !useUnixDescriptors ||
+			artifact?.Kind is not (RetailImportV1PathKind.GenerationArtifact or RetailImportV1PathKind.PendingStagingArtifact))
 			return FailedIo();
 		var parentResult = EnsureArtifactParentDirectory(liveLease, artifact, cancellationToken);
 		if (!parentResult.Succeeded)
@@ -318,6 +319,11 @@ internal sealed partial class RetailImportDurableFileSystem
 				IosRuntimeUnixNative.Close(parent);
 		}
 	}
+
+	/// <summary>The absolute path of a stored directory, for readers that open it by path.</summary>
+	internal string ResolveDirectory(RetailImportPaths.V1PathToken directory) =>
+		IsDirectoryToken(directory) ? RetailImportPaths.ResolveUnderRoot(displayRoot, pathResolver.Resolve(directory))
+			: throw new ArgumentException("The token does not name a directory.", nameof(directory));
 
 	/// <summary>Opens a stored directory as a shared read-only root for leased artifact reads.</summary>
 	internal RetailOperationResult<IosRuntimeRootDirectoryOwner> OpenDirectoryRoot(RetailImportProcessLockLease liveLease,

@@ -37,7 +37,7 @@ public enum RetailSourceKind { SelectedFile, DirectoryDiscoveredFile }
 
 public enum RetailSourceReadKind { Entry, Complete }
 
-public enum RetailImportPhase { Discovery, Copy, Validation, Publication }
+public enum RetailImportPhase { Discovery, Validation, Copy, Publication }
 
 /// <summary>Typed, sanitized failure: a code, the group and archive basename it concerns, and a diagnostic.</summary>
 public sealed class RetailImportFailure

@@ -42,12 +42,20 @@ public class Ra2StoreTests
 
 		var baseOnly = TempFolder();
 		WriteContentFolder(baseOnly);
-		var second = await Importer(store).ImportAsync([baseOnly], default);
+		var steps = new List<int?>();
+		var second = await Importer(store).ImportAsync([baseOnly], default, new SynchronousProgress(step => steps.Add(step.Percentage)));
+		Assert.Equal(new int?[] { 25, 50, 75, 100 }, steps);
 		Assert.Equal(new RetailContentStatus(ContentState.Ready, ContentState.Missing, ContentState.Missing, ContentState.Ready), second.Status);
 		using var replaced = Reopen(store).Value;
 		using var active = replaced.TakeActiveSnapshot();
 		Assert.Equal((2L, Ra2RuntimeProfileId.Base), (active.Pointer.Epoch, active.Catalog.Profile));
 		Assert.Equal(active.Pointer.GenerationId, Path.GetFileName(Assert.Single(Directory.GetDirectories(Path.Combine(store, "generations")))));
+		Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(store, "pending", "items")));
+	}
+
+	sealed class SynchronousProgress(Action<RetailImportProgress> report) : IProgress<RetailImportProgress>
+	{
+		public void Report(RetailImportProgress value) => report(value);
 	}
 
 	static void FlipLastByte(string path)

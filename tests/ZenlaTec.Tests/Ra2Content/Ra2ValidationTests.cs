@@ -117,6 +117,17 @@ public class Ra2ValidationTests
 		Assert.Equal(1, catalog.Version);
 	}
 
+	[Fact]
+	public void Map_scanner_finds_the_maps_named_inside_imported_archives()
+	{
+		var folder = TempFolder();
+		WriteContentFolder(folder, withYuri: true);
+		var maps = new RetailCompatibleMapSourceScanner().Scan(folder, null, default);
+		Assert.Equal(new[] { "psychic.yrm", "tour.map" }, maps.Select(map => map.SafeName));
+		using var read = new StreamReader(maps[1].OpenVerifiedRead());
+		Assert.Contains("Name=Tour", read.ReadToEnd());
+	}
+
 	/// <summary>
 	/// Not a check: writes a valid base content folder (with Yuri) to the folder named by
 	/// ZENLATEC_RA2_SAMPLE_DIR, for trying the app's import by hand.
