@@ -17,8 +17,7 @@ namespace ZenlaTec.FileSystem
 
 	public partial interface IPackageLoader
 	{
-		bool TryParsePackage(Stream s, string filename, FileSystem context, PackageReadContext? readContext,
-			out IReadOnlyPackage? package);
+		bool TryParsePackage(Stream s, string filename, FileSystem context, out IReadOnlyPackage? package);
 	}
 
 	public partial class FileSystem
@@ -35,11 +34,13 @@ namespace ZenlaTec.FileSystem
 			this.packageLoaders = packageLoaders;
 		}
 
-		/// <summary>The first loader that accepts the stream owns it from then on.</summary>
+		/// <summary>The first loader that accepts the stream owns it from then on; MIX packages are read within the context's limits.</summary>
 		public bool TryParsePackage(Stream stream, string filename, PackageReadContext readContext, out IReadOnlyPackage? package)
 		{
 			foreach (var loader in packageLoaders)
-				if (loader.TryParsePackage(stream, filename, this, readContext, out package))
+				if (loader is Mods.Cnc.FileSystem.MixLoader mix
+					? mix.TryParsePackage(stream, filename, this, readContext, out package)
+					: loader.TryParsePackage(stream, filename, this, out package))
 					return true;
 			package = null;
 			return false;
