@@ -104,6 +104,29 @@ public class Ra2StoreTests
 	}
 
 	[Fact]
+	public async Task Recovery_removes_the_generation_of_an_interrupted_publication()
+	{
+		var (store, _) = await Published(withYuri: false);
+		var policy = RetailOwnerOnlyStoragePolicy.Instance;
+		var interrupted = RetailImportPaths.NewGenerationId(9);
+		using (var fileSystem = RetailImportDurableFileSystem.Open(store, policy, policy).Value)
+		using (var processLock = RetailImportProcessLock.Open(fileSystem).Value)
+		using (var lease = processLock.TryAcquire().TakeLease())
+		{
+			Assert.True(fileSystem.EnsureDirectory(lease, RetailImportPaths.GenerationDirectoryPath(interrupted, 9), default).Succeeded);
+			var journal = new RetailPublishJournal(1, RetailPublishState.Prepared, 9, false, null, interrupted,
+				RetailImportPaths.NewCommitId(), null, [RetailContentGroup.Base], ["base/ra2.mix"]);
+			Assert.True(fileSystem.WriteAtomic(lease, RetailImportPaths.PublishJournalPath(), RetailImportMetadataCodec.Encode(journal), default).Succeeded);
+		}
+
+		using (var reopened = Importer(store).OpenStore().Value)
+			Assert.True(reopened.Recover(default).Succeeded);
+		Assert.False(Directory.Exists(Path.Combine(store, "generations", interrupted)));
+		using var active = Reopen(store).Value;
+		Assert.Equal(RetailActiveOpenDisposition.Ready, active.Disposition);
+	}
+
+	[Fact]
 	public void Process_lock_refuses_a_second_holder()
 	{
 		var root = TempFolder();
