@@ -32,7 +32,7 @@ public sealed class IosContentFileSystemLoader : IFileSystemLoader
 		foreach (var artifact in mounted.Catalog.Artifacts.Where(a => a.Group != RetailContentGroup.Maps))
 		{
 			var stream = mounted.OpenVerifiedRead(artifact);
-			var package = packageLoaders.Select(loader => loader.TryParsePackage(stream, artifact.LogicalName, fileSystem, null, out var parsed) ? parsed : null)
+			var package = packageLoaders.Select(loader => loader.TryParsePackage(stream, artifact.LogicalName, fileSystem, out var parsed) ? parsed : null)
 				.FirstOrDefault(parsed => parsed != null) ?? throw new InvalidDataException($"No package format reads {artifact.LogicalName}.");
 			fileSystem.Mount(package, artifact.LogicalName);
 		}

@@ -9,8 +9,7 @@ namespace ZenlaTec.Mods.Cnc.FileSystem
 	public sealed partial class AudioBagLoader : IPackageLoader
 	{
 		/// <summary>Takes an .idx whose .bag the file system already holds.</summary>
-		public bool TryParsePackage(Stream s, string filename, ZenlaTec.FileSystem.FileSystem context, PackageReadContext? readContext,
-			out IReadOnlyPackage? package)
+		public bool TryParsePackage(Stream s, string filename, ZenlaTec.FileSystem.FileSystem context, out IReadOnlyPackage? package)
 		{
 			package = null;
 			if (!filename.EndsWith(".idx", StringComparison.OrdinalIgnoreCase) || !context.TryOpen(filename[..^4] + ".bag", out var bag))

@@ -42,12 +42,20 @@ public class Ra2StoreTests
 
 		var baseOnly = TempFolder();
 		WriteContentFolder(baseOnly);
-		var second = await Importer(store).ImportAsync([baseOnly], default);
+		var steps = new List<int?>();
+		var second = await Importer(store).ImportAsync([baseOnly], default, new SynchronousProgress(step => steps.Add(step.Percentage)));
+		Assert.Equal(new int?[] { 25, 50, 75, 100 }, steps);
 		Assert.Equal(new RetailContentStatus(ContentState.Ready, ContentState.Missing, ContentState.Missing, ContentState.Ready), second.Status);
 		using var replaced = Reopen(store).Value;
 		using var active = replaced.TakeActiveSnapshot();
 		Assert.Equal((2L, Ra2RuntimeProfileId.Base), (active.Pointer.Epoch, active.Catalog.Profile));
 		Assert.Equal(active.Pointer.GenerationId, Path.GetFileName(Assert.Single(Directory.GetDirectories(Path.Combine(store, "generations")))));
+		Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(store, "pending", "items")));
+	}
+
+	sealed class SynchronousProgress(Action<RetailImportProgress> report) : IProgress<RetailImportProgress>
+	{
+		public void Report(RetailImportProgress value) => report(value);
 	}
 
 	static void FlipLastByte(string path)
@@ -93,6 +101,29 @@ public class Ra2StoreTests
 		Assert.Empty(Directory.GetFileSystemEntries(store));
 		using var missing = Reopen(store).Value;
 		Assert.Equal(RetailActiveOpenDisposition.Missing, missing.Disposition);
+	}
+
+	[Fact]
+	public async Task Recovery_removes_the_generation_of_an_interrupted_publication()
+	{
+		var (store, _) = await Published(withYuri: false);
+		var policy = RetailOwnerOnlyStoragePolicy.Instance;
+		var interrupted = RetailImportPaths.NewGenerationId(9);
+		using (var fileSystem = RetailImportDurableFileSystem.Open(store, policy, policy).Value)
+		using (var processLock = RetailImportProcessLock.Open(fileSystem).Value)
+		using (var lease = processLock.TryAcquire().TakeLease())
+		{
+			Assert.True(fileSystem.EnsureDirectory(lease, RetailImportPaths.GenerationDirectoryPath(interrupted, 9), default).Succeeded);
+			var journal = new RetailPublishJournal(1, RetailPublishState.Prepared, 9, false, null, interrupted,
+				RetailImportPaths.NewCommitId(), null, [RetailContentGroup.Base], ["base/ra2.mix"]);
+			Assert.True(fileSystem.WriteAtomic(lease, RetailImportPaths.PublishJournalPath(), RetailImportMetadataCodec.Encode(journal), default).Succeeded);
+		}
+
+		using (var reopened = Importer(store).OpenStore().Value)
+			Assert.True(reopened.Recover(default).Succeeded);
+		Assert.False(Directory.Exists(Path.Combine(store, "generations", interrupted)));
+		using var active = Reopen(store).Value;
+		Assert.Equal(RetailActiveOpenDisposition.Ready, active.Disposition);
 	}
 
 	[Fact]
