@@ -13,16 +13,8 @@ public sealed class IosContentFileSystemLoader : IFileSystemLoader
 
 	public void Mount(ZenlaTec.FileSystem.FileSystem fileSystem, IReadOnlyList<IPackageLoader> packageLoaders)
 	{
-		var supportPath = Platform.SupportDir ?? throw new InvalidOperationException("The engine has no support folder.");
-		var store = new RetailContentImporter(IosContentImportCoordinator.StoreRoot(supportPath), _ => throw new InvalidOperationException()).OpenStore();
-		if (!store.Succeeded)
-			throw new IOException($"The content store cannot be opened: {store.Failure!.Code}");
-		using (store.Value)
+		using (var active = IosContentImportCoordinator.OpenActiveGeneration(Platform.SupportDir))
 		{
-			var opened = store.Value.OpenActive();
-			if (!opened.Succeeded)
-				throw new IOException($"The imported content cannot be read: {opened.Failure!.Code}");
-			using var active = opened.Value;
 			if (active.Readiness is not { BaseReady: true } || !active.HasActiveSnapshot)
 				throw new InvalidOperationException($"No playable imported content ({active.Disposition}).");
 			// The snapshot keeps the generation's files open for the packages read from them.

@@ -13,25 +13,30 @@ public sealed partial class IosContentImportCoordinator
 	/// <summary>The generation store of imported retail content in the support folder.</summary>
 	internal static string StoreRoot(string supportPath) => Path.Combine(Path.GetFullPath(supportPath), "Content", "ra2");
 
-	/// <summary>The active generation's files and readiness (every artifact re-hashed); none when nothing was published.</summary>
-	static ImportedContent CheckImportedContent(string supportPath)
+	/// <summary>The active generation of the support folder's store, every artifact re-hashed.</summary>
+	internal static RetailActiveOpenResult OpenActiveGeneration(string supportPath)
 	{
-		var store = new RetailContentImporter(StoreRoot(supportPath), _ => throw new InvalidOperationException()).OpenStore();
+		var root = StoreRoot(supportPath);
+		Directory.CreateDirectory(root);
+		var store = RetailGenerationStore.Open(root, RetailOwnerOnlyStoragePolicy.Instance, RetailOwnerOnlyStoragePolicy.Instance);
 		if (!store.Succeeded)
 			throw new IOException($"The content store cannot be opened: {store.Failure!.Code}");
 		using (store.Value)
 		{
 			var opened = store.Value.OpenActive();
-			if (!opened.Succeeded)
-				throw new IOException($"The imported content cannot be read: {opened.Failure!.Code}");
-			using var active = opened.Value;
-			if (active.Disposition == RetailActiveOpenDisposition.Missing || active.Readiness is null)
-				return ImportedContent.None with { Status = NothingImported };
-			var files = active.HasActiveSnapshot
-				? active.TakeActiveSnapshot().Catalog.Artifacts.Where(a => a.Group != RetailContentGroup.Maps).Select(a => a.LogicalName).ToHashSet()
-				: new HashSet<string>();
-			return new ImportedContent(files, RetailContentStatus.FromReadiness(active.Readiness), active.Readiness.BaseReady);
+			return opened.Succeeded ? opened.Value : throw new IOException($"The imported content cannot be read: {opened.Failure!.Code}");
 		}
+	}
+
+	/// <summary>The active generation's files and readiness; none when nothing was published.</summary>
+	static ImportedContent CheckImportedContent(string supportPath)
+	{
+		using var active = OpenActiveGeneration(supportPath);
+		if (active.Disposition == RetailActiveOpenDisposition.Missing || active.Readiness is null)
+			return ImportedContent.None with { Status = NothingImported };
+		using var snapshot = active.HasActiveSnapshot ? active.TakeActiveSnapshot() : null;
+		var files = snapshot?.Catalog.Artifacts.Where(a => a.Group != RetailContentGroup.Maps).Select(a => a.LogicalName).ToHashSet() ?? [];
+		return new ImportedContent(files, RetailContentStatus.FromReadiness(active.Readiness), active.Readiness.BaseReady);
 	}
 
 	/// <summary>Discovery, archive validation, profile choice and publication of the picked folder (on a worker thread).</summary>
