@@ -39,7 +39,7 @@ namespace ZenlaTec
 			File.AppendAllText(Path.Combine(logs, "exception.log"), text + Environment.NewLine);
 		}
 
-		public static void HandleFatalError(Exception exception) => HandleFatalError(exception, Platform.SupportDir ?? string.Empty);
+		public static void HandleFatalError(Exception exception) => HandleFatalError(exception, Platform.SupportDir);
 	}
 
 	/// <summary>Main-thread hang monitor: the stand-in keeps its state only (this host has no watchdog).</summary>
