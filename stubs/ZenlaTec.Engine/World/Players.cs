@@ -86,7 +86,7 @@ namespace ZenlaTec
 	/// <summary>The folder for saves and logs.</summary>
 	public static partial class Platform
 	{
-		public static string SupportDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zenlatec");
+		public static string SupportDir { get; internal set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zenlatec");
 	}
 
 	/// <summary>Translated messages: the stand-in has no translations and gives back the key.</summary>
