@@ -65,16 +65,17 @@ namespace ZenlaTec.Mods.Common.Traits
 		[FieldLoader.Require]
 		public readonly string Condition = null;
 		public readonly string[] Bots = Array.Empty<string>();
-		public override object Create(ActorInitializer init) => new GrantConditionOnBotOwner(this);
+		public override object Create(ActorInitializer init) => new GrantConditionOnBotOwner(init.Self, this);
 	}
 
 	public partial class GrantConditionOnBotOwner : IWorldLoaded
 	{
+		readonly Actor self;
 		readonly GrantConditionOnBotOwnerInfo info;
-		public GrantConditionOnBotOwner(GrantConditionOnBotOwnerInfo info) { this.info = info; }
+		public GrantConditionOnBotOwner(Actor self, GrantConditionOnBotOwnerInfo info) { this.self = self; this.info = info; }
+
 		void IWorldLoaded.WorldLoaded(World w, WorldRenderer wr)
 		{
-			var self = w.Players.Select(p => p.PlayerActor).First(a => a.TraitsImplementing<GrantConditionOnBotOwner>().Contains(this));
 			if (self.Owner.IsBot && info.Bots.Contains(self.Owner.BotType))
 				self.GrantCondition(info.Condition);
 		}
