@@ -25,13 +25,16 @@ public class PowersTests
         Assert.Equal(4, legions.PendingOriginalIds.Count());
         Assert.Empty(Alive(world, "ba_spearman_echo"));
 
-        // The idol warning lasts 50 ticks, the legions warning 125; each copy stands north of its original.
+        // The idol warning lasts 50 ticks, the legions warning 125; each copy stands north of its original,
+        // except for originals that died or changed hands during the warning.
+        world.MapActors["ba_sword"].Kill(null);
+        world.MapActors["ba_skirm"].ChangeOwner(Player(world, "Egypt"));
         Run(world, 120);
         Assert.Contains("CONDITION idol-curse granted to eg_servant_cart", Log(world));
         Assert.Empty(Alive(world, "ba_legions_warning"));
         Assert.True(legions.PendingTicks < 0);
         Assert.Equal(world.MapActors["ba_spear"].Location + new CVec(0, -1), Alive(world, "ba_spearman_echo").Single().Location);
-        Assert.Equal(4, world.Actors.Count(a => a.Info.Name.EndsWith("_echo")));
+        Assert.Equal(new[] { "ba_bowman_echo", "ba_spearman_echo" }, world.Actors.Where(a => a.Info.Name.EndsWith("_echo")).Select(a => a.Info.Name).OrderBy(n => n));
     }
 
     [Fact]
