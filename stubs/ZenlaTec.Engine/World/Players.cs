@@ -1,5 +1,6 @@
 // Stand-in for the engine's map player definitions: each "PlayerReference@…" node of map.yaml
-// read into a PlayerReference by its fields.
+// read into a PlayerReference by its fields; and small engine helpers the traits call: inits set
+// on a map actor, colour equality, Platform.SupportDir, FluentProvider and YamlException.
 using ZenlaTec.Primitives;
 
 namespace ZenlaTec
