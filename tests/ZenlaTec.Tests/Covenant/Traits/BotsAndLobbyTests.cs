@@ -118,3 +118,43 @@ public class TelemetryTests
         }
     }
 }
+
+[Collection("covenant-game")]
+public class LobbyLocksTests
+{
+    [Fact]
+    public void OneVersusOneLobbyKeepsSlotColoursDistinctJudahFirst()
+    {
+        var map = Start("covenant-match-test").Map;
+        map.Title = "Covenant Skirmish - 1v1";
+        var server = new ZenlaTec.Server.Server(ZenlaTec.Server.ServerType.Multiplayer, map, new[] { new ZenlaTec.Mods.Covenant.CovenantLobbyLocks() });
+        server.Join(new ZenlaTec.Network.Session.Client { Index = 0, Slot = "Opposition", Faction = "judah" });
+        server.Join(new ZenlaTec.Network.Session.Client { Index = 1, Slot = "Judah", Faction = "judah" });
+
+        // Judah keeps the Judah blue; the other Judah-faction client takes its slot's own colour.
+        var colours = server.LobbyInfo.Clients.ToDictionary(c => c.Slot!, c => (c.Color.R, c.Color.G, c.Color.B));
+        Assert.Equal(((byte)47, (byte)134, (byte)242), colours["Judah"]);
+        Assert.Equal(((byte)128, (byte)128, (byte)128), colours["Opposition"]);
+    }
+
+    [Fact]
+    public void MatchSeedMustBeAnInteger()
+    {
+        var map = Start("covenant-match-test").Map;
+        var server = new ZenlaTec.Server.Server(ZenlaTec.Server.ServerType.Local, map, new[] { new ZenlaTec.Mods.Covenant.CovenantLobbyLocks() });
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "skirmish-match");
+        try
+        {
+            Environment.SetEnvironmentVariable("COVENANT_TEST_SEED", "42");
+            server.Join(new ZenlaTec.Network.Session.Client { Index = 0, Slot = "Judah", Faction = "judah" });
+            Assert.Equal(42, server.LobbyInfo.GlobalSettings.RandomSeed);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_SEED", "forty-two");
+            Assert.Throws<InvalidOperationException>(() => server.Join(new ZenlaTec.Network.Session.Client { Index = 1, Slot = "Opposition" }));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_SEED", null);
+        }
+    }
+}
