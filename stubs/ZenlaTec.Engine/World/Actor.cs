@@ -40,6 +40,8 @@ namespace ZenlaTec
 					traits.Add(trait);
 			foreach (var t in TraitsImplementing<ConditionalTraitBase>())
 				t.Initialize(this);
+			foreach (var t in TraitsImplementing<INotifyCreated>().ToArray())
+				t.Created(this);
 		}
 
 		public T Trait<T>() => TraitOrDefault<T>() ?? throw new InvalidOperationException($"Actor {Info.Name} has no {typeof(T).Name}");

@@ -59,7 +59,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	/// <summary>Grants Condition to the player actor when its owner is one of the listed bots.</summary>
+	/// <summary>Grants Condition to its actor when the owner is one of the listed bots.</summary>
 	public partial class GrantConditionOnBotOwnerInfo : TraitInfo
 	{
 		[FieldLoader.Require]
@@ -68,15 +68,14 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new GrantConditionOnBotOwner(init.Self, this);
 	}
 
-	public partial class GrantConditionOnBotOwner : IWorldLoaded
+	public partial class GrantConditionOnBotOwner : INotifyCreated
 	{
-		readonly Actor self;
 		readonly GrantConditionOnBotOwnerInfo info;
-		public GrantConditionOnBotOwner(Actor self, GrantConditionOnBotOwnerInfo info) { this.self = self; this.info = info; }
+		public GrantConditionOnBotOwner(Actor self, GrantConditionOnBotOwnerInfo info) { this.info = info; }
 
-		void IWorldLoaded.WorldLoaded(World w, WorldRenderer wr)
+		void INotifyCreated.Created(Actor self)
 		{
-			if (self.Owner.IsBot && info.Bots.Contains(self.Owner.BotType))
+			if (self.Owner is { IsBot: true } owner && info.Bots.Contains(owner.BotType))
 				self.GrantCondition(info.Condition);
 		}
 	}

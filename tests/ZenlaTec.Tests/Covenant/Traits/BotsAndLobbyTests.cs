@@ -158,3 +158,23 @@ public class LobbyLocksTests
         }
     }
 }
+
+[Collection("covenant-game")]
+public class SiegeAutoTargetTests
+{
+    [Fact]
+    public void BotArtilleryPicksTheMostValuableVisibleStructureOthersKeepDefaultTargeting()
+    {
+        var world = Start("covenant-water-lab", bots: "Egypt:egypt");
+        TypeDictionary At(Player owner, int x, int y) => new() { new ZenlaTec.Traits.OwnerInit(owner), new LocationInit(new CPos(x, y)) };
+        var thrower = world.CreateActor("eg_stone_thrower", At(Player(world, "Egypt"), 20, 21));
+        var engine = world.CreateActor("ju_sling_engine", At(Player(world, "Judah"), 12, 20));
+
+        IOverrideAutoTarget Override(Actor a) => a.TraitsImplementing<IOverrideAutoTarget>().Single();
+        // The royal camp (priority 10) beats the nearer muster (5); both are in view of Egypt's granary and well.
+        Assert.True(Override(thrower).TryGetAutoTargetOverride(thrower, out var target));
+        Assert.Equal(world.MapActors["ju_hq"], target.Actor);
+        // Judah is no bot: its engine's siege focus stays off.
+        Assert.False(Override(engine).TryGetAutoTargetOverride(engine, out _));
+    }
+}
