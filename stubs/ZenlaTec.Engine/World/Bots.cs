@@ -121,13 +121,13 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (--assignRolesTicks <= 0)
 			{
 				assignRolesTicks = Info.AssignRolesInterval;
-				FindNewUnits();
+				FindNewUnits(bot);
 			}
 
 			if (--rushTicks <= 0)
 			{
 				rushTicks = Info.RushInterval;
-				TryToRushAttack();
+				TryToRushAttack(bot);
 			}
 
 			if (--attackForceTicks <= 0)
@@ -140,7 +140,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (--minAttackForceDelayTicks <= 0)
 			{
 				minAttackForceDelayTicks = Info.MinimumAttackForceDelay;
-				CreateAttackForce();
+				CreateAttackForce(bot);
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		void FindNewUnits()
+		void FindNewUnits(IBot bot)
 		{
 			foreach (var a in world.Actors.Where(a => a.Owner == player && a.IsInWorld && !a.IsDead && !activeUnits.Contains(a) &&
 				a.Info.HasTraitInfo<AttackBaseInfo>() && a.Info.HasTraitInfo<MobileInfo>() && !Info.ExcludeFromSquadsTypes.Contains(a.Info.Name)).ToArray())
@@ -167,7 +167,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		internal Actor FindClosestEnemy(WPos pos) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
 			a.Info.HasTraitInfo<HealthInfo>() && a.CanBeViewedByPlayer(player)).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
 
-		void TryToRushAttack()
+		void TryToRushAttack(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize * 2)
 				return;
@@ -179,7 +179,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			Squads.Add(rush);
 		}
 
-		void CreateAttackForce()
+		void CreateAttackForce(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize)
 				return;

@@ -394,7 +394,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly UnitStance InitialStance = UnitStance.AttackAnything;
 		public readonly bool AllowMovement = true;
 		public WDist ScanRange => WDist.FromCells(ScanRadius > 0 ? ScanRadius : 6);
-		public override object Create(ActorInitializer init) => new AutoTarget(this);
+		public override object Create(ActorInitializer init) => new AutoTarget(this) { Stance = init.GetOrDefault<StanceInit>()?.Value ?? InitialStance };
 	}
 
 	/// <summary>Idle armed actors attack the nearest visible enemy in scan range; an override trait chooses first.</summary>

@@ -47,6 +47,7 @@ namespace ZenlaTec
 			LobbyInfo = lobbyInfo;
 			Type = type;
 			ActorMap = new ActorMap(this);
+			OrderManager.World = this;
 			SharedRandom = new Support.MersenneTwister(lobbyInfo.GlobalSettings.RandomSeed);
 		}
 

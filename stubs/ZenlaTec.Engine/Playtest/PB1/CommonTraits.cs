@@ -1,0 +1,149 @@
+// Stand-in for the engine's common traits that the commander lab fixtures read (issue 8, PB1):
+using ZenlaTec.GameRules;
+// camouflage (Cloak) in its plainest form.
+using ZenlaTec.Traits;
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class CloakInfo
+	{
+		public override object Create(ActorInitializer init) => new Cloak(this);
+	}
+
+	/// <summary>Cloaked while enabled; seen by allies, or by an enemy's DetectCloaked actor of a matching type within its range.</summary>
+	public partial class Cloak : ConditionalTrait<CloakInfo>
+	{
+		public Cloak(CloakInfo info) : base(info) { }
+		public bool Cloaked => !IsTraitDisabled;
+
+		public bool IsVisible(Actor self, Player viewer)
+		{
+			if (!Cloaked || viewer == null || self.Owner.RelationshipWith(viewer) == PlayerRelationship.Ally)
+				return true;
+			return self.World.Actors.Any(a => a.Owner == viewer && a.IsInWorld && !a.IsDead && a.TraitsImplementing<DetectCloaked>()
+				.Any(d => !d.IsTraitDisabled && d.Info.DetectionTypes.Contains(Info.CloakType) &&
+					(a.CenterPosition - self.CenterPosition).HorizontalLengthSquared <= d.Info.Range.LengthSquared));
+		}
+	}
+}
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class Power
+	{
+		public int GetEnabledPower() => IsTraitDisabled ? 0 : Info.Amount;
+	}
+
+	/// <summary>The stance an actor is created with, in place of its AutoTarget's InitialStance.</summary>
+	public partial class StanceInit : ValueActorInit<UnitStance>
+	{
+		public StanceInit(TraitInfo info, UnitStance value) : base(value) { }
+	}
+
+	public partial class AutoTarget
+	{
+		public void SetStance(Actor self, UnitStance value) => Stance = value;
+	}
+
+	public partial class Armament
+	{
+		public WeaponInfo Weapon => Info.WeaponInfo;
+		public WDist MaxRange() => Info.ModifiedRange.DefaultIfEmpty(WDist.Zero).Max(r => r.Length) is var l ? new WDist(l) : WDist.Zero;
+	}
+
+	public partial class BuildingInfo
+	{
+		/// <summary>How far (in cells) from an own building a new one may be placed.</summary>
+		public readonly int Adjacent = 2;
+
+		public bool IsCloseEnoughToBase(World world, Player p, ActorInfo ai, CPos topLeft) =>
+			world.ActorsHavingTrait<Building>().Any(a => a.Owner == p && !a.IsDead &&
+				a.Trait<Building>().OccupiedCells().Any(c => Math.Max(Math.Abs(c.Cell.X - topLeft.X), Math.Abs(c.Cell.Y - topLeft.Y)) <= Adjacent + Math.Max(Width, Height)));
+	}
+
+	public static partial class BuildingUtils
+	{
+		/// <summary>Every cell of the footprint lies in the map and holds no actor but the ignored one.</summary>
+		public static bool CanPlaceBuilding(World world, CPos cell, ActorInfo ai, BuildingInfo bi, Actor toIgnore) =>
+			Enumerable.Range(0, bi.Width * bi.Height).Select(i => cell + new CVec(i % bi.Width, i / bi.Width))
+				.All(c => world.Map.Contains(c) && world.ActorMap.GetActorsAt(c).All(a => a == toIgnore));
+	}
+
+	public partial class BaseBuilderBotModuleInfo
+	{
+		public readonly int MaximumFailedPlacementAttempts = 3;
+		public readonly int StructureProductionResumeDelay = 1500;
+	}
+
+	public partial interface IResourceLayer
+	{
+		bool CanAddResource(string resourceType, CPos cell, int amount = 1);
+		int AddResource(string resourceType, CPos cell, int amount = 1);
+	}
+
+	public partial class ResourceLayerInfo : TraitInfo
+	{
+		public readonly int MaxDensity = 12;
+		public override object Create(ActorInitializer init) => new ResourceLayer(init.Self, this);
+	}
+
+	/// <summary>Resources on the map's cells: a type and a density per cell.</summary>
+	public partial class ResourceLayer : IResourceLayer
+	{
+		readonly Actor self;
+		readonly ResourceLayerInfo info;
+		readonly Dictionary<CPos, (string Type, int Density)> cells = new();
+		public ResourceLayer(Actor self, ResourceLayerInfo info) { this.self = self; this.info = info; }
+
+		public (string Type, int Density) GetResource(CPos cell) => cells.GetValueOrDefault(cell);
+
+		public bool CanAddResource(string resourceType, CPos cell, int amount = 1) =>
+			self.World.Map.Contains(cell) && !self.World.ActorMap.GetActorsAt(cell).Any(a => a.Info.HasTraitInfo<BuildingInfo>()) &&
+			(cells.GetValueOrDefault(cell).Type ?? resourceType) == resourceType && cells.GetValueOrDefault(cell).Density + amount <= info.MaxDensity;
+
+		public int AddResource(string resourceType, CPos cell, int amount = 1)
+		{
+			if (!CanAddResource(resourceType, cell, 1))
+				return 0;
+			var added = Math.Min(amount, info.MaxDensity - cells.GetValueOrDefault(cell).Density);
+			cells[cell] = (resourceType, cells.GetValueOrDefault(cell).Density + added);
+			return added;
+		}
+	}
+
+	public partial class HarvesterBotModuleInfo : ConditionalTraitInfo
+	{
+		public override object Create(ActorInitializer init) => new HarvesterBotModule(this);
+	}
+
+	/// <summary>Keeps the bot's idle harvesters harvesting.</summary>
+	public partial class HarvesterBotModule : ConditionalTrait<HarvesterBotModuleInfo>
+	{
+		public HarvesterBotModule(HarvesterBotModuleInfo info) : base(info) { }
+	}
+
+	/// <summary>Conditional multipliers of an actor's firepower, damage taken and reload delay (percent).</summary>
+	public partial class FirepowerMultiplierInfo : ConditionalTraitInfo
+	{
+		public readonly int Modifier = 100;
+		public override object Create(ActorInitializer init) => new FirepowerMultiplier(this);
+	}
+
+	public partial class FirepowerMultiplier : ConditionalTrait<FirepowerMultiplierInfo> { public FirepowerMultiplier(FirepowerMultiplierInfo info) : base(info) { } }
+
+	public partial class DamageMultiplierInfo : ConditionalTraitInfo
+	{
+		public readonly int Modifier = 100;
+		public override object Create(ActorInitializer init) => new DamageMultiplier(this);
+	}
+
+	public partial class DamageMultiplier : ConditionalTrait<DamageMultiplierInfo> { public DamageMultiplier(DamageMultiplierInfo info) : base(info) { } }
+
+	public partial class ReloadDelayMultiplierInfo : ConditionalTraitInfo
+	{
+		public readonly int Modifier = 100;
+		public override object Create(ActorInitializer init) => new ReloadDelayMultiplier(this);
+	}
+
+	public partial class ReloadDelayMultiplier : ConditionalTrait<ReloadDelayMultiplierInfo> { public ReloadDelayMultiplier(ReloadDelayMultiplierInfo info) : base(info) { } }
+}
