@@ -98,44 +98,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	public static partial class BuildingUtils
-	{
-		/// <summary>Every footprint cell inside the map with no actor standing on it.</summary>
-		public static bool CanPlaceBuilding(World world, CPos cell, ActorInfo ai, BuildingInfo bi, Actor toIgnore)
-		{
-			for (var y = 0; y < bi.Height; y++)
-				for (var x = 0; x < bi.Width; x++)
-				{
-					var c = cell + new CVec(x, y);
-					if (!world.Map.Contains(c) || world.ActorMap.GetActorsAt(c).Any(a => a != toIgnore))
-						return false;
-				}
-
-			return true;
-		}
-	}
-
-	public partial class BuildingInfo
-	{
-		public readonly int Adjacent = 2;
-
-		/// <summary>Some footprint cell lies within Adjacent cells of a building the player owns.</summary>
-		public bool IsCloseEnoughToBase(World world, Player p, ActorInfo ai, CPos topLeft)
-		{
-			var near = world.Actors.Where(a => a.Owner == p && a.IsInWorld && !a.IsDead && a.TraitOrDefault<Building>() != null)
-				.SelectMany(a => a.Trait<Building>().OccupiedCells().Select(c => c.Cell)).ToArray();
-			for (var y = 0; y < Height; y++)
-				for (var x = 0; x < Width; x++)
-				{
-					var c = topLeft + new CVec(x, y);
-					if (near.Any(n => Math.Max(Math.Abs(n.X - c.X), Math.Abs(n.Y - c.Y)) <= Adjacent))
-						return true;
-				}
-
-			return false;
-		}
-	}
-
 	/// <summary>A cell relative to the producer's top-left cell where produced units appear.</summary>
 	public partial class ExitInfo : TraitInfo
 	{
@@ -171,13 +133,5 @@ namespace ZenlaTec
 			result = new CVec(c.X, c.Y);
 			return ok;
 		}
-	}
-}
-
-namespace ZenlaTec.Traits
-{
-	public readonly partial struct Target
-	{
-		public bool IsInRange(WPos origin, WDist range) => Type != TargetType.Invalid && (CenterPosition - origin).HorizontalLengthSquared <= range.LengthSquared;
 	}
 }

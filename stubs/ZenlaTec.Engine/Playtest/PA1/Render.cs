@@ -123,11 +123,6 @@ namespace ZenlaTec
 		public SequenceSet Sequences { get; } = new();
 	}
 
-	public partial class World
-	{
-		public readonly List<ZenlaTec.Effects.IEffect> Effects = new();
-	}
-
 	public partial class Order
 	{
 		public Order(string orderString, Actor subject) : this(orderString, subject, false) { }
@@ -156,7 +151,6 @@ namespace ZenlaTec
 	public static partial class Game
 	{
 		public static GameSettings Settings = new();
-		public static int RenderFrame => Game.World?.WorldTick ?? 0;
 	}
 }
 

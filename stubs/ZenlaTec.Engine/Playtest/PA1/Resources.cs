@@ -52,13 +52,13 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 
 		public ResourceLayerContents GetResource(CPos cell) => cells.GetValueOrDefault(cell);
-		public int GetMaxDensity(string resourceType) => info.MaxDensity.GetValueOrDefault(resourceType);
+		public int GetMaxDensity(string resourceType) => info.MaxDensity.GetValueOrDefault(resourceType, 12);
 		public bool IsEmpty => cells.Count == 0;
 
 		/// <summary>A cell in the map with no building, empty or holding the same type below its maximum.</summary>
 		public bool CanAddResource(string resourceType, CPos cell, int amount = 1)
 		{
-			if (!world.Map.Contains(cell) || !info.ResourceIndices.ContainsKey(resourceType) ||
+			if (!world.Map.Contains(cell) ||
 				world.ActorMap.GetActorsAt(cell).Any(a => a.Info.HasTraitInfo<BuildingInfo>()))
 				return false;
 			var c = GetResource(cell);

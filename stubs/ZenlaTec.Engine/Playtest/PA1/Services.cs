@@ -5,16 +5,6 @@ using ZenlaTec.Traits;
 
 namespace ZenlaTec.Mods.Common.Traits
 {
-	public partial class StanceInit : ValueActorInit<UnitStance>
-	{
-		public StanceInit(AutoTargetInfo info, UnitStance value) : base(value) { }
-	}
-
-	public partial class AutoTarget
-	{
-		public void SetStance(Actor self, UnitStance value) => Stance = value;
-	}
-
 	public partial interface IDamageModifier { int GetDamageModifier(Actor attacker, Damage damage); }
 
 	/// <summary>Repairs RepairStep HP (times the first bonus) every RepairInterval ticks, paying RepairPercent of the cost per full health.</summary>
