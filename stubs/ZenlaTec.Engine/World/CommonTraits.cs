@@ -54,7 +54,7 @@ namespace ZenlaTec.Mods.Common.Traits
 
 		/// <summary>A cell inside the map with no building on it.</summary>
 		public bool CanEnterCell(World world, Actor self, CPos cell) => world.Map.Contains(cell) &&
-			!world.ActorMap.GetActorsAt(cell).Any(a => a != self && a.Info.HasTraitInfo<BuildingInfo>());
+			!world.ActorMap.GetActorsAt(cell).Any(a => a != self && a.Info.HasTraitInfo<BuildingInfo>() && !IsFriendlyGate(a, self));
 	}
 
 	public partial class Mobile : IOccupySpace, IResolveOrder, ITick
@@ -102,7 +102,10 @@ namespace ZenlaTec.Mods.Common.Traits
 		void IResolveOrder.ResolveOrder(Actor self, Order order)
 		{
 			if (order.OrderString is "Move" or "AttackMove")
+			{
 				MoveTo(order.Target.Cell);
+				((Move)self.CurrentActivity).AttackMove = order.OrderString == "AttackMove";
+			}
 			else if (order.OrderString == "Stop")
 			{
 				Destination = null;
@@ -417,7 +420,7 @@ namespace ZenlaTec.Mods.Common.Traits
 
 		void ITick.Tick(Actor self)
 		{
-			if (IsTraitDisabled || Stance != UnitStance.AttackAnything || !self.IsIdle || self.World.WorldTick % 10 != 0)
+			if (IsTraitDisabled || Stance != UnitStance.AttackAnything || !(self.IsIdle || self.CurrentActivity is Move { AttackMove: true }) || self.World.WorldTick % 10 != 0)
 				return;
 			var attack = self.TraitsImplementing<AttackBase>().FirstOrDefault(a => !a.IsTraitDisabled);
 			if (attack == null)

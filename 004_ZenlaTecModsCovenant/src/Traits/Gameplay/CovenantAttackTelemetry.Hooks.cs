@@ -38,6 +38,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		/// <summary>Also kept for each shot: the owner of the actor aimed at, and the cell aimed at.</summary>
 		public partial record Shot
 		{
+			[System.Text.Json.Serialization.JsonIgnore]
 			public Player PrimaryOwner { get; init; }
 			public CPos TargetLocation { get; init; }
 		}

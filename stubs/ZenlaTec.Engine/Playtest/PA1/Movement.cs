@@ -23,8 +23,12 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (!CanEnterCell(world, self, cell))
 				return false;
-			return check == BlockedByActor.None || !world.ActorMap.GetActorsAt(cell).Any(a => a != self && a != ignoreActor);
+			return check == BlockedByActor.None || !world.ActorMap.GetActorsAt(cell).Any(a => a != self && a != ignoreActor && !IsFriendlyGate(a, self));
 		}
+
+		/// <summary>A gate lets its owner's allies through.</summary>
+		public static bool IsFriendlyGate(Actor gate, Actor self) => self != null && gate.Info.HasTraitInfo<GateInfo>() &&
+			gate.Owner.RelationshipWith(self.Owner) == PlayerRelationship.Ally;
 	}
 
 	public partial class Mobile : IMove, IPositionable, IFacing
@@ -104,6 +108,12 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly CVec ExitCell = new(0, 1);
 		public override object Create(ActorInitializer init) => null;
 	}
+}
+
+namespace ZenlaTec.Mods.Common.Activities
+{
+	/// <summary>An attack-move: idle-style auto-targeting stays on while it runs.</summary>
+	public partial class Move { public bool AttackMove { get; set; } }
 }
 
 namespace ZenlaTec.Mods.Common.Pathfinder

@@ -1,1 +1,0 @@
-namespace ZenlaTec.Mods.Covenant.Traits { public class CovenantHarvestGateFixture { } }
