@@ -127,7 +127,7 @@ namespace ZenlaTec.Mods.Common.Traits
 					break;
 				case "PlaceBuilding":
 					var done = queue.FirstOrDefault(q => q.Item == order.TargetString && q.Done);
-					if (done == null)
+					if (done == null || !BuildingUtils.CanPlaceBuilding(self.World, order.Target.Cell, unit, unit.TraitInfo<BuildingInfo>(), null))
 						return;
 					queue.Remove(done);
 					self.World.CreateActor(done.Item, new TypeDictionary(new OwnerInit(Owner), new LocationInit(order.Target.Cell)));

@@ -64,7 +64,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	/// <summary>Breadth-first search over the cells the actor's Mobile may enter (8 neighbours).</summary>
+	/// <summary>Breadth-first search over the cells the actor's Mobile may enter (8 neighbours); the target cell itself may be taken (a service bay).</summary>
 	public partial class PathFinder : IPathFinder
 	{
 		public List<CPos> FindPathToTargetCell(Actor self, IEnumerable<CPos> sources, CPos target, BlockedByActor check, Func<CPos, int> customCost = null, Actor ignoreActor = null, bool laneBias = true)
@@ -90,7 +90,7 @@ namespace ZenlaTec.Mods.Common.Traits
 					for (var dx = -1; dx <= 1; dx++)
 					{
 						var n = c + new CVec(dx, dy);
-						if (!from.ContainsKey(n) && self.World.Map.Contains(n) && (n == target || mobile.CanEnterCell(n, ignoreActor, check)) && mobile.Info.CanEnterCell(self.World, self, n))
+						if (!from.ContainsKey(n) && self.World.Map.Contains(n) && (n == target || mobile.CanEnterCell(n, ignoreActor, check)))
 						{
 							from[n] = c;
 							open.Enqueue(n);

@@ -158,8 +158,9 @@ namespace ZenlaTec.Mods.Common.Traits
 {
 	public partial class ProductionQueue
 	{
-		/// <summary>Every actor this queue type can ever build, prerequisites aside.</summary>
-		public IEnumerable<ActorInfo> AllItems() => Actor.World.Map.Rules.Actors.Values.Where(a => a.TraitInfoOrDefault<BuildableInfo>()?.Queue.Contains(Info.Type) == true);
+		/// <summary>Every actor of this queue type that the owner's faction can ever build: its faction prerequisites (~faction.x) name the owner's faction.</summary>
+		public IEnumerable<ActorInfo> AllItems() => Actor.World.Map.Rules.Actors.Values.Where(a => a.TraitInfoOrDefault<BuildableInfo>() is { } b && b.Queue.Contains(Info.Type) &&
+			b.Prerequisites.Select(p => p.TrimStart('~')).Where(p => p.StartsWith("faction.", StringComparison.Ordinal)).All(p => p == "faction." + Actor.Owner.Faction.InternalName));
 	}
 }
 

@@ -65,7 +65,7 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class RepairsUnitsInfo : ConditionalTraitInfo
 	{
 		public readonly int Interval = 7;
-		public readonly int HpPerStep = 1000;
+		public readonly int HpPerStep = 10;
 		public readonly int ValuePercent = 20;
 		public override object Create(ActorInitializer init) => new RepairsUnits(this);
 	}
@@ -89,10 +89,18 @@ namespace ZenlaTec.Mods.Common.Traits
 				(mobile = a.TraitOrDefault<Mobile>()) != null && mobile.CanEnterTargetNow(a, Target.FromActor(self))).ToArray())
 			{
 				var health = unit.Trait<Health>();
+				var r = (RepairingAt)unit.CurrentActivity;
 				var step = Math.Min(Info.HpPerStep, health.MaxHP - health.HP);
-				var cost = (unit.Info.TraitInfoOrDefault<ValuedInfo>()?.Cost ?? 0) * Info.ValuePercent * step / (100 * health.MaxHP);
+
+				// What the healing so far costs, less what was paid: the steps add up to the exact share of the cost.
+				var cost = (int)((long)(unit.Info.TraitInfoOrDefault<ValuedInfo>()?.Cost ?? 0) * Info.ValuePercent * (r.Healed + step) / (100L * health.MaxHP)) - r.Paid;
 				if (step > 0 && self.Owner.PlayerActor.Trait<PlayerResources>().TakeCash(cost))
+				{
+					r.Paid += cost;
+					r.Healed += step;
 					health.InflictDamage(unit, self, new Damage(-step), true);
+				}
+
 				if (health.HP >= health.MaxHP)
 				{
 					unit.CancelActivity();
@@ -102,7 +110,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	public partial class RepairingAt : ZenlaTec.Activities.Activity { public readonly Actor Host; public RepairingAt(Actor host) { Host = host; } }
+	public partial class RepairingAt : ZenlaTec.Activities.Activity { public readonly Actor Host; public int Healed, Paid; public RepairingAt(Actor host) { Host = host; } }
 
 	/// <summary>A Repair order takes a damaged unit next to the target's RepairsUnits and keeps it there until healed.</summary>
 	public partial class RepairableInfo : TraitInfo
