@@ -164,14 +164,15 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		internal Actor FindClosestEnemy(WPos pos) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
-			a.Info.HasTraitInfo<HealthInfo>() && a.CanBeViewedByPlayer(player)).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
+		internal Actor FindClosestEnemy(WPos pos, bool visibleOnly = true) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
+			a.Info.HasTraitInfo<HealthInfo>() && (!visibleOnly || a.CanBeViewedByPlayer(player))).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
 
 		void TryToRushAttack(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize * 2)
 				return;
-			var target = FindClosestEnemy(unitsHangingAroundTheBase[0].CenterPosition);
+			// A rush goes for the enemy the bot knows of, seen or not.
+			var target = FindClosestEnemy(unitsHangingAroundTheBase[0].CenterPosition, false);
 			if (target == null)
 				return;
 			var rush = new Squad(bot, this, SquadType.Rush, (target, WVec.Zero));
@@ -381,8 +382,11 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 				return;
 			}
 
+			// A unit that cannot hit the target attack-moves to it.
 			foreach (var u in squad.Units.Where(u => u.IsIdle))
-				squad.Bot.QueueOrder(new Order("Attack", u, Target.FromActor(squad.TargetActor), false));
+				squad.Bot.QueueOrder(u.TraitsImplementing<AttackBase>().Any(a => a.HasAnyValidWeapons(Target.FromActor(squad.TargetActor)))
+					? new Order("Attack", u, Target.FromActor(squad.TargetActor), false)
+					: new Order("AttackMove", u, Target.FromCell(u.World, squad.TargetActor.Location), false));
 		}
 	}
 

@@ -117,8 +117,19 @@ namespace ZenlaTec.Mods.Common.Traits
 		public bool StepToward(CPos cell)
 		{
 			var next = self.Location + new CVec(Math.Sign(cell.X - self.Location.X), Math.Sign(cell.Y - self.Location.Y));
-			if (next == self.Location || !Info.CanEnterCell(self.World, self, next))
+			if (next == self.Location)
 				return false;
+
+			// Round a blocked cell: the free neighbour nearest the goal, if it is nearer than here.
+			if (!Info.CanEnterCell(self.World, self, next))
+			{
+				var here = (cell - self.Location).LengthSquared;
+				next = Enumerable.Range(0, 9).Where(i => i != 4).Select(i => self.Location + new CVec(i % 3 - 1, i / 3 - 1))
+					.Where(c => (cell - c).LengthSquared < here && Info.CanEnterCell(self.World, self, c))
+					.OrderBy(c => (cell - c).LengthSquared).FirstOrDefault(self.Location);
+				if (next == self.Location)
+					return false;
+			}
 			progress += Math.Max(1, Info.Speed);
 			if (progress >= 1024)
 			{

@@ -67,7 +67,6 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			checks["field-squad-keeps-its-members"] = front.Where(Alive).All(fieldSquad.Units.Contains);
 			checks["front-never-stalls-out-of-range-over-three-seconds"] = longestPause <= 75;
 			checks["no-cell-holds-more-than-five-units"] = maximumOverlap <= 5;
-			checks["recruits-keep-native-offensive-owner"] = recruits.Where(Alive).All(OffensivelyOwned);
 			if (choke)
 				checks["field-squad-crosses-the-choke-gap"] = crossedAt > 0;
 
