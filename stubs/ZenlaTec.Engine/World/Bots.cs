@@ -59,23 +59,23 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	/// <summary>Grants Condition to the player actor when its owner is one of the listed bots.</summary>
+	/// <summary>Grants Condition to its actor when the owner is one of the listed bots.</summary>
 	public partial class GrantConditionOnBotOwnerInfo : TraitInfo
 	{
 		[FieldLoader.Require]
 		public readonly string Condition = null;
 		public readonly string[] Bots = Array.Empty<string>();
-		public override object Create(ActorInitializer init) => new GrantConditionOnBotOwner(this);
+		public override object Create(ActorInitializer init) => new GrantConditionOnBotOwner(init.Self, this);
 	}
 
-	public partial class GrantConditionOnBotOwner : IWorldLoaded
+	public partial class GrantConditionOnBotOwner : INotifyCreated
 	{
 		readonly GrantConditionOnBotOwnerInfo info;
-		public GrantConditionOnBotOwner(GrantConditionOnBotOwnerInfo info) { this.info = info; }
-		void IWorldLoaded.WorldLoaded(World w, WorldRenderer wr)
+		public GrantConditionOnBotOwner(Actor self, GrantConditionOnBotOwnerInfo info) { this.info = info; }
+
+		void INotifyCreated.Created(Actor self)
 		{
-			var self = w.Players.Select(p => p.PlayerActor).First(a => a.TraitsImplementing<GrantConditionOnBotOwner>().Contains(this));
-			if (self.Owner.IsBot && info.Bots.Contains(self.Owner.BotType))
+			if (self.Owner is { IsBot: true } owner && info.Bots.Contains(owner.BotType))
 				self.GrantCondition(info.Condition);
 		}
 	}
