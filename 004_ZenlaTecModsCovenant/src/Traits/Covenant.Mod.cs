@@ -290,5 +290,4 @@ namespace ZenlaTec.Mods.Covenant.Traits
         void INotifyTransform.OnTransform(Actor self) { }
         void INotifyTransform.AfterTransform(Actor toActor) { }
     }
-    public class CovenantDeapAuditInfo : TraitInfo<CovenantDeapAudit> { }
 }

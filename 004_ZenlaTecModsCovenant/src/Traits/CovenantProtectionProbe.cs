@@ -34,7 +34,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		}
 		Actor Create(string type, Player owner, CPos cell)
 		{
-			var init = new Primitives.TypeDictionary { new OwnerInit(owner), new LocationInit(cell) };
+			var init = new TypeDictionary { new OwnerInit(owner), new LocationInit(cell) };
 			// Hold fire keeps units with auto-targeting from starting a fight.
 			if (world.Map.Rules.Actors[type].TraitInfoOrDefault<AutoTargetInfo>() is { } auto)
 				init.Add(new StanceInit(auto, Common.Traits.UnitStance.HoldFire));

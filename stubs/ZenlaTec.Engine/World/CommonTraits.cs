@@ -487,6 +487,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (reload > 0)
 				reload--;
+			if (armament != null)
+				armament.ReloadRemaining = reload;
 			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack || Weapon == null)
 				return;
 			var victim = target.Actor;
@@ -506,10 +508,10 @@ namespace ZenlaTec.Mods.Common.Traits
 
 			if (reload > 0)
 				return;
-			reload = Weapon.ReloadDelay;
-			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+			reload = armament.ReloadRemaining = Weapon.ReloadDelay;
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.PreparingAttack(self, target, armament, null);
-			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.Attacking(self, target, armament, null);
 			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Damage), false);
 		}

@@ -21,6 +21,8 @@ namespace ZenlaTec
 				: Array.Empty<ServerTrait>();
 			var server = new Server.Server(serverType, map, serverTraits);
 			var slots = map.Players.Players.Values.Where(p => p.Playable).ToArray();
+			foreach (var pr in slots)
+				server.LobbyInfo.Slots[pr.Name] = new Session.Slot { PlayerReference = pr.Name, AllowBots = pr.AllowBots, LockColor = pr.LockColor, LockFaction = pr.LockFaction };
 			localSlot ??= slots.FirstOrDefault()?.Name;
 			foreach (var pr in slots.Where(p => p.Name == localSlot || bots.ContainsKey(p.Name)))
 				server.Join(new Session.Client

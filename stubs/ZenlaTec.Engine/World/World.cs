@@ -112,7 +112,6 @@ namespace ZenlaTec
 		public void AddFrameEndTask(Action<World> a) => frameEndTasks.Add(a);
 		public void IssueOrder(Order o) => pendingOrders.Add(o);
 
-		public void RequestGameSave(string filename) => Log("SAVE requested " + filename + " (saves are not written by the stand-in)");
 
 		public void Tick()
 		{

@@ -1,0 +1,6 @@
+using ZenlaTec.Traits;
+
+namespace ZenlaTec.Mods.Covenant.Traits
+{
+    public class CovenantDeapAuditInfo : TraitInfo<CovenantDeapAudit> { }
+}
