@@ -164,8 +164,13 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		internal Actor FindClosestEnemy(WPos pos) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
-			a.Info.HasTraitInfo<HealthInfo>() && a.CanBeViewedByPlayer(player)).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
+		/// <summary>The closest enemy in view; with none in view, the closest enemy (bots know where the enemy bases are).</summary>
+		internal Actor FindClosestEnemy(WPos pos)
+		{
+			var enemies = world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
+				a.Info.HasTraitInfo<HealthInfo>()).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).ToArray();
+			return enemies.FirstOrDefault(a => a.CanBeViewedByPlayer(player)) ?? enemies.FirstOrDefault();
+		}
 
 		void TryToRushAttack(IBot bot)
 		{
