@@ -330,7 +330,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 						if (egyptArcherPrice && field == "Weapon.Warhead@Damage.Damage") continue;
 						var info = field switch { "Valued.Cost" => "ValuedInfo", "Buildable.BuildDuration" => "BuildableInfo", "Health.HP" => "HealthInfo", _ => throw new InvalidDataException("Protected field.") };
 						var name = field.Split('.')[1];
-						var node = rules!.AsArray().Single(t => t!["type"]!.GetValue<string>() == info)!["fields"]!;
+						var node = rules!.AsArray().Single(t => t!["trait"]!.GetValue<string>() == info)!["fields"]!;
 						var baseline = node![name]!.GetValue<int>();
 						var value = change.GetProperty("value").GetInt32();
 						// A generic bound: the new value must lie within ±20% of its baseline. For
@@ -366,7 +366,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 			{
 				// For the world actor, only locomotor traits are compared. For the player actor,
 				// every trait except shroud and conquest victory settings is compared.
-				Func<System.Text.Json.Nodes.JsonNode, bool> stable = t => key == "world" ? t!["type"]!.GetValue<string>() == "LocomotorInfo" : t!["type"]!.GetValue<string>() is not "ShroudInfo" and not "ConquestVictoryConditionsInfo";
+				Func<System.Text.Json.Nodes.JsonNode, bool> stable = t => key == "world" ? t!["trait"]!.GetValue<string>() == "LocomotorInfo" : t!["trait"]!.GetValue<string>() is not "ShroudInfo" and not "ConquestVictoryConditionsInfo";
 				var exactTraits = ActorRules(exact.Actors[key]).AsArray().Where(stable).Select(t => t!.ToJsonString()).ToArray();
 				var liveTraits = ActorRules(world.Map.Rules.Actors[key]).AsArray().Where(stable).Select(t => t!.ToJsonString()).ToArray();
 				if (!exactTraits.SequenceEqual(liveTraits)) sound.Add(key + ":protected-traits");
