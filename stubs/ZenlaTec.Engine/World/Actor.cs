@@ -40,6 +40,8 @@ namespace ZenlaTec
 					traits.Add(trait);
 			foreach (var t in TraitsImplementing<ConditionalTraitBase>())
 				t.Initialize(this);
+			foreach (var t in TraitsImplementing<INotifyCreated>().ToArray())
+				t.Created(this);
 		}
 
 		public T Trait<T>() => TraitOrDefault<T>() ?? throw new InvalidOperationException($"Actor {Info.Name} has no {typeof(T).Name}");
@@ -180,8 +182,11 @@ namespace ZenlaTec.Traits
 	public partial class FacingInit : ValueActorInit<WAngle> { public FacingInit(WAngle value) : base(value) { } }
 	public partial class SkipMakeAnimsInit : ActorInit { }
 	public partial class FactionInit : ValueActorInit<string> { public FactionInit(string value) : base(value) { } }
+}
 
-	public partial class HealthInit : ActorInit
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class HealthInit : ZenlaTec.Traits.ActorInit
 	{
 		public readonly int Value;
 		public HealthInit(int value, bool allowZero = false) { Value = value; }

@@ -119,6 +119,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			var next = self.Location + new CVec(Math.Sign(cell.X - self.Location.X), Math.Sign(cell.Y - self.Location.Y));
 			if (next == self.Location || !Info.CanEnterCell(self.World, self, next))
 				return false;
+			Facing = FacingOf(next - self.Location);
 			progress += Math.Max(1, Info.Speed);
 			if (progress >= 1024)
 			{
@@ -499,10 +500,11 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			}
 
-			var reach = Weapon.Range.Length + 724L;
-			if ((victim.CenterPosition - self.CenterPosition).HorizontalLengthSquared > reach * reach)
+			// Range is measured to the nearest cell the victim takes.
+			var aim = victim.OccupiesSpace?.OccupiedCells().Select(c => c.Cell).OrderBy(c => (c - self.Location).LengthSquared).First() ?? victim.Location;
+			if ((self.World.Map.CenterOfCell(aim) - self.CenterPosition).HorizontalLengthSquared > Weapon.Range.LengthSquared)
 			{
-				self.TraitOrDefault<Mobile>()?.StepToward(victim.Location);
+				self.TraitOrDefault<Mobile>()?.StepToward(aim);
 				return;
 			}
 

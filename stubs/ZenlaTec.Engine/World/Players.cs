@@ -1,5 +1,6 @@
 // Stand-in for the engine's map player definitions: each "PlayerReference@…" node of map.yaml
-// read into a PlayerReference by its fields.
+// read into a PlayerReference by its fields; and small engine helpers the traits call: inits set
+// on a map actor, colour equality, Platform.SupportDir, FluentProvider and YamlException.
 using ZenlaTec.Primitives;
 
 namespace ZenlaTec
@@ -87,7 +88,7 @@ namespace ZenlaTec
 	/// <summary>The folder for saves and logs.</summary>
 	public static partial class Platform
 	{
-		public static string SupportDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zenlatec");
+		public static string SupportDir { get; internal set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".zenlatec");
 	}
 
 	/// <summary>Translated messages: the stand-in has no translations and gives back the key.</summary>

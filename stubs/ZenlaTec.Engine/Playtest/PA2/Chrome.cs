@@ -42,9 +42,6 @@ namespace ZenlaTec.Graphics
 			});
 		}
 
-		public static Sprite GetImage(string collection, string image) =>
-			Collections.TryGetValue(collection, out var c) && c.Regions.ContainsKey(image) ? new Sprite() : null;
-
 		public static Sprite[] GetPanelImages(string collection) =>
 			Collections.TryGetValue(collection, out var c) && c.PanelRegion != null ? Enumerable.Range(0, 9).Select(_ => new Sprite()).ToArray() : Array.Empty<Sprite>();
 	}

@@ -75,42 +75,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly int StructureProductionResumeDelay = 1500;
 	}
 
-	public partial interface IResourceLayer
-	{
-		bool CanAddResource(string resourceType, CPos cell, int amount = 1);
-		int AddResource(string resourceType, CPos cell, int amount = 1);
-	}
-
-	public partial class ResourceLayerInfo : TraitInfo
-	{
-		public readonly int MaxDensity = 12;
-		public override object Create(ActorInitializer init) => new ResourceLayer(init.Self, this);
-	}
-
-	/// <summary>Resources on the map's cells: a type and a density per cell.</summary>
-	public partial class ResourceLayer : IResourceLayer
-	{
-		readonly Actor self;
-		readonly ResourceLayerInfo info;
-		readonly Dictionary<CPos, (string Type, int Density)> cells = new();
-		public ResourceLayer(Actor self, ResourceLayerInfo info) { this.self = self; this.info = info; }
-
-		public (string Type, int Density) GetResource(CPos cell) => cells.GetValueOrDefault(cell);
-
-		public bool CanAddResource(string resourceType, CPos cell, int amount = 1) =>
-			self.World.Map.Contains(cell) && !self.World.ActorMap.GetActorsAt(cell).Any(a => a.Info.HasTraitInfo<BuildingInfo>()) &&
-			(cells.GetValueOrDefault(cell).Type ?? resourceType) == resourceType && cells.GetValueOrDefault(cell).Density + amount <= info.MaxDensity;
-
-		public int AddResource(string resourceType, CPos cell, int amount = 1)
-		{
-			if (!CanAddResource(resourceType, cell, 1))
-				return 0;
-			var added = Math.Min(amount, info.MaxDensity - cells.GetValueOrDefault(cell).Density);
-			cells[cell] = (resourceType, cells.GetValueOrDefault(cell).Density + added);
-			return added;
-		}
-	}
-
 	public partial class HarvesterBotModuleInfo : ConditionalTraitInfo
 	{
 		public override object Create(ActorInitializer init) => new HarvesterBotModule(this);
