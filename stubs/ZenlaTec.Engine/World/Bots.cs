@@ -164,15 +164,19 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		internal Actor FindClosestEnemy(WPos pos, bool visibleOnly = true) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
-			a.Info.HasTraitInfo<HealthInfo>() && (!visibleOnly || a.CanBeViewedByPlayer(player))).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
+		/// <summary>The closest enemy in view; with none in view, the closest enemy (bots know where the enemy bases are).</summary>
+		internal Actor FindClosestEnemy(WPos pos)
+		{
+			var enemies = world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
+				a.Info.HasTraitInfo<HealthInfo>()).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).ToArray();
+			return enemies.FirstOrDefault(a => a.CanBeViewedByPlayer(player)) ?? enemies.FirstOrDefault();
+		}
 
 		void TryToRushAttack(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize * 2)
 				return;
-			// A rush goes for the enemy the bot knows of, seen or not.
-			var target = FindClosestEnemy(unitsHangingAroundTheBase[0].CenterPosition, false);
+			var target = FindClosestEnemy(unitsHangingAroundTheBase[0].CenterPosition);
 			if (target == null)
 				return;
 			var rush = new Squad(bot, this, SquadType.Rush, (target, WVec.Zero));
