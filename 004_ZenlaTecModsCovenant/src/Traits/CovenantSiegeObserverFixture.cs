@@ -145,8 +145,8 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				bool IdentityRegistered(Actor a) => rows.ContainsKey(a.ActorID);
 				bool InitialRegistration(Actor a) => rows[a.ActorID].GetProperty("initial").GetBoolean() &&
 					rows[a.ActorID].GetProperty("registeredAt").GetInt32() == 0;
-				bool ParticipatedFromStart(Actor a) => AggregateCount(a, "preparations") > 0 &&
-					AggregateCount(a, "launchCallbacks") > 0;
+				bool ParticipatedFromStart(Actor a) => AggregateCount(a, "Preparations") > 0 &&
+					AggregateCount(a, "LaunchCallbacks") > 0;
 				bool ObserverEqualsNativePreparationLedger(Actor a)
 				{
 					var native = a.Trait<CovenantAttackTelemetry>();
@@ -154,9 +154,9 @@ namespace ZenlaTec.Mods.Covenant.Traits
 					// native ledger is below that cap.
 					return native.Shots.Count < 250 &&
 						native.Preparations.Count < 250 &&
-						AggregateCount(a, "preparations") == native.Preparations.Count &&
+						AggregateCount(a, "Preparations") == native.Preparations.Count &&
 						observer.ValidLaunches(a) == native.Shots.Count &&
-						AggregateCount(a, "launchCallbacks") == native.FireAuthorizations.Count;
+						AggregateCount(a, "LaunchCallbacks") == native.FireAuthorizations.Count;
 				}
 
 				if (tick == 25)
@@ -211,7 +211,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				var report = JsonSerializer.SerializeToElement(observer.Report);
 				// Actor ids must be unique in the report, or ToDictionary throws and the run
 				// finishes as failed.
-				rows = report.GetProperty("actors").EnumerateArray().ToDictionary(a => a.GetProperty("id").GetUInt32());
+				rows = report.GetProperty("tracks").EnumerateArray().ToDictionary(a => a.GetProperty("id").GetUInt32());
 				var tracked = positive.Append(negative).ToArray();
 				checks["all-four-native-siege-types-present"] = positive.Select(a => a.Info.Name).ToHashSet().SetEquals(new[] { "ju_sling_engine", "eg_stone_thrower", "ba_ram", "ba_siege_tower" });
 				checks["observer-healthy-no-late-registration"] = observer.Healthy;
@@ -229,16 +229,16 @@ namespace ZenlaTec.Mods.Covenant.Traits
 					});
 				checks["all-positive-native-range-contacts-sampled"] = positive.All(a => observer.InRangeSamples(a) > 0);
 				checks["HoldFire-contact-is-not-counted-as-a-shot"] = observer.InRangeSamples(negative) > 0 &&
-					AggregateCount(negative, "preparations") == 0 && AggregateCount(negative, "launchCallbacks") == 0;
+					AggregateCount(negative, "Preparations") == 0 && AggregateCount(negative, "LaunchCallbacks") == 0;
 				// Three readditions match the three controlled transfers: the ram once and the
 				// negative tower twice.
 				checks["native-readd-does-not-duplicate-hooks"] = report.GetProperty("readditions").GetInt32() == 3;
-				checks["actual-owner-segments-retained"] = rows[negative.ActorID].GetProperty("observedOwnerChanges").GetInt32() == 2 &&
-					rows[positive[2].ActorID].GetProperty("observedOwnerChanges").GetInt32() == 1 &&
+				checks["actual-owner-segments-retained"] = rows[negative.ActorID].GetProperty("ownerChanges").GetInt32() == 2 &&
+					rows[positive[2].ActorID].GetProperty("ownerChanges").GetInt32() == 1 &&
 					rows[positive[2].ActorID].GetProperty("owners").TryGetProperty("Babylon", out var babylon) &&
 					rows[positive[2].ActorID].GetProperty("owners").TryGetProperty("Egypt", out var egypt) &&
-					babylon.GetProperty("launchCallbacks").GetInt64() > 0 &&
-					egypt.GetProperty("launchCallbacks").GetInt64() > 0;
+					babylon.GetProperty("LaunchCallbacks").GetInt64() > 0 &&
+					egypt.GetProperty("LaunchCallbacks").GetInt64() > 0;
 				// Eight interventions are five Attack orders plus three owner transfers.
 				checks["only-predeclared-test-orders"] = orders.Values.Sum() == 5 && !orders.ContainsKey(negative.ActorID) && interventions.Count == 8;
 				checks["normal-native-timestep"] = world.Timestep == 40;

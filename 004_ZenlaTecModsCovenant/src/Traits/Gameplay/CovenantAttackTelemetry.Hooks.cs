@@ -38,6 +38,8 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		/// <summary>Also kept for each shot: the owner of the actor aimed at, and the cell aimed at.</summary>
 		public partial record Shot
 		{
+			// A player holds its actors, which hold it: reports leave it out.
+			[System.Text.Json.Serialization.JsonIgnore]
 			public Player PrimaryOwner { get; init; }
 			public CPos TargetLocation { get; init; }
 		}

@@ -111,3 +111,32 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class ReloadDelayMultiplier : ConditionalTrait<ReloadDelayMultiplierInfo> { public ReloadDelayMultiplier(ReloadDelayMultiplierInfo info) : base(info) { } }
 }
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class AutoTargetInfo
+	{
+		/// <summary>The stance a bot's units are created with.</summary>
+		public readonly UnitStance InitialStanceAI = UnitStance.AttackAnything;
+	}
+
+	public partial class AutoTargetPriorityInfo
+	{
+		public override object Create(ActorInitializer init) => new AutoTargetPriority(this);
+	}
+
+	/// <summary>How much an auto-targeting actor prefers a target, while enabled.</summary>
+	public partial class AutoTargetPriority : ConditionalTrait<AutoTargetPriorityInfo>
+	{
+		public AutoTargetPriority(AutoTargetPriorityInfo info) : base(info) { }
+	}
+}
+
+namespace ZenlaTec
+{
+	public partial class Actor
+	{
+		/// <summary>The owner change as the synced order path makes it.</summary>
+		public void ChangeOwnerSync(Player newOwner) => ChangeOwner(newOwner);
+	}
+}
