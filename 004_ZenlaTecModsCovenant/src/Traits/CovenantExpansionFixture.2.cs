@@ -47,7 +47,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				foreach (var fight in fights)
 				{
 					var shots = fight.Value.Attacker.Trait<CovenantAttackTelemetry>().Shots;
-					Check(fight.Key + "-native-damage", Hp(fight.Value.Target) < fight.Value.StartingHp && shots.Count > 0);
+					Check(fight.Key + "-native-damage", Hp(fight.Value.Target) < fight.Value.StartHp && shots.Count > 0);
 					// 128 is the largest facing error accepted for each recorded shot.
 					Check(fight.Key + "-range-facing", shots.All(s => s.InRange && s.FacingError <= 128));
 				}
@@ -96,7 +96,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				world.IssueOrder(new Order("Stop", medicalCart, false));
 				hostileHp = Hp(hostilePatient);
 				cartHp = Hp(medicalCart);
-				Spawn("ba_physician", supportOrigin + new CVec(3, 4), queueBuildable: false);
+				Spawn("ba_physician", supportOrigin + new CVec(3, 4));
 				Focus(patientOne.Location);
 			});
 

@@ -19,14 +19,14 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				Building("ju_well", new(7, 30)); Building("ju_temple_court", new(8, 39));
 				Building("ju_armory", new(15, 39)); Building("ju_muster", new(15, 30));
 				sanctuary = Building("ju_tabernacle", new(8, 48)); sanctuaryCell = sanctuary.Location;
-				retainedElite = Spawn("ju_mighty_man", new(25, 44), null, health: 100, checkTerrain: true);
+				retainedElite = Spawn("ju_mighty_man", new(25, 44), null, health: 100);
 				var target = Arena(12, 10, new(35, 43)); arkTarget = Building("ju_watchtower", target + new CVec(4, 3), enemy); strikeCell = world.Map.CellContaining(arkTarget.CenterPosition);
-				arkTroop = Spawn("ju_shield_guard", strikeCell + new CVec(2, 0), enemy, health: 100, checkTerrain: true);
-				friendlyControl = Spawn("ju_spearman", strikeCell + new CVec(0, 2), null, health: 100, checkTerrain: true);
-				neutralControl = Spawn("ju_spearman", strikeCell + new CVec(1, 2), world.Players.Single(p => p.InternalName == "Neutral"), health: 100, checkTerrain: true);
-				hostileWall = Spawn("ju_wall", strikeCell + new CVec(-2, 1), enemy, health: 100, checkTerrain: true);
-				friendlyWall = Spawn("ju_wall", strikeCell + new CVec(2, 1), null, health: 100, checkTerrain: true);
-				neutralWall = Spawn("ju_wall", strikeCell + new CVec(3, 1), world.Players.Single(p => p.InternalName == "Neutral"), health: 100, checkTerrain: true);
+				arkTroop = Spawn("ju_shield_guard", strikeCell + new CVec(2, 0), enemy, health: 100);
+				friendlyControl = Spawn("ju_spearman", strikeCell + new CVec(0, 2), null, health: 100);
+				neutralControl = Spawn("ju_spearman", strikeCell + new CVec(1, 2), world.Players.Single(p => p.InternalName == "Neutral"), health: 100);
+				hostileWall = Spawn("ju_wall", strikeCell + new CVec(-2, 1), enemy, health: 100);
+				friendlyWall = Spawn("ju_wall", strikeCell + new CVec(2, 1), null, health: 100);
+				neutralWall = Spawn("ju_wall", strikeCell + new CVec(3, 1), world.Players.Single(p => p.InternalName == "Neutral"), health: 100);
 				Focus(strikeCell);
 			});
 			if (tick == 200)
@@ -261,12 +261,12 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				// 61.
 				var approach = round == 0 ? new CVec(0, 10) : round == 1 ? new CVec(7, 7) : new CVec(-7, 7);
 				var goal = unitStart + approach;
-				var actor = Spawn(BalanceSiegeTypes[i], unitStart, null, health: 100, checkTerrain: true);
+				var actor = Spawn(BalanceSiegeTypes[i], unitStart, null, health: 100);
 				var structure = Building("ju_royal_camp", new(goal.X, 61), enemy);
 				balanceSiege.Add(new() { Unit = actor, Target = structure, Goal = goal });
 			}
 			balanceWood = Building("ju_royal_camp", new(63, 61), enemy);
-			balanceMighty = Spawn("ju_mighty_man", new(64, 60), null, health: 100, checkTerrain: true);
+			balanceMighty = Spawn("ju_mighty_man", new(64, 60), null, health: 100);
 			Focus(new(30, 11));
 			events.Add(new { tick, round = round + 1, preset = "Full-health units, native orders only; no scripted damage, healing, speed or reload overrides.", mightyHealth = balanceMighty.Trait<Health>().MaxHP, mightySpeed = balanceMighty.Info.TraitInfo<MobileInfo>().Speed, siege = balanceSiege.Select(s => new { type = s.Unit.Info.Name, start = s.Unit.Location.ToString(), goal = s.Goal.ToString(), target = s.Target.Location.ToString() }).ToArray() });
 		}
@@ -275,10 +275,10 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			At(50, () =>
 			{
 				supportOrigin = Arena(12, 12, new(28, 43));
-				transport = Spawn(ActorType("ju_covered_wagon", "eg_supply_wagon"), supportOrigin + new CVec(5, 5), null, health: 100, checkTerrain: true);
+				transport = Spawn(ActorType("ju_covered_wagon", "eg_supply_wagon"), supportOrigin + new CVec(5, 5), null, health: 100);
 				wreckCell = transport.Location;
 				var dirs = new[] { new CVec(-2, 0), new CVec(0, -2), new CVec(2, 0), new CVec(0, 2) };
-				passengers = dirs.Select((d, i) => Spawn(i % 2 == 0 ? ActorType("ju_spearman", "eg_spearman") : ActorType("ju_archer", "eg_archer"), wreckCell + d, null, health: 100, checkTerrain: true)).ToArray();
+				passengers = dirs.Select((d, i) => Spawn(i % 2 == 0 ? ActorType("ju_spearman", "eg_spearman") : ActorType("ju_archer", "eg_archer"), wreckCell + d, null, health: 100)).ToArray();
 				foreach (var p in passengers) Order("EnterTransport", p, transport);
 				Focus(wreckCell);
 			});
@@ -288,7 +288,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				events.Add(new { phase = "before-destruction", passengers = passengers!.Select(a => new { id = a.ActorID, inWorld = a.IsInWorld, dead = a.IsDead, subCell = a.Trait<Mobile>().ToSubCell.ToString() }).ToArray() });
 				// Walls on all neighboring cells leave the wreck cell as the only landing spot.
 				// All four must then share it on distinct subcells.
-				unloadBlockers = CVec.Directions.Select(d => Spawn(WallType, wreckCell + d, null, health: 100, checkTerrain: true)).ToArray();
+				unloadBlockers = CVec.Directions.Select(d => Spawn(WallType, wreckCell + d, null, health: 100)).ToArray();
 				transport.InflictDamage(enemy.PlayerActor, new(Hp(transport) * 2));
 			});
 			if (tick == 500)

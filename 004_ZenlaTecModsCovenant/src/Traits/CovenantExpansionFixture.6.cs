@@ -82,7 +82,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
                 // issued next are then expected to be refused.
                 Check("advanced-queues-locked-without-prerequisites", advanced.All(id => !Queue(id).CanBuild(Info(id))));
                 foreach (var id in advanced)
-                    world.IssueOrder(Order.StartProduction(player.PlayerActor, id, 1));
+                    world.IssueOrder(ZenlaTec.Order.StartProduction(player.PlayerActor, id, 1));
             }
             // Twenty-five ticks after the refused orders, neither queue may hold anything. A queue
             // that accepted a locked unit would show it here.
@@ -101,7 +101,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
                 // only by an ID outside this set, so an existing copy of the same type, such as
                 // the first well, is never mistaken for the new one.
                 pendingBuildingBaseline = world.Actors.Select(a => a.ActorID).ToArray();
-                world.IssueOrder(Order.StartProduction(player.PlayerActor, pendingBuilding, 1));
+                world.IssueOrder(ZenlaTec.Order.StartProduction(player.PlayerActor, pendingBuilding, 1));
             }
             if (pendingBuilding != null)
             {
@@ -185,7 +185,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
                         .Distinct()
                         .Select(cell => Spawn(WallType, cell))
                         .ToArray();
-                        world.IssueOrder(Order.StartProduction(player.PlayerActor, type, 1));
+                        world.IssueOrder(ZenlaTec.Order.StartProduction(player.PlayerActor, type, 1));
                     });
                 }
                 // On the tick the unit is set up, its order has not been issued yet, so the item

@@ -35,7 +35,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				foreach (var pair in fights)
 				{
 					var shots = pair.Value.Attacker.Trait<CovenantAttackTelemetry>().Shots;
-					Check(pair.Key + "-native-combat", Hp(pair.Value.Target) < pair.Value.Start && shots.Count > 0);
+					Check(pair.Key + "-native-combat", Hp(pair.Value.Target) < pair.Value.StartHp && shots.Count > 0);
 					// All() is true when there are no shots; the combat check above already fails
 					// that case.
 					Check(pair.Key + "-attack-range-facing", shots.All(s => s.InRange && s.FacingError <= 128));
@@ -82,10 +82,10 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			{
 				Clear();
 				supportOrigin = Arena(10, 10, new(28, 43));
-				patientOne = Spawn("ju_spearman", supportOrigin + new CVec(3, 3), damagedHp: 35);
-				patientTwo = Spawn("ju_archer", supportOrigin + new CVec(3, 5), damagedHp: 40);
+				patientOne = Spawn("ju_spearman", supportOrigin + new CVec(3, 3), health: 35);
+				patientTwo = Spawn("ju_archer", supportOrigin + new CVec(3, 5), health: 40);
 				hostilePatient = Spawn("ju_spearman", supportOrigin + new CVec(5, 3), enemy, 50);
-				medicalCart = Spawn("ju_grain_cart", supportOrigin + new CVec(2, 5), damagedHp: 50);
+				medicalCart = Spawn("ju_grain_cart", supportOrigin + new CVec(2, 5), health: 50);
 				world.IssueOrder(new Order("Stop", medicalCart, false));
 				medicalBuilding = Building("ju_scribe_house", supportOrigin + new CVec(7, 6));
 				// The building is damaged so it is a real healing candidate that the healer must
@@ -201,7 +201,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				Clear();
 				supportOrigin = Arena(12, 12, new(28, 43));
 				campCell = supportOrigin + new CVec(5, 5);
-				campVehicle = Spawn("ju_camp_wagon", campCell, damagedHp: 60);
+				campVehicle = Spawn("ju_camp_wagon", campCell, health: 60);
 				// The wagon is selected here so the transform checks can verify that the selection
 				// carries over.
 				world.Selection.Add(campVehicle);
@@ -316,7 +316,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				wallCorners = new[] { new CVec(0, 0), new CVec(wallSpan, 0), new CVec(wallSpan, wallSpan), new CVec(0, wallSpan) };
 				// The arena adds three cells of margin on each side of the enclosure, so walkers
 				// can stand outside every corner.
-				wallOrigin = Arena(wallSpan + 6, wallSpan + 6, new(30, 43), flat: true) + new CVec(3, 3);
+				wallOrigin = Arena(wallSpan + 6, wallSpan + 6, new(30, 43), fortifications: true) + new CVec(3, 3);
 				Spawn(ActorType("ju_royal_camp", "eg_palace"), wallOrigin + new CVec(3, 3));
 				Focus(wallOrigin + new CVec(4, 4));
 			});

@@ -56,7 +56,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		readonly Dictionary<string, object> productionWorkRecords = new();
 		readonly List<Actor> constructed = new();
 		readonly Dictionary<string, ProductionQueue> queues = new();
-		readonly Dictionary<string, (Actor Ally, Actor Enemy, int StartHp)> fights = new();
+		readonly Dictionary<string, (Actor Attacker, Actor Target, int StartHp)> fights = new();
 		Actor[] passengers = Array.Empty<Actor>();
 		Actor[] unloadBlockers = Array.Empty<Actor>();
 		readonly CPos intelligenceCell = new(65, 8);
@@ -124,7 +124,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		#endregion
 
 		#region Tablet
-		void SelectHalf()
+		void SelectLegionOriginals()
 		{
 			selectedOriginals = legionPower.PendingOriginalIds.Select(world.GetActorById).ToArray();
 			Check(

@@ -119,6 +119,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			var next = self.Location + new CVec(Math.Sign(cell.X - self.Location.X), Math.Sign(cell.Y - self.Location.Y));
 			if (next == self.Location || !Info.CanEnterCell(self.World, self, next))
 				return false;
+			Facing = FacingOf(next - self.Location);
 			progress += Math.Max(1, Info.Speed);
 			if (progress >= 1024)
 			{
