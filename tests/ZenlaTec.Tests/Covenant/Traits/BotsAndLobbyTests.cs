@@ -118,3 +118,63 @@ public class TelemetryTests
         }
     }
 }
+
+[Collection("covenant-game")]
+public class LobbyLocksTests
+{
+    [Fact]
+    public void OneVersusOneLobbyKeepsSlotColoursDistinctJudahFirst()
+    {
+        var map = Start("covenant-match-test").Map;
+        map.Title = "Covenant Skirmish - 1v1";
+        var server = new ZenlaTec.Server.Server(ZenlaTec.Server.ServerType.Multiplayer, map, new[] { new ZenlaTec.Mods.Covenant.CovenantLobbyLocks() });
+        server.Join(new ZenlaTec.Network.Session.Client { Index = 0, Slot = "Opposition", Faction = "judah" });
+        server.Join(new ZenlaTec.Network.Session.Client { Index = 1, Slot = "Judah", Faction = "judah" });
+
+        // Judah keeps the Judah blue; the other Judah-faction client takes its slot's own colour.
+        var colours = server.LobbyInfo.Clients.ToDictionary(c => c.Slot!, c => (c.Color.R, c.Color.G, c.Color.B));
+        Assert.Equal(((byte)47, (byte)134, (byte)242), colours["Judah"]);
+        Assert.Equal(((byte)128, (byte)128, (byte)128), colours["Opposition"]);
+    }
+
+    [Fact]
+    public void MatchSeedMustBeAnInteger()
+    {
+        var map = Start("covenant-match-test").Map;
+        var server = new ZenlaTec.Server.Server(ZenlaTec.Server.ServerType.Local, map, new[] { new ZenlaTec.Mods.Covenant.CovenantLobbyLocks() });
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "skirmish-match");
+        try
+        {
+            Environment.SetEnvironmentVariable("COVENANT_TEST_SEED", "42");
+            server.Join(new ZenlaTec.Network.Session.Client { Index = 0, Slot = "Judah", Faction = "judah" });
+            Assert.Equal(42, server.LobbyInfo.GlobalSettings.RandomSeed);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_SEED", "forty-two");
+            Assert.Throws<InvalidOperationException>(() => server.Join(new ZenlaTec.Network.Session.Client { Index = 1, Slot = "Opposition" }));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_SEED", null);
+        }
+    }
+}
+
+[Collection("covenant-game")]
+public class SiegeAutoTargetTests
+{
+    [Fact]
+    public void BotArtilleryPicksTheMostValuableVisibleStructureOthersKeepDefaultTargeting()
+    {
+        var world = Start("covenant-water-lab", bots: "Egypt:egypt");
+        TypeDictionary At(Player owner, int x, int y) => new() { new ZenlaTec.Traits.OwnerInit(owner), new LocationInit(new CPos(x, y)) };
+        var thrower = world.CreateActor("eg_stone_thrower", At(Player(world, "Egypt"), 20, 21));
+        var engine = world.CreateActor("ju_sling_engine", At(Player(world, "Judah"), 12, 20));
+
+        IOverrideAutoTarget Override(Actor a) => a.TraitsImplementing<IOverrideAutoTarget>().Single();
+        // The royal camp (priority 10) beats the nearer muster (5); both are in view of Egypt's granary and well.
+        Assert.True(Override(thrower).TryGetAutoTargetOverride(thrower, out var target));
+        Assert.Equal(world.MapActors["ju_hq"], target.Actor);
+        // Judah is no bot: its engine's siege focus stays off.
+        Assert.False(Override(engine).TryGetAutoTargetOverride(engine, out _));
+    }
+}
