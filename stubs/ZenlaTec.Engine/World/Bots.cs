@@ -121,13 +121,13 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (--assignRolesTicks <= 0)
 			{
 				assignRolesTicks = Info.AssignRolesInterval;
-				FindNewUnits();
+				FindNewUnits(bot);
 			}
 
 			if (--rushTicks <= 0)
 			{
 				rushTicks = Info.RushInterval;
-				TryToRushAttack();
+				TryToRushAttack(bot);
 			}
 
 			if (--attackForceTicks <= 0)
@@ -140,7 +140,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (--minAttackForceDelayTicks <= 0)
 			{
 				minAttackForceDelayTicks = Info.MinimumAttackForceDelay;
-				CreateAttackForce();
+				CreateAttackForce(bot);
 			}
 		}
 
@@ -154,7 +154,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		void FindNewUnits()
+		void FindNewUnits(IBot bot)
 		{
 			foreach (var a in world.Actors.Where(a => a.Owner == player && a.IsInWorld && !a.IsDead && !activeUnits.Contains(a) &&
 				a.Info.HasTraitInfo<AttackBaseInfo>() && a.Info.HasTraitInfo<MobileInfo>() && !Info.ExcludeFromSquadsTypes.Contains(a.Info.Name)).ToArray())
@@ -164,10 +164,15 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		internal Actor FindClosestEnemy(WPos pos) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
-			a.Info.HasTraitInfo<HealthInfo>() && a.CanBeViewedByPlayer(player)).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
+		/// <summary>The closest enemy in view; with none in view, the closest enemy (bots know where the enemy bases are).</summary>
+		internal Actor FindClosestEnemy(WPos pos)
+		{
+			var enemies = world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
+				a.Info.HasTraitInfo<HealthInfo>()).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).ToArray();
+			return enemies.FirstOrDefault(a => a.CanBeViewedByPlayer(player)) ?? enemies.FirstOrDefault();
+		}
 
-		void TryToRushAttack()
+		void TryToRushAttack(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize * 2)
 				return;
@@ -179,7 +184,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			Squads.Add(rush);
 		}
 
-		void CreateAttackForce()
+		void CreateAttackForce(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize)
 				return;

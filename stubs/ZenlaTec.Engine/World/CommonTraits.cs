@@ -404,7 +404,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly UnitStance InitialStance = UnitStance.AttackAnything;
 		public readonly bool AllowMovement = true;
 		public WDist ScanRange => WDist.FromCells(ScanRadius > 0 ? ScanRadius : 6);
-		public override object Create(ActorInitializer init) => new AutoTarget(this);
+		public override object Create(ActorInitializer init) => new AutoTarget(this) { Stance = init.GetOrDefault<StanceInit>()?.Value ?? InitialStance };
 	}
 
 	/// <summary>Idle armed actors attack the nearest visible enemy in scan range; an override trait chooses first.</summary>
@@ -488,6 +488,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (reload > 0)
 				reload--;
+			if (armament != null)
+				armament.ReloadRemaining = reload;
 			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack || Weapon == null)
 				return;
 			var victim = target.Actor;
@@ -508,10 +510,10 @@ namespace ZenlaTec.Mods.Common.Traits
 
 			if (reload > 0)
 				return;
-			reload = Weapon.ReloadDelay;
-			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+			reload = armament.ReloadRemaining = Weapon.ReloadDelay;
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.PreparingAttack(self, target, armament, null);
-			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.Attacking(self, target, armament, null);
 			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Damage), false);
 		}

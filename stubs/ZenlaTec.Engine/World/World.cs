@@ -47,6 +47,7 @@ namespace ZenlaTec
 			LobbyInfo = lobbyInfo;
 			Type = type;
 			ActorMap = new ActorMap(this);
+			OrderManager.World = this;
 			SharedRandom = new Support.MersenneTwister(lobbyInfo.GlobalSettings.RandomSeed);
 		}
 
@@ -111,7 +112,6 @@ namespace ZenlaTec
 		public void AddFrameEndTask(Action<World> a) => frameEndTasks.Add(a);
 		public void IssueOrder(Order o) => pendingOrders.Add(o);
 
-		public void RequestGameSave(string filename) => Log("SAVE requested " + filename + " (saves are not written by the stand-in)");
 
 		public void Tick()
 		{
