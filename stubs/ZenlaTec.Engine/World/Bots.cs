@@ -164,19 +164,23 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		/// <summary>The closest enemy in view; with none in view, the closest enemy (bots know where the enemy bases are).</summary>
-		internal Actor FindClosestEnemy(WPos pos)
+		/// <summary>
+		/// The closest enemy in view, else the closest enemy (bots know where the enemy bases are); without
+		/// preferVisible, the closest enemy seen or not.
+		/// </summary>
+		internal Actor FindClosestEnemy(WPos pos, bool preferVisible = true)
 		{
 			var enemies = world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
 				a.Info.HasTraitInfo<HealthInfo>()).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).ToArray();
-			return enemies.FirstOrDefault(a => a.CanBeViewedByPlayer(player)) ?? enemies.FirstOrDefault();
+			return (preferVisible ? enemies.FirstOrDefault(a => a.CanBeViewedByPlayer(player)) : null) ?? enemies.FirstOrDefault();
 		}
 
 		void TryToRushAttack(IBot bot)
 		{
 			if (unitsHangingAroundTheBase.Count < Info.SquadSize * 2)
 				return;
-			var target = FindClosestEnemy(unitsHangingAroundTheBase[0].CenterPosition);
+			// A rush goes for the enemy the bot knows of, seen or not.
+			var target = FindClosestEnemy(unitsHangingAroundTheBase[0].CenterPosition, false);
 			if (target == null)
 				return;
 			var rush = new Squad(bot, this, SquadType.Rush, (target, WVec.Zero));
@@ -386,8 +390,11 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 				return;
 			}
 
+			// A unit that cannot hit the target attack-moves to it.
 			foreach (var u in squad.Units.Where(u => u.IsIdle))
-				squad.Bot.QueueOrder(new Order("Attack", u, Target.FromActor(squad.TargetActor), false));
+				squad.Bot.QueueOrder(u.TraitsImplementing<AttackBase>().Any(a => a.HasAnyValidWeapons(Target.FromActor(squad.TargetActor)))
+					? new Order("Attack", u, Target.FromActor(squad.TargetActor), false)
+					: new Order("AttackMove", u, Target.FromCell(u.World, squad.TargetActor.Location), false));
 		}
 	}
 

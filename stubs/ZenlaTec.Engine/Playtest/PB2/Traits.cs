@@ -17,18 +17,10 @@ namespace ZenlaTec
 
 	public partial class DamageType { }
 
-	/// <summary>The local player's selected actors.</summary>
 	public partial class Selection
 	{
-		readonly HashSet<Actor> actors = new();
-		public void Add(Actor a) => actors.Add(a);
-		public bool Contains(Actor a) => actors.Contains(a);
-		public IEnumerable<Actor> Actors => actors.Where(a => a.IsInWorld && !a.IsDead);
-	}
-
-	public partial class World
-	{
-		public readonly Selection Selection = new();
+		public void Add(Actor a) => Actors.Add(a);
+		public bool Contains(Actor a) => Actors.Contains(a);
 	}
 
 	public partial class Shroud
@@ -55,7 +47,6 @@ namespace ZenlaTec
 	public partial class Sound
 	{
 		public bool DummyEngine => false;
-		public bool DisableAllSounds { get; set; }
 		public bool DisableWorldSounds { get; set; }
 		public float SoundVolume { get; set; } = 1f;
 
@@ -111,32 +102,6 @@ namespace ZenlaTec.Graphics
 			CurrentSequence = new SpriteSequence { Name = sequence, Length = length };
 			CurrentFrame = frame;
 		}
-	}
-}
-
-namespace ZenlaTec.Widgets
-{
-	/// <summary>Chrome metrics: the mod names none, so no metric is found.</summary>
-	public static partial class ChromeMetrics
-	{
-		static readonly Dictionary<string, object> Metrics = new();
-		public static bool TryGet<T>(string key, out T value)
-		{
-			var found = Metrics.TryGetValue(key, out var v) && v is T;
-			value = found ? (T)v : default;
-			return found;
-		}
-	}
-}
-
-namespace ZenlaTec.Graphics
-{
-	/// <summary>Chrome images: the mod names no chrome collections, so no image is found.</summary>
-	public static partial class ChromeProvider
-	{
-		static readonly Dictionary<string, Dictionary<string, object>> Images = new();
-		public static object GetImage(string collection, string image) =>
-			Images.TryGetValue(collection, out var c) && c.TryGetValue(image, out var i) ? i : null;
 	}
 }
 
@@ -210,12 +175,6 @@ namespace ZenlaTec.Mods.Common.Traits.Render
 
 namespace ZenlaTec.Mods.Common.Traits
 {
-	public partial class StanceInit : ActorInit
-	{
-		public readonly UnitStance Value;
-		public StanceInit(AutoTargetInfo info, UnitStance value) { Value = value; }
-	}
-
 	public partial interface IFirepowerModifier { int GetFirepowerModifier(); }
 	public partial interface IDamageModifier { int GetDamageModifier(Actor attacker, Damage damage); }
 	public partial interface ISpeedModifier { int GetSpeedModifier(); }
@@ -224,29 +183,39 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial interface IResourceLayer
 	{
-		void AddResource(string resourceType, CPos cell, int amount);
 		int ClearResources(CPos cell);
 	}
 
-	public partial class ResourceLayerInfo : TraitInfo
+	public partial class ResourceLayerInfo
 	{
 		/// <summary>The names of the map's resource types by their number in map.bin.</summary>
 		public readonly string[] Types = { "", "Ore" };
-		public override object Create(ActorInitializer init) => new ResourceLayer(init.World, this);
 	}
 
-	/// <summary>Resources by cell: a type and a density; starts with the map's resources.</summary>
-	public partial class ResourceLayer : IResourceLayer
+	/// <summary>The map's own resources are laid in the first time the layer is read.</summary>
+	public partial class ResourceLayer
 	{
-		readonly Dictionary<CPos, (string Type, int Density)> cells = new();
-		public ResourceLayer(World world, ResourceLayerInfo info)
+		bool mapLoaded;
+
+		public int ClearResources(CPos cell) => cells.Remove(cell, out var c) ? c.Density : 0;
+
+		public IEnumerable<CPos> Cells
 		{
-			foreach (var c in world.Map.AllCells)
-				if (world.Map.Resources[c] is { Type: > 0 } r && r.Type < info.Types.Length)
-					cells[c] = (info.Types[r.Type], r.Index);
+			get
+			{
+				if (!mapLoaded)
+				{
+					mapLoaded = true;
+					var map = self.World.Map;
+					foreach (var c in map.AllCells)
+						if (map.Resources[c] is { Type: > 0 } r && r.Type < info.Types.Length && !cells.ContainsKey(c))
+							cells[c] = (info.Types[r.Type], r.Index);
+				}
+
+				return cells.Where(c => c.Value.Density > 0).Select(c => c.Key).ToArray();
+			}
 		}
 
-		public IEnumerable<CPos> Cells => cells.Where(c => c.Value.Density > 0).Select(c => c.Key);
 		public int Take(CPos cell)
 		{
 			if (!cells.TryGetValue(cell, out var c) || c.Density == 0)
@@ -254,11 +223,6 @@ namespace ZenlaTec.Mods.Common.Traits
 			cells[cell] = (c.Type, c.Density - 1);
 			return 1;
 		}
-
-		public void AddResource(string resourceType, CPos cell, int amount) =>
-			cells[cell] = (resourceType, (cells.TryGetValue(cell, out var c) && c.Type == resourceType ? c.Density : 0) + amount);
-		public int ClearResources(CPos cell) => cells.Remove(cell, out var c) ? c.Density : 0;
-		public (string Type, int Density) GetResource(CPos cell) => cells.GetValueOrDefault(cell);
 	}
 
 	public partial class DeveloperModeInfo : TraitInfo
@@ -280,13 +244,12 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class LineBuild { }
 
-	public partial class HarvesterInfo : TraitInfo
+	public partial class HarvesterInfo
 	{
 		public readonly int Capacity = 6;
 		public readonly int HarvestTicks = 10;
 		public readonly int ValuePerUnit = 25;
 		public readonly HashSet<string> DeliveryBuildings = new();
-		public override object Create(ActorInitializer init) => new Harvester(init.Self, this);
 	}
 
 	/// <summary>
@@ -296,19 +259,17 @@ namespace ZenlaTec.Mods.Common.Traits
 	/// </summary>
 	public partial class Harvester : ITick, IResolveOrder, IStoresResources
 	{
-		readonly Actor self;
-		readonly HarvesterInfo info;
 		bool harvesting = true;
 		int contents, wait;
-		public Harvester(Actor self, HarvesterInfo info) { this.self = self; this.info = info; }
 		public int ContentsSum => contents;
 
 		void IResolveOrder.ResolveOrder(Actor self, Order order) => harvesting = order.OrderString == "Harvest";
 
 		void ITick.Tick(Actor self)
 		{
-			if (!harvesting || !self.IsIdle || self.IsDead)
+			if (!harvesting || IsTraitDisabled || !self.IsIdle || self.IsDead)
 				return;
+			var info = Info;
 			var mobile = self.Trait<Mobile>();
 			var layer = self.World.WorldActor.TraitOrDefault<ResourceLayer>();
 			var field = layer?.Cells.OrderBy(c => (c - self.Location).LengthSquared).Cast<CPos?>().FirstOrDefault();
@@ -382,21 +343,6 @@ namespace ZenlaTec.Mods.Common.Traits
 			target.self.Info.HasTraitInfo<CapturableInfo>() && target.self.Owner != self.Owner && !target.self.IsDead;
 	}
 
-	public partial class CloakInfo
-	{
-		public override object Create(ActorInitializer init) => new Cloak(init.Self, this);
-	}
-
-	/// <summary>Cloaked while enabled and no enemy detector of its type is in range.</summary>
-	public partial class Cloak : ConditionalTrait<CloakInfo>
-	{
-		readonly Actor self;
-		public Cloak(Actor self, CloakInfo info) : base(info) { this.self = self; }
-		public bool Cloaked => !IsTraitDisabled && !self.World.Actors.Any(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(self.Owner) == PlayerRelationship.Enemy &&
-			a.TraitsImplementing<DetectCloaked>().Any(d => !d.IsTraitDisabled && d.Info.DetectionTypes.Contains(Info.CloakType) &&
-				(a.CenterPosition - self.CenterPosition).HorizontalLengthSquared <= d.Info.Range.LengthSquared));
-	}
-
 	public partial class GateInfo
 	{
 		public readonly int TransitionDelay = 1;
@@ -442,11 +388,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		public PowerState PowerState => ExcessPower < 0 ? PowerState.Low : PowerState.Normal;
 	}
 
-	public partial class SupportPowerInstance
-	{
-		public bool Disabled => !Active;
-	}
-
 	public partial class ProductionQueue
 	{
 		/// <summary>Every actor that names this queue in its Buildable and whose hidden (~) prerequisites the owner provides.</summary>
@@ -458,21 +399,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	public partial class BuildingInfo
-	{
-		/// <summary>Within eight cells of a building of the player's.</summary>
-		public bool IsCloseEnoughToBase(World world, Player p, ActorInfo ai, CPos topLeft) =>
-			world.Actors.Any(a => a.Owner == p && a.IsInWorld && !a.IsDead && a.Info.HasTraitInfo<BuildingInfo>() && (a.Location - topLeft).LengthSquared <= 64);
-	}
-
-	public static partial class BuildingUtils
-	{
-		/// <summary>Every cell of the footprint is on the map and holds no actor that occupies space.</summary>
-		public static bool CanPlaceBuilding(World world, CPos cell, ActorInfo ai, BuildingInfo bi, Actor toIgnore) =>
-			Enumerable.Range(0, bi.Width * bi.Height).Select(i => cell + new CVec(i % bi.Width, i / bi.Width))
-				.All(c => world.Map.Contains(c) && !world.ActorMap.GetActorsAt(c).Any(a => a != toIgnore && a.OccupiesSpace != null));
-	}
-
 	public partial class Mobile : IPositionable
 	{
 		public SubCell ToSubCell => self.SubCell;
@@ -481,49 +407,9 @@ namespace ZenlaTec.Mods.Common.Traits
 		public CPos NearestMoveableCell(CPos target) =>
 			self.World.Map.FindTilesInCircle(target, 10).FirstOrDefault(c => Info.CanEnterCell(self.World, self, c), target);
 
-		public PathFinder PathFinder => new(self.World);
-
 		/// <summary>The facing of a step: 0 north, turning a quarter (256) toward west, south, east.</summary>
 		public static WAngle FacingOf(CVec step) =>
 			new(128 * Array.IndexOf(new[] { new CVec(0, -1), new CVec(-1, -1), new CVec(-1, 0), new CVec(-1, 1), new CVec(0, 1), new CVec(1, 1), new CVec(1, 0), new CVec(1, -1) },
 				new CVec(Math.Sign(step.X), Math.Sign(step.Y))));
-	}
-
-	/// <summary>Breadth-first search over the cells the actor may enter.</summary>
-	public partial class PathFinder
-	{
-		readonly World world;
-		public PathFinder(World world) { this.world = world; }
-
-		public List<CPos> FindPathToTargetCell(Actor self, IEnumerable<CPos> sources, CPos target, BlockedByActor check)
-		{
-			var mobile = self.Info.TraitInfo<MobileInfo>();
-			var from = new Dictionary<CPos, CPos>();
-			var open = new Queue<CPos>();
-			foreach (var s in sources) { from[s] = s; open.Enqueue(s); }
-			while (open.Count > 0)
-			{
-				var c = open.Dequeue();
-				if (c == target)
-				{
-					var path = new List<CPos> { c };
-					while (from[c] != c) { c = from[c]; path.Add(c); }
-					return path;
-				}
-
-				foreach (var d in CVec.Directions)
-				{
-					var n = c + d;
-					if (!from.ContainsKey(n) && mobile.CanEnterCell(world, self, n) && (d.X == 0 || d.Y == 0 ||
-						(mobile.CanEnterCell(world, self, c + new CVec(d.X, 0)) && mobile.CanEnterCell(world, self, c + new CVec(0, d.Y)))))
-					{
-						from[n] = c;
-						open.Enqueue(n);
-					}
-				}
-			}
-
-			return new List<CPos>();
-		}
 	}
 }
