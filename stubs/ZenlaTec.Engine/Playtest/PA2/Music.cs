@@ -61,7 +61,6 @@ namespace ZenlaTec
 		}
 
 		MusicStream music;
-		public bool DisableAllSounds;
 		public MusicInfo CurrentMusic => music?.Track;
 		public bool MusicPlaying => music != null && music.Playing && !music.Complete;
 		public float MusicSeekPosition => music?.Position ?? 0;
@@ -77,9 +76,10 @@ namespace ZenlaTec
 		public void StopMusic() => PlayMusicThen(null, null);
 	}
 
-	public partial class SoundSettings { public float MusicVolume = 0.5f; }
-	public partial class Settings { public readonly SoundSettings Sound = new(); }
-	public static partial class Game { public static readonly Settings Settings = new(); }
+	public partial class GameSettings
+	{
+		public partial class SoundSettings { public float MusicVolume = 0.5f; }
+	}
 }
 
 namespace ZenlaTec.Mods.Common.Traits

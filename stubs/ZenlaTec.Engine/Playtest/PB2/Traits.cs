@@ -11,7 +11,6 @@ namespace ZenlaTec
 {
 	public partial class Actor
 	{
-		public void InflictDamage(Actor attacker, Damage damage) => TraitOrDefault<Health>()?.InflictDamage(this, attacker, damage, false);
 		public void Kill(Actor attacker, BitSet<DamageType> damageTypes) => Kill(attacker);
 	}
 
@@ -30,7 +29,6 @@ namespace ZenlaTec
 
 	public readonly partial struct CVec
 	{
-		public static CVec operator *(CVec a, int k) => new(a.X * k, a.Y * k);
 		public static readonly CVec[] Directions =
 		{
 			new(-1, -1), new(0, -1), new(1, -1), new(-1, 0), new(1, 0), new(-1, 1), new(0, 1), new(1, 1)
@@ -47,18 +45,7 @@ namespace ZenlaTec
 	public partial class Sound
 	{
 		public bool DummyEngine => false;
-		public bool DisableWorldSounds { get; set; }
-		public float SoundVolume { get; set; } = 1f;
-
-		/// <summary>Plays a sound file for the local player: logged, null when sounds are off.</summary>
-		public ISound Play(SoundType type, string name)
-		{
-			if (DisableAllSounds || string.IsNullOrEmpty(name))
-				return null;
-			Log.Add(name);
-			Game.World?.Log($"SOUND {name}");
-			return new Played { Name = name };
-		}
+		public float SoundVolume => Game.Settings.Sound.SoundVolume;
 	}
 }
 
@@ -79,47 +66,11 @@ namespace ZenlaTec.Graphics
 		public int2 Screen3DPosition(WPos pos) => ScreenPxPosition(pos);
 	}
 
-	public partial class Viewport
-	{
-		/// <summary>Pixels relative to the top-left of a 1024x768 view centred on CenterPosition.</summary>
-		public int2 WorldToViewPx(int2 screen) => new(screen.X - CenterPosition.X * 24 / 1024 + 512, screen.Y - CenterPosition.Y * 24 / 1024 + 384);
-	}
-
-	/// <summary>A sprite sequence: a name and a frame count.</summary>
-	public partial class SpriteSequence
-	{
-		public string Name;
-		public int Length = 1;
-	}
-
-	/// <summary>The animation a body shows: a sequence and its current frame.</summary>
-	public partial class Animation
-	{
-		public SpriteSequence CurrentSequence = new() { Name = "idle" };
-		public int CurrentFrame;
-		public void PlayFetchIndex(string sequence, int length, int frame)
-		{
-			CurrentSequence = new SpriteSequence { Name = sequence, Length = length };
-			CurrentFrame = frame;
-		}
-	}
 }
 
 namespace ZenlaTec.Traits
 {
-	public partial interface IStoresResources { int ContentsSum { get; } }
-	public partial interface IPositionable { void SetPosition(Actor self, CPos cell, SubCell subCell = SubCell.Any); }
 	public partial interface IMouseBounds { Rectangle MouseoverBounds(Actor self, WorldRenderer wr); }
-}
-
-namespace ZenlaTec.Mods.Common
-{
-	public static partial class Util
-	{
-		/// <summary>Applies each percentage in turn to the number.</summary>
-		public static int ApplyPercentageModifiers(int number, IEnumerable<int> percentages) =>
-			percentages.Aggregate(number, (n, p) => (int)((long)n * p / 100));
-	}
 }
 
 namespace ZenlaTec.Mods.Common.Warheads
@@ -132,98 +83,12 @@ namespace ZenlaTec.Mods.Common.Warheads
 	}
 }
 
-namespace ZenlaTec.Mods.Common.Traits.Render
-{
-	public partial class WithSpriteBodyInfo : ConditionalTraitInfo
-	{
-		public readonly string Sequence = "idle";
-		public override object Create(ActorInitializer init) => new WithSpriteBody(init.Self, this);
-	}
-
-	/// <summary>The sprite body: its animation; a gate's body shows the frame of the gate's position, a wall's the mask of its neighbours.</summary>
-	public partial class WithSpriteBody : ConditionalTrait<WithSpriteBodyInfo>
-	{
-		readonly Actor self;
-		readonly Animation animation = new();
-		public WithSpriteBody(Actor self, WithSpriteBodyInfo info) : base(info) { this.self = self; }
-
-		public Animation DefaultAnimation
-		{
-			get
-			{
-				var damaged = self.TraitOrDefault<Health>() is { } h && h.HP * 2 <= h.MaxHP;
-				if (self.TraitOrDefault<Gate>() is { } gate)
-					animation.PlayFetchIndex(damaged ? "damaged-idle" : "idle", gate.OpenPosition + 1, gate.Position);
-				else if (self.Info.HasTraitInfo<LineBuildInfo>())
-					animation.PlayFetchIndex(damaged ? "damaged-idle" : "idle", 16, WallMask());
-				return animation;
-			}
-		}
-
-		/// <summary>1 north, 2 east, 4 south, 8 west: neighbours of the same type.</summary>
-		int WallMask()
-		{
-			var mask = 0;
-			var sides = new[] { new CVec(0, -1), new CVec(1, 0), new CVec(0, 1), new CVec(-1, 0) };
-			for (var i = 0; i < 4; i++)
-				if (self.World.ActorMap.GetActorsAt(self.Location + sides[i]).Any(a => a.Info.Name == self.Info.Name && a.IsInWorld && !a.IsDead))
-					mask |= 1 << i;
-			return mask;
-		}
-	}
-}
-
 namespace ZenlaTec.Mods.Common.Traits
 {
 	public partial interface IFirepowerModifier { int GetFirepowerModifier(); }
-	public partial interface IDamageModifier { int GetDamageModifier(Actor attacker, Damage damage); }
 	public partial interface ISpeedModifier { int GetSpeedModifier(); }
 	public partial interface IReloadModifier { int GetReloadModifier(); }
 	public partial interface IRevealsShroudModifier { int GetRevealsShroudModifier(); }
-
-	public partial interface IResourceLayer
-	{
-		int ClearResources(CPos cell);
-	}
-
-	public partial class ResourceLayerInfo
-	{
-		/// <summary>The names of the map's resource types by their number in map.bin.</summary>
-		public readonly string[] Types = { "", "Ore" };
-	}
-
-	/// <summary>The map's own resources are laid in the first time the layer is read.</summary>
-	public partial class ResourceLayer
-	{
-		bool mapLoaded;
-
-		public int ClearResources(CPos cell) => cells.Remove(cell, out var c) ? c.Density : 0;
-
-		public IEnumerable<CPos> Cells
-		{
-			get
-			{
-				if (!mapLoaded)
-				{
-					mapLoaded = true;
-					var map = self.World.Map;
-					foreach (var c in map.AllCells)
-						if (map.Resources[c] is { Type: > 0 } r && r.Type < info.Types.Length && !cells.ContainsKey(c))
-							cells[c] = (info.Types[r.Type], r.Index);
-				}
-
-				return cells.Where(c => c.Value.Density > 0).Select(c => c.Key).ToArray();
-			}
-		}
-
-		public int Take(CPos cell)
-		{
-			if (!cells.TryGetValue(cell, out var c) || c.Density == 0)
-				return 0;
-			cells[cell] = (c.Type, c.Density - 1);
-			return 1;
-		}
-	}
 
 	public partial class DeveloperModeInfo : TraitInfo
 	{
@@ -244,74 +109,11 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class LineBuild { }
 
-	public partial class HarvesterInfo
+	public partial class ExitInfo
 	{
-		public readonly int Capacity = 6;
-		public readonly int HarvestTicks = 10;
-		public readonly int ValuePerUnit = 25;
-		public readonly HashSet<string> DeliveryBuildings = new();
-	}
-
-	/// <summary>
-	/// Harvests on its own from creation until it is given another order: walks to the nearest
-	/// resource cell, takes a unit every HarvestTicks until full, walks to the cell below its
-	/// owner's nearest delivery building and turns the load into cash there.
-	/// </summary>
-	public partial class Harvester : ITick, IResolveOrder, IStoresResources
-	{
-		bool harvesting = true;
-		int contents, wait;
-		public int ContentsSum => contents;
-
-		void IResolveOrder.ResolveOrder(Actor self, Order order) => harvesting = order.OrderString == "Harvest";
-
-		void ITick.Tick(Actor self)
-		{
-			if (!harvesting || IsTraitDisabled || !self.IsIdle || self.IsDead)
-				return;
-			var info = Info;
-			var mobile = self.Trait<Mobile>();
-			var layer = self.World.WorldActor.TraitOrDefault<ResourceLayer>();
-			var field = layer?.Cells.OrderBy(c => (c - self.Location).LengthSquared).Cast<CPos?>().FirstOrDefault();
-			if (contents < info.Capacity && field is { } cell)
-			{
-				if (self.Location != cell)
-					mobile.StepToward(cell);
-				else if (++wait >= info.HarvestTicks)
-				{
-					wait = 0;
-					contents += layer.Take(cell);
-				}
-
-				return;
-			}
-
-			var home = self.World.Actors.Where(a => a.Owner == self.Owner && a.IsInWorld && !a.IsDead && info.DeliveryBuildings.Contains(a.Info.Name))
-				.OrderBy(a => (a.Location - self.Location).LengthSquared).FirstOrDefault();
-			if (home == null || contents == 0)
-				return;
-			var dock = home.Location + new CVec(1, home.TraitOrDefault<Building>()?.Info.Height ?? 1);
-			if (self.Location != dock)
-				mobile.StepToward(dock);
-			else
-			{
-				self.Owner.PlayerActor.Trait<PlayerResources>().GiveCash(contents * info.ValuePerUnit);
-				self.World.Log($"DELIVERED {contents} by {self} to {home}");
-				contents = 0;
-			}
-		}
-	}
-	public partial class ExitInfo : TraitInfo<Exit>
-	{
-		public readonly CVec ExitCell = default;
 		public readonly HashSet<string> ProductionTypes = new();
 	}
 
-	public partial class Exit { }
-	public partial class CapturesInfo : TraitInfo<Captures> { }
-	public partial class Captures { }
-	public partial class CapturableInfo : TraitInfo<Capturable> { }
-	public partial class Capturable { }
 	public partial class WithDeathAnimationInfo : TraitInfo<WithDeathAnimation> { }
 	public partial class WithDeathAnimation { }
 	public partial class SelectableInfo : TraitInfo
@@ -381,13 +183,6 @@ namespace ZenlaTec.Mods.Common.Traits
 			world.Map.Contains(cell) && (info.AllowUnderShroud || Self.Owner.Shroud.IsVisible(cell));
 	}
 
-	public enum PowerState { Normal, Low, Critical }
-
-	public partial class PowerManager
-	{
-		public PowerState PowerState => ExcessPower < 0 ? PowerState.Low : PowerState.Normal;
-	}
-
 	public partial class ProductionQueue
 	{
 		/// <summary>Every actor that names this queue in its Buildable and whose hidden (~) prerequisites the owner provides.</summary>
@@ -399,17 +194,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	public partial class Mobile : IPositionable
+	public partial class Mobile
 	{
 		public SubCell ToSubCell => self.SubCell;
-
-		/// <summary>The cell itself or the nearest within ten cells that the actor may stand in.</summary>
-		public CPos NearestMoveableCell(CPos target) =>
-			self.World.Map.FindTilesInCircle(target, 10).FirstOrDefault(c => Info.CanEnterCell(self.World, self, c), target);
-
-		/// <summary>The facing of a step: 0 north, turning a quarter (256) toward west, south, east.</summary>
-		public static WAngle FacingOf(CVec step) =>
-			new(128 * Array.IndexOf(new[] { new CVec(0, -1), new CVec(-1, -1), new CVec(-1, 0), new CVec(-1, 1), new CVec(0, 1), new CVec(1, 1), new CVec(1, 0), new CVec(1, -1) },
-				new CVec(Math.Sign(step.X), Math.Sign(step.Y))));
 	}
 }
