@@ -25,6 +25,12 @@ namespace ZenlaTec.Launcher
 				: new Dictionary<string, string>();
 			var serverType = Enum.Parse<Server.ServerType>(settings.GetValueOrDefault("Launch.Server", "local"), true);
 			var world = GameStart.Start(modData, map, settings.GetValueOrDefault("Launch.Player"), bots, serverType, output);
+			return RunWorld(world, settings, input);
+		}
+
+		/// <summary>Ticks the world with the input's orders until Launch.Ticks or Game.Exit, then prints the players' state.</summary>
+		public static int RunWorld(World world, IReadOnlyDictionary<string, string> settings, IEnumerable<string> input)
+		{
 			var ticks = int.Parse(settings.GetValueOrDefault("Launch.Ticks", "1000"));
 			var orders = input.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//")).ToLookup(l => int.Parse(l.Split(' ')[0]));
 

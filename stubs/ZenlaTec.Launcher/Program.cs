@@ -17,9 +17,12 @@ namespace ZenlaTec.Launcher
 				return RunUtility(rest[1], rest[2..], ModSearchPaths(settings));
 			if (settings.ContainsKey("Game.Mod") && settings.ContainsKey("Launch.Map"))
 				return RunGame(settings, Console.IsInputRedirected ? Console.In.ReadToEnd().Split('\n') : Array.Empty<string>(), Console.Out);
+			if (settings.ContainsKey("Game.Mod"))
+				return RunMenu(settings, Console.IsInputRedirected ? Console.In.ReadToEnd().Split('\n') : Array.Empty<string>());
 
 			Console.Error.WriteLine("Usage: [Engine.ModSearchPaths=PATHS] --utility MOD COMMAND [ARGS]");
 			Console.Error.WriteLine("       [Engine.ModSearchPaths=PATHS] Game.Mod=MOD Launch.Map=MAP [Launch.Ticks=N] (see GameLoop.cs)");
+			Console.Error.WriteLine("       [Engine.ModSearchPaths=PATHS] Game.Mod=MOD [Launch.Ticks=N] (the main menu; see Menu.cs)");
 			return 1;
 		}
 

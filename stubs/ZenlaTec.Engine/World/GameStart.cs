@@ -14,15 +14,8 @@ namespace ZenlaTec
 		public static World Start(ModData modData, Map map, string localSlot, IReadOnlyDictionary<string, string> bots,
 			ServerType serverType, TextWriter output)
 		{
-			map.ApplyMapRules();
-			var serverTraits = modData.Manifest.Yaml.TryGetValue("ServerTraits", out var st)
-				? st.Value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
-					.Select(n => (ServerTrait)Activator.CreateInstance(modData.FindType(n, typeof(ServerTrait)))).ToArray()
-				: Array.Empty<ServerTrait>();
-			var server = new Server.Server(serverType, map, serverTraits);
+			var server = CreateServer(modData, map, serverType);
 			var slots = map.Players.Players.Values.Where(p => p.Playable).ToArray();
-			foreach (var pr in slots)
-				server.LobbyInfo.Slots[pr.Name] = new Session.Slot { PlayerReference = pr.Name, AllowBots = pr.AllowBots, LockColor = pr.LockColor, LockFaction = pr.LockFaction };
 			localSlot ??= slots.FirstOrDefault()?.Name;
 			foreach (var pr in slots.Where(p => p.Name == localSlot || bots.ContainsKey(p.Name)))
 				server.Join(new Session.Client
@@ -30,6 +23,27 @@ namespace ZenlaTec
 					Index = server.LobbyInfo.Clients.Count, Name = pr.Name, Slot = pr.Name, Faction = pr.Faction,
 					Color = pr.Color, Bot = bots.GetValueOrDefault(pr.Name)
 				});
+			return Play(modData, map, server, output);
+		}
+
+		/// <summary>The lobby of a game on this map: the mod's server traits and a slot for each playable player reference.</summary>
+		public static Server.Server CreateServer(ModData modData, Map map, ServerType serverType)
+		{
+			map.ApplyMapRules();
+			var serverTraits = modData.Manifest.Yaml.TryGetValue("ServerTraits", out var st)
+				? st.Value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+					.Select(n => (ServerTrait)Activator.CreateInstance(modData.FindType(n, typeof(ServerTrait)))).ToArray()
+				: Array.Empty<ServerTrait>();
+			var server = new Server.Server(serverType, map, serverTraits);
+			server.LobbyInfo.GlobalSettings.Map = map.Uid;
+			foreach (var pr in map.Players.Players.Values.Where(p => p.Playable))
+				server.LobbyInfo.Slots[pr.Name] = new Session.Slot { PlayerReference = pr.Name, AllowBots = pr.AllowBots, LockColor = pr.LockColor, LockFaction = pr.LockFaction };
+			return server;
+		}
+
+		/// <summary>Starts the game of the lobby's clients.</summary>
+		public static World Play(ModData modData, Map map, Server.Server server, TextWriter output)
+		{
 			server.State = ServerState.GameStarted;
 			foreach (var (id, option) in server.LobbyInfo.GlobalSettings.LobbyOptions)
 				output.WriteLine($"[0] LOBBY {id} = {option.Value}{(option.IsLocked ? " (locked)" : "")}");

@@ -21,7 +21,7 @@ namespace ZenlaTec.Network
 			public string Bot;
 			public string Faction;
 			public Color Color;
-			public CPos? SpawnPoint;
+			public int SpawnPoint;
 		}
 
 		public partial class LobbyOptionState
@@ -108,7 +108,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			foreach (var pr in new MapPlayers(w.Map.PlayerDefinitions).Players.Values)
 			{
 				var client = w.LobbyInfo.ClientInSlot(pr.Name);
-				var p = new Player(w, pr, client?.Faction, client?.Bot, client?.SpawnPoint ?? pr.HomeLocation);
+				var p = new Player(w, pr, client?.Faction, client?.Bot, SpawnLocation(w, client?.SpawnPoint ?? 0, pr.HomeLocation));
 				players.Add(p);
 				if (client != null && client.Bot == null && w.LocalPlayer == null)
 					w.LocalPlayer = p;
@@ -116,5 +116,9 @@ namespace ZenlaTec.Mods.Common.Traits
 
 			w.Players = players.ToArray();
 		}
+
+		/// <summary>The map's spawn point of that number (counted from 1), or the player's own home when none is chosen.</summary>
+		static CPos SpawnLocation(World w, int spawn, CPos home) => spawn <= 0 ? home : w.Map.ActorDefinitions
+			.Where(n => n.Value.Value == "mpspawn").Select(n => new ActorReference(n.Value.Value, n.Value.ToDictionary()).Get<LocationInit>().Value).ElementAt(spawn - 1);
 	}
 }

@@ -51,7 +51,7 @@ namespace ZenlaTec.Network
 	public partial class OrderManager
 	{
 		public World World { get; internal set; }
-		public Session LobbyInfo => World?.LobbyInfo;
+		public Session LobbyInfo => Server?.LobbyInfo ?? World?.LobbyInfo;
 		public int SuggestedTimestep => World?.Timestep ?? 40;
 	}
 
