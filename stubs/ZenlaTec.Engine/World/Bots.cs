@@ -386,8 +386,11 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 				return;
 			}
 
+			// A unit that cannot hit the target attack-moves to it.
 			foreach (var u in squad.Units.Where(u => u.IsIdle))
-				squad.Bot.QueueOrder(new Order("Attack", u, Target.FromActor(squad.TargetActor), false));
+				squad.Bot.QueueOrder(u.TraitsImplementing<AttackBase>().Any(a => a.HasAnyValidWeapons(Target.FromActor(squad.TargetActor)))
+					? new Order("Attack", u, Target.FromActor(squad.TargetActor), false)
+					: new Order("AttackMove", u, Target.FromCell(u.World, squad.TargetActor.Location), false));
 		}
 	}
 
