@@ -1,0 +1,60 @@
+using System.Text.Json;
+using static ZenlaTec.Tests.Covenant.Traits.GameFixture;
+
+namespace ZenlaTec.Tests.Covenant.Playtest.Expansion;
+
+[Collection("covenant-game")]
+public class ExpansionFixtureTests
+{
+    /// <summary>Runs a playtest mode on a map until the fixture exits and returns its JSON report.</summary>
+    static JsonElement RunMode(string mode, string map, int ticks)
+    {
+        var output = Path.Combine(Directory.CreateTempSubdirectory("covenant-" + mode + "-").FullName, "report.json");
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", mode);
+        Environment.SetEnvironmentVariable("COVENANT_TEST_OUTPUT", output);
+        try
+        {
+            var world = Start(map);
+            Run(world, ticks);
+            Assert.True(Game.Exited);
+            return JsonDocument.Parse(File.ReadAllText(output)).RootElement;
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+            Environment.SetEnvironmentVariable("COVENANT_TEST_OUTPUT", null);
+        }
+    }
+
+    static bool Check(JsonElement report, string name) => report.GetProperty("checks").GetProperty(name).GetBoolean();
+
+    [Fact]
+    public void EveryEgyptUnitWalksEightLegsFacingItsWayAndRestsStill()
+    {
+        var report = RunMode("egypt-movement", "covenant-expansion-lab", 1500);
+        Assert.True(report.GetProperty("passed").GetBoolean());
+        var result = report.GetProperty("events").EnumerateArray().Last();
+        Assert.Equal(8, result.GetProperty("arrivedLegs").GetInt32());
+        Assert.All(result.GetProperty("units").EnumerateArray(), u => Assert.Equal(8, u.GetProperty("Sectors").GetArrayLength()));
+    }
+
+    [Fact]
+    public void EgyptProvingGroundLocksRestoresBuysWalksAndHarvests()
+    {
+        var report = RunMode("egypt-core", "egypt-proving-ground", 3000);
+        Assert.Equal("Egypt Proving Ground", report.GetProperty("map").GetString());
+        foreach (var name in new[] { "prerequisite-loss", "rejected-locked-orders", "prerequisite-restoration", "palette-isolated",
+            "paid-production-spend", "paid-buildings-placed", "produced-units-exit", "eight-way-travel", "no-idle-jitter", "harvest-deliveries" })
+            Assert.True(Check(report, name), name);
+        Assert.Equal(8, report.GetProperty("arrivedLegs").GetInt32());
+    }
+
+    [Fact]
+    public void BabylonProvingGroundRefusesForeignAndLockedOrdersWithoutCharge()
+    {
+        var report = RunMode("babylon-core", "babylon-proving-ground", 3000);
+        Assert.Equal("babylon-core", report.GetProperty("scenario").GetString());
+        foreach (var name in new[] { "prerequisite-loss", "rejected-locked-orders", "paid-production-spend", "produced-units-exit", "harvest-deliveries" })
+            Assert.True(Check(report, name), name);
+    }
+}
