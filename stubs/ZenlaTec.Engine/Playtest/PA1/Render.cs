@@ -154,14 +154,5 @@ namespace ZenlaTec
 	}
 }
 
-namespace ZenlaTec.Mods.Common.Traits
-{
-	public partial class ProductionQueue
-	{
-		/// <summary>Every actor this queue type can ever build, prerequisites aside.</summary>
-		public IEnumerable<ActorInfo> AllItems() => Actor.World.Map.Rules.Actors.Values.Where(a => a.TraitInfoOrDefault<BuildableInfo>()?.Queue.Contains(Info.Type) == true);
-	}
-}
-
 // The unit probe imports the common widgets' namespace without calling into it.
 namespace ZenlaTec.Mods.Common.Widgets { public partial class LabelWidget { } }
