@@ -164,8 +164,13 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		internal Actor FindClosestEnemy(WPos pos) => world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
-			a.Info.HasTraitInfo<HealthInfo>() && a.CanBeViewedByPlayer(player)).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
+		/// <summary>The closest enemy in view; with none in view, the closest enemy (bots know where the enemy bases are).</summary>
+		internal Actor FindClosestEnemy(WPos pos)
+		{
+			var enemies = world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
+				a.Info.HasTraitInfo<HealthInfo>()).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).ToArray();
+			return enemies.FirstOrDefault(a => a.CanBeViewedByPlayer(player)) ?? enemies.FirstOrDefault();
+		}
 
 		void TryToRushAttack(IBot bot)
 		{
@@ -381,8 +386,11 @@ namespace ZenlaTec.Mods.Common.Traits.BotModules.Squads
 				return;
 			}
 
+			// A unit that cannot hit the target attack-moves to it.
 			foreach (var u in squad.Units.Where(u => u.IsIdle))
-				squad.Bot.QueueOrder(new Order("Attack", u, Target.FromActor(squad.TargetActor), false));
+				squad.Bot.QueueOrder(u.TraitsImplementing<AttackBase>().Any(a => a.HasAnyValidWeapons(Target.FromActor(squad.TargetActor)))
+					? new Order("Attack", u, Target.FromActor(squad.TargetActor), false)
+					: new Order("AttackMove", u, Target.FromCell(u.World, squad.TargetActor.Location), false));
 		}
 	}
 

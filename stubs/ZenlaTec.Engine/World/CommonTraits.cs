@@ -120,8 +120,20 @@ namespace ZenlaTec.Mods.Common.Traits
 		public bool StepToward(CPos cell)
 		{
 			var next = self.Location + new CVec(Math.Sign(cell.X - self.Location.X), Math.Sign(cell.Y - self.Location.Y));
-			if (next == self.Location || !Info.CanEnterCell(self.World, self, next))
+			if (next == self.Location)
 				return false;
+
+			// Round a blocked cell: the free neighbour nearest the goal, if it is nearer than here.
+			if (!Info.CanEnterCell(self.World, self, next))
+			{
+				var here = (cell - self.Location).LengthSquared;
+				next = Enumerable.Range(0, 9).Where(i => i != 4).Select(i => self.Location + new CVec(i % 3 - 1, i / 3 - 1))
+					.Where(c => (cell - c).LengthSquared < here && Info.CanEnterCell(self.World, self, c))
+					.OrderBy(c => (cell - c).LengthSquared).FirstOrDefault(self.Location);
+				if (next == self.Location)
+					return false;
+			}
+
 			Facing = FacingOf(next - self.Location);
 			progress += Math.Max(1, Info.Speed);
 			if (progress >= 1024)
@@ -491,6 +503,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (reload > 0)
 				reload--;
+			if (armament != null)
+				armament.ReloadRemaining = reload;
 			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack || Weapon == null)
 				return;
 			var victim = target.Actor;
@@ -511,10 +525,10 @@ namespace ZenlaTec.Mods.Common.Traits
 
 			if (reload > 0)
 				return;
-			reload = Weapon.ReloadDelay;
-			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+			reload = armament.ReloadRemaining = Weapon.ReloadDelay;
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.PreparingAttack(self, target, armament, null);
-			foreach (var n in self.TraitsImplementing<INotifyAttack>().ToArray())
+			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.Attacking(self, target, armament, null);
 			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Damage), false);
 		}

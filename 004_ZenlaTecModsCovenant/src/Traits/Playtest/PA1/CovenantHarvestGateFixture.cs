@@ -51,7 +51,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		}
 
 		/// <summary>
-		/// The wall runs down the whole map four cells east of the granary; the gate takes the segment four cells
+		/// The wall runs down the whole map four cells east of the granary; the gate takes the segment from four cells
 		/// below the dock's row and the field lies on the dock's row beyond the wall.
 		/// </summary>
 		void Prepare(World w)
@@ -63,12 +63,16 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				resources.ClearResources(c);
 			var dock = w.Map.CellContaining(granary.Trait<DockHost>().DockPosition);
 			var x = granary.Location.X + 6;
-			var gateRow = dock.Y + 4 - (dock.Y + 4 - w.Map.Bounds.Top) % 2;
-			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom; y += 2)
+			var gateRow = dock.Y + 4;
+			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom;)
+			{
+				var type = y == gateRow ? "ju_gate" : "ju_wall";
+				var built = Build(type, player, new CPos(x, y), y == gateRow ? gateCells : wallCells);
 				if (y == gateRow)
-					gate = Build("ju_gate", player, new CPos(x, y), gateCells);
-				else
-					Build("ju_wall", player, new CPos(x, y), wallCells);
+					gate = built;
+				y += w.Map.Rules.Actors[type].TraitInfo<BuildingInfo>().Height;
+			}
+
 			field = new CPos(x + 5, dock.Y);
 			resources.AddResource("Ore", field, resources.GetMaxDensity("Ore") - 1);
 			cart = w.CreateActor("ju_grain_cart", new TypeDictionary { new OwnerInit(player), new LocationInit(dock + new CVec(1, 0)) });
