@@ -1,6 +1,6 @@
 // Stand-in for the engine's movement, placement and exit surface that the playtest probes call:
 // the move/position/facing interfaces on Mobile, a breadth-first path finder over the cells a
-// mobile may enter, building placement checks and production exits.
+// mobile may enter, friendly gates, attack-moves and the exit cells in the rules.
 using ZenlaTec.Mods.Common.Pathfinder;
 using ZenlaTec.Traits;
 
