@@ -101,12 +101,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly Dictionary<string, int> ResourceValues = new();
 	}
 
-	public partial interface IStoresResources
-	{
-		IReadOnlyDictionary<string, int> Contents { get; }
-		int ContentsSum { get; }
-	}
-
 	/// <summary>Where harvesters unload: the cell at DockOffset from the actor's top-left cell.</summary>
 	public partial class DockHostInfo : TraitInfo
 	{
@@ -256,5 +250,14 @@ namespace ZenlaTec.Mods.Common.Traits
 
 			contents.Clear();
 		}
+	}
+}
+
+namespace ZenlaTec.Traits
+{
+	public partial interface IStoresResources
+	{
+		IReadOnlyDictionary<string, int> Contents { get; }
+		int ContentsSum { get; }
 	}
 }
