@@ -1,4 +1,5 @@
-// Stand-in for the engine's widget namespaces that the covenant playtest traits import.
+// Stand-in for the engine's widgets that the covenant playtest traits and menu logics use: buttons, labels, fields and panels
+// (no drawing), the chrome logic base, ObjectCreator.UseCtor, a connection logic with no network, and the menu's time step.
 namespace ZenlaTec.Mods.Common.Widgets { public partial class ButtonWidget { } }
 
 namespace ZenlaTec.Mods.Common.Widgets
