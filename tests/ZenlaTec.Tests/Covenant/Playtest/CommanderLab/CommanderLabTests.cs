@@ -91,6 +91,15 @@ public class CommanderLabTests
 	}
 
 	[Fact]
+	public void RecruitmentRunsTheFactionsOwnUnitBuilderOnPaidQueues()
+	{
+		var run = Play("commander-production-judah-opening", "commander-correctness-lab", 2300);
+		Assert.Equal(17, run.Checks);
+		Assert.True(run.Check("only-faction-native-unit-builder-enabled") && run.Check("only-native-faction-harvester-enabled"));
+		Assert.True(run.Check("real-paid-native-births") && run.Check("native-infantry-actually-recruited") && run.Check("native-unit-caps-retained"));
+	}
+
+	[Fact]
 	public void RetreatFleesHomeAndWaitsForTheReinforcements()
 	{
 		var run = Play("commander-retreat-judah", "commander-correctness-lab", 3200);
