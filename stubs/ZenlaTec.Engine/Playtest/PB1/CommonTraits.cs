@@ -140,3 +140,30 @@ namespace ZenlaTec
 		public void ChangeOwnerSync(Player newOwner) => ChangeOwner(newOwner);
 	}
 }
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class FreeActorInfo : TraitInfo
+	{
+		[FieldLoader.Require]
+		public readonly string Actor = null;
+		public readonly CVec SpawnOffset = default;
+		public override object Create(ActorInitializer init) => new FreeActor(this);
+	}
+
+	/// <summary>Gives its owner one actor beside it the first time it enters the world.</summary>
+	public partial class FreeActor : INotifyAddedToWorld
+	{
+		readonly FreeActorInfo info;
+		bool given;
+		public FreeActor(FreeActorInfo info) { this.info = info; }
+
+		void INotifyAddedToWorld.AddedToWorld(Actor self)
+		{
+			if (given)
+				return;
+			given = true;
+			self.World.AddFrameEndTask(w => w.CreateActor(info.Actor, new TypeDictionary { new OwnerInit(self.Owner), new LocationInit(self.Location + info.SpawnOffset) }));
+		}
+	}
+}

@@ -162,8 +162,10 @@ public class CommanderLabTests
 			Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
 		}
 
-		var run = Play("economy-calibration-pass", "economy-calibration-pass", 100, ("COVENANT_RECORD_ECONOMY_TELEMETRY", "1"));
-		Assert.True(run.Check("initial-5000-grain-no-receipts-or-spending") && run.Check("two-Judah-owners-without-native-bots"));
+		var run = Play("economy-calibration-pass", "economy-calibration-pass", 2300, ("COVENANT_RECORD_ECONOMY_TELEMETRY", "1"));
+		Assert.Equal(11, run.Checks);
+		Assert.True(run.Check("one-native-free-cart-per-owner-before-orders") && run.Check("every-credit-conserved-every-tick"));
+		Assert.True(run.Check("only-declared-buildings-and-carts") && run.Check("no-damage-owner-change-or-loss"));
 	}
 
 	[Fact]
