@@ -164,8 +164,11 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 		}
 
-		/// <summary>The closest enemy in view; with none in view, the closest enemy (bots know where the enemy bases are).</summary>
-		internal Actor FindClosestEnemy(WPos pos)
+		/// <summary>
+		/// The closest enemy in view, else the closest enemy (bots know where the enemy bases are); without
+		/// preferVisible, the closest enemy seen or not.
+		/// </summary>
+		internal Actor FindClosestEnemy(WPos pos, bool preferVisible = true)
 		{
 			var enemies = world.Actors.Where(a => a.IsInWorld && !a.IsDead && a.Owner.RelationshipWith(player) == PlayerRelationship.Enemy &&
 				a.Info.HasTraitInfo<HealthInfo>()).OrderBy(a => (a.CenterPosition - pos).LengthSquared).ThenBy(a => a.ActorID).ToArray();
