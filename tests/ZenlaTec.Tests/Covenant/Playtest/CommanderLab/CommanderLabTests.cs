@@ -91,6 +91,15 @@ public class CommanderLabTests
 	}
 
 	[Fact]
+	public void RecruitmentRunsTheFactionsOwnUnitBuilderOnPaidQueues()
+	{
+		var run = Play("commander-production-judah-opening", "commander-correctness-lab", 2300);
+		Assert.Equal(17, run.Checks);
+		Assert.True(run.Check("only-faction-native-unit-builder-enabled") && run.Check("only-native-faction-harvester-enabled"));
+		Assert.True(run.Check("real-paid-native-births") && run.Check("native-infantry-actually-recruited") && run.Check("native-unit-caps-retained"));
+	}
+
+	[Fact]
 	public void RetreatFleesHomeAndWaitsForTheReinforcements()
 	{
 		var run = Play("commander-retreat-judah", "commander-correctness-lab", 3200);
@@ -153,8 +162,10 @@ public class CommanderLabTests
 			Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
 		}
 
-		var run = Play("economy-calibration-pass", "economy-calibration-pass", 100, ("COVENANT_RECORD_ECONOMY_TELEMETRY", "1"));
-		Assert.True(run.Check("initial-5000-grain-no-receipts-or-spending") && run.Check("two-Judah-owners-without-native-bots"));
+		var run = Play("economy-calibration-pass", "economy-calibration-pass", 2300, ("COVENANT_RECORD_ECONOMY_TELEMETRY", "1"));
+		Assert.Equal(11, run.Checks);
+		Assert.True(run.Check("one-native-free-cart-per-owner-before-orders") && run.Check("every-credit-conserved-every-tick"));
+		Assert.True(run.Check("only-declared-buildings-and-carts") && run.Check("no-damage-owner-change-or-loss"));
 	}
 
 	[Fact]
