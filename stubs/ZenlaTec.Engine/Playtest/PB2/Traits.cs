@@ -121,13 +121,13 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new Selectable();
 	}
 
-	/// <summary>A square of one cell (24 pixels) around the actor's screen position.</summary>
+	/// <summary>The sprite's box in screen pixels: a cell (24 pixels) wide, standing a cell and a half above the actor's position.</summary>
 	public partial class Selectable : IMouseBounds
 	{
 		public Rectangle MouseoverBounds(Actor self, WorldRenderer wr)
 		{
-			var p = wr.Viewport.WorldToViewPx(wr.ScreenPxPosition(self.CenterPosition));
-			return new Rectangle(p.X - 12, p.Y - 12, 24, 24);
+			var p = wr.ScreenPxPosition(self.CenterPosition);
+			return new Rectangle(p.X - 12, p.Y - 30, 24, 36);
 		}
 	}
 
