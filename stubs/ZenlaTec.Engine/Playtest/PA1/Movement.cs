@@ -23,8 +23,12 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (!CanEnterCell(world, self, cell))
 				return false;
-			return check == BlockedByActor.None || !world.ActorMap.GetActorsAt(cell).Any(a => a != self && a != ignoreActor);
+			return check == BlockedByActor.None || !world.ActorMap.GetActorsAt(cell).Any(a => a != self && a != ignoreActor && !IsFriendlyGate(a, self));
 		}
+
+		/// <summary>A gate lets its owner's allies through.</summary>
+		public static bool IsFriendlyGate(Actor gate, Actor self) => self != null && gate.Info.HasTraitInfo<GateInfo>() &&
+			gate.Owner.RelationshipWith(self.Owner) == PlayerRelationship.Ally;
 	}
 
 	public partial class Mobile : IMove, IPositionable, IFacing
@@ -60,7 +64,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
-	/// <summary>Breadth-first search over the cells the actor's Mobile may enter (8 neighbours).</summary>
+	/// <summary>Breadth-first search over the cells the actor's Mobile may enter (8 neighbours); the target cell itself may be taken (a service bay).</summary>
 	public partial class PathFinder : IPathFinder
 	{
 		public List<CPos> FindPathToTargetCell(Actor self, IEnumerable<CPos> sources, CPos target, BlockedByActor check, Func<CPos, int> customCost = null, Actor ignoreActor = null, bool laneBias = true)
@@ -86,7 +90,7 @@ namespace ZenlaTec.Mods.Common.Traits
 					for (var dx = -1; dx <= 1; dx++)
 					{
 						var n = c + new CVec(dx, dy);
-						if (!from.ContainsKey(n) && self.World.Map.Contains(n) && (n == target || mobile.CanEnterCell(n, ignoreActor, check)) && mobile.Info.CanEnterCell(self.World, self, n))
+						if (!from.ContainsKey(n) && self.World.Map.Contains(n) && (n == target || mobile.CanEnterCell(n, ignoreActor, check)))
 						{
 							from[n] = c;
 							open.Enqueue(n);
@@ -104,6 +108,12 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly CVec ExitCell = new(0, 1);
 		public override object Create(ActorInitializer init) => null;
 	}
+}
+
+namespace ZenlaTec.Mods.Common.Activities
+{
+	/// <summary>An attack-move: idle-style auto-targeting stays on while it runs.</summary>
+	public partial class Move { public bool AttackMove { get; set; } }
 }
 
 namespace ZenlaTec.Mods.Common.Pathfinder

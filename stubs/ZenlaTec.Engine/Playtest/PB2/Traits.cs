@@ -183,17 +183,6 @@ namespace ZenlaTec.Mods.Common.Traits
 			world.Map.Contains(cell) && (info.AllowUnderShroud || Self.Owner.Shroud.IsVisible(cell));
 	}
 
-	public partial class ProductionQueue
-	{
-		/// <summary>Every actor that names this queue in its Buildable and whose hidden (~) prerequisites the owner provides.</summary>
-		public IEnumerable<ActorInfo> AllItems()
-		{
-			var provided = Owner.PlayerActor.TraitsImplementing<ProvidesPrerequisite>().Where(p => p.Provides(Owner)).Select(p => p.Info.Prerequisite).ToHashSet();
-			return Owner.World.Map.Rules.Actors.Values.Where(a => a.TraitInfoOrDefault<BuildableInfo>() is { } b && b.Queue.Contains(Info.Type) &&
-				b.Prerequisites.Where(p => p.StartsWith('~')).All(p => provided.Contains(p[1..])));
-		}
-	}
-
 	public partial class Mobile
 	{
 		public SubCell ToSubCell => self.SubCell;
