@@ -64,8 +64,11 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			var dock = w.Map.CellContaining(granary.Trait<DockHost>().DockPosition);
 			var x = granary.Location.X + 6;
 			var gateRow = dock.Y + 4 - (dock.Y + 4 - w.Map.Bounds.Top) % 2;
-			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom; y += 2)
-				if (y == gateRow)
+			// Each row not yet covered by a footprint gets a segment, whatever the wall's size.
+			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom; y++)
+				if (wallCells.Contains(new CPos(x, y)) || gateCells.Contains(new CPos(x, y)))
+					continue;
+				else if (y == gateRow)
 					gate = Build("ju_gate", player, new CPos(x, y), gateCells);
 				else
 					Build("ju_wall", player, new CPos(x, y), wallCells);
