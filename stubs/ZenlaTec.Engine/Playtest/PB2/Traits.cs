@@ -121,13 +121,13 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new Selectable();
 	}
 
-	/// <summary>A square of one cell (24 pixels) around the actor's screen position.</summary>
+	/// <summary>The sprite's box in screen pixels: a cell (24 pixels) wide, standing a cell and a half above the actor's position.</summary>
 	public partial class Selectable : IMouseBounds
 	{
 		public Rectangle MouseoverBounds(Actor self, WorldRenderer wr)
 		{
-			var p = wr.Viewport.WorldToViewPx(wr.ScreenPxPosition(self.CenterPosition));
-			return new Rectangle(p.X - 12, p.Y - 12, 24, 24);
+			var p = wr.ScreenPxPosition(self.CenterPosition);
+			return new Rectangle(p.X - 12, p.Y - 30, 24, 36);
 		}
 	}
 
@@ -181,17 +181,6 @@ namespace ZenlaTec.Mods.Common.Traits
 		/// <summary>A cell on the map that the owner sees, unless the power may target under shroud.</summary>
 		public bool Validate(World world, SpawnActorPowerInfo info, CPos cell) =>
 			world.Map.Contains(cell) && (info.AllowUnderShroud || Self.Owner.Shroud.IsVisible(cell));
-	}
-
-	public partial class ProductionQueue
-	{
-		/// <summary>Every actor that names this queue in its Buildable and whose hidden (~) prerequisites the owner provides.</summary>
-		public IEnumerable<ActorInfo> AllItems()
-		{
-			var provided = Owner.PlayerActor.TraitsImplementing<ProvidesPrerequisite>().Where(p => p.Provides(Owner)).Select(p => p.Info.Prerequisite).ToHashSet();
-			return Owner.World.Map.Rules.Actors.Values.Where(a => a.TraitInfoOrDefault<BuildableInfo>() is { } b && b.Queue.Contains(Info.Type) &&
-				b.Prerequisites.Where(p => p.StartsWith('~')).All(p => provided.Contains(p[1..])));
-		}
 	}
 
 	public partial class Mobile

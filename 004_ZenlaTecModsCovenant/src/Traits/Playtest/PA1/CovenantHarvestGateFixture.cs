@@ -51,7 +51,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 		}
 
 		/// <summary>
-		/// The wall runs down the whole map four cells east of the granary; the gate takes the segment from four cells
+		/// The wall runs down the whole map four cells east of the granary; the gate takes the segment that covers the row four cells
 		/// below the dock's row and the field lies on the dock's row beyond the wall.
 		/// </summary>
 		void Prepare(World w)
@@ -64,13 +64,20 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			var dock = w.Map.CellContaining(granary.Trait<DockHost>().DockPosition);
 			var x = granary.Location.X + 6;
 			var gateRow = dock.Y + 4;
+			var wallHeight = w.Map.Rules.Actors["ju_wall"].TraitInfo<BuildingInfo>().Height;
 			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom;)
 			{
-				var type = y == gateRow ? "ju_gate" : "ju_wall";
-				var built = Build(type, player, new CPos(x, y), y == gateRow ? gateCells : wallCells);
-				if (y == gateRow)
-					gate = built;
-				y += w.Map.Rules.Actors[type].TraitInfo<BuildingInfo>().Height;
+				// The gate takes the segment that would cover the gate row.
+				if (gate == null && y + wallHeight > gateRow)
+				{
+					gate = Build("ju_gate", player, new CPos(x, y), gateCells);
+					y += gate.Info.TraitInfo<BuildingInfo>().Height;
+				}
+				else
+				{
+					Build("ju_wall", player, new CPos(x, y), wallCells);
+					y += wallHeight;
+				}
 			}
 
 			field = new CPos(x + 5, dock.Y);
