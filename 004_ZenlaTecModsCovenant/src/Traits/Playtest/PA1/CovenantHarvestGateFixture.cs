@@ -63,15 +63,15 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				resources.ClearResources(c);
 			var dock = w.Map.CellContaining(granary.Trait<DockHost>().DockPosition);
 			var x = granary.Location.X + 6;
-			var gateRow = dock.Y + 4;
-			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom;)
-			{
-				var type = y == gateRow ? "ju_gate" : "ju_wall";
-				var built = Build(type, player, new CPos(x, y), y == gateRow ? gateCells : wallCells);
-				if (y == gateRow)
-					gate = built;
-				y += w.Map.Rules.Actors[type].TraitInfo<BuildingInfo>().Height;
-			}
+			var gateRow = dock.Y + 4 - (dock.Y + 4 - w.Map.Bounds.Top) % 2;
+			// Each row not yet covered by a footprint gets a segment, whatever the wall's size.
+			for (var y = w.Map.Bounds.Top; y < w.Map.Bounds.Bottom; y++)
+				if (wallCells.Contains(new CPos(x, y)) || gateCells.Contains(new CPos(x, y)))
+					continue;
+				else if (y == gateRow)
+					gate = Build("ju_gate", player, new CPos(x, y), gateCells);
+				else
+					Build("ju_wall", player, new CPos(x, y), wallCells);
 
 			field = new CPos(x + 5, dock.Y);
 			resources.AddResource("Ore", field, resources.GetMaxDensity("Ore") - 1);
