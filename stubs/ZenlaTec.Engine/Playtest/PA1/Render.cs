@@ -154,5 +154,15 @@ namespace ZenlaTec
 	}
 }
 
+namespace ZenlaTec.Mods.Common.Traits
+{
+	public partial class ProductionQueue
+	{
+		/// <summary>Every actor of this queue type that the owner's faction can ever build: its faction prerequisites (~faction.x) name the owner's faction.</summary>
+		public IEnumerable<ActorInfo> AllItems() => Actor.World.Map.Rules.Actors.Values.Where(a => a.TraitInfoOrDefault<BuildableInfo>() is { } b && b.Queue.Contains(Info.Type) &&
+			b.Prerequisites.Select(p => p.TrimStart('~')).Where(p => p.StartsWith("faction.", StringComparison.Ordinal)).All(p => p == "faction." + Actor.Owner.Faction.InternalName));
+	}
+}
+
 // The unit probe imports the common widgets' namespace without calling into it.
 namespace ZenlaTec.Mods.Common.Widgets { public partial class LabelWidget { } }
