@@ -1,6 +1,6 @@
 // Stand-in for the engine's UI: chrome collections read from the files mod.yaml lists under `Chrome`
-using ZenlaTec.Primitives;
 // (none ship: the mod's UI art is not in the project), chrome metrics, and a root widget that holds no widgets.
+using ZenlaTec.Primitives;
 namespace ZenlaTec.Graphics
 {
 	public partial class Sprite { }

@@ -1,5 +1,5 @@
 // Stand-in for the engine members the covenant skirmish harness, its probes and observers read: player colour,
-// statistics and conquest victory, unit stances, armament attack notifications, the squad manager's answer to an
+// statistics and conquest victory, armament attack notifications, the squad manager's answer to an
 // attack, selection and control groups (empty: the text-mode stand-in has no mouse), hotkeys and the sync hash.
 using ZenlaTec.GameRules;
 using ZenlaTec.Mods.Common.Traits;
