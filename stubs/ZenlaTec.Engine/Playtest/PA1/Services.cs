@@ -1,6 +1,6 @@
 // Stand-in for the engine's building services and unit options that the playtest probes call:
 // building repair paid step by step, selling with its refund and emitted infantry, capture by
-// an envoy after a delay, the initial stance, damage modifiers and voices.
+// an envoy after a delay, damage modifiers, voices and a power that grants a condition to allies.
 using ZenlaTec.Traits;
 
 namespace ZenlaTec.Mods.Common.Traits
@@ -328,5 +328,32 @@ namespace ZenlaTec.Mods.Common
 		/// <summary>Applies each percentage in turn: 100 with 80 gives 80.</summary>
 		public static int ApplyPercentageModifiers(int number, IEnumerable<int> percentages) =>
 			(int)percentages.Aggregate((long)number, (n, p) => n * p / 100);
+	}
+}
+
+namespace ZenlaTec.Mods.Common.Traits
+{
+	/// <summary>A support power that grants Condition for Duration ticks to the caster's allies within Range of the target cell.</summary>
+	public partial class GrantExternalConditionPowerInfo : SupportPowerInfo
+	{
+		public readonly string Condition = null;
+		public readonly int Duration = 0;
+		public readonly WDist Range = WDist.FromCells(3);
+		public override object Create(ActorInitializer init) => new GrantExternalConditionPower(init.Self, this);
+	}
+
+	public partial class GrantExternalConditionPower : SupportPower
+	{
+		readonly GrantExternalConditionPowerInfo info;
+		public GrantExternalConditionPower(Actor self, GrantExternalConditionPowerInfo info) : base(self, info) { this.info = info; }
+
+		public override void Activate(Actor self, Order order, SupportPowerManager manager)
+		{
+			base.Activate(self, order, manager);
+			foreach (var a in self.World.FindActorsInCircle(order.Target.CenterPosition, info.Range))
+				if (!a.IsDead && a.Owner.RelationshipWith(self.Owner) == PlayerRelationship.Ally)
+					a.TraitsImplementing<ExternalCondition>().FirstOrDefault(c => c.Info.Condition == info.Condition && c.CanGrantCondition(self))
+						?.GrantCondition(a, self, info.Duration);
+		}
 	}
 }
