@@ -325,12 +325,16 @@ namespace ZenlaTec
 				Game.World?.Log($"SOUND stopped {sound.Name}");
 		}
 
+		/// <summary>A null player is everyone's notification; a notification without clips plays nothing.</summary>
 		public bool PlayNotification(Ruleset rules, Player player, string type, string notification, string variant)
 		{
-			if (player == null || player != Game.World?.LocalPlayer)
+			if (player != null && player != Game.World?.LocalPlayer)
+				return false;
+			if (!rules.Notifications.TryGetValue(type.ToLowerInvariant(), out var pool)
+				|| !pool.Notifications.TryGetValue(notification, out var clips) || clips.Length == 0)
 				return false;
 			Log.Add(notification);
-			Game.World?.Log($"NOTIFICATION {type} {notification} ({variant}) for {player.InternalName}");
+			Game.World?.Log($"NOTIFICATION {type} {notification} ({variant}) for {player?.InternalName ?? "all"}");
 			return true;
 		}
 	}

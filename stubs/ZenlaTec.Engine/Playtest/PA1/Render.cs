@@ -134,7 +134,7 @@ namespace ZenlaTec
 
 		public ISound Play(SoundType type, string name)
 		{
-			if (DisableAllSounds)
+			if (DisableAllSounds || Game.ModData?.DefaultFileSystem.Exists(name) == false)
 				return null;
 			Log.Add(name);
 			Game.World?.Log($"SOUND {name}");

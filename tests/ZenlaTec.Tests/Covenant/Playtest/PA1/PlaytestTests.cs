@@ -66,4 +66,13 @@ public class PlaytestTests
         Assert.False(report.GetProperty("stoodOnWall").GetBoolean());
         Assert.True(report.GetProperty("enemyBlocked").GetBoolean());
     }
+
+    [Fact]
+    public void AudioModePlaysEveryManifestClipAndKeepsTheLegacyCuesSilent()
+    {
+        var audio = RunMode("judah-audio", "judah-playtest-lab", 1000).GetProperty("audio");
+        Assert.True(audio.GetProperty("ok").GetBoolean());
+        Assert.Equal(audio.GetProperty("manifest").GetInt32(), audio.GetProperty("covered").GetInt32());
+        Assert.True(audio.GetProperty("legacySilent").GetBoolean());
+    }
 }
