@@ -3,6 +3,7 @@
 //   Launch.Player=SLOT   the local human's slot (default: the first playable slot)
 //   Launch.Bots=SLOT:TYPE,…  slots played by a bot of that type; other playable slots stay idle
 //   Launch.Server=local|skirmish|multiplayer  the lobby's server type (default local)
+//   Launch.Record=FILE   writes the replay: the slots, the map and the input lines (Game.JoinReplay plays it)
 // The human's input is read from standard input, one order a line: "<tick> <player> <command> …", where command is
 //   power <OrderName> <x,y> | build <item> [count] | cancel <item> | place <item> <x,y> | <Order> <actor> [<x,y>|<actor>]
 // and an actor is @<map actor name> or #<actor id>.
@@ -24,6 +25,9 @@ namespace ZenlaTec.Launcher
 				? b.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(s => s.Split(':', 2)).ToDictionary(s => s[0], s => s[1])
 				: new Dictionary<string, string>();
 			var serverType = Enum.Parse<Server.ServerType>(settings.GetValueOrDefault("Launch.Server", "local"), true);
+			if (settings.TryGetValue("Launch.Record", out var record))
+				File.WriteAllLines(record, settings.Where(s => s.Key is "Launch.Player" or "Launch.Bots").Select(s => s.Key + "=" + s.Value)
+					.Append("Launch.Map=" + Path.GetFullPath(mapPath)).Concat(input));
 			var world = GameStart.Start(modData, map, settings.GetValueOrDefault("Launch.Player"), bots, serverType, output);
 			return RunWorld(world, settings, input);
 		}

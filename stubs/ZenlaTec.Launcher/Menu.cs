@@ -36,7 +36,7 @@ namespace ZenlaTec.Launcher
 				return 0;
 			}
 
-			return RunWorld(Game.World, settings, input);
+			return RunWorld(Game.World, settings, Game.World.IsReplay ? Game.World.ReplayInput : input);
 		}
 
 		static Widget LoadWidget(ModData modData, MiniYamlNode node, Widget parent, List<(Widget, string[])> logics)

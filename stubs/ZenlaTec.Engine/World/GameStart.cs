@@ -12,7 +12,7 @@ namespace ZenlaTec
 	public static partial class GameStart
 	{
 		public static World Start(ModData modData, Map map, string localSlot, IReadOnlyDictionary<string, string> bots,
-			ServerType serverType, TextWriter output)
+			ServerType serverType, TextWriter output, bool replay = false)
 		{
 			var server = CreateServer(modData, map, serverType);
 			var slots = map.Players.Players.Values.Where(p => p.Playable).ToArray();
@@ -23,7 +23,7 @@ namespace ZenlaTec
 					Index = server.LobbyInfo.Clients.Count, Name = pr.Name, Slot = pr.Name, Faction = pr.Faction,
 					Color = pr.Color, Bot = bots.GetValueOrDefault(pr.Name)
 				});
-			return Play(modData, map, server, output);
+			return Play(modData, map, server, output, replay);
 		}
 
 		/// <summary>The lobby of a game on this map: the mod's server traits and a slot for each playable player reference.</summary>
@@ -42,7 +42,7 @@ namespace ZenlaTec
 		}
 
 		/// <summary>Starts the game of the lobby's clients.</summary>
-		public static World Play(ModData modData, Map map, Server.Server server, TextWriter output)
+		public static World Play(ModData modData, Map map, Server.Server server, TextWriter output, bool replay = false)
 		{
 			server.State = ServerState.GameStarted;
 			foreach (var (id, option) in server.LobbyInfo.GlobalSettings.LobbyOptions)
@@ -50,7 +50,7 @@ namespace ZenlaTec
 			foreach (var c in server.LobbyInfo.Clients)
 				output.WriteLine($"[0] CLIENT {c.Index} slot {c.Slot} faction {c.Faction} color {c.Color.R:X2}{c.Color.G:X2}{c.Color.B:X2}{(c.Bot != null ? " bot " + c.Bot : "")}");
 
-			var world = new World(map, server.LobbyInfo) { Output = output };
+			var world = new World(map, server.LobbyInfo) { Output = output, IsReplay = replay };
 			Game.Reset(world);
 			world.CreateWorldActor();
 			foreach (var c in world.WorldActor.TraitsImplementing<ICreatePlayers>())

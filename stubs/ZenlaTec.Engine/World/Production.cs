@@ -41,6 +41,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public bool Done => RemainingTime <= 0;
 		public bool Paused { get; internal set; }
 		public bool Started { get; internal set; }
+		internal int Slowdown;
 
 		public ProductionItem(ProductionQueue queue, string item, int cost, int time)
 		{
@@ -140,6 +141,10 @@ namespace ZenlaTec.Mods.Common.Traits
 			var item = queue.FirstOrDefault();
 			if (item == null || IsTraitDisabled || item.Done || item.Paused)
 				return;
+			// Short of water, the item moves a step once every LowPowerModifier / 100 ticks.
+			if (Owner.PlayerActor.TraitOrDefault<PowerManager>()?.ExcessPower < 0 && (item.Slowdown += 100) < Info.LowPowerModifier)
+				return;
+			item.Slowdown = 0;
 			// The cost is spent in step with the time: after n of T ticks, n/T of it.
 			var costThisTick = item.TotalCost * (item.TotalTime - item.RemainingTime + 1) / item.TotalTime - (item.TotalCost - item.RemainingCost);
 			if (costThisTick > 0 && (resources == null || !resources.TakeCash(costThisTick)))

@@ -29,7 +29,9 @@ namespace ZenlaTec
 		public Player RenderPlayer { get; set; }
 		public int WorldTick { get; private set; }
 		public int Timestep = 40;
-		public bool IsReplay => false;
+		public bool IsReplay { get; internal set; }
+		/// <summary>A replay's recorded input lines (see Game.JoinReplay).</summary>
+		public string[] ReplayInput = Array.Empty<string>();
 		public bool IsLoadingGameSave => false;
 		public bool Disposing { get; private set; }
 		public IOrderGenerator OrderGenerator { get; set; }

@@ -192,8 +192,19 @@ namespace ZenlaTec
 			om.IssueOrder(ZenlaTec.Network.Order.Command("startgame"));
 		}
 
-		/// <summary>The text-mode stand-in plays no replays.</summary>
-		public static void JoinReplay(string replayFile) => Console.WriteLine("REPLAY " + replayFile + " (the stand-in plays no replays)");
+		/// <summary>
+		/// Plays a replay the launcher recorded (Launch.Record): its Key=Value lines start the same game again, as a
+		/// replay, and its other lines are the input the launcher feeds it by tick.
+		/// </summary>
+		public static void JoinReplay(string replayFile)
+		{
+			var lines = File.ReadAllLines(replayFile);
+			var settings = lines.TakeWhile(l => l.Contains('=')).Select(l => l.Split('=', 2)).ToDictionary(l => l[0], l => l[1]);
+			var bots = settings.GetValueOrDefault("Launch.Bots", "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(s => s.Split(':', 2)).ToDictionary(s => s[0], s => s[1]);
+			var map = new Map(ModData, new FileSystem.Folder(settings["Launch.Map"]));
+			GameStart.Start(ModData, map, settings.GetValueOrDefault("Launch.Player"), bots, ZenlaTec.Server.ServerType.Local, Console.Out, true)
+				.ReplayInput = lines[settings.Count..];
+		}
 		internal static void OnBeforeGameStart() => BeforeGameStart?.Invoke();
 
 		/// <summary>A local server for this map's lobby (the text-mode stand-in has no network).</summary>

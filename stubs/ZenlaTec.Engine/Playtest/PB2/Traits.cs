@@ -90,6 +90,48 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial interface IReloadModifier { int GetReloadModifier(); }
 	public partial interface IRevealsShroudModifier { int GetRevealsShroudModifier(); }
 
+	public partial class RevealsShroudMultiplierInfo : ConditionalTraitInfo
+	{
+		public readonly int Modifier = 100;
+		public override object Create(ActorInitializer init) => new RevealsShroudMultiplier(this);
+	}
+
+	/// <summary>Scales the actor's sight while its condition holds.</summary>
+	public partial class RevealsShroudMultiplier : ConditionalTrait<RevealsShroudMultiplierInfo>, IRevealsShroudModifier
+	{
+		public RevealsShroudMultiplier(RevealsShroudMultiplierInfo info) : base(info) { }
+		public int GetRevealsShroudModifier() => IsTraitDisabled ? 100 : Info.Modifier;
+	}
+
+	public partial class KillsSelfInfo : ConditionalTraitInfo
+	{
+		public readonly int Delay = 0;
+		public readonly bool RemoveInstead = false;
+		public override object Create(ActorInitializer init) => new KillsSelf(this);
+	}
+
+	/// <summary>Kills the actor, or removes it, once the trait has been enabled for Delay ticks.</summary>
+	public partial class KillsSelf : ConditionalTrait<KillsSelfInfo>, ITick
+	{
+		int ticks;
+		public KillsSelf(KillsSelfInfo info) : base(info) { }
+
+		void ITick.Tick(Actor self)
+		{
+			if (IsTraitDisabled || ++ticks != Info.Delay)
+				return;
+			self.World.AddFrameEndTask(w =>
+			{
+				if (self.Disposed || self.IsDead)
+					return;
+				if (Info.RemoveInstead)
+					self.Dispose();
+				else
+					self.Kill(self);
+			});
+		}
+	}
+
 	public partial class DeveloperModeInfo : TraitInfo
 	{
 		public readonly bool FastCharge = false;

@@ -11,7 +11,7 @@ public class BotsAndLobbyTests
     public void BotModulesChooseObjectivesGuardWithSupportsAndCancelOnWaterDeficit()
     {
         var world = Start("covenant-water-lab", bots: "Egypt:egypt");
-        Run(world, 800);
+        Run(world, 1300);
         var bot = Player(world, "Egypt").PlayerActor;
         var log = Log(world);
 

@@ -15,11 +15,11 @@ public class GameplayTests
         var log = Log(world);
 
         // Judah's covered wagon ejects each passenger into its own free subcell of the wagon's cell.
-        Assert.Contains("EJECTED ju_slinger #34 at 20,34 subcell 1", log);
-        Assert.Contains("EJECTED ju_spearman #33 at 20,34 subcell 2", log);
+        Assert.Contains("EJECTED ju_slinger #31 at 20,34 subcell 1", log);
+        Assert.Contains("EJECTED ju_spearman #30 at 20,34 subcell 2", log);
         // Egypt's supply wagon does not eject: its passengers die with it, credited to its killer.
-        Assert.Contains("KILLED eg_archer #28 (Egypt) by ju_spearman", log);
-        Assert.Contains("KILLED eg_spearman #27 (Egypt) by ju_spearman", log);
+        Assert.Contains("KILLED eg_archer #25 (Egypt) by ju_spearman", log);
+        Assert.Contains("KILLED eg_spearman #24 (Egypt) by ju_spearman", log);
         Assert.DoesNotContain("EJECTED eg_", log);
     }
 

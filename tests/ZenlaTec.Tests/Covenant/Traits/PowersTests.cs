@@ -30,7 +30,8 @@ public class PowersTests
         world.MapActors["ba_sword"].Kill(null);
         world.MapActors["ba_skirm"].ChangeOwner(Player(world, "Egypt"));
         Run(world, 120);
-        Assert.Contains("CONDITION idol-curse granted to eg_servant_cart", Log(world));
+        Assert.Contains("CONDITION idol-curse granted to eg_engineer", Log(world));
+        Assert.DoesNotContain("CONDITION idol-curse granted to eg_servant_cart", Log(world));
         Assert.Empty(Alive(world, "ba_legions_warning"));
         Assert.True(legions.PendingTicks < 0);
         Assert.Equal(world.MapActors["ba_spear"].Location + new CVec(0, -1), Alive(world, "ba_spearman_echo").Single().Location);
@@ -58,18 +59,18 @@ public class PowersTests
         var queue = Player(world, "Babylon").PlayerActor.Trait<CovenantDecreeProductionQueue>();
         var bowman = world.Map.Rules.Actors["ba_bowman"];
         int BuildTime() => queue.GetBuildTime(bowman, bowman.TraitInfo<BuildableInfo>());
-        Assert.Equal(250, BuildTime());
+        Assert.Equal(120, BuildTime());
 
         Run(world, 1);
         Charge(world, "Babylon", "BabylonRoyalDecree");
         Run(world, 2, "2 Babylon power BabylonRoyalDecree 2,5", "3 Babylon build ba_bowman");
-        Assert.Equal(200, BuildTime());
-        Run(world, 200);
-        Assert.Contains("PRODUCED ba_bowman #39 at ba_barracks #9 after 200 ticks", Log(world));
+        Assert.Equal(96, BuildTime());
+        Run(world, 100);
+        Assert.Contains("PRODUCED ba_bowman #39 at ba_barracks #9 after 96 ticks", Log(world));
 
-        // A captured producer loses the decree; the decree also ends after its 750 ticks.
+        // A captured producer loses the decree; the decree also ends after its 375 ticks.
         world.MapActors["ba_barracks"].ChangeOwner(Player(world, "Egypt"));
-        Assert.Equal(250, BuildTime());
+        Assert.Equal(120, BuildTime());
     }
 
     [Fact]

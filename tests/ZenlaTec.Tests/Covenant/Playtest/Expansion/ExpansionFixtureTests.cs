@@ -41,7 +41,7 @@ public class ExpansionFixtureTests
     [Fact]
     public void EgyptProvingGroundLocksRestoresBuysWalksAndHarvests()
     {
-        var report = RunMode("egypt-core", "egypt-proving-ground", 3000);
+        var report = RunMode("egypt-core", "egypt-proving-ground", 3500);
         Assert.Equal("Egypt Proving Ground", report.GetProperty("map").GetString());
         foreach (var name in new[] { "prerequisite-loss", "rejected-locked-orders", "prerequisite-restoration", "palette-isolated",
             "paid-production-spend", "paid-buildings-placed", "produced-units-exit", "eight-way-travel", "no-idle-jitter", "harvest-deliveries" })
@@ -52,9 +52,18 @@ public class ExpansionFixtureTests
     [Fact]
     public void BabylonProvingGroundRefusesForeignAndLockedOrdersWithoutCharge()
     {
-        var report = RunMode("babylon-core", "babylon-proving-ground", 3000);
+        var report = RunMode("babylon-core", "babylon-proving-ground", 3500);
         Assert.Equal("babylon-core", report.GetProperty("scenario").GetString());
         foreach (var name in new[] { "prerequisite-loss", "rejected-locked-orders", "paid-production-spend", "produced-units-exit", "harvest-deliveries" })
             Assert.True(Check(report, name), name);
+    }
+
+    [Fact]
+    public void BabylonPowersDecreeIdolAndTabletPassEveryCheck()
+    {
+        var report = RunMode("babylon-powers", "covenant-expansion-lab", 15400);
+        Assert.True(report.GetProperty("passed").GetBoolean(), report.GetProperty("error").ToString());
+        Assert.True(Check(report, "tablet-six-of-eight-ordinary-originals-only"));
+        Assert.True(Check(report, "copies-expire-without-permanent-army"));
     }
 }

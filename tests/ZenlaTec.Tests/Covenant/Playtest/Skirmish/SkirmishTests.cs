@@ -139,4 +139,23 @@ public class SkirmishTests
         var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "result.json"))).RootElement;
         Assert.Equal("Native browser/password/lobby timed out", result.GetProperty("reason").GetString());
     }
+
+    [Fact]
+    public void NetworkObserverFollowsARecordedReplayToItsWinner()
+    {
+        Start("judah-skirmish");
+        var output = Directory.CreateTempSubdirectory("covenant-replay-").FullName;
+        var replay = Path.Combine(output, "1v1.replay");
+        ZenlaTec.Launcher.Program.RunGame(new Dictionary<string, string> { ["Game.Mod"] = "covenant", ["Launch.Map"] = "covenant-skirmish-1v1",
+            ["Launch.Ticks"] = "1", ["Launch.Record"] = replay, ["Engine.ModSearchPaths"] = Path.GetDirectoryName(Game.ModData.Manifest.ModFolder)! },
+            new[] { "1 Judah Attack @ju_spear1 @op_hq" }, TextWriter.Null);
+        Menu("COVENANT_NETWORK_TEST_CONFIG", $"{{\"Output\":\"{output}\",\"Budget\":600,\"Slot\":\"Judah\",\"Faction\":\"judah\",\"Mode\":\"replay\",\"Replay\":\"{replay}\"}}",
+            typeof(CovenantNetworkTest));
+        CovenantNetworkTest.WorldStarted = false;
+        var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "result.json"))).RootElement;
+        Assert.True(result.GetProperty("passed").GetBoolean());
+        Assert.True(result.GetProperty("evidence").GetProperty("replay").GetBoolean());
+        Assert.Equal("Won", result.GetProperty("outcomes")[0].GetProperty("WinState").GetString());
+        Assert.NotEmpty(result.GetProperty("hashes").EnumerateArray());
+    }
 }
