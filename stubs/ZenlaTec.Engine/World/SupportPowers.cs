@@ -108,7 +108,10 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class SupportPowerManager : ITick, IResolveOrder
 	{
 		public readonly Actor Self;
-		public readonly Dictionary<string, SupportPowerInstance> Powers = new();
+		readonly Dictionary<string, SupportPowerInstance> powers = new();
+
+		/// <summary>The owner's powers as they stand now.</summary>
+		public Dictionary<string, SupportPowerInstance> Powers { get { Refresh(); return powers; } }
 		public SupportPowerManager(Actor self) { Self = self; }
 
 		/// <summary>Joins the powers of the owner's actors in the world to their instances, by order name.</summary>
@@ -118,24 +121,24 @@ namespace ZenlaTec.Mods.Common.Traits
 				.SelectMany(a => a.TraitsImplementing<SupportPower>()).ToList();
 			foreach (var p in current)
 			{
-				if (!Powers.TryGetValue(p.Info.OrderName, out var instance))
-					Powers[p.Info.OrderName] = instance = p.CreateInstance(p.Info.OrderName, this);
+				if (!powers.TryGetValue(p.Info.OrderName, out var instance))
+					powers[p.Info.OrderName] = instance = p.CreateInstance(p.Info.OrderName, this);
 				if (!instance.Instances.Contains(p))
 					instance.Instances.Add(p);
 			}
 
-			foreach (var (key, instance) in Powers.ToArray())
+			foreach (var (key, instance) in powers.ToArray())
 			{
 				instance.Instances.RemoveAll(p => !current.Contains(p));
 				if (instance.Instances.Count == 0)
-					Powers.Remove(key);
+					powers.Remove(key);
 			}
 		}
 
 		void ITick.Tick(Actor self)
 		{
 			Refresh();
-			foreach (var p in Powers.Values.ToArray())
+			foreach (var p in powers.Values.ToArray())
 				p.Tick();
 		}
 

@@ -66,4 +66,24 @@ public class ExpansionFixtureTests
         Assert.True(Check(report, "tablet-six-of-eight-ordinary-originals-only"));
         Assert.True(Check(report, "copies-expire-without-permanent-army"));
     }
+
+    [Fact]
+    public void BabylonSaveWriteCastsTheTabletOnItsFirstChargeAndSavesDuringTheWarning()
+    {
+        var artifacts = Directory.CreateTempSubdirectory("covenant-babylon-save-").FullName;
+        Environment.SetEnvironmentVariable("COVENANT_SAVE_ID", "t" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("COVENANT_SAVE_ARTIFACTS", artifacts);
+        try
+        {
+            var report = RunMode("babylon-save-write", "babylon-save-lab", 7600);
+            Assert.True(Check(report, "real-initial-charge"));
+            Assert.True(Check(report, "warning-pending-with-six-originals"));
+            Assert.True(File.Exists(Path.Combine(artifacts, "warning-checkpoint.json")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_SAVE_ID", null);
+            Environment.SetEnvironmentVariable("COVENANT_SAVE_ARTIFACTS", null);
+        }
+    }
 }
