@@ -336,13 +336,14 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly CargoInfo Info;
 		readonly Actor self;
 		readonly List<Actor> passengers = new();
+		readonly Stack<int> loadedTokens = new();
 		bool initialLoaded;
 		public IEnumerable<Actor> Passengers => passengers;
 		public int PassengerCount => passengers.Count;
 
 		public Cargo(ActorInitializer init, CargoInfo info) { Info = info; self = init.Self; }
 
-		/// <summary>Takes the passenger in while the weights stay within MaxWeight.</summary>
+		/// <summary>Takes the passenger in while the weights stay within MaxWeight; each passenger grants LoadedCondition once.</summary>
 		public bool Load(Actor self, Actor passenger)
 		{
 			var weight = passenger.Trait<Passenger>().Info.Weight;
@@ -352,6 +353,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (passenger.IsInWorld)
 				self.World.Remove(passenger);
 			passenger.Trait<Passenger>().Transport = self;
+			if (Info.LoadedCondition != null)
+				loadedTokens.Push(self.GrantCondition(Info.LoadedCondition));
 			self.World.Log($"LOADED {passenger} into {self}");
 			return true;
 		}
@@ -361,6 +364,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			passenger ??= passengers.Last();
 			passengers.Remove(passenger);
 			passenger.Trait<Passenger>().Transport = null;
+			if (loadedTokens.Count > 0)
+				self.RevokeCondition(loadedTokens.Pop());
 			return passenger;
 		}
 

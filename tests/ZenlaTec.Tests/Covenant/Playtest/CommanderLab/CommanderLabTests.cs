@@ -82,12 +82,12 @@ public class CommanderLabTests
 	}
 
 	[Fact]
-	public void ArmyWaterStopsAtAWrongDemandBaseline()
+	public void ArmyWaterCountsEachUnitsResolvedDemand()
 	{
-		var run = Play("army-water-judah", "commander-correctness-lab", 200);
-		Assert.Equal("Army demand baseline failed before transport/economy phases.", run.Report.GetProperty("error").GetString());
-		Assert.Equal(17, run.Checks);
-		Assert.Equal(60, run.Report.GetProperty("tick").GetInt32());
+		var checks = Play("army-water-judah", "commander-correctness-lab", 5700).Report.GetProperty("checks");
+		Assert.True(checks.GetProperty("resolved-demand-ju_grain_cart").GetBoolean());
+		Assert.True(checks.GetProperty("resolved-demand-ju_scout_rider").GetBoolean());
+		Assert.True(checks.GetProperty("sixteen-types-exact-aggregate").GetBoolean());
 	}
 
 	[Fact]
