@@ -136,7 +136,7 @@ public class CovenantCommandTests
 	{
 		var (code, output, _) = Run("--utility", "covenant", "--covenant-notifications", Path.Combine(Data, "notification-map.json"));
 		Assert.Equal(0, code);
-		Assert.Contains("\t\tBuilding: cc-speech-building\n", output.ReplaceLineEndings("\n"));
+		Assert.Contains("\t\tBuilding: cc-announce-building\n", output.ReplaceLineEndings("\n"));
 		Assert.Contains("\t\tBaseAttack: \n", output.ReplaceLineEndings("\n"));
 		Assert.Contains("\t\tClickSound: cc-ui-click\n\t\t\tVolumeModifier: 0.5\n", output.ReplaceLineEndings("\n"));
 	}
