@@ -106,11 +106,10 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class KillsSelfInfo : ConditionalTraitInfo
 	{
 		public readonly int Delay = 0;
-		public readonly bool RemoveInstead = false;
 		public override object Create(ActorInitializer init) => new KillsSelf(this);
 	}
 
-	/// <summary>Kills the actor, or removes it, once the trait has been enabled for Delay ticks.</summary>
+	/// <summary>Kills the actor once the trait has been enabled for Delay ticks.</summary>
 	public partial class KillsSelf : ConditionalTrait<KillsSelfInfo>, ITick
 	{
 		int ticks;
@@ -122,11 +121,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			self.World.AddFrameEndTask(w =>
 			{
-				if (self.Disposed || self.IsDead)
-					return;
-				if (Info.RemoveInstead)
-					self.Dispose();
-				else
+				if (!self.Disposed && !self.IsDead)
 					self.Kill(self);
 			});
 		}
