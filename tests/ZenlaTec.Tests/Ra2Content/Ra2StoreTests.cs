@@ -9,9 +9,9 @@ public class Ra2StoreTests
 	static RetailContentImporter Importer(string root) => new(root, profile =>
 		RetailOperationResult<Ra2RuntimeContract>.Success(new Ra2RuntimeContract(profile, Sha256([1]), RetailFilenameCatalog.V1.DigestSha256, 1)));
 
-	static async Task<(string Store, string Content)> Published(bool withYuri = true)
+	static async Task<(string Store, string Content)> Published(bool withYuri = true, string? content = null)
 	{
-		var content = TempFolder();
+		content ??= TempFolder();
 		WriteContentFolder(content, withYuri: withYuri);
 		var store = Path.Combine(TempFolder(), "store");
 		Assert.True((await Importer(store).ImportAsync([content], default)).Published);
@@ -24,10 +24,11 @@ public class Ra2StoreTests
 		return reopened.OpenActive();
 	}
 
+	/// <summary>With ZENLATEC_RA2_SAMPLE_DIR set, the content folder imported first is written there, for trying the app's import by hand.</summary>
 	[Fact]
 	public async Task Published_import_reopens_with_verified_reads_and_a_second_import_replaces_it()
 	{
-		var (store, content) = await Published();
+		var (store, content) = await Published(content: Environment.GetEnvironmentVariable("ZENLATEC_RA2_SAMPLE_DIR") is { Length: > 0 } sample ? sample : null);
 		using (var opened = Reopen(store).Value)
 		{
 			Assert.Equal(RetailActiveOpenDisposition.Ready, opened.Disposition);

@@ -127,15 +127,4 @@ public class Ra2ValidationTests
 		using var read = new StreamReader(maps[1].OpenVerifiedRead());
 		Assert.Contains("Name=Tour", read.ReadToEnd());
 	}
-
-	/// <summary>
-	/// Not a check: writes a valid base content folder (with Yuri) to the folder named by
-	/// ZENLATEC_RA2_SAMPLE_DIR, for trying the app's import by hand.
-	/// </summary>
-	[Fact]
-	public void Write_sample_content_folder_when_requested()
-	{
-		if (Environment.GetEnvironmentVariable("ZENLATEC_RA2_SAMPLE_DIR") is { Length: > 0 } folder)
-			WriteContentFolder(folder, withYuri: true);
-	}
 }

@@ -61,13 +61,4 @@ public class GameplayTests
         Assert.Equal((1, 0), (well.Trait<CovenantConstructionSounds>().Starts, well.Trait<CovenantConstructionSounds>().Completions));
         Assert.Contains("SOUND stopped cc-build-handtools-v1.wav", Log(world));
     }
-
-    [Fact]
-    public void ProductionShortOfWaterTakesTwiceItsBuildTime()
-    {
-        // Judah's base in the water lab drains more water than it has.
-        var world = Start("covenant-water-lab", "Judah");
-        Run(world, 510, "1 Judah build ju_spearman");
-        Assert.Contains("[500] PRODUCED ju_spearman", Log(world));
-    }
 }

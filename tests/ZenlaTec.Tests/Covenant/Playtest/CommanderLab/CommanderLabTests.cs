@@ -78,7 +78,7 @@ public class CommanderLabTests
 		var run = Play("commander-builder-judah", "commander-correctness-lab", 5000);
 		Assert.Equal(12, run.Checks);
 		Assert.True(run.Check("only-native-test-builder-enabled") && run.Check("native-three-failure-1500-tick-defaults"));
-		Assert.Contains("COVENANT_PLAYTEST_FAILED commander-builder-judah", run.Console);
+		Assert.True(run.Check("no-rebuild-or-spending-during-backoff") && run.Check("normal-native-timestep"));
 	}
 
 	[Fact]

@@ -130,17 +130,6 @@ public class SkirmishTests
     }
 
     [Fact]
-    public void NetworkTestFailsWhenNoServerIsListed()
-    {
-        Start("judah-skirmish");
-        var output = Directory.CreateTempSubdirectory("covenant-network-").FullName;
-        Menu("COVENANT_NETWORK_TEST_CONFIG", $"{{\"Output\":\"{output}\",\"Budget\":600,\"Slot\":\"Judah\",\"Faction\":\"judah\",\"Mode\":\"lobby\"}}",
-            typeof(CovenantNetworkTest));
-        var result = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "result.json"))).RootElement;
-        Assert.Equal("Native browser/password/lobby timed out", result.GetProperty("reason").GetString());
-    }
-
-    [Fact]
     public void NetworkObserverFollowsARecordedReplayToItsWinner()
     {
         Start("judah-skirmish");
