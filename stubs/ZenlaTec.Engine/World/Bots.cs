@@ -243,8 +243,9 @@ namespace ZenlaTec.Mods.Common.Traits
 			{
 				var origin = world.Actors.Where(a => a.Owner == self.Owner && a.IsInWorld && module.Info.ConstructionYardTypes.Contains(a.Info.Name))
 					.Select(a => a.Location).DefaultIfEmpty(self.Owner.HomeLocation).First();
+				var unit = world.Map.Rules.Actors[current.Item];
 				var cell = Enumerable.Range(2, 12).SelectMany(r => Enumerable.Range(-r, 2 * r + 1).SelectMany(d => new[] { origin + new CVec(d, -r), origin + new CVec(d, r), origin + new CVec(-r, d), origin + new CVec(r, d) }))
-					.FirstOrDefault(c => world.Map.Contains(c) && !world.ActorMap.AnyActorsAt(c) && !world.ActorMap.AnyActorsAt(c + new CVec(1, 1)) && world.Map.Contains(c + new CVec(1, 1)));
+					.FirstOrDefault(c => BuildingUtils.CanPlaceBuilding(world, c, unit, unit.TraitInfo<BuildingInfo>(), null));
 				if (cell == default)
 				{
 					failCount++;
