@@ -139,8 +139,17 @@ namespace ZenlaTec.Mods.Common.Traits
 		void ITick.Tick(Actor self)
 		{
 			var item = queue.FirstOrDefault();
-			if (item == null || IsTraitDisabled || item.Done || item.Paused)
+			if (item == null || IsTraitDisabled || item.Paused)
 				return;
+			var unit = self.World.Map.Rules.Actors[item.Item];
+			// A finished building waits for its PlaceBuilding order; a finished unit, for a producer.
+			if (item.Done)
+			{
+				if (!unit.HasTraitInfo<BuildingInfo>())
+					Produce(self, unit, item);
+				return;
+			}
+
 			// Short of water, the item moves a step once every LowPowerModifier / 100 ticks.
 			if (Owner.PlayerActor.TraitOrDefault<PowerManager>()?.ExcessPower < 0 && (item.Slowdown += 100) < Info.LowPowerModifier)
 				return;
@@ -154,14 +163,12 @@ namespace ZenlaTec.Mods.Common.Traits
 			item.RemainingTime--;
 			if (!item.Done)
 				return;
-			var unit = self.World.Map.Rules.Actors[item.Item];
 			if (unit.HasTraitInfo<BuildingInfo>())
 			{
 				self.World.Log($"PRODUCTION {Info.Type} {item.Item} ready to place for {Owner.InternalName} after {item.TotalTime} ticks");
 				return;
 			}
 
-			queue.Remove(item);
 			Produce(self, unit, item);
 		}
 
@@ -174,11 +181,8 @@ namespace ZenlaTec.Mods.Common.Traits
 				.OrderByDescending(p => p.Actor.TraitsImplementing<PrimaryBuilding>().Any(b => b.IsPrimary))
 				.ThenByDescending(p => p.Actor.ActorID).FirstOrDefault().Actor;
 			if (producer == null)
-			{
-				queue.Insert(0, item);
 				return;
-			}
-
+			queue.Remove(item);
 			var exit = producer.Location + new CVec(0, producer.TraitOrDefault<Building>()?.Info.Height ?? 1);
 			var inits = new TypeDictionary(new OwnerInit(Owner), new LocationInit(exit));
 			var produced = self.World.CreateActor(unit.Name, inits);
