@@ -314,7 +314,7 @@ namespace ZenlaTec
 
 		public ISound PlayToPlayer(SoundType type, Player player, string name, WPos pos)
 		{
-			if (player == null || player != Game.World?.LocalPlayer)
+			if (player == null || player != Game.World?.LocalPlayer || Game.ModData?.DefaultFileSystem.Exists(name) == false)
 				return null;
 			Log.Add(name);
 			Game.World?.Log($"SOUND {name} for {player.InternalName}");

@@ -283,7 +283,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new Voiced(this);
 	}
 
-	/// <summary>Plays the voice set's clip for a phrase to the actor's owner.</summary>
+	/// <summary>Plays the voice set's clip for a phrase (with its DefaultPrefix and DefaultVariant) to the actor's owner.</summary>
 	public partial class Voiced : IVoiced
 	{
 		readonly VoicedInfo info;
@@ -294,7 +294,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (!self.World.Map.Rules.Voices.TryGetValue(VoiceSet.ToLowerInvariant(), out var voices) || !voices.Voices.TryGetValue(phrase, out var clips) || clips.Length == 0)
 				return false;
-			return Game.Sound.PlayToPlayer(SoundType.World, self.Owner, clips[0], self.CenterPosition) != null;
+			return Game.Sound.PlayToPlayer(SoundType.World, self.Owner, voices.DefaultPrefix + clips[0] + voices.DefaultVariant, self.CenterPosition) != null;
 		}
 	}
 
