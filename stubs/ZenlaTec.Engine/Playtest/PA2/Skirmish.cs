@@ -20,14 +20,9 @@ namespace ZenlaTec
 		public readonly Selection Selection = new();
 		public readonly ControlGroups ControlGroups = new();
 
-		/// <summary>A hash over each live actor's id, type, owner, cell and hit points.</summary>
-		public int SyncHash()
-		{
-			var hash = WorldTick;
-			foreach (var a in Actors.Where(a => a.IsInWorld).OrderBy(a => a.ActorID))
-				hash = HashCode.Combine(hash, a.ActorID, a.Info.Name, a.Owner?.InternalName, a.Location, a.TraitOrDefault<Health>()?.HP);
-			return hash;
-		}
+		/// <summary>A CRC-32 over the tick and each live actor's id, type, owner, cell and hit points: the same in every run of the same game.</summary>
+		public int SyncHash() => (int)System.IO.Hashing.Crc32.HashToUInt32(System.Text.Encoding.UTF8.GetBytes(string.Join(";", Actors.Where(a => a.IsInWorld).OrderBy(a => a.ActorID)
+			.Select(a => $"{a.ActorID} {a.Info.Name} {a.Owner?.InternalName} {a.Location} {a.TraitOrDefault<Health>()?.HP}").Prepend(WorldTick.ToString()))));
 	}
 
 	public partial class Selection { public readonly HashSet<Actor> Actors = new(); }
