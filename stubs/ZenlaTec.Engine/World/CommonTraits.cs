@@ -31,6 +31,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		{
 			if (self.IsDead || damage.Value == 0)
 				return;
+			if (!ignoreModifiers && damage.Value > 0)
+				damage = new Damage(Util.ApplyPercentageModifiers(damage.Value, self.TraitsImplementing<IDamageModifier>().Select(m => m.GetDamageModifier(attacker, damage))));
 			HP = Math.Clamp(HP - damage.Value, 0, MaxHP);
 			var e = new AttackInfo { Attacker = attacker, Damage = damage };
 			self.World.Log($"DAMAGE {self} -{damage.Value} hp={HP}/{MaxHP} by {attacker?.ToString() ?? "none"}");
@@ -273,6 +275,17 @@ namespace ZenlaTec.Mods.Common.Traits
 			return token;
 		}
 
+		public bool TryRevokeCondition(Actor self, Actor source, int token)
+		{
+			var i = grants.FindIndex(g => g.Token == token);
+			if (i < 0)
+				return false;
+			grants.RemoveAt(i);
+			self.RevokeCondition(token);
+			self.World.Log($"CONDITION {Info.Condition} revoked from {self} by {source}");
+			return true;
+		}
+
 		void ITick.Tick(Actor self)
 		{
 			for (var i = grants.Count - 1; i >= 0; i--)
@@ -290,6 +303,81 @@ namespace ZenlaTec.Mods.Common.Traits
 				self.RevokeCondition(token);
 				self.World.Log($"CONDITION {Info.Condition} expired on {self}");
 			}
+		}
+	}
+
+	public partial class ProximityExternalConditionInfo
+	{
+		public override object Create(ActorInitializer init) => new ProximityExternalCondition(this);
+	}
+
+	/// <summary>While enabled, grants Condition to the other allied actors within Range, and revokes it when they leave.</summary>
+	public partial class ProximityExternalCondition : ConditionalTrait<ProximityExternalConditionInfo>, ITick, INotifyRemovedFromWorld
+	{
+		readonly Dictionary<Actor, int> tokens = new();
+		public ProximityExternalCondition(ProximityExternalConditionInfo info) : base(info) { }
+		ExternalCondition On(Actor a) => a.TraitsImplementing<ExternalCondition>().FirstOrDefault(c => c.Info.Condition == Info.Condition);
+
+		void ITick.Tick(Actor self) => Update(self, IsTraitDisabled || !self.IsInWorld ? new HashSet<Actor>() : self.World.FindActorsInCircle(self.CenterPosition, Info.Range)
+			.Where(a => a != self && !a.IsDead && a.Owner.RelationshipWith(self.Owner) == PlayerRelationship.Ally).ToHashSet());
+
+		void INotifyRemovedFromWorld.RemovedFromWorld(Actor self) => Update(self, new HashSet<Actor>());
+
+		void Update(Actor self, HashSet<Actor> inRange)
+		{
+			foreach (var a in tokens.Keys.Where(a => !inRange.Contains(a)).ToArray())
+			{
+				if (!a.IsDead)
+					On(a)?.TryRevokeCondition(a, self, tokens[a]);
+				tokens.Remove(a);
+			}
+
+			foreach (var a in inRange.Where(a => !tokens.ContainsKey(a)))
+				if (On(a) is { } c && c.CanGrantCondition(self))
+					tokens[a] = c.GrantCondition(a, self);
+		}
+	}
+
+	public partial class TransformsInfo
+	{
+		public override object Create(ActorInitializer init) => new Transforms(this);
+	}
+
+	/// <summary>The DeployTransform order replaces the actor with IntoActor on its cell, for the same owner, with its health share and selection, where IntoActor's footprint fits.</summary>
+	public partial class Transforms : ConditionalTrait<TransformsInfo>, IResolveOrder
+	{
+		public Transforms(TransformsInfo info) : base(info) { }
+
+		void IResolveOrder.ResolveOrder(Actor self, Order order)
+		{
+			if (order.OrderString != "DeployTransform" || IsTraitDisabled || self.IsDead || !self.IsInWorld)
+				return;
+			var into = self.World.Map.Rules.Actors[Info.IntoActor];
+			if (into.TraitInfoOrDefault<BuildingInfo>() is { } bi && !BuildingUtils.CanPlaceBuilding(self.World, self.Location, into, bi, self))
+			{
+				self.World.Log($"TRANSFORM {self} into {Info.IntoActor} refused: the footprint is blocked");
+				return;
+			}
+
+			var inits = new TypeDictionary(new OwnerInit(self.Owner), new LocationInit(self.Location), new SkipMakeAnimsInit());
+			if (self.TraitOrDefault<Health>() is { } health)
+				inits.Add(new HealthInit((health.HP * 100 + health.MaxHP - 1) / health.MaxHP));
+			foreach (var n in self.TraitsImplementing<INotifyTransform>().ToArray())
+				n.BeforeTransform(self);
+			self.World.AddFrameEndTask(w =>
+			{
+				if (self.IsDead || !self.IsInWorld)
+					return;
+				foreach (var n in self.TraitsImplementing<INotifyTransform>().ToArray())
+					n.OnTransform(self);
+				var selected = w.Selection.Contains(self);
+				self.Dispose();
+				var a = w.CreateActor(Info.IntoActor, inits);
+				if (selected)
+					w.Selection.Add(a);
+				foreach (var n in self.TraitsImplementing<INotifyTransform>().ToArray())
+					n.AfterTransform(a);
+			});
 		}
 	}
 
@@ -423,17 +511,20 @@ namespace ZenlaTec.Mods.Common.Traits
 	{
 		public readonly UnitStance InitialStance = UnitStance.AttackAnything;
 		public readonly bool AllowMovement = true;
-		public WDist ScanRange => WDist.FromCells(ScanRadius > 0 ? ScanRadius : 6);
 		public override object Create(ActorInitializer init) => new AutoTarget(this) { Stance = init.GetOrDefault<StanceInit>()?.Value ?? InitialStance };
 	}
 
-	/// <summary>Idle armed actors attack the nearest visible enemy in scan range; an override trait chooses first.</summary>
+	/// <summary>Idle armed actors attack the nearest visible actor in scan range that their weapon is valid against; an override trait chooses first.</summary>
 	public partial class AutoTarget : ConditionalTrait<AutoTargetInfo>, ITick
 	{
 		public UnitStance Stance;
 		public bool AllowMove => Info.AllowMovement;
 		public AutoTarget(AutoTargetInfo info) : base(info) { Stance = info.InitialStance; }
 		public bool HasValidTargetPriority(Actor self, Player owner, string[] targetTypes) => true;
+
+		/// <summary>ScanRadius cells, or at -1 the longest range of the actor's armaments.</summary>
+		WDist ScanRange(Actor self) => Info.ScanRadius > 0 ? WDist.FromCells(Info.ScanRadius) :
+			new WDist(self.TraitsImplementing<Armament>().Select(a => a.MaxRange().Length).DefaultIfEmpty(0).Max());
 
 		void ITick.Tick(Actor self)
 		{
@@ -449,18 +540,19 @@ namespace ZenlaTec.Mods.Common.Traits
 					return;
 				}
 
-			var enemy = self.World.FindActorsInCircle(self.CenterPosition, Info.ScanRange)
-				.Where(a => !a.IsDead && a.AppearsHostileTo(self) && a.CanBeViewedByPlayer(self.Owner) && attack.HasAnyValidWeapons(Target.FromActor(a)))
+			var stances = attack.UnforcedAttackTargetStances();
+			var target = self.World.FindActorsInCircle(self.CenterPosition, ScanRange(self))
+				.Where(a => a != self && !a.IsDead && (stances & self.Owner.RelationshipWith(a.Owner)) != 0 && a.CanBeViewedByPlayer(self.Owner) && attack.HasAnyValidWeapons(Target.FromActor(a)))
 				.OrderBy(a => (a.CenterPosition - self.CenterPosition).LengthSquared).FirstOrDefault();
-			if (enemy != null)
-				attack.AttackTarget(self, Target.FromActor(enemy));
+			if (target != null)
+				attack.AttackTarget(self, Target.FromActor(target));
 		}
 	}
 
 	public partial interface IOverrideAutoTarget { bool TryGetAutoTargetOverride(Actor self, out Target target); }
 	public partial interface IDisableEnemyAutoTarget { bool DisableEnemyAutoTarget(Actor self, Actor attacker); }
 
-	/// <summary>Fires its first armament's weapon at a target in range every ReloadDelay ticks; steps closer when out of range.</summary>
+	/// <summary>Turns to a target in range and fires its first armament's weapon at it every ReloadDelay ticks; steps closer when out of range.</summary>
 	public partial class AttackBaseInfo : ConditionalTraitInfo
 	{
 		public override object Create(ActorInitializer init) => new AttackBase(init.Self, this);
@@ -478,14 +570,17 @@ namespace ZenlaTec.Mods.Common.Traits
 		WeaponInfo Weapon => armament?.Info.WeaponInfo;
 		public int Damage => Weapon?.Warheads.OfType<DamageWarhead>().Sum(w => w.Damage) ?? 0;
 
-		public PlayerRelationship UnforcedAttackTargetStances() => PlayerRelationship.Enemy;
-		/// <summary>A weapon whose warheads may hit the target's owner (healing weapons hit allies only).</summary>
+		/// <summary>The relationships the weapon's warheads are valid against; neutral actors only when ordered.</summary>
+		public PlayerRelationship UnforcedAttackTargetStances() =>
+			(Weapon?.Warheads.OfType<Warhead>().Aggregate(PlayerRelationship.None, (r, w) => r | w.ValidRelationships) ?? PlayerRelationship.None) & ~PlayerRelationship.Neutral;
+
+		/// <summary>A weapon whose warheads may hit the target's owner (healing weapons hit allies only, and only damaged ones).</summary>
 		public bool HasAnyValidWeapons(in Target t, bool checkForCenterTargetingWeapons = false, bool reloadingIsInvalid = false)
 		{
-			if (Weapon == null || t.Type != TargetType.Actor || !t.Actor.Info.HasTraitInfo<HealthInfo>())
+			if (Weapon == null || t.Type != TargetType.Actor || t.Actor.TraitOrDefault<Health>() is not { } health)
 				return false;
 			var relationship = self.Owner.RelationshipWith(t.Actor.Owner);
-			return Weapon.Warheads.OfType<Warhead>().Any(w => w.ValidRelationships.HasFlag(relationship));
+			return Weapon.Warheads.OfType<Warhead>().Any(w => w.ValidRelationships.HasFlag(relationship) && !(w is DamageWarhead { Damage: < 0 } && health.HP >= health.MaxHP));
 		}
 		public bool HasAnyValidWeapons(ref Target t) => HasAnyValidWeapons(in t, false, false);
 		public WDist GetMaximumRangeVersusTarget(in Target t) => Weapon?.Range ?? WDist.Zero;
@@ -513,7 +608,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack || Weapon == null)
 				return;
 			var victim = target.Actor;
-			if (victim.IsDead || !victim.IsInWorld)
+			if (victim.IsDead || !victim.IsInWorld || !HasAnyValidWeapons(target))
 			{
 				target = Target.Invalid;
 				self.CancelActivity();
@@ -528,14 +623,19 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			}
 
+			// Turns to face the target before it fires.
+			var offset = victim.CenterPosition - self.CenterPosition;
+			if (self.TraitOrDefault<IFacing>() is { } facing && (offset.X != 0 || offset.Y != 0))
+				facing.Facing = new WAngle((int)Math.Round(Math.Atan2(-offset.X, -offset.Y) * 512 / Math.PI));
 			if (reload > 0)
 				return;
-			reload = armament.ReloadRemaining = Weapon.ReloadDelay;
+			reload = armament.ReloadRemaining = Util.ApplyPercentageModifiers(Weapon.ReloadDelay, self.TraitsImplementing<IReloadModifier>().Select(m => m.GetReloadModifier()));
 			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.PreparingAttack(self, target, armament, null);
 			foreach (var n in self.TraitsImplementing<INotifyAttack>().Concat(armament.NotifyAttacks).ToArray())
 				n.Attacking(self, target, armament, null);
-			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(Damage), false);
+			var damage = Util.ApplyPercentageModifiers(Damage, self.TraitsImplementing<IFirepowerModifier>().Select(m => m.GetFirepowerModifier()));
+			victim.TraitOrDefault<Health>()?.InflictDamage(victim, self, new Damage(damage), false);
 		}
 	}
 

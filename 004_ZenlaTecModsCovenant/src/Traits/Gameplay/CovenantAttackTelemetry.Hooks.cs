@@ -26,13 +26,28 @@ namespace ZenlaTec.Mods.Covenant.Traits
 
 		Shot Observe(Actor self, in Target target, Armament armament)
 		{
-			var distance = (int)Math.Sqrt((target.CenterPosition - self.CenterPosition).HorizontalLengthSquared);
+			var offset = target.CenterPosition - self.CenterPosition;
+			var distance = (int)Math.Sqrt(offset.HorizontalLengthSquared);
 			var range = armament?.Info.WeaponInfo?.Range.Length ?? 0;
-			return new Shot(self.World.WorldTick, target.Type == TargetType.Actor ? target.Actor.ActorID : null, distance, range, distance <= range, 0)
+			return new Shot(self.World.WorldTick, target.Type == TargetType.Actor ? target.Actor.ActorID : null, distance, range, distance <= range, FacingError(self, offset))
 			{
 				PrimaryOwner = target.Type == TargetType.Actor ? target.Actor.Owner : null,
 				TargetLocation = self.World.Map.CellContaining(target.CenterPosition)
 			};
+		}
+
+		/// <summary>
+		/// How far (in WAngle units, 1024 a turn) the attacker's facing is from the direction to
+		/// its target; 0 for an attacker without a facing or on its target's position. Facing 0 is
+		/// north and grows counter-clockwise: west is 256, south 512, east 768.
+		/// </summary>
+		static int FacingError(Actor self, WVec offset)
+		{
+			if (self.TraitOrDefault<IFacing>() is not { } facing || (offset.X == 0 && offset.Y == 0))
+				return 0;
+			var toTarget = (int)Math.Round(Math.Atan2(-offset.X, -offset.Y) * 512 / Math.PI);
+			var error = ((facing.Facing.Angle - toTarget) % 1024 + 1024) % 1024;
+			return Math.Min(error, 1024 - error);
 		}
 
 		/// <summary>Also kept for each shot: the owner of the actor aimed at, and the cell aimed at.</summary>

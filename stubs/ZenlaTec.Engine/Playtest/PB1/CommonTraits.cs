@@ -93,7 +93,11 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new FirepowerMultiplier(this);
 	}
 
-	public partial class FirepowerMultiplier : ConditionalTrait<FirepowerMultiplierInfo> { public FirepowerMultiplier(FirepowerMultiplierInfo info) : base(info) { } }
+	public partial class FirepowerMultiplier : ConditionalTrait<FirepowerMultiplierInfo>, IFirepowerModifier
+	{
+		public FirepowerMultiplier(FirepowerMultiplierInfo info) : base(info) { }
+		public int GetFirepowerModifier() => IsTraitDisabled ? 100 : Info.Modifier;
+	}
 
 	public partial class DamageMultiplierInfo : ConditionalTraitInfo
 	{
@@ -101,7 +105,11 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new DamageMultiplier(this);
 	}
 
-	public partial class DamageMultiplier : ConditionalTrait<DamageMultiplierInfo> { public DamageMultiplier(DamageMultiplierInfo info) : base(info) { } }
+	public partial class DamageMultiplier : ConditionalTrait<DamageMultiplierInfo>, IDamageModifier
+	{
+		public DamageMultiplier(DamageMultiplierInfo info) : base(info) { }
+		public int GetDamageModifier(Actor attacker, Damage damage) => IsTraitDisabled ? 100 : Info.Modifier;
+	}
 
 	public partial class ReloadDelayMultiplierInfo : ConditionalTraitInfo
 	{
@@ -109,7 +117,11 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new ReloadDelayMultiplier(this);
 	}
 
-	public partial class ReloadDelayMultiplier : ConditionalTrait<ReloadDelayMultiplierInfo> { public ReloadDelayMultiplier(ReloadDelayMultiplierInfo info) : base(info) { } }
+	public partial class ReloadDelayMultiplier : ConditionalTrait<ReloadDelayMultiplierInfo>, IReloadModifier
+	{
+		public ReloadDelayMultiplier(ReloadDelayMultiplierInfo info) : base(info) { }
+		public int GetReloadModifier() => IsTraitDisabled ? 100 : Info.Modifier;
+	}
 }
 
 namespace ZenlaTec.Mods.Common.Traits
