@@ -117,6 +117,32 @@ public class TelemetryTests
             Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
         }
     }
+
+    [Fact]
+    public void ShotsRecordHowFarTheAttackerFacesFromItsTarget()
+    {
+        Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "ranged");
+        try
+        {
+            var world = Start("covenant-gameplay-lab", "Judah");
+            var spear = world.MapActors["ju_spear1"];
+            var wagon = world.MapActors["eg_wagon"];
+            wagon.Trait<IPositionable>().SetPosition(wagon, spear.Location + new CVec(3, 0), ZenlaTec.Traits.SubCell.Any);
+            var telemetry = spear.Trait<CovenantAttackTelemetry>();
+            // The wagon lies east (768); facing north (0) is a quarter turn off, west (256) a half.
+            foreach (var facing in new[] { 768, 0, 256 })
+            {
+                spear.Trait<IFacing>().Facing = new WAngle(facing);
+                ((INotifyAttack)telemetry).Attacking(spear, ZenlaTec.Traits.Target.FromActor(wagon), spear.Trait<Armament>(), null);
+            }
+
+            Assert.Equal(new[] { 0, 256, 512 }, telemetry.Shots.Select(s => s.FacingError));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", null);
+        }
+    }
 }
 
 [Collection("covenant-game")]
