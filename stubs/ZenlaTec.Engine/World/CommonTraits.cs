@@ -585,9 +585,13 @@ namespace ZenlaTec.Mods.Common.Traits
 		public bool HasAnyValidWeapons(ref Target t) => HasAnyValidWeapons(in t, false, false);
 		public WDist GetMaximumRangeVersusTarget(in Target t) => Weapon?.Range ?? WDist.Zero;
 
+		// An attack-move goes on once its fight is over.
+		ZenlaTec.Activities.Activity resume;
+
 		public void AttackTarget(Actor self, Target t)
 		{
 			target = t;
+			resume = self.CurrentActivity is Move { AttackMove: true } ? self.CurrentActivity : null;
 			self.QueueActivity(new Attack(t));
 		}
 
@@ -612,6 +616,8 @@ namespace ZenlaTec.Mods.Common.Traits
 			{
 				target = Target.Invalid;
 				self.CancelActivity();
+				if (resume != null)
+					self.QueueActivity(resume);
 				return;
 			}
 
