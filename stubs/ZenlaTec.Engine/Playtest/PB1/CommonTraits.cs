@@ -73,6 +73,9 @@ namespace ZenlaTec.Mods.Common.Traits
 	{
 		public readonly int MaximumFailedPlacementAttempts = 3;
 		public readonly int StructureProductionResumeDelay = 1500;
+		public readonly int MinimumExcessPower = 0;
+		public readonly int MaximumExcessPower = 0;
+		public readonly Dictionary<string, int> BuildingLimits = new();
 	}
 
 	public partial class HarvesterBotModuleInfo : ConditionalTraitInfo
