@@ -130,6 +130,7 @@ public class CommanderLabTests
 		var run = Play("commander-objective-judah", "commander-objective-lab", 2100);
 		Assert.True(run.Check("unseen-higher-value-target-stays-hidden") && run.Check("no-selection-of-unseen-higher-value-objective"));
 		Assert.True(run.Check("actual-native-objective-damage") && run.Check("army-actually-advances-twenty-cells"));
+		Assert.True(run.Check("native-squad-selects-visible-production-objective"));
 	}
 
 	[Fact]
@@ -166,6 +167,7 @@ public class CommanderLabTests
 		Assert.Equal(11, run.Checks);
 		Assert.True(run.Check("one-native-free-cart-per-owner-before-orders") && run.Check("every-credit-conserved-every-tick"));
 		Assert.True(run.Check("only-declared-buildings-and-carts") && run.Check("no-damage-owner-change-or-loss"));
+		Assert.True(run.Report.GetProperty("passed").GetBoolean());
 	}
 
 	[Fact]

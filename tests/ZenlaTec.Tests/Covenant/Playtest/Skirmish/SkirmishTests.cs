@@ -127,6 +127,7 @@ public class SkirmishTests
         var checks = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "result.json"))).RootElement.GetProperty("checks");
         Assert.True(checks.GetProperty("exact-native-slot-count").GetBoolean());
         Assert.True(checks.GetProperty("Player1-chosen-faction").GetBoolean());
+        Assert.True(checks.GetProperty("Player1-native-faction-starts").GetBoolean() && checks.GetProperty("Player2-native-faction-starts").GetBoolean());
     }
 
     [Fact]
