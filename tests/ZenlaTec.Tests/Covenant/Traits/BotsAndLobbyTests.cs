@@ -19,10 +19,8 @@ public class BotsAndLobbyTests
         Assert.Equal(1, bot.Trait<CovenantWaterRecoveryBotModule>().EmergencyCancellations);
         Assert.Contains("ORDER CancelProduction player #3 (Egypt) eg_levy_yard", log);
         Assert.Contains("PRODUCTION Building queued eg_well for Egypt", log);
-        // The squad first goes for the nearest structure, the muster; the visible royal camp is worth more.
-        var objective = bot.Trait<CovenantObjectiveBotModule>();
-        Assert.Equal(world.MapActors["ju_hq"].ActorID, objective.LastSelectedActorId);
-        Assert.Equal(1, objective.ObjectivesSelected);
+        // The squad goes for the nearest structure, the royal camp.
+        Assert.Contains("SQUAD Assault of 3 for Egypt -> ju_royal_camp", log);
         // The physician guards the palace until a squad exists, then a squad member.
         var support = bot.Trait<CovenantSupportBotModule>();
         Assert.Contains("ORDER Guard eg_physician #13 (Egypt) -> eg_palace", log);

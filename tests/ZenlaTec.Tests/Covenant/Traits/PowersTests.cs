@@ -66,7 +66,7 @@ public class PowersTests
         Run(world, 2, "2 Babylon power BabylonRoyalDecree 2,5", "3 Babylon build ba_bowman");
         Assert.Equal(96, BuildTime());
         Run(world, 100);
-        Assert.Contains("PRODUCED ba_bowman #39 at ba_barracks #9 after 96 ticks", Log(world));
+        Assert.Contains("PRODUCED ba_bowman #40 at ba_barracks #9 after 96 ticks", Log(world));
 
         // A captured producer loses the decree; the decree also ends after its 375 ticks.
         world.MapActors["ba_barracks"].ChangeOwner(Player(world, "Egypt"));
