@@ -93,9 +93,9 @@ public class CommanderLabTests
 	[Fact]
 	public void RecruitmentRunsTheFactionsOwnUnitBuilderOnPaidQueues()
 	{
-		var run = Play("commander-production-judah-opening", "commander-correctness-lab", 2300);
+		var run = Play("commander-production-judah-opening", "commander-correctness-lab", 2300, ("COVENANT_RECORD_ECONOMY_TELEMETRY", "1"));
 		Assert.Equal(17, run.Checks);
-		Assert.True(run.Check("only-faction-native-unit-builder-enabled") && run.Check("only-native-faction-harvester-enabled"));
+		Assert.True(run.Check("only-faction-native-unit-builder-enabled") && run.Check("only-native-faction-harvester-enabled") && run.Check("native-harvesting-funds-production"));
 		Assert.True(run.Check("real-paid-native-births") && run.Check("native-infantry-actually-recruited") && run.Check("native-unit-caps-retained"));
 	}
 
