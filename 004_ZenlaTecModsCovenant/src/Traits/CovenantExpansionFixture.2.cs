@@ -96,7 +96,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				world.IssueOrder(new Order("Stop", medicalCart, false));
 				hostileHp = Hp(hostilePatient);
 				cartHp = Hp(medicalCart);
-				Spawn("ba_physician", supportOrigin + new CVec(3, 4));
+				Spawn("ba_physician", supportOrigin + new CVec(3, 4), null, 100, false);
 				Focus(patientOne.Location);
 			});
 
