@@ -184,11 +184,10 @@ namespace ZenlaTec.Mods.Common.Traits
 
 	public partial class GateInfo
 	{
-		public readonly int TransitionDelay = 1;
 		public override object Create(ActorInitializer init) => new Gate(init.Self);
 	}
 
-	/// <summary>Opens a step a tick while a unit of its owner or an ally stands next to it, closes a step a tick otherwise; passable only when open.</summary>
+	/// <summary>Opens a step a tick while a unit of its owner or an ally stands next to it, closes a step a tick otherwise.</summary>
 	public partial class Gate : ITick
 	{
 		readonly Actor self;
@@ -202,8 +201,6 @@ namespace ZenlaTec.Mods.Common.Traits
 				a.Owner.RelationshipWith(self.Owner) == PlayerRelationship.Ally && Math.Abs(a.Location.X - self.Location.X) <= 2 && Math.Abs(a.Location.Y - self.Location.Y) <= 2);
 			Position = Math.Clamp(Position + (wanted ? 1 : -1), 0, OpenPosition);
 		}
-
-		public bool Passable => Position == OpenPosition;
 	}
 
 	public partial class SpawnActorPowerInfo
