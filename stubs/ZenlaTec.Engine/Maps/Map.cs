@@ -1,6 +1,7 @@
 // Stand-in for the engine's map: a rectangular grid of terrain tiles, resources and heights (map.bin) with its
 // metadata, players, actors and rule overrides (map.yaml), loaded from and saved to a package (a folder or a
-// zip .oramap), with a PNG preview of the terrain inside the bounds.
+// zip .oramap), with a PNG preview of the terrain inside the bounds. A cell's terrain type is its tile's, unless
+// the world has laid another over it (CustomTerrain: a resource's).
 using System.Security.Cryptography;
 using System.Text;
 using ZenlaTec.FileSystem;
@@ -78,6 +79,7 @@ namespace ZenlaTec
 		public CellLayer<TerrainTile> Tiles { get; private set; }
 		public CellLayer<ResourceTile> Resources { get; private set; }
 		public CellLayer<byte> Height { get; private set; }
+		public CellLayer<string> CustomTerrain { get; private set; }
 
 		/// <summary>A new blank map of the given size, filled with the tileset's default tile.</summary>
 		public Map(ModData modData, ITerrainInfo terrainInfo, int width, int height)
@@ -153,7 +155,8 @@ namespace ZenlaTec
 		public TerrainTypeInfo GetTerrainInfo(CPos cell)
 		{
 			var terrain = Rules.TerrainInfo;
-			return terrain.TerrainTypes[terrain.GetTerrainIndex(Tiles[cell])];
+			var custom = CustomTerrain[cell];
+			return custom != null ? terrain.TerrainTypes.Single(t => t.Type == custom) : terrain.TerrainTypes[terrain.GetTerrainIndex(Tiles[cell])];
 		}
 
 		/// <summary>Takes the top-left and the bottom-right cell that the bounds include.</summary>
@@ -215,6 +218,7 @@ namespace ZenlaTec
 			Tiles = new CellLayer<TerrainTile>(MapSize);
 			Resources = new CellLayer<ResourceTile>(MapSize);
 			Height = new CellLayer<byte>(MapSize);
+			CustomTerrain = new CellLayer<string>(MapSize);
 		}
 
 		byte[] SaveBinary()

@@ -411,6 +411,28 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 	}
 
+	public partial class GrantConditionOnTerrainInfo
+	{
+		public override object Create(ActorInitializer init) => new GrantConditionOnTerrain(this);
+	}
+
+	/// <summary>Grants its condition while the actor's cell has one of its terrain types.</summary>
+	public partial class GrantConditionOnTerrain : ITick
+	{
+		readonly GrantConditionOnTerrainInfo info;
+		int token = Actor.InvalidConditionToken;
+		public GrantConditionOnTerrain(GrantConditionOnTerrainInfo info) { this.info = info; }
+
+		void ITick.Tick(Actor self)
+		{
+			var on = info.TerrainTypes.Contains(self.World.Map.GetTerrainInfo(self.Location).Type);
+			if (on && token == Actor.InvalidConditionToken)
+				token = self.GrantCondition(info.Condition);
+			else if (!on && token != Actor.InvalidConditionToken)
+				token = self.RevokeCondition(token);
+		}
+	}
+
 	public partial class CargoInfo
 	{
 		public readonly HashSet<string> UnloadTerrainTypes = new();

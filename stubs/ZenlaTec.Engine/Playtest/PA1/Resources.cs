@@ -1,6 +1,7 @@
 // Stand-in for the engine's resource economy: a world resource layer read from the map's
-// resource tiles, harvesters that gather a unit at a time and deliver their load at the nearest
-// own dock, and the dock host. Each delivery pays the player the resource's value.
+// resource tiles, which gives a cell holding a resource the terrain type of that resource's name,
+// harvesters that gather a unit at a time and deliver their load at the nearest own dock, and
+// the dock host. Each delivery pays the player the resource's value.
 using ZenlaTec.Activities;
 using ZenlaTec.Traits;
 
@@ -47,7 +48,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				var tile = world.Map.Resources[cell];
 				var type = info.ResourceIndices.FirstOrDefault(r => r.Value == tile.Type).Key;
 				if (tile.Type != 0 && type != null)
-					cells[cell] = new ResourceLayerContents(type, Math.Clamp(tile.Index + 1, 1, GetMaxDensity(type)));
+					Set(cell, new ResourceLayerContents(type, Math.Clamp(tile.Index + 1, 1, GetMaxDensity(type))));
 			}
 		}
 
@@ -76,7 +77,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				return 0;
 			var start = c.Type == null ? 1 : c.Density;
 			var density = Math.Min(GetMaxDensity(resourceType), start + amount);
-			cells[cell] = new ResourceLayerContents(resourceType, density);
+			Set(cell, new ResourceLayerContents(resourceType, density));
 			return density - start;
 		}
 
@@ -86,14 +87,20 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (c.Type != resourceType)
 				return 0;
 			var removed = Math.Min(amount, c.Density);
-			if (c.Density - removed <= 0)
-				cells.Remove(cell);
-			else
-				cells[cell] = new ResourceLayerContents(resourceType, c.Density - removed);
+			Set(cell, c.Density - removed <= 0 ? default : new ResourceLayerContents(resourceType, c.Density - removed));
 			return removed;
 		}
 
-		public void ClearResources(CPos cell) => cells.Remove(cell);
+		public void ClearResources(CPos cell) => Set(cell, default);
+
+		void Set(CPos cell, ResourceLayerContents c)
+		{
+			if (c.Type == null)
+				cells.Remove(cell);
+			else
+				cells[cell] = c;
+			world.Map.CustomTerrain[cell] = c.Type;
+		}
 	}
 
 	public partial class PlayerResourcesInfo
