@@ -29,15 +29,12 @@ namespace ZenlaTec
 		/// <summary>The lobby of a game on this map: the mod's server traits and a slot for each playable player reference.</summary>
 		public static Server.Server CreateServer(ModData modData, Map map, ServerType serverType)
 		{
-			map.ApplyMapRules();
 			var serverTraits = modData.Manifest.Yaml.TryGetValue("ServerTraits", out var st)
 				? st.Value.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
 					.Select(n => (ServerTrait)Activator.CreateInstance(modData.FindType(n, typeof(ServerTrait)))).ToArray()
 				: Array.Empty<ServerTrait>();
 			var server = new Server.Server(serverType, map, serverTraits);
-			server.LobbyInfo.GlobalSettings.Map = map.Uid;
-			foreach (var pr in map.Players.Players.Values.Where(p => p.Playable))
-				server.LobbyInfo.Slots[pr.Name] = new Session.Slot { PlayerReference = pr.Name, AllowBots = pr.AllowBots, LockColor = pr.LockColor, LockFaction = pr.LockFaction };
+			server.LoadMap(map);
 			return server;
 		}
 

@@ -1,6 +1,6 @@
-// Stand-in for the engine's lobby and local server: the lobby's clients and options, the
-// server traits told of each joining client and of each lobby sync, and the players created
-// from the map's player references and the lobby slots.
+// Stand-in for the engine's lobby and local server: the lobby's clients and options, its map and
+// that map's slots, the server traits told of each joining client and of each lobby sync, and the
+// players created from the map's player references and the lobby slots.
 using ZenlaTec.Network;
 using ZenlaTec.Primitives;
 using ZenlaTec.Traits;
@@ -56,7 +56,7 @@ namespace ZenlaTec.Server
 	{
 		public readonly ServerType Type;
 		public ServerState State = ServerState.WaitingPlayers;
-		public readonly Map Map;
+		public Map Map;
 		public readonly Session LobbyInfo = new();
 		readonly List<ServerTrait> traits;
 		int syncDepth;
@@ -66,6 +66,20 @@ namespace ZenlaTec.Server
 			Type = type;
 			Map = map;
 			this.traits = traits.ToList();
+		}
+
+		/// <summary>The lobby takes this map and a slot for each of its playable player references; a client whose slot the map lacks leaves it, a bot the lobby, a human to the first open slot.</summary>
+		public void LoadMap(Map map)
+		{
+			Map = map;
+			map.ApplyMapRules();
+			LobbyInfo.GlobalSettings.Map = map.Uid;
+			LobbyInfo.Slots.Clear();
+			foreach (var pr in map.Players.Players.Values.Where(p => p.Playable))
+				LobbyInfo.Slots[pr.Name] = new Session.Slot { PlayerReference = pr.Name, AllowBots = pr.AllowBots, LockColor = pr.LockColor, LockFaction = pr.LockFaction };
+			LobbyInfo.Clients.RemoveAll(c => c.Bot != null && !LobbyInfo.Slots.ContainsKey(c.Slot));
+			foreach (var c in LobbyInfo.Clients.Where(c => c.Slot != null && !LobbyInfo.Slots.ContainsKey(c.Slot)))
+				c.Slot = LobbyInfo.Slots.Keys.FirstOrDefault(s => LobbyInfo.ClientInSlot(s) == null);
 		}
 
 		public void Join(Session.Client client)

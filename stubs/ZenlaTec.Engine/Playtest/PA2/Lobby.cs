@@ -122,7 +122,7 @@ namespace ZenlaTec.Server
 			var ok = true;
 			switch (args[0])
 			{
-				case "map": ok = args[1] == LobbyInfo.GlobalSettings.Map; break;
+				case "map": ok = self.IsAdmin && Game.ModData.MapCache[args[1]].Status == MapStatus.Available; if (ok) LoadMap(Game.ModData.MapCache[args[1]].Load()); break;
 				case "slot": ok = Open(args[1]); if (ok) self.Slot = args[1]; break;
 				case "slot_open":
 				case "slot_close":
@@ -143,7 +143,7 @@ namespace ZenlaTec.Server
 				case "team": ok = Target(args[1]) != null; if (ok) Target(args[1]).Team = int.Parse(args[2]); break;
 				case "state": ok = Enum.TryParse<Session.ClientState>(args[1], out var state); if (ok) self.State = state; break;
 				case "startgame":
-					ok = self.IsAdmin && LobbyInfo.Clients.Where(c => c.Bot == null).All(c => c.State == Session.ClientState.Ready);
+					ok = CanStart(self);
 					if (ok)
 					{
 						Game.OnBeforeGameStart();
@@ -207,9 +207,9 @@ namespace ZenlaTec
 		}
 		internal static void OnBeforeGameStart() => BeforeGameStart?.Invoke();
 
-		/// <summary>A local server for this map's lobby (the text-mode stand-in has no network).</summary>
+		/// <summary>A local server for this map's lobby (the text-mode stand-in has no network); a skirmish one is of type Multiplayer.</summary>
 		public static ConnectionTarget CreateLocalServer(string mapUid, bool skirmish) =>
-			new(GameStart.CreateServer(ModData, ModData.MapCache[mapUid].Load(), skirmish ? ZenlaTec.Server.ServerType.Skirmish : ZenlaTec.Server.ServerType.Local));
+			new(GameStart.CreateServer(ModData, ModData.MapCache[mapUid].Load(), skirmish ? ZenlaTec.Server.ServerType.Multiplayer : ZenlaTec.Server.ServerType.Local));
 
 		public static OrderManager JoinServer(ConnectionTarget target, string password, bool recordReplay)
 		{

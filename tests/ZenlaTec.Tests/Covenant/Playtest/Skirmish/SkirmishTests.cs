@@ -136,7 +136,7 @@ public class SkirmishTests
         Start("judah-skirmish");
         var output = Directory.CreateTempSubdirectory("covenant-replay-").FullName;
         var replay = Path.Combine(output, "1v1.replay");
-        ZenlaTec.Launcher.Program.RunGame(new Dictionary<string, string> { ["Game.Mod"] = "covenant", ["Launch.Map"] = "covenant-skirmish-1v1",
+        ZenlaTec.Launcher.Program.RunGame(new Dictionary<string, string> { ["Game.Mod"] = "covenant", ["Launch.Map"] = "judah-1v1",
             ["Launch.Ticks"] = "1", ["Launch.Record"] = replay, ["Engine.ModSearchPaths"] = Path.GetDirectoryName(Game.ModData.Manifest.ModFolder)! },
             new[] { "1 Judah Attack @ju_spear1 @op_hq" }, TextWriter.Null);
         Menu("COVENANT_NETWORK_TEST_CONFIG", $"{{\"Output\":\"{output}\",\"Budget\":600,\"Slot\":\"Judah\",\"Faction\":\"judah\",\"Mode\":\"replay\",\"Replay\":\"{replay}\"}}",
@@ -147,5 +147,23 @@ public class SkirmishTests
         Assert.True(result.GetProperty("evidence").GetProperty("replay").GetBoolean());
         Assert.Equal("Won", result.GetProperty("outcomes")[0].GetProperty("WinState").GetString());
         Assert.NotEmpty(result.GetProperty("hashes").EnumerateArray());
+    }
+
+    [Fact]
+    public void AutomaticLobbyGivesABabylonMirrorTwoColoursAndStartsTheStartupCheck()
+    {
+        Start("judah-skirmish");
+        var output = Directory.CreateTempSubdirectory("covenant-lobby-").FullName;
+        With(new()
+        {
+            ["COVENANT_AUTO_LOBBY"] = "1", ["COVENANT_PLAYTEST"] = "skirmish-startup", ["COVENANT_TEST_MAP"] = "judah-1v1",
+            ["COVENANT_TEST_HUMAN_FACTION"] = "babylon", ["COVENANT_TEST_ENEMY_FACTION"] = "babylon", ["COVENANT_TEST_OUTPUT"] = Path.Combine(output, "report.json")
+        }, () => ZenlaTec.Launcher.Program.RunMenu(new Dictionary<string, string> { ["Game.Mod"] = "covenant",
+            ["Engine.ModSearchPaths"] = Path.GetDirectoryName(Game.ModData.Manifest.ModFolder)! }, Array.Empty<string>()));
+        var lobby = JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "lobby-config.json"))).RootElement;
+        Assert.True(lobby.GetProperty("mapChanged").GetBoolean() && lobby.GetProperty("startEnabled").GetBoolean());
+        Assert.Equal("28994A", lobby.GetProperty("human").GetProperty("color").GetString());
+        Assert.Equal("F50606", lobby.GetProperty("ai").GetProperty("color").GetString());
+        Assert.Equal(300, JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "report.json"))).RootElement.GetProperty("ticks").GetInt32());
     }
 }
