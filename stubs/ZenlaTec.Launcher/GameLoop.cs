@@ -1,5 +1,5 @@
 // Stand-in for the engine's game launcher: Game.Mod=<mod> Launch.Map=<map folder or path> starts a game and ticks it.
-//   Launch.Ticks=N       stop after N ticks (default 1000), unless the game exits first (Game.Exit)
+//   Launch.Ticks=N       stop after N more ticks (default 1000; a loaded save starts at its tick), unless the game exits first (Game.Exit)
 //   Launch.Player=SLOT   the local human's slot (default: the first playable slot)
 //   Launch.Bots=SLOT:TYPE,…  slots played by a bot of that type; other playable slots stay idle
 //   Launch.Server=local|skirmish|multiplayer  the lobby's server type (default local)
@@ -35,12 +35,12 @@ namespace ZenlaTec.Launcher
 		/// <summary>Ticks the world with the input's orders until Launch.Ticks or Game.Exit, then prints the players' state.</summary>
 		public static int RunWorld(World world, IReadOnlyDictionary<string, string> settings, IEnumerable<string> input)
 		{
-			var ticks = int.Parse(settings.GetValueOrDefault("Launch.Ticks", "1000"));
+			var ticks = world.WorldTick + int.Parse(settings.GetValueOrDefault("Launch.Ticks", "1000"));
 			var orders = input.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("//")).ToLookup(l => int.Parse(l.Split(' ')[0]));
 
 			while (world.WorldTick < ticks && !Game.Exited)
 			{
-				foreach (var line in orders[world.WorldTick + 1])
+				foreach (var line in world.Paused ? [] : orders[world.WorldTick + 1])
 					Input(world, line);
 				Game.Tick(world);
 			}

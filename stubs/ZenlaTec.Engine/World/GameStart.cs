@@ -1,7 +1,7 @@
 // Stand-in for the engine's game start: the lobby (a client for the local slot and for each
 // bot slot, told to the server traits), the world with its world actor, the players from the
 // world's ICreatePlayers traits, the map's actors (unless an IPreventMapSpawn trait keeps one
-// off the map), then IWorldLoaded on the world, the players and the actors.
+// off the map), then IWorldLoaded on the world, the players and the actors, and the lobby's save if it loads one.
 using ZenlaTec.Graphics;
 using ZenlaTec.Network;
 using ZenlaTec.Server;
@@ -76,6 +76,8 @@ namespace ZenlaTec
 			foreach (var a in new[] { world.WorldActor }.Concat(world.Players.Select(p => p.PlayerActor)).Concat(world.Actors.ToArray()).Distinct())
 				foreach (var t in a.TraitsImplementing<IWorldLoaded>().ToArray())
 					t.WorldLoaded(world, wr);
+			if (server.LoadedSave != null)
+				world.LoadGameSave(server.LoadedSave);
 			return world;
 		}
 	}

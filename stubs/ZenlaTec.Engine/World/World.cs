@@ -32,7 +32,6 @@ namespace ZenlaTec
 		public bool IsReplay { get; internal set; }
 		/// <summary>A replay's recorded input lines (see Game.JoinReplay).</summary>
 		public string[] ReplayInput = Array.Empty<string>();
-		public bool IsLoadingGameSave => false;
 		public bool Disposing { get; private set; }
 		public IOrderGenerator OrderGenerator { get; set; }
 		public readonly ActorMap ActorMap;
@@ -112,7 +111,11 @@ namespace ZenlaTec
 			actors.Where(a => (a.CenterPosition - origin).HorizontalLengthSquared <= r.LengthSquared).ToArray();
 
 		public void AddFrameEndTask(Action<World> a) => frameEndTasks.Add(a);
-		public void IssueOrder(Order o) => pendingOrders.Add(o);
+		public void IssueOrder(Order o)
+		{
+			if (!IsLoadingGameSave)
+				pendingOrders.Add(o);
+		}
 
 
 		public void Tick()
@@ -124,6 +127,7 @@ namespace ZenlaTec
 			{
 				if (o.Subject == null || o.Subject.Disposed)
 					continue;
+				orderHistory.Add((WorldTick, o));
 				Log($"ORDER {o.OrderString} {o.Subject.Info.Name} #{o.Subject.ActorID} ({o.Subject.Owner?.InternalName}){(o.TargetString != null ? " " + o.TargetString : "")}{(o.Target.Type != TargetType.Invalid ? " -> " + o.Target : "")}");
 				foreach (var r in o.Subject.TraitsImplementing<IResolveOrder>().ToArray())
 					r.ResolveOrder(o.Subject, o);
@@ -136,6 +140,7 @@ namespace ZenlaTec
 							t.Tick(a);
 
 			RunFrameEndTasks();
+			syncHashes.Add(SyncHash());
 		}
 
 		public void RunFrameEndTasks()
@@ -270,10 +275,11 @@ namespace ZenlaTec
 
 		public static void TakeScreenshot() => World?.Log("SCREENSHOT (the text-mode stand-in draws nothing)");
 
-		/// <summary>One world tick, then the run time moves on by the timestep and the actions due run.</summary>
+		/// <summary>One world tick (none while paused), then the run time moves on by the timestep and the actions due run.</summary>
 		public static void Tick(World world)
 		{
-			world.Tick();
+			if (!world.Paused)
+				world.Tick();
 			RunTime += world.Timestep;
 			RunPendingActions();
 		}
@@ -406,7 +412,7 @@ namespace ZenlaTec.Network
 {
 	public partial class OrderManager
 	{
-		public bool IsOutOfSync => false;
+		public bool IsOutOfSync { get; internal set; }
 		public void ReceiveTickScale(float scale) { }
 	}
 }

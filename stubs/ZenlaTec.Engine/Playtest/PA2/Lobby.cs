@@ -1,8 +1,6 @@
 // Stand-in for the engine's lobby and local server: slots, client states, the lobby commands a client sends
 // ("map", "slot", "slot_open", "slot_close", "slot_bot", "faction", "spawn", "team", "state", "startgame"),
-// applied at once by the local server, and the game it starts. Also its game saves: a save is this stand-in's own
-// MiniYaml file (lobby, each live actor, and the IGameSaveTraitData of the world and player actors), written under
-// Platform.SupportDir/Saves/<mod>/<version>/ when a trait requests it.
+// applied at once by the local server, and the game it starts (its game saves are in Saves.cs).
 using ZenlaTec.Network;
 using ZenlaTec.Primitives;
 using ZenlaTec.Server;
@@ -74,6 +72,8 @@ namespace ZenlaTec.Network
 		{
 			if (order.OrderString == "Command")
 				Server.Command(this, order.TargetString);
+			else if (order.OrderString == "LoadGameSave")
+				Server.LoadGameSave(this, order.TargetString);
 			else if (World != null)
 				World.IssueOrder(order);
 			else
@@ -226,51 +226,5 @@ namespace ZenlaTec
 		internal Map Load() => map ??= new Map(Game.ModData, new FileSystem.Folder(PackageName));
 		public MapPlayers Players => Load().Players;
 		public ActorInfo WorldActorInfo => Load().Rules.Actors["world"];
-	}
-
-	public partial class World
-	{
-		/// <summary>Writes the save at once: the stand-in has no order stream to write it from.</summary>
-		public void RequestGameSave(string filename)
-		{
-			var path = Path.Combine(Platform.SupportDir, "Saves", Game.ModData.Manifest.Id, Game.ModData.Manifest.Metadata.Version, filename);
-			Directory.CreateDirectory(Path.GetDirectoryName(path));
-			var traitData = new List<MiniYamlNode>();
-			var index = 0;
-			foreach (var a in new[] { WorldActor }.Concat(Players.Select(p => p.PlayerActor)))
-				foreach (var t in a.TraitsImplementing<IGameSaveTraitData>())
-				{
-					var data = t.IssueTraitData(a);
-					if (data != null)
-						traitData.Add(new MiniYamlNode(index.ToString(), new MiniYaml(a.ToString(), data)));
-					index++;
-				}
-
-			var nodes = new List<MiniYamlNode>
-			{
-				new("Map", Map.Uid),
-				new("Tick", WorldTick.ToString()),
-				new("Clients", new MiniYaml("", LobbyInfo.Clients.Select(c => new MiniYamlNode(c.Index.ToString(),
-					new MiniYaml(c.Slot, new List<MiniYamlNode> { new("Faction", c.Faction ?? ""), new("Bot", c.Bot ?? "") }))).ToList())),
-				new("Actors", new MiniYaml("", Actors.Where(a => a.IsInWorld).Select(a => new MiniYamlNode(a.ActorID.ToString(),
-					$"{a.Info.Name}, {a.Owner?.InternalName}, {a.Location}, {a.TraitOrDefault<Mods.Common.Traits.Health>()?.HP}")).ToList())),
-				new("TraitData", new MiniYaml("", traitData))
-			};
-			File.WriteAllText(path, nodes.WriteToString());
-			Log("SAVE written " + path);
-		}
-	}
-
-	/// <summary>A save written by World.RequestGameSave, read back.</summary>
-	public partial class GameSave
-	{
-		public readonly Dictionary<int, MiniYaml> TraitData;
-		public readonly Session.Global GlobalSettings = new();
-
-		public GameSave(string path)
-		{
-			var nodes = MiniYaml.FromFile(path).ToDictionary(n => n.Key, n => n.Value);
-			TraitData = nodes.TryGetValue("TraitData", out var data) ? data.Nodes.ToDictionary(n => int.Parse(n.Key), n => n.Value) : new();
-		}
 	}
 }

@@ -68,7 +68,7 @@ public class ExpansionFixtureTests
     }
 
     [Fact]
-    public void BabylonSaveWriteCastsTheTabletOnItsFirstChargeAndSavesDuringTheWarning()
+    public void BabylonSaveWrittenDuringTheWarningLoadsFromTheMenuWithItsPendingCast()
     {
         var artifacts = Directory.CreateTempSubdirectory("covenant-babylon-save-").FullName;
         Environment.SetEnvironmentVariable("COVENANT_SAVE_ID", "t" + Guid.NewGuid().ToString("N"));
@@ -76,14 +76,23 @@ public class ExpansionFixtureTests
         try
         {
             var report = RunMode("babylon-save-write", "babylon-save-lab", 7600);
-            Assert.True(Check(report, "real-initial-charge"));
-            Assert.True(Check(report, "warning-pending-with-six-originals"));
+            Assert.True(report.GetProperty("success").GetBoolean(), report.GetProperty("error").ToString());
             Assert.True(File.Exists(Path.Combine(artifacts, "warning-checkpoint.json")));
+
+            var output = Path.Combine(artifacts, "warning.json");
+            Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", "babylon-save-warning");
+            Environment.SetEnvironmentVariable("COVENANT_TEST_OUTPUT", output);
+            ZenlaTec.Launcher.Program.RunMenu(new Dictionary<string, string> { ["Game.Mod"] = "covenant", ["Launch.Ticks"] = "400",
+                ["Engine.ModSearchPaths"] = Path.GetDirectoryName(Game.ModData.Manifest.ModFolder)! }, Array.Empty<string>());
+            var load = JsonDocument.Parse(File.ReadAllText(output)).RootElement;
+            Assert.True(Check(load, "pending-warning-restored-not-restarted"));
+            Assert.True(Check(load, "exact-original-identities-restored"));
+            Assert.True(load.GetProperty("success").GetBoolean(), load.GetProperty("error").ToString());
         }
         finally
         {
-            Environment.SetEnvironmentVariable("COVENANT_SAVE_ID", null);
-            Environment.SetEnvironmentVariable("COVENANT_SAVE_ARTIFACTS", null);
+            foreach (var name in new[] { "COVENANT_SAVE_ID", "COVENANT_SAVE_ARTIFACTS", "COVENANT_PLAYTEST", "COVENANT_TEST_OUTPUT" })
+                Environment.SetEnvironmentVariable(name, null);
         }
     }
 }
