@@ -150,7 +150,7 @@ public class SkirmishTests
     }
 
     [Fact]
-    public void AutomaticLobbyGivesABabylonMirrorTwoColoursAndStartsTheStartupCheck()
+    public void AutomaticLobbyGivesABabylonMirrorTwoColoursAndPassesTheStartupCheck()
     {
         Start("judah-skirmish");
         var output = Directory.CreateTempSubdirectory("covenant-lobby-").FullName;
@@ -164,6 +164,6 @@ public class SkirmishTests
         Assert.True(lobby.GetProperty("mapChanged").GetBoolean() && lobby.GetProperty("startEnabled").GetBoolean());
         Assert.Equal("28994A", lobby.GetProperty("human").GetProperty("color").GetString());
         Assert.Equal("F50606", lobby.GetProperty("ai").GetProperty("color").GetString());
-        Assert.Equal(300, JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "report.json"))).RootElement.GetProperty("ticks").GetInt32());
+        Assert.True(JsonDocument.Parse(File.ReadAllText(Path.Combine(output, "report.json"))).RootElement.GetProperty("passed").GetBoolean());
     }
 }
