@@ -1,10 +1,11 @@
 // Stand-in for the engine's game saves. A save is this stand-in's own MiniYaml file under
 // Platform.SupportDir/Saves/<mod>/<version>/: the map, the tick, the lobby's clients, each live actor, the orders
-// resolved so far by tick, each tick's sync hash, and the IGameSaveTraitData of the world and player actors. A local
-// server's client loads one with the order "LoadGameSave <file>": the game starts on the save's map with its clients
-// and replays the saved orders up to the saved tick (World.IsLoadingGameSave meanwhile; other orders are dropped, and
-// a tick whose hash differs puts the world's order manager out of sync), hands each IGameSaveTraitData its node,
-// calls the world's INotifyGameLoaded, and stays paused until the in-game menu's RESUME is clicked.
+// resolved so far by tick, each tick's sync hash, and the IGameSaveTraitData of the world, the players and the actors
+// in the world. A local server's client loads one with the order "LoadGameSave <file>": the game starts on the save's
+// map with its clients and replays the saved orders up to the saved tick (World.IsLoadingGameSave meanwhile; other
+// orders are dropped, and a tick whose hash differs puts the world's order manager out of sync), hands each
+// IGameSaveTraitData its node, calls the world's INotifyGameLoaded, and stays paused until the in-game menu's RESUME
+// is clicked.
 using ZenlaTec.Mods.Common.Widgets;
 using ZenlaTec.Network;
 using ZenlaTec.Primitives;
@@ -24,7 +25,8 @@ namespace ZenlaTec
 			Path.Combine(Platform.SupportDir, "Saves", Game.ModData.Manifest.Id, Game.ModData.Manifest.Metadata.Version, filename);
 
 		IEnumerable<(Actor Actor, IGameSaveTraitData Trait)> GameSaveTraits() =>
-			new[] { WorldActor }.Concat(Players.Select(p => p.PlayerActor)).SelectMany(a => a.TraitsImplementing<IGameSaveTraitData>().Select(t => (a, t))).ToArray();
+			new[] { WorldActor }.Concat(Players.Select(p => p.PlayerActor)).Concat(Actors.Where(a => a.IsInWorld).OrderBy(a => a.ActorID))
+				.SelectMany(a => a.TraitsImplementing<IGameSaveTraitData>().Select(t => (a, t))).ToArray();
 
 		/// <summary>Writes the save at once, as it stands at this point of the tick.</summary>
 		public void RequestGameSave(string filename)
