@@ -68,7 +68,7 @@ namespace ZenlaTec.Server
 			this.traits = traits.ToList();
 		}
 
-		/// <summary>The lobby takes this map and a slot for each of its playable player references; a client whose slot the map lacks leaves it, a bot the lobby, a human to the first open slot.</summary>
+		/// <summary>The lobby takes this map and a slot for each of its playable player references.</summary>
 		public void LoadMap(Map map)
 		{
 			Map = map;
@@ -77,9 +77,6 @@ namespace ZenlaTec.Server
 			LobbyInfo.Slots.Clear();
 			foreach (var pr in map.Players.Players.Values.Where(p => p.Playable))
 				LobbyInfo.Slots[pr.Name] = new Session.Slot { PlayerReference = pr.Name, AllowBots = pr.AllowBots, LockColor = pr.LockColor, LockFaction = pr.LockFaction };
-			LobbyInfo.Clients.RemoveAll(c => c.Bot != null && !LobbyInfo.Slots.ContainsKey(c.Slot));
-			foreach (var c in LobbyInfo.Clients.Where(c => c.Slot != null && !LobbyInfo.Slots.ContainsKey(c.Slot)))
-				c.Slot = LobbyInfo.Slots.Keys.FirstOrDefault(s => LobbyInfo.ClientInSlot(s) == null);
 		}
 
 		public void Join(Session.Client client)

@@ -1,7 +1,7 @@
 // Stand-in for the engine's main menu logic and skirmish lobby: SKIRMISH_BUTTON opens a local skirmish server on the map
 // cache's first map and joins it (its order manager reaches the menu logics through Game.ConnectionStateChanged), and
 // the lobby (SERVER_LOBBY) holds a START_GAME_BUTTON, enabled while the local client may start the game, that sends
-// "startgame". SINGLEPLAYER_BUTTON opens the singleplayer menu, whose Skirmish button the stand-in's menu already shows.
+// "startgame". SINGLEPLAYER_BUTTON, which in the engine only opens the menu that holds Skirmish, does nothing here.
 using ZenlaTec.Network;
 using ZenlaTec.Widgets;
 

@@ -1,11 +1,10 @@
 // Stand-in for the engine's game saves. A save is this stand-in's own MiniYaml file under
-// Platform.SupportDir/Saves/<mod>/<version>/: the map, the tick, the lobby's clients, each live actor, the orders
-// resolved so far by tick, each tick's sync hash, and the IGameSaveTraitData of the world, the players and the actors
-// in the world. A local server's client loads one with the order "LoadGameSave <file>": the game starts on the save's
-// map with its clients and replays the saved orders up to the saved tick (World.IsLoadingGameSave meanwhile; other
-// orders are dropped, and a tick whose hash differs puts the world's order manager out of sync), hands each
-// IGameSaveTraitData its node, calls the world's INotifyGameLoaded, and stays paused until the in-game menu's RESUME
-// is clicked.
+// Platform.SupportDir/Saves/<mod>/<version>/: the map, the tick, the lobby's clients, the orders resolved so far by
+// tick, each tick's sync hash, and the IGameSaveTraitData of the world and player actors. A local server's client
+// loads one with the order "LoadGameSave <file>": the game starts on the save's map with its clients and replays the
+// saved orders up to the saved tick (World.IsLoadingGameSave meanwhile; other orders are dropped, and a tick whose
+// hash differs puts the world's order manager out of sync), hands each IGameSaveTraitData its node, calls the world's
+// INotifyGameLoaded, and stays paused until the in-game menu's RESUME is clicked.
 using ZenlaTec.Mods.Common.Widgets;
 using ZenlaTec.Network;
 using ZenlaTec.Primitives;
@@ -25,8 +24,7 @@ namespace ZenlaTec
 			Path.Combine(Platform.SupportDir, "Saves", Game.ModData.Manifest.Id, Game.ModData.Manifest.Metadata.Version, filename);
 
 		IEnumerable<(Actor Actor, IGameSaveTraitData Trait)> GameSaveTraits() =>
-			new[] { WorldActor }.Concat(Players.Select(p => p.PlayerActor)).Concat(Actors.Where(a => a.IsInWorld).OrderBy(a => a.ActorID))
-				.SelectMany(a => a.TraitsImplementing<IGameSaveTraitData>().Select(t => (a, t))).ToArray();
+			new[] { WorldActor }.Concat(Players.Select(p => p.PlayerActor)).SelectMany(a => a.TraitsImplementing<IGameSaveTraitData>().Select(t => (a, t))).ToArray();
 
 		/// <summary>Writes the save at once, as it stands at this point of the tick.</summary>
 		public void RequestGameSave(string filename)
@@ -49,8 +47,6 @@ namespace ZenlaTec
 				new("Tick", WorldTick.ToString()),
 				new("Clients", new MiniYaml("", LobbyInfo.Clients.Select(c => new MiniYamlNode(c.Index.ToString(),
 					new MiniYaml(c.Slot, new List<MiniYamlNode> { new("Faction", c.Faction ?? ""), new("Bot", c.Bot ?? ""), new("Color", c.Color.ToString()), new("Spawn", c.SpawnPoint.ToString()) }))).ToList())),
-				new("Actors", new MiniYaml("", Actors.Where(a => a.IsInWorld).Select(a => new MiniYamlNode(a.ActorID.ToString(),
-					$"{a.Info.Name}, {a.Owner?.InternalName}, {a.Location}, {a.TraitOrDefault<Mods.Common.Traits.Health>()?.HP}")).ToList())),
 				new("Orders", new MiniYaml("", orderHistory.Select((o, i) => new MiniYamlNode(i.ToString(), new MiniYaml(o.Tick.ToString(), new List<MiniYamlNode>
 				{
 					new("Order", o.Order.OrderString), new("Subject", o.Order.Subject.ActorID.ToString()),
