@@ -88,6 +88,7 @@ namespace ZenlaTec.Mods.Common.Traits
 	public partial class TransformsInfo : ConditionalTraitInfo
 	{
 		[FieldLoader.Require] public readonly string IntoActor = null;
+		public readonly CVec Offset = new(0, 0);
 	}
 
 	public partial class ProductionInfo : ConditionalTraitInfo

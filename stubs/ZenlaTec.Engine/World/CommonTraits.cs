@@ -343,7 +343,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new Transforms(this);
 	}
 
-	/// <summary>The DeployTransform order replaces the actor with IntoActor on its cell, for the same owner, with its health share and selection, where IntoActor's footprint fits.</summary>
+	/// <summary>The DeployTransform order replaces the actor with IntoActor at Offset from its cell, for the same owner, with its health share and selection, where IntoActor's footprint fits.</summary>
 	public partial class Transforms : ConditionalTrait<TransformsInfo>, IResolveOrder
 	{
 		public Transforms(TransformsInfo info) : base(info) { }
@@ -353,13 +353,14 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (order.OrderString != "DeployTransform" || IsTraitDisabled || self.IsDead || !self.IsInWorld)
 				return;
 			var into = self.World.Map.Rules.Actors[Info.IntoActor];
-			if (into.TraitInfoOrDefault<BuildingInfo>() is { } bi && !BuildingUtils.CanPlaceBuilding(self.World, self.Location, into, bi, self))
+			var cell = self.Location + Info.Offset;
+			if (into.TraitInfoOrDefault<BuildingInfo>() is { } bi && !BuildingUtils.CanPlaceBuilding(self.World, cell, into, bi, self))
 			{
 				self.World.Log($"TRANSFORM {self} into {Info.IntoActor} refused: the footprint is blocked");
 				return;
 			}
 
-			var inits = new TypeDictionary(new OwnerInit(self.Owner), new LocationInit(self.Location), new SkipMakeAnimsInit());
+			var inits = new TypeDictionary(new OwnerInit(self.Owner), new LocationInit(cell), new SkipMakeAnimsInit());
 			if (self.TraitOrDefault<Health>() is { } health)
 				inits.Add(new HealthInit((health.HP * 100 + health.MaxHP - 1) / health.MaxHP));
 			foreach (var n in self.TraitsImplementing<INotifyTransform>().ToArray())

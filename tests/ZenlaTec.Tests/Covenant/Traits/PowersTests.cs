@@ -85,6 +85,7 @@ public class PowersTests
         Run(world, 30, "32 Egypt power EgyptFalseSigns 24,12");
         Assert.Equal(5, Alive(world, "eg_phantom").Length);
         Assert.All(Alive(world, "eg_phantom"), p => Assert.True(Math.Abs(p.Location.X - 24) <= 2 && Math.Abs(p.Location.Y - 12) <= 2));
+        Assert.All(Alive(world, "eg_phantom"), p => Assert.Empty(p.OccupiesSpace.OccupiedCells()));
 
         var egypt = Player(world, "Egypt");
         Assert.False(egypt.Shroud.IsVisible(new CPos(4, 28)));

@@ -68,6 +68,23 @@ public class ExpansionFixtureTests
     }
 
     [Fact]
+    public void EgyptPowersSamplesItsTimedPhantomPastTick500WithoutAnError()
+    {
+        var report = RunMode("egypt-powers", "covenant-expansion-lab", 700);
+        Assert.Equal(JsonValueKind.Null, report.GetProperty("error").ValueKind);
+        Assert.True(Check(report, "phantom-lifetime-not-premature"));
+    }
+
+    [Fact]
+    public void CampWagonIsRefusedOnItsBlockedFootprintThenDeploysAndPacksBack()
+    {
+        var report = RunMode("judah-expansion-units", "covenant-expansion-lab", 8300);
+        foreach (var name in new[] { "camp-deploy-rejects-blocked-footprint", "camp-native-deploy", "camp-selection-survives-deployment",
+            "camp-native-pack", "camp-selection-survives-packing", "packed-camp-accepts-move" })
+            Assert.True(Check(report, name), name);
+    }
+
+    [Fact]
     public void BabylonSaveWrittenDuringTheWarningLoadsFromTheMenuWithItsPendingCast()
     {
         var artifacts = Directory.CreateTempSubdirectory("covenant-babylon-save-").FullName;
