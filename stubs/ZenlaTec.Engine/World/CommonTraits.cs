@@ -655,7 +655,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			// Turns to face the target before it fires.
 			var offset = victim.CenterPosition - self.CenterPosition;
 			if (self.TraitOrDefault<IFacing>() is { } facing && (offset.X != 0 || offset.Y != 0))
-				facing.Facing = new WAngle((int)Math.Round(Math.Atan2(-offset.X, -offset.Y) * 512 / Math.PI));
+				facing.Facing = offset.Yaw;
 			if (reload > 0)
 				return;
 			reload = armament.ReloadRemaining = Util.ApplyPercentageModifiers(Weapon.ReloadDelay, self.TraitsImplementing<IReloadModifier>().Select(m => m.GetReloadModifier()));

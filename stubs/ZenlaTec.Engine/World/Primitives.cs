@@ -22,6 +22,8 @@ namespace ZenlaTec
 		public static readonly WVec Zero = new(0, 0, 0);
 		public long LengthSquared => (long)X * X + (long)Y * Y + (long)Z * Z;
 		public long HorizontalLengthSquared => (long)X * X + (long)Y * Y;
+		/// <summary>The horizontal direction: 0 north, growing counter-clockwise (west 256, south 512, east 768).</summary>
+		public WAngle Yaw => new((int)Math.Round(Math.Atan2(-X, -Y) * 512 / Math.PI));
 	}
 
 	public readonly partial struct WDist

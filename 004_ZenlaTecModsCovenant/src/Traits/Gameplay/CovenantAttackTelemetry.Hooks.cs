@@ -38,15 +38,13 @@ namespace ZenlaTec.Mods.Covenant.Traits
 
 		/// <summary>
 		/// How far (in WAngle units, 1024 a turn) the attacker's facing is from the direction to
-		/// its target; 0 for an attacker without a facing or on its target's position. Facing 0 is
-		/// north and grows counter-clockwise: west is 256, south 512, east 768.
+		/// its target; 0 for an attacker without a facing or on its target's position.
 		/// </summary>
 		static int FacingError(Actor self, WVec offset)
 		{
 			if (self.TraitOrDefault<IFacing>() is not { } facing || (offset.X == 0 && offset.Y == 0))
 				return 0;
-			var toTarget = (int)Math.Round(Math.Atan2(-offset.X, -offset.Y) * 512 / Math.PI);
-			var error = ((facing.Facing.Angle - toTarget) % 1024 + 1024) % 1024;
+			var error = new WAngle(facing.Facing.Angle - offset.Yaw.Angle).Angle;
 			return Math.Min(error, 1024 - error);
 		}
 
