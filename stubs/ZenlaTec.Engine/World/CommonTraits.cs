@@ -537,7 +537,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		public override object Create(ActorInitializer init) => new AutoTarget(this) { Stance = init.GetOrDefault<StanceInit>()?.Value ?? InitialStance };
 	}
 
-	/// <summary>Idle armed actors attack the nearest visible actor in scan range that their weapon is valid against; an override trait chooses first.</summary>
+	/// <summary>Idle or attack-moving armed actors attack the nearest visible actor in scan range that their weapon is valid against; an override trait chooses first.
+	/// In Defend stance the scan range is the weapon's and the attack ends when the target leaves it.</summary>
 	public partial class AutoTarget : ConditionalTrait<AutoTargetInfo>, ITick
 	{
 		public UnitStance Stance;
@@ -545,13 +546,13 @@ namespace ZenlaTec.Mods.Common.Traits
 		public AutoTarget(AutoTargetInfo info) : base(info) { Stance = info.InitialStance; }
 		public bool HasValidTargetPriority(Actor self, Player owner, string[] targetTypes) => true;
 
-		/// <summary>ScanRadius cells, or at -1 the longest range of the actor's armaments.</summary>
-		WDist ScanRange(Actor self) => Info.ScanRadius > 0 ? WDist.FromCells(Info.ScanRadius) :
+		/// <summary>ScanRadius cells, or at -1 or in Defend stance the longest range of the actor's armaments.</summary>
+		WDist ScanRange(Actor self) => Info.ScanRadius > 0 && Stance == UnitStance.AttackAnything ? WDist.FromCells(Info.ScanRadius) :
 			new WDist(self.TraitsImplementing<Armament>().Select(a => a.MaxRange().Length).DefaultIfEmpty(0).Max());
 
 		void ITick.Tick(Actor self)
 		{
-			if (IsTraitDisabled || Stance != UnitStance.AttackAnything || !(self.IsIdle || self.CurrentActivity is Move { AttackMove: true }) || self.World.WorldTick % 10 != 0)
+			if (IsTraitDisabled || Stance < UnitStance.Defend || !(self.IsIdle || self.CurrentActivity is Move { AttackMove: true }) || self.World.WorldTick % 10 != 0)
 				return;
 			var attack = self.TraitsImplementing<AttackBase>().FirstOrDefault(a => !a.IsTraitDisabled);
 			if (attack == null)
@@ -559,7 +560,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			foreach (var o in self.TraitsImplementing<IOverrideAutoTarget>())
 				if (o.TryGetAutoTargetOverride(self, out var t))
 				{
-					attack.AttackTarget(self, t);
+					attack.AttackTarget(self, t, Stance == UnitStance.AttackAnything);
 					return;
 				}
 
@@ -568,7 +569,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				.Where(a => a != self && !a.IsDead && (stances & self.Owner.RelationshipWith(a.Owner)) != 0 && a.CanBeViewedByPlayer(self.Owner) && attack.HasAnyValidWeapons(Target.FromActor(a)))
 				.OrderBy(a => (a.CenterPosition - self.CenterPosition).LengthSquared).FirstOrDefault();
 			if (target != null)
-				attack.AttackTarget(self, Target.FromActor(target));
+				attack.AttackTarget(self, Target.FromActor(target), Stance == UnitStance.AttackAnything);
 		}
 	}
 
@@ -610,10 +611,13 @@ namespace ZenlaTec.Mods.Common.Traits
 
 		// An attack-move goes on once its fight is over.
 		ZenlaTec.Activities.Activity resume;
+		bool chase;
 
-		public void AttackTarget(Actor self, Target t)
+		/// <summary>Without chase the attack ends once the target is out of the weapon's range.</summary>
+		public void AttackTarget(Actor self, Target t, bool chase = true)
 		{
 			target = t;
+			this.chase = chase;
 			resume = self.CurrentActivity is Move { AttackMove: true } ? self.CurrentActivity : null;
 			self.QueueActivity(new Attack(t));
 		}
@@ -635,7 +639,10 @@ namespace ZenlaTec.Mods.Common.Traits
 			if (target.Type != TargetType.Actor || self.CurrentActivity is not Attack || Weapon == null)
 				return;
 			var victim = target.Actor;
-			if (victim.IsDead || !victim.IsInWorld || !HasAnyValidWeapons(target))
+			// Range is measured to the nearest cell the victim takes.
+			var aim = victim.OccupiesSpace?.OccupiedCells().Select(c => (CPos?)c.Cell).OrderBy(c => (c.Value - self.Location).LengthSquared).FirstOrDefault() ?? victim.Location;
+			var outOfRange = (self.World.Map.CenterOfCell(aim) - self.CenterPosition).HorizontalLengthSquared > Weapon.Range.LengthSquared;
+			if (victim.IsDead || !victim.IsInWorld || !HasAnyValidWeapons(target) || (outOfRange && !chase))
 			{
 				target = Target.Invalid;
 				self.CancelActivity();
@@ -644,9 +651,7 @@ namespace ZenlaTec.Mods.Common.Traits
 				return;
 			}
 
-			// Range is measured to the nearest cell the victim takes.
-			var aim = victim.OccupiesSpace?.OccupiedCells().Select(c => c.Cell).OrderBy(c => (c - self.Location).LengthSquared).First() ?? victim.Location;
-			if ((self.World.Map.CenterOfCell(aim) - self.CenterPosition).HorizontalLengthSquared > Weapon.Range.LengthSquared)
+			if (outOfRange)
 			{
 				self.TraitOrDefault<Mobile>()?.StepToward(aim);
 				return;

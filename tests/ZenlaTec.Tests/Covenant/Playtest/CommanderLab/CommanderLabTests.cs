@@ -91,6 +91,14 @@ public class CommanderLabTests
 	}
 
 	[Fact]
+	public void ArmyWaterEgyptSerpentsDrawWaterUntilTheyExpire()
+	{
+		var run = Play("army-water-egypt", "commander-correctness-lab", 5700);
+		Assert.Equal(JsonValueKind.Null, run.Report.GetProperty("error").ValueKind);
+		Assert.True(run.Check("temporary-serpents-count-while-present") && run.Check("temporary-serpent-expiry-releases-demand"));
+	}
+
+	[Fact]
 	public void RecruitmentRunsTheFactionsOwnUnitBuilderOnPaidQueues()
 	{
 		var run = Play("commander-production-judah-opening", "commander-correctness-lab", 2300, ("COVENANT_RECORD_ECONOMY_TELEMETRY", "1"));
@@ -125,6 +133,15 @@ public class CommanderLabTests
 	}
 
 	[Fact]
+	public void FactionArchersInDefendStanceShootAndLoseHealthInEveryRound()
+	{
+		var run = Play("faction-archers", "commander-correctness-lab", 2200);
+		var rounds = run.Report.GetProperty("Checks").EnumerateObject().Where(c => c.Name.EndsWith("-native-contact-observed") || c.Name.EndsWith("-actual-health-loss")).ToArray();
+		Assert.Equal(12, rounds.Length);
+		Assert.All(rounds, c => Assert.True(c.Value.GetBoolean(), c.Name));
+	}
+
+	[Fact]
 	public void ObjectiveLabDamagesTheVisibleObjectiveOnly()
 	{
 		var run = Play("commander-objective-judah", "commander-objective-lab", 2100);
@@ -144,6 +161,7 @@ public class CommanderLabTests
 		Assert.True(run.Report.GetProperty("passed").GetBoolean());
 		var round = run.Report.GetProperty("rounds")[0];
 		Assert.Equal(4, round.GetProperty("A").GetProperty("actors").GetArrayLength());
+		Assert.Equal("a-wins", round.GetProperty("winner").GetString());
 
 		var refused = Play("balance-learning", "balance-learning-lab", 100, ("COVENANT_BALANCE_ACCELERATE", "0"));
 		Assert.Contains("Need an absolute learning plan.", refused.Report.GetProperty("error").GetString());

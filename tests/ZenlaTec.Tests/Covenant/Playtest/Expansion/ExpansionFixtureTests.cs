@@ -68,11 +68,12 @@ public class ExpansionFixtureTests
     }
 
     [Fact]
-    public void EgyptPowersSamplesItsTimedPhantomPastTick500WithoutAnError()
+    public void EgyptPowersTimedPhantomExpiresByItselfAndTheRunGoesOnToLaborAndFalseSigns()
     {
-        var report = RunMode("egypt-powers", "covenant-expansion-lab", 700);
+        var report = RunMode("egypt-powers", "covenant-expansion-lab", 3200);
         Assert.Equal(JsonValueKind.Null, report.GetProperty("error").ValueKind);
-        Assert.True(Check(report, "phantom-lifetime-not-premature"));
+        Assert.True(Check(report, "phantom-lifetime-not-premature") && Check(report, "phantom-expires-natively"));
+        Assert.True(report.GetProperty("checks").TryGetProperty("five-native-phantoms", out _));
     }
 
     [Fact]
