@@ -129,6 +129,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public readonly string OrderName = null;
 		public readonly int ChargeInterval = 0;
 		public readonly bool StartFullyCharged = false;
+		public readonly string[] Prerequisites = { };
 	}
 
 	public partial class SpawnActorPowerInfo : SupportPowerInfo

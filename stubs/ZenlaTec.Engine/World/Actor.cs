@@ -123,7 +123,8 @@ namespace ZenlaTec
 			World.Forget(this);
 		}
 
-		public bool CanBeViewedByPlayer(Player player) => player == null || Owner == player || player.Shroud.IsVisible(Location);
+		public bool CanBeViewedByPlayer(Player player) => player == null || Owner == player ||
+			(player.Shroud.IsVisible(Location) && TraitsImplementing<Cloak>().All(c => c.IsVisible(this, player)));
 		public bool AppearsHostileTo(Actor a) => Owner.RelationshipWith(a.Owner) == PlayerRelationship.Enemy;
 		public string[] GetEnabledTargetTypes() => TraitsImplementing<Targetable>().Where(t => !t.IsTraitDisabled).SelectMany(t => t.Info.TargetTypes).ToArray();
 		public bool IsAtGroundLevel() => true;

@@ -116,8 +116,8 @@ namespace ZenlaTec.Mods.Common.Traits
 		}
 
 		/// <summary>
-		/// Moves Speed world units a tick toward the cell, a cell (1024 units) at a time; false when the next cell is
-		/// blocked. A destination reached or blocked ends the move.
+		/// Moves Speed world units (times the actor's speed modifiers) a tick toward the cell, a cell (1024 units) at a
+		/// time; false when the next cell is blocked. A destination reached or blocked ends the move.
 		/// </summary>
 		public bool StepToward(CPos cell)
 		{
@@ -137,7 +137,7 @@ namespace ZenlaTec.Mods.Common.Traits
 			}
 
 			Facing = FacingOf(next - self.Location);
-			progress += Math.Max(1, Info.Speed);
+			progress += Math.Max(1, Util.ApplyPercentageModifiers(Info.Speed, self.TraitsImplementing<ISpeedModifier>().Select(m => m.GetSpeedModifier())));
 			if (progress >= 1024)
 			{
 				progress -= 1024;

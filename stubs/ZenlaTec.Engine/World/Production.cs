@@ -87,9 +87,16 @@ namespace ZenlaTec.Mods.Common.Traits
 			var owned = Actor.World.Actors.Where(a => a.Owner == Owner && a.IsInWorld && !a.IsDead).Select(a => a.Info.Name).ToList();
 			if (b.BuildLimit > 0 && owned.Count(n => n == actor.Name) + queue.Count(q => q.Item == actor.Name) >= b.BuildLimit)
 				return false;
-			var provided = Actor.World.Actors.Where(a => a.Owner == Owner && (a.IsInWorld || a == Owner.PlayerActor))
-				.SelectMany(a => a.TraitsImplementing<ProvidesPrerequisite>()).Where(p => p.Provides(Owner)).Select(p => p.Info.Prerequisite);
-			return b.Prerequisites.Select(p => p.TrimStart('~')).All(p => owned.Contains(p) || provided.Contains(p));
+			return HasPrerequisites(Owner, b.Prerequisites);
+		}
+
+		/// <summary>The owner has each prerequisite: an actor of that name in the world, or one that provides it.</summary>
+		public static bool HasPrerequisites(Player owner, IEnumerable<string> prerequisites)
+		{
+			var owned = owner.World.Actors.Where(a => a.Owner == owner && a.IsInWorld && !a.IsDead).Select(a => a.Info.Name).ToList();
+			var provided = owner.World.Actors.Where(a => a.Owner == owner && (a.IsInWorld || a == owner.PlayerActor))
+				.SelectMany(a => a.TraitsImplementing<ProvidesPrerequisite>()).Where(p => p.Provides(owner)).Select(p => p.Info.Prerequisite);
+			return prerequisites.Select(p => p.TrimStart('~')).All(p => owned.Contains(p) || provided.Contains(p));
 		}
 
 		public virtual int GetBuildTime(ActorInfo unit, BuildableInfo buildable)

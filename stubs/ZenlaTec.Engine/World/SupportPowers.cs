@@ -64,7 +64,9 @@ namespace ZenlaTec.Mods.Common.Traits
 				ResetTimer();
 		}
 
-		public bool Active => Instances.Any(i => !i.IsTraitDisabled && !i.IsTraitPaused);
+		/// <summary>A power of the owner's is enabled, and the owner has the power's prerequisites.</summary>
+		public bool Active => Instances.Any(i => !i.IsTraitDisabled && !i.IsTraitPaused) &&
+			ProductionQueue.HasPrerequisites(Manager.Self.Owner, Info.Prerequisites);
 		public bool Ready => Active && remainingSubTicks == 0;
 		public int RemainingTicks => remainingSubTicks / 100;
 

@@ -89,7 +89,7 @@ namespace ZenlaTec.Mods.Common.Traits
 		public HarvesterBotModule(HarvesterBotModuleInfo info) : base(info) { }
 	}
 
-	/// <summary>Conditional multipliers of an actor's firepower, damage taken and reload delay (percent).</summary>
+	/// <summary>Conditional multipliers of an actor's firepower, speed, damage taken and reload delay (percent).</summary>
 	public partial class FirepowerMultiplierInfo : ConditionalTraitInfo
 	{
 		public readonly int Modifier = 100;
@@ -100,6 +100,18 @@ namespace ZenlaTec.Mods.Common.Traits
 	{
 		public FirepowerMultiplier(FirepowerMultiplierInfo info) : base(info) { }
 		public int GetFirepowerModifier() => IsTraitDisabled ? 100 : Info.Modifier;
+	}
+
+	public partial class SpeedMultiplierInfo : ConditionalTraitInfo
+	{
+		public readonly int Modifier = 100;
+		public override object Create(ActorInitializer init) => new SpeedMultiplier(this);
+	}
+
+	public partial class SpeedMultiplier : ConditionalTrait<SpeedMultiplierInfo>, ISpeedModifier
+	{
+		public SpeedMultiplier(SpeedMultiplierInfo info) : base(info) { }
+		public int GetSpeedModifier() => IsTraitDisabled ? 100 : Info.Modifier;
 	}
 
 	public partial class DamageMultiplierInfo : ConditionalTraitInfo

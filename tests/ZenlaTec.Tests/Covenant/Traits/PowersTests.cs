@@ -66,11 +66,24 @@ public class PowersTests
         Run(world, 2, "2 Babylon power BabylonRoyalDecree 2,5", "3 Babylon build ba_bowman");
         Assert.Equal(96, BuildTime());
         Run(world, 100);
-        Assert.Contains("PRODUCED ba_bowman #40 at ba_barracks #9 after 96 ticks", Log(world));
+        Assert.Contains("PRODUCED ba_bowman #41 at ba_barracks #9 after 96 ticks", Log(world));
 
         // A captured producer loses the decree; the decree also ends after its 375 ticks.
         world.MapActors["ba_barracks"].ChangeOwner(Player(world, "Egypt"));
         Assert.Equal(120, BuildTime());
+    }
+
+    [Fact]
+    public void LaborSpeedsTheAlliedServantCartForItsDuration()
+    {
+        var world = Start("covenant-gameplay-lab", "Egypt");
+        Run(world, 1);
+        Charge(world, "Egypt", "EgyptLaborLevy");
+        Run(world, 48, "2 Egypt power EgyptLaborLevy 12,4", "2 Egypt Move @eg_cart 12,8");
+        Assert.Contains("CONDITION egypt-labor granted to eg_servant_cart", Log(world));
+        Assert.DoesNotContain("CONDITION egypt-labor granted to eg_engineer", Log(world));
+        // At 70 world units a tick the cart would be three cells on; at 125% it is four.
+        Assert.Equal(new CPos(12, 8), world.MapActors["eg_cart"].Location);
     }
 
     [Fact]

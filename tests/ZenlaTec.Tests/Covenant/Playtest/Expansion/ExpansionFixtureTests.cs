@@ -68,12 +68,12 @@ public class ExpansionFixtureTests
     }
 
     [Fact]
-    public void EgyptPowersTimedPhantomExpiresByItselfAndTheRunGoesOnToLaborAndFalseSigns()
+    public void EgyptPowersRunThroughPhantomLaborFalseSignsAndTheEyeOfRaToTheirClose()
     {
-        var report = RunMode("egypt-powers", "covenant-expansion-lab", 3200);
+        var report = RunMode("egypt-powers", "covenant-expansion-lab", 16000);
         Assert.Equal(JsonValueKind.Null, report.GetProperty("error").ValueKind);
-        Assert.True(Check(report, "phantom-lifetime-not-premature") && Check(report, "phantom-expires-natively"));
-        Assert.True(report.GetProperty("checks").TryGetProperty("five-native-phantoms", out _));
+        Assert.Equal(36, report.GetProperty("checks").EnumerateObject().Count(c => c.Value.GetBoolean()));
+        Assert.True(report.GetProperty("passed").GetBoolean());
     }
 
     [Fact]
