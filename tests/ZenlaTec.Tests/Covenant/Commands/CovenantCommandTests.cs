@@ -161,7 +161,7 @@ public class CovenantCommandTests
 		var output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
 		var (code, stdout, _) = Run("--utility", "covenant", "--covenant-balance-export", Path.Combine(Data, "tech-tree.json"), output);
 		Assert.Equal(0, code);
-		Assert.Contains("48 actors, 18 weapons", stdout);
+		Assert.Contains("48 actors, 19 weapons", stdout);
 		var catalog = JsonDocument.Parse(File.ReadAllText(output)).RootElement;
 		var mighty = catalog.GetProperty("actors").EnumerateArray().Single(a => a.GetProperty("id").GetString() == "ju_mighty_man");
 		var armament = mighty.GetProperty("traits").EnumerateArray().Single(t => t.GetProperty("trait").GetString() == "ArmamentInfo");

@@ -105,9 +105,9 @@ public class TelemetryTests
             Run(world, 360, input);
             var shot = world.MapActors["ju_spear1"].Trait<CovenantAttackTelemetry>().Shots.First();
             Assert.Equal((Player(world, "Egypt"), new CPos(24, 16), true), (shot.PrimaryOwner, shot.TargetLocation, shot.InRange));
-            // The wagon's 1000 damage and its two passengers' are credited to Judah, the attacker.
+            // The wagon's 1000 damage is credited to Judah, the attacker; its two passengers are ejected unhurt.
             var report = System.Text.Json.JsonSerializer.SerializeToElement(judah.Report);
-            Assert.Equal(3000, report.GetProperty("hostileDamage").GetInt64());
+            Assert.Equal(1000, report.GetProperty("hostileDamage").GetInt64());
             Assert.Equal(1, report.GetProperty("water").GetProperty("samples").GetInt32());
         }
         finally

@@ -7,7 +7,7 @@ namespace ZenlaTec.Tests.Covenant.Traits;
 public class GameplayTests
 {
     [Fact]
-    public void KilledWagonsEjectOrKillTheirPassengers()
+    public void KilledWagonsEjectTheirPassengers()
     {
         var world = Start("covenant-gameplay-lab", "Judah");
         Run(world, 360, "1 Judah Attack @ju_spear1 @eg_wagon", "1 Judah Attack @ju_spear2 @eg_wagon",
@@ -17,10 +17,9 @@ public class GameplayTests
         // Judah's covered wagon ejects each passenger into its own free subcell of the wagon's cell.
         Assert.Contains("EJECTED ju_slinger #31 at 20,34 subcell 1", log);
         Assert.Contains("EJECTED ju_spearman #30 at 20,34 subcell 2", log);
-        // Egypt's supply wagon does not eject: its passengers die with it, credited to its killer.
-        Assert.Contains("KILLED eg_archer #25 (Egypt) by ju_spearman", log);
-        Assert.Contains("KILLED eg_spearman #24 (Egypt) by ju_spearman", log);
-        Assert.DoesNotContain("EJECTED eg_", log);
+        // Egypt's supply wagon ejects its passengers the same way.
+        Assert.Contains("EJECTED eg_archer #25 at 24,16 subcell 1", log);
+        Assert.Contains("EJECTED eg_spearman #24 at 24,16 subcell 2", log);
     }
 
     [Fact]

@@ -81,12 +81,14 @@ public class SkirmishTests
         });
     }
 
-    [Fact]
-    public void DeapAuditFindsTheResolvedRulesUnchangedAtStartup()
+    [Theory]
+    [InlineData("control", "{\"requestSha256\":\"0\",\"candidateId\":\"control\",\"caseId\":\"startup\",\"overrides\":[]}")]
+    [InlineData("archer-price", "{\"experiment\":\"egypt-archer-price-v1\",\"profile\":\"ordinary\",\"archerBowDamage\":850,\"archerCost\":160,\"requestSha256\":\"0\",\"candidateId\":\"deap-52dc35879ad95f466818\",\"caseId\":\"startup\",\"overrides\":[]}")]
+    public void DeapAuditFindsTheResolvedRulesUnchangedAtStartup(string name, string content)
     {
-        var job = Path.Combine(Dir, "control.json");
-        File.WriteAllText(job, "{\"requestSha256\":\"0\",\"candidateId\":\"control\",\"caseId\":\"startup\",\"overrides\":[]}");
-        var output = Path.Combine(Dir, "startup.json");
+        var job = Path.Combine(Dir, name + ".json");
+        File.WriteAllText(job, content);
+        var output = Path.Combine(Dir, name + "-startup.json");
         With(new()
         {
             ["COVENANT_PLAYTEST"] = "skirmish-match", ["COVENANT_DEAP_JOB"] = job, ["COVENANT_DEAP_STARTUP_ONLY"] = "1",
