@@ -74,7 +74,7 @@ public class PowersTests
     }
 
     [Fact]
-    public void LaborSpeedsTheAlliedServantCartForItsDuration()
+    public void LaborSpeedsOnlyTheAlliedServantCart()
     {
         var world = Start("covenant-gameplay-lab", "Egypt");
         Run(world, 1);
