@@ -47,6 +47,16 @@ public class PlaytestTests
     }
 
     [Fact]
+    public void RepairModeMakesThePaidCartWholeForItsShareAndSendsItBackToHarvest()
+    {
+        var report = RunMode("repair", "judah-playtest-lab");
+        var repair = report.GetProperty("repair");
+        Assert.True(report.GetProperty("passed").GetBoolean());
+        Assert.Equal(30, repair.GetProperty("repairCost").GetInt32());
+        Assert.InRange(repair.GetProperty("fullTick").GetInt32(), 251, 1500);
+    }
+
+    [Fact]
     public void HarvestEdgeCartHonoursItsFieldWaitsAtABlockedDockAndPaysThePremium()
     {
         var edge = RunMode("harvest-edge", "judah-playtest-lab").GetProperty("harvestEdge");
