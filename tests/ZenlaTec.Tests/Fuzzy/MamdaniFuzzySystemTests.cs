@@ -42,6 +42,11 @@ public class MamdaniFuzzySystemTests
 
         // Only Attack (5, 7, 10, 10) fires, at full strength: its centroid is 191/24.
         Assert.Equal(191d / 24, result[system.OutputByName("out")], 6);
+
+        // A rule edited at the same count is read on the next Calculate: Flee (0, 0, 3, 5) mirrors Attack.
+        system.Rules[0] = "if (a is Low) and (b is High) then out is Flee";
+        result = system.Calculate(new() { [a] = 1, [b] = 9 });
+        Assert.Equal(49d / 24, result[output], 6);
     }
 
     [Theory]

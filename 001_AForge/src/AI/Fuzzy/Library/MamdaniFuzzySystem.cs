@@ -32,8 +32,8 @@ public sealed class MamdaniFuzzySystem
 
     private void Initialize()
     {
-        // Rebuilds only when the rule count changes; edited rules, terms or variables at the same
-        // count keep the cached engine.
+        // Rebuilds when no engine is cached or the rule count changes; Calculate clears the cached
+        // engine so edited rules, terms or variables are always picked up.
         if (engine != null && ruleCount == Rules.Count)
             return;
 
@@ -57,6 +57,7 @@ public sealed class MamdaniFuzzySystem
 
     public Dictionary<FuzzyVariable, double> Calculate(Dictionary<FuzzyVariable, double> inputs)
     {
+        engine = null;
         Initialize();
 
         foreach (var variable in Input)
