@@ -306,7 +306,7 @@ namespace ZenlaTec.iOS
 			contentWizard = null;
 
 			status.Hidden = false;
-			status.Text = strings.StartupFailureTitle + "\n\n" + strings.StartupFailureMessage;
+			status.Text = strings.StartupFailureTitle + "\n\n" + strings.StartupFailureMessage + "\n\n" + message;
 			// Falls back to the 12-point system font when Menlo is not available.
 			status.Font = UIFont.FromName("Menlo", 12) ?? UIFont.SystemFontOfSize(12);
 			status.TextAlignment = UITextAlignment.Left;

@@ -82,6 +82,7 @@ public class IosAppSessionTests
 			("could not start", ""));
 		Assert.Contains("ZenlaTec iOS startup failed: System.InvalidOperationException: No playable imported content (Invalid).", output);
 		Assert.Contains("| An unexpected error prevented the game from starting.", output);
+		Assert.Contains("| System.InvalidOperationException: No playable imported content (Invalid).", output);
 		Assert.DoesNotContain("[engine] mounted", output);
 		Assert.Contains("startup-failure\tSystem.InvalidOperationException", File.ReadAllText(Path.Combine(app.SupportPath, "Logs", "smoke-test.journal")));
 		Assert.Contains("No playable imported content", File.ReadAllText(Path.Combine(app.SupportPath, "Logs", "exception.log")));
