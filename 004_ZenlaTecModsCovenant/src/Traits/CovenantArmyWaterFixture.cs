@@ -332,9 +332,12 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// A progress file is written periodically so an aborted run still leaves partial
 			// results beside the final output.
 			if (tick % 250 == 0)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"))!);
 				File.WriteAllText(Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"))!,
 					"progress.json"), System.Text.Json.JsonSerializer.Serialize(new { mode, faction, tick, water.PowerProvided, water.PowerDrained,
 						firstRecovery, replacementRecovery, uncappedRecovery, checks }));
+			}
 			if (tick is 425 or 1325 or 1950 or 3000 or 4100 or 5400) Game.RunAfterTick(Game.TakeScreenshot);
 			if (tick == 4400)
 			{
