@@ -28,7 +28,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// Arrival stays at zero until first set, and is measured from step 40, so a unit that
 			// arrives at step 100 records 60; the check later requires it to be between 1 and 359.
 			if (step >= 40 && step < 400)
-				foreach (var siege in balanceSiege.Where(s => s.Arrival <= 0))
+				foreach (var siege in balanceSiege.Where(s => s.Arrival <= 0 && Alive(s.Unit) && s.Unit.Location == s.Goal))
 					siege.Arrival = step - 40;
 			// EndTick is set once, at the first step when either side of a fight has fallen, and
 			// is never overwritten.
@@ -67,7 +67,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			{
 				var elite = balanceFights.Single(f => f.Name == "shield");
 				var counter = balanceFights.Single(f => f.Name == "archers");
-				Check(prefix + "elite-beats-basic-melee", Alive(elite.Mighty) && elite.Opponents.All(Alive));
+				Check(prefix + "elite-beats-basic-melee", Alive(elite.Mighty) && !elite.Opponents.Any(Alive));
 				Check(prefix + "equal-cost-archers-counter-elite", !Alive(counter.Mighty) && counter.Opponents.Any(Alive));
 				Check(prefix + "wood-window-not-health-capped", balanceWoodHp > balanceWoodDamage && balanceSiege.All(s => s.Damage > balanceWoodDamage));
 				// Mighty damage against wood must be at most 60% of the first siege unit's; e.g.
