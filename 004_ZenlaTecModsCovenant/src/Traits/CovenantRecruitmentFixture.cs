@@ -302,19 +302,27 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// The output path variable is required. The directory is created before the report is
 			// written.
 			var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-			Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-			File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new
+			try
 			{
-				mode, faction, stage, passed = pass, error, tick = tick, map = world.Map.Title, timestep = world.Timestep, checks,
-				cash = resources.GetCashAndResources(), resourceSpent = resources.Spent, resourcesEarned = resources.Earned,
-				earnedAtLoss, cartsRemoved,
-				deliveries = deliveries?.Delivered, lostAt, lostSiegeActor = lostActor,
-				peaks,
-				produced = births.Select(b => new { b.Key.ActorID, unit = b.Key.Info.Name, birthTick = b.Value }).ToArray(),
-				items = starts.Select(s => new { tick = s.Tick, item = s.Item.Item, totalCost = s.Item.TotalCost, remainingCost = s.Item.RemainingCost, produced = s.Produced }).ToArray(),
-				samples,
-				limitations = "Native UnitBuilder, HarvesterBot and rally points with normal faction profiles, paid queues and 5000 starting cash. A declared base/standing army and physical wheat patch isolate tech levels and overfilled cavalry/underfilled siege; middle/late remove one produced siege at tick 1100, recovery removes every cart instead. All additional income must be natively gathered/delivered. No fixture production/tactical orders, cash grants, forced production choices, timer/cost/stat overrides or scripted combat. Not natural build-order progression, ratio convergence, zero-cash insolvency or devastated-base recovery, combat casualties or full games."
-			}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+				Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+				File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new
+				{
+					mode, faction, stage, passed = pass, error, tick = tick, map = world.Map.Title, timestep = world.Timestep, checks,
+					cash = resources.GetCashAndResources(), resourceSpent = resources.Spent, resourcesEarned = resources.Earned,
+					earnedAtLoss, cartsRemoved,
+					deliveries = deliveries?.Delivered, lostAt, lostSiegeActor = lostActor,
+					peaks,
+					produced = births.Select(b => new { b.Key.ActorID, unit = b.Key.Info.Name, birthTick = b.Value }).ToArray(),
+					items = starts.Select(s => new { tick = s.Tick, item = s.Item.Item, totalCost = s.Item.TotalCost, remainingCost = s.Item.RemainingCost, produced = s.Produced }).ToArray(),
+					samples,
+					limitations = "Native UnitBuilder, HarvesterBot and rally points with normal faction profiles, paid queues and 5000 starting cash. A declared base/standing army and physical wheat patch isolate tech levels and overfilled cavalry/underfilled siege; middle/late remove one produced siege at tick 1100, recovery removes every cart instead. All additional income must be natively gathered/delivered. No fixture production/tactical orders, cash grants, forced production choices, timer/cost/stat overrides or scripted combat. Not natural build-order progression, ratio convergence, zero-cash insolvency or devastated-base recovery, combat casualties or full games."
+				}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception e)
+			{
+				pass = false;
+				Console.WriteLine(e.ToString());
+			}
 			Console.WriteLine("COVENANT_PLAYTEST_" + (pass ? "PASSED " : "FAILED ") + mode);
 			// The game exits after a delay rather than immediately once the result has been
 			// printed.
