@@ -459,6 +459,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				};
 				samples.Add(sample);
 				var progress = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
+				Directory.CreateDirectory(Path.GetDirectoryName(progress)!);
 				File.WriteAllText(Path.Combine(Path.GetDirectoryName(progress)!, "progress.json"),
 					JsonSerializer.Serialize(sample, new JsonSerializerOptions { WriteIndented = true }));
 			}

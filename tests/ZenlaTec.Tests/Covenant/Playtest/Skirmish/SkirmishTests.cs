@@ -29,7 +29,8 @@ public class SkirmishTests
 
     static JsonElement Playtest(string mode, int ticks)
     {
-        var output = Path.Combine(Dir, mode + ".json");
+        // A folder the run has to make itself, as progress.json is written beside the report from tick 250.
+        var output = Path.Combine(Dir, mode, "report.json");
         With(new() { ["COVENANT_PLAYTEST"] = mode, ["COVENANT_TEST_OUTPUT"] = output }, () =>
         {
             var world = Start("judah-skirmish", bots: "Opposition:judah");
