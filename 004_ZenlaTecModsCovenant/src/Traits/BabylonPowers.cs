@@ -398,14 +398,18 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			string path = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT");
 			// COVENANT_TEST_OUTPUT must name a file path, and its directory is created when
 			// missing.
-			System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-			System.IO.File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
+			try
 			{
-				playtest = mode,
-				success = error == null && !orderManager.IsOutOfSync && checks.Count > 0 && checks.Values.All(v => v),
-				ticks = tick, map = world.Map.Title, timestep = world.Timestep, checks, error, inSync = !orderManager.IsOutOfSync,
-				scope = "Real native save backend, restart and replay restoration. Map-authored actors; normal power/save orders; no scripted actor creation, fast charging or damage."
-			}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+				System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+				System.IO.File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new
+				{
+					playtest = mode,
+					success = error == null && !orderManager.IsOutOfSync && checks.Count > 0 && checks.Values.All(v => v),
+					ticks = tick, map = world.Map.Title, timestep = world.Timestep, checks, error, inSync = !orderManager.IsOutOfSync,
+					scope = "Real native save backend, restart and replay restoration. Map-authored actors; normal power/save orders; no scripted actor creation, fast charging or damage."
+				}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception e) { Console.WriteLine(e.ToString()); }
 			Game.RunAfterTick(Game.Exit);
 		}
 	}

@@ -392,14 +392,18 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// recorded, so a run that ends early cannot pass with fewer checks.
 			var passed = error == null && checks.Count >= 33 && checks.Values.All(ok => ok);
 			var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-			Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-			File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new { mode, faction, passed, tick,
-				map = world.Map.Title, timestep = world.Timestep, error, checks, expectedRoster, firstRecovery,
-				normalStartTick, wellLossTick, replacementRecovery, uncappedRecovery, wellsBeforeExpansion, beyondSixWellQueuedTick, wellReissues = player.PlayerActor.Trait<CovenantWaterRecoveryBotModule>().EmergencyCancellations,
-				pauseProbe = new { slowInfantry, slowVehicle, normalInfantry, normalVehicle,
-					fastInfantry = WorkDone(infantry), fastVehicle = WorkDone(vehicles) },
-				samples, limits = "Controlled native spawn/death, four-passenger boarding/move/unload, owner API transfer, wagon destruction/ejection, deployment and temporary expiry. Paid queues and normal faction AI build and replace wells after scripted army setup and a declared cash grant. Not natural economy progression, actual unit capture, full games or human mix approval." },
-				new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			try
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+				File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new { mode, faction, passed, tick,
+					map = world.Map.Title, timestep = world.Timestep, error, checks, expectedRoster, firstRecovery,
+					normalStartTick, wellLossTick, replacementRecovery, uncappedRecovery, wellsBeforeExpansion, beyondSixWellQueuedTick, wellReissues = player.PlayerActor.Trait<CovenantWaterRecoveryBotModule>().EmergencyCancellations,
+					pauseProbe = new { slowInfantry, slowVehicle, normalInfantry, normalVehicle,
+						fastInfantry = WorkDone(infantry), fastVehicle = WorkDone(vehicles) },
+					samples, limits = "Controlled native spawn/death, four-passenger boarding/move/unload, owner API transfer, wagon destruction/ejection, deployment and temporary expiry. Paid queues and normal faction AI build and replace wells after scripted army setup and a declared cash grant. Not natural economy progression, actual unit capture, full games or human mix approval." },
+					new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception ex) { passed = false; Console.WriteLine(ex.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
 			// The delay gives the output file and the console line time to finish before the game
 			// exits.

@@ -112,8 +112,12 @@ namespace ZenlaTec.Mods.Covenant.Traits
             // fails even if every recorded check passed.
             bool passed = error == null && checks.Count >= 16 && checks.Values.All(v => v);
             string output = System.Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-            Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-            File.WriteAllText(output, JsonSerializer.Serialize(new { scenario = "babylon-core", passed, tick, error, map = world.Map.Title, timestep = world.Timestep, checks, events, arrivedLegs, movementFacingErrors, movementStart, dangerLoss = economy.Spent - spentAtStart, expectedDangerLoss = 3120, exitedActors = accepted, deliveries = delivered.Select(p => new { actor = p.Key.ActorID, value = p.Value }), units = movers.Select(a => new { type = a.Info.Name, directions = directions[a].Count, restingPositions = restingPositions[a].Count, restingFacings = restingFacings[a].Count, attacks = attackTelemetry.TryGetValue(a, out var t) ? t.Shots.Count : 0 }), scope = "Three unit types, eight two-cell legs on a flat map, two harvesters, paid production and two directed infantry fights. Not full roster, sorcery, siege, large-army or full-match acceptance." }, new JsonSerializerOptions { WriteIndented = true }));
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+                File.WriteAllText(output, JsonSerializer.Serialize(new { scenario = "babylon-core", passed, tick, error, map = world.Map.Title, timestep = world.Timestep, checks, events, arrivedLegs, movementFacingErrors, movementStart, dangerLoss = economy.Spent - spentAtStart, expectedDangerLoss = 3120, exitedActors = accepted, deliveries = delivered.Select(p => new { actor = p.Key.ActorID, value = p.Value }), units = movers.Select(a => new { type = a.Info.Name, directions = directions[a].Count, restingPositions = restingPositions[a].Count, restingFacings = restingFacings[a].Count, attacks = attackTelemetry.TryGetValue(a, out var t) ? t.Shots.Count : 0 }), scope = "Three unit types, eight two-cell legs on a flat map, two harvesters, paid production and two directed infantry fights. Not full roster, sorcery, siege, large-army or full-match acceptance." }, new JsonSerializerOptions { WriteIndented = true }));
+            }
+            catch (System.Exception e) { passed = false; System.Console.WriteLine(e.ToString()); }
             System.Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED" : "FAILED") + " babylon-core");
             // The screenshot delay is shorter than the exit delay, so the screenshot is taken
             // before the game closes.

@@ -223,36 +223,40 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// COVENANT_TEST_OUTPUT must be set; the null-forgiving operator only silences the
 			// compiler.
 			var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-			Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-			File.WriteAllText(output, JsonSerializer.Serialize(new
+			try
 			{
-				mode,
-				faction,
-				passed = ok,
-				tick,
-				error,
-				map = world.Map.Title,
-				timestep = world.Timestep,
-				checks,
-				initialCash,
-				thirdCancellation = thirdCancellationTick,
-				counterAtThird,
-				backoffStart = backoffStartTick,
-				backoffCounterTicks,
-				firstRestart = firstRestartTick,
-				blockerRemovalTick = clearTick,
-				legalAfterClear,
-				recoveryTick,
-				startsSeen = started.Count,
-				completionsSeen = completed.Count,
-				cancelled,
-				finalCash = resources.GetCashAndResources(),
-				finalSpent = resources.Spent,
-				finalEarned = resources.Earned,
-				events,
-				samples,
-				scope = "Native BaseBuilder only, normal paid faction well production and native placement/refunds. A test-only five-cell search area, one Building category, one available well type and spawned owned wall blockers isolate failure/backoff. Blockers are removed halfway through the default wait. No fixture construction orders, free wells, cash grants, scripted damage or counter/timer overrides. Not full economic recovery or ordinary multi-queue/full-game construction."
-			}, new JsonSerializerOptions { WriteIndented = true }));
+				Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+				File.WriteAllText(output, JsonSerializer.Serialize(new
+				{
+					mode,
+					faction,
+					passed = ok,
+					tick,
+					error,
+					map = world.Map.Title,
+					timestep = world.Timestep,
+					checks,
+					initialCash,
+					thirdCancellation = thirdCancellationTick,
+					counterAtThird,
+					backoffStart = backoffStartTick,
+					backoffCounterTicks,
+					firstRestart = firstRestartTick,
+					blockerRemovalTick = clearTick,
+					legalAfterClear,
+					recoveryTick,
+					startsSeen = started.Count,
+					completionsSeen = completed.Count,
+					cancelled,
+					finalCash = resources.GetCashAndResources(),
+					finalSpent = resources.Spent,
+					finalEarned = resources.Earned,
+					events,
+					samples,
+					scope = "Native BaseBuilder only, normal paid faction well production and native placement/refunds. A test-only five-cell search area, one Building category, one available well type and spawned owned wall blockers isolate failure/backoff. Blockers are removed halfway through the default wait. No fixture construction orders, free wells, cash grants, scripted damage or counter/timer overrides. Not full economic recovery or ordinary multi-queue/full-game construction."
+				}, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception ex) { ok = false; Console.WriteLine(ex.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (ok ? "PASSED " : "FAILED ") + mode);
 			// The delay leaves time for queued screenshots before the game exits.
 			Game.RunAfterDelay(2000, Game.Exit);

@@ -204,26 +204,30 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			var passed = error == null && checks.Count >= 5 && checks.Values.All(c => c);
 			var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT");
 			var directory = Path.GetDirectoryName(output);
-			// The parent directory is created only when the path names one.
-			if (!string.IsNullOrEmpty(directory))
-				Directory.CreateDirectory(directory);
-			File.WriteAllText(output, JsonSerializer.Serialize(new
+			try
 			{
-				mode,
-				passed,
-				tick,
-				error,
-				map = world.Map.Title,
-				timestep = world.Timestep,
-				faction,
-				mixedChoke,
-				checks,
-				phases,
-				maximumOverlap,
-				longestNoProgressTicks,
-				samples,
-				notes = "Controlled native three-to-two-to-one vehicle squad; fixture spawns/removes actors and fixes recruitment timing/membership only. Native squad state, attack-move, collision, pathfinding and tactical cadence run normally. Flat eastward target; mixed-speed variant adds neutral walls with a two-cell opening. Not paid production, combat casualties, full-game strength or human input acceptance."
-			}, new JsonSerializerOptions { WriteIndented = true }));
+				// The parent directory is created only when the path names one.
+				if (!string.IsNullOrEmpty(directory))
+					Directory.CreateDirectory(directory);
+				File.WriteAllText(output, JsonSerializer.Serialize(new
+				{
+					mode,
+					passed,
+					tick,
+					error,
+					map = world.Map.Title,
+					timestep = world.Timestep,
+					faction,
+					mixedChoke,
+					checks,
+					phases,
+					maximumOverlap,
+					longestNoProgressTicks,
+					samples,
+					notes = "Controlled native three-to-two-to-one vehicle squad; fixture spawns/removes actors and fixes recruitment timing/membership only. Native squad state, attack-move, collision, pathfinding and tactical cadence run normally. Flat eastward target; mixed-speed variant adds neutral walls with a two-cell opening. Not paid production, combat casualties, full-game strength or human input acceptance."
+				}, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception ex) { passed = false; Console.WriteLine(ex.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
 			Game.RunAfterDelay(2000, Game.Exit);
 		}

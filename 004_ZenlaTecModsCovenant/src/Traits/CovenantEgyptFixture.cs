@@ -117,12 +117,16 @@ public sealed partial class CovenantEgyptFixture : IWorldLoaded, ITick
 		// skipped fails the run through the count.
 		bool passed = error == null && checks.Count >= 16 && checks.Values.All(v => v);
 		string output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-		Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-		File.WriteAllText(output, JsonSerializer.Serialize(new {
-			mode="egypt-core", passed, tick, error, map=world.Map.Title, timestep=world.Timestep, checks, events, arrivedLegs,
-			movementFacingErrors, movementStart, spent=economy.Spent-spentAtStart, baseline=3080, accepted,
-			delivered=delivered.Select(p=>new{actor=p.Key.ActorID,value=p.Value}), movement=movers.Select(a=>new{actor=a.Info.Name,directions=directions[a].Count,resting=restingPositions[a].Count,facing=restingFacings[a].Count,attacks=attackTelemetry.TryGetValue(a,out var t)?t.Shots.Count:0}),
-			claim="Three unit types, eight two-cell legs on a flat map, two harvesters, paid production and two directed infantry fights. Not full roster, sorcery, siege, large-army or full-match acceptance." }, new JsonSerializerOptions{WriteIndented=true}));
+		try
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+			File.WriteAllText(output, JsonSerializer.Serialize(new {
+				mode="egypt-core", passed, tick, error, map=world.Map.Title, timestep=world.Timestep, checks, events, arrivedLegs,
+				movementFacingErrors, movementStart, spent=economy.Spent-spentAtStart, baseline=3080, accepted,
+				delivered=delivered.Select(p=>new{actor=p.Key.ActorID,value=p.Value}), movement=movers.Select(a=>new{actor=a.Info.Name,directions=directions[a].Count,resting=restingPositions[a].Count,facing=restingFacings[a].Count,attacks=attackTelemetry.TryGetValue(a,out var t)?t.Shots.Count:0}),
+				claim="Three unit types, eight two-cell legs on a flat map, two harvesters, paid production and two directed infantry fights. Not full roster, sorcery, siege, large-army or full-match acceptance." }, new JsonSerializerOptions{WriteIndented=true}));
+		}
+		catch (Exception e) { passed = false; Console.WriteLine(e.ToString()); }
 		Console.WriteLine("COVENANT_PLAYTEST_" + (passed?"PASSED":"FAILED") + " egypt-core");
 		// The screenshot is taken after one second, then the game exits after two.
 		Game.RunAfterDelay(1000, Game.TakeScreenshot); Game.RunAfterDelay(2000, Game.Exit);

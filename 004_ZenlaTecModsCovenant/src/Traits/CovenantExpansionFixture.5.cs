@@ -396,8 +396,12 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			finished = true;
 			var passed = error is null && checks.Count > 0 && checks.Values.All(c => c);
 			var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-			Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-			File.WriteAllText(output, JsonSerializer.Serialize(new { game = "ZenlaTec release-20250330", mode, map = world.Map.Title, world.Timestep, passed, tick, checks, error, events, samples, roundTrial = mode == "judah-expansion-balance" ? balanceRounds : null, chariotTrial = mode == "egypt-chariot-balance" ? chariotRounds : null, fixtureAuthority = "Controlled native-order acceptance fixture, not a full match or human mouse-input test. Setup spawns and diagnostic damage are explicitly scripted; the balance mode never injects damage." }, new JsonSerializerOptions { WriteIndented = true }));
+			try
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+				File.WriteAllText(output, JsonSerializer.Serialize(new { game = "ZenlaTec release-20250330", mode, map = world.Map.Title, world.Timestep, passed, tick, checks, error, events, samples, roundTrial = mode == "judah-expansion-balance" ? balanceRounds : null, chariotTrial = mode == "egypt-chariot-balance" ? chariotRounds : null, fixtureAuthority = "Controlled native-order acceptance fixture, not a full match or human mouse-input test. Setup spawns and diagnostic damage are explicitly scripted; the balance mode never injects damage." }, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception e) { passed = false; Console.WriteLine(e.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
 			Game.RunAfterTick(Game.Exit);
 		}

@@ -223,20 +223,24 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			finished = true;
 			// A run with no recorded checks never passes, even without an error.
 			var pass = error == null && checks.Count > 0 && checks.Values.All(v => v);
-			File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!, JsonSerializer.Serialize(new
+			try
 			{
-				pass,
-				mode,
-				map = world.Map.Title,
-				ticks,
-				timestep = world.Timestep,
-				checks,
-				error,
-				source = temple.ActorID,
-				eyeActive = eye.EyeActive,
-				remaining = power.RemainingTicks,
-				boundary = "Real native saves and fresh-process reloads; map-authored sources, normal five-minute charge, no serialization substitute or full match."
-			}, new JsonSerializerOptions { WriteIndented = true }));
+				File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!, JsonSerializer.Serialize(new
+				{
+					pass,
+					mode,
+					map = world.Map.Title,
+					ticks,
+					timestep = world.Timestep,
+					checks,
+					error,
+					source = temple.ActorID,
+					eyeActive = eye.EyeActive,
+					remaining = power.RemainingTicks,
+					boundary = "Real native saves and fresh-process reloads; map-authored sources, normal five-minute charge, no serialization substitute or full match."
+				}, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception e) { Console.WriteLine(e.ToString()); }
 			Game.RunAfterTick(Game.TakeScreenshot);
 			Game.RunAfterDelay(500, Game.Exit);
 		}

@@ -575,15 +575,19 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// The +2 covers the two global keys added in Finish. Adding or removing a check
 			// anywhere means changing these constants.
 			var success = error == null && checks.Count == Plan.Length * (RamCounterplay ? 28 : mode == "faction-safety" ? 24 : Roles ? 20 : 14) + 2 && checks.Values.All(v => v);
-			File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new
+			try
 			{
-				Drill = mode, Mirrors = Roles ? 3 : 2, Seed = world.LobbyInfo.GlobalSettings.RandomSeed,
-				Map = world.Map.Title, Timestep = world.Timestep, FinalTick = tick,
-				Success = success, Error = error, Checks = checks, Rounds = rounds, Samples = samples,
-				Lifecycle = new { RenderedFrames = Game.RenderFrame, LongestNoRenderTicks = longestNoRenderTicks, Threshold = 250 },
-				Limitation = "Observational equal-grain setup with explicit native Defend stance for every army, not paid recruitment, equal water/queue throughput, powers, human micro, AI build orders or full games. Two mirrored formations per profile, not an independent win-rate sample. Budget exhaustion is unresolved, never a draw/win. Army grain excludes the common 80000-HP unarmed armory. No wells: native shortage does not slow existing combatants; measured base recruitment work is not actual parallel-queue time. Firing authorization checks native preparation before FireDelay and pairs each launch by armament/barrel; raw launch positions/ranges remain recorded. No runtime stats, health, damage, movement, randomness or targeting rules are modified."
-					+ (RamCounterplay ? " Babylon mirror attackers retain Babylon actor types but use the Egyptian enemy owner; no faction economy or powers are tested. Objective anchor cells mirror, not its complete asymmetric building footprint." : ""),
-			}, new JsonSerializerOptions { WriteIndented = true }));
+				File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new
+				{
+					Drill = mode, Mirrors = Roles ? 3 : 2, Seed = world.LobbyInfo.GlobalSettings.RandomSeed,
+					Map = world.Map.Title, Timestep = world.Timestep, FinalTick = tick,
+					Success = success, Error = error, Checks = checks, Rounds = rounds, Samples = samples,
+					Lifecycle = new { RenderedFrames = Game.RenderFrame, LongestNoRenderTicks = longestNoRenderTicks, Threshold = 250 },
+					Limitation = "Observational equal-grain setup with explicit native Defend stance for every army, not paid recruitment, equal water/queue throughput, powers, human micro, AI build orders or full games. Two mirrored formations per profile, not an independent win-rate sample. Budget exhaustion is unresolved, never a draw/win. Army grain excludes the common 80000-HP unarmed armory. No wells: native shortage does not slow existing combatants; measured base recruitment work is not actual parallel-queue time. Firing authorization checks native preparation before FireDelay and pairs each launch by armament/barrel; raw launch positions/ranges remain recorded. No runtime stats, health, damage, movement, randomness or targeting rules are modified."
+						+ (RamCounterplay ? " Babylon mirror attackers retain Babylon actor types but use the Egyptian enemy owner; no faction economy or powers are tested. Objective anchor cells mirror, not its complete asymmetric building footprint." : ""),
+				}, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception exception) { success = false; Console.WriteLine(exception.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (success ? "PASSED" : "FAILED") + " " + mode);
 			// The 2 second delay leaves time for pending screenshots before exiting.
 			Game.RunAfterDelay(2000, Game.Exit);

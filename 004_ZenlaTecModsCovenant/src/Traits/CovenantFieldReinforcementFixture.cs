@@ -148,8 +148,12 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				scope = "Controlled six-unit field rush plus six fresh infantry at home. Fixture sets initial membership and holds recruitment timers, then invokes the native discovery/rush methods once. Native tactical cadence, AttackMove, retreat, pathfinding, collision, weapons and HP damage remain in control. No paid production, hostile fire, arbitrary merge policy, full-game strength or human-input claim."
 			};
 
-			// The report path comes from COVENANT_TEST_OUTPUT.
-			File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
+			try
+			{
+				// The report path comes from COVENANT_TEST_OUTPUT.
+				File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception exception) { passed = false; Console.WriteLine(exception.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
 			// Exit comes 2000 ms later, after the console line.
 			Game.RunAfterDelay(2000, Game.Exit);

@@ -253,16 +253,18 @@ namespace ZenlaTec.Mods.Covenant.Traits
             // A pass requires no error, every case recorded and no render gap of 250 ticks or
             // more.
             var ok=error is null&&rounds.Count==plan.Cases.Length&&maximumRenderGap<250;
-            // The null-conditional accesses keep the report writable when setup failed before
-            // world, manager or plan were assigned.
-            File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!,
-                JsonSerializer.Serialize(new{schema=plan?.SchemaVersion,scenario="balance-learning",passed=ok,error,
-                    map=world?.Map.Title,randomSeed=world?.LobbyInfo.GlobalSettings.RandomSeed,
-                    timestepMs=world?.Timestep,ticks=tick,accelerated,
-                    clientTimestepMs=manager?.SuggestedTimestep,
-                    wallSeconds=elapsed.Elapsed.TotalSeconds,maximumRenderGap,
-                    rounds,trace,limitations="Spawned economic aliases and native combat, not paid queues, powers, full games, mixed audio or human balance. Unresolved is censored; continuous asset margin is not a win probability. Native 40ms world ticks; optional wall-clock scheduling only."
-                },new JsonSerializerOptions{WriteIndented=true}));
+            try {
+                // The null-conditional accesses keep the report writable when setup failed before
+                // world, manager or plan were assigned.
+                File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!,
+                    JsonSerializer.Serialize(new{schema=plan?.SchemaVersion,scenario="balance-learning",passed=ok,error,
+                        map=world?.Map.Title,randomSeed=world?.LobbyInfo.GlobalSettings.RandomSeed,
+                        timestepMs=world?.Timestep,ticks=tick,accelerated,
+                        clientTimestepMs=manager?.SuggestedTimestep,
+                        wallSeconds=elapsed.Elapsed.TotalSeconds,maximumRenderGap,
+                        rounds,trace,limitations="Spawned economic aliases and native combat, not paid queues, powers, full games, mixed audio or human balance. Unresolved is censored; continuous asset margin is not a win probability. Native 40ms world ticks; optional wall-clock scheduling only."
+                    },new JsonSerializerOptions{WriteIndented=true}));
+            } catch(Exception e) { ok=false; Console.WriteLine(e.ToString()); }
             Console.WriteLine("COVENANT_PLAYTEST_"+(ok?"PASSED":"FAILED")+" balance-learning");
             // The exit is delayed one second, after the report has been written and the status
             // line printed.

@@ -119,12 +119,16 @@ namespace ZenlaTec.Mods.Covenant.Traits {
 			// Nine checks: two set at tick 150 and seven at 2000. A run cut short has fewer and
 			// cannot pass.
 			var complete = error == null && checks.Count == 9 && checks.Values.All(v => v);
-			// COVENANT_TEST_OUTPUT must name a writable file path.
-			File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new {
-				mode, faction, testRunComplete = complete, error, tick, map = world.Map.Title, timestep = world.Timestep,
-				checks, selectedTick, damagedTick, initialHP, lowestHP, maximumAdvanced, squadOverlapObservations = overlaps, samples,
-				limitation = "Prepared ten-spear native assault initially targets a more nearby low-value well. Two excluded carts provide legitimate vision; a hidden higher-value citadel tests the new planner's vision filter, not the upstream squad's fallback fog behavior. Fixture sets only initial membership/target/recruitment timing, never movement, attacks, damage, cash or stats. Not paid recruitment, hostile-fire survival, reinforcement, save/reload or full-game strength."
-			}, new JsonSerializerOptions { WriteIndented = true }));
+			try
+			{
+				// COVENANT_TEST_OUTPUT must name a writable file path.
+				File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new {
+					mode, faction, testRunComplete = complete, error, tick, map = world.Map.Title, timestep = world.Timestep,
+					checks, selectedTick, damagedTick, initialHP, lowestHP, maximumAdvanced, squadOverlapObservations = overlaps, samples,
+					limitation = "Prepared ten-spear native assault initially targets a more nearby low-value well. Two excluded carts provide legitimate vision; a hidden higher-value citadel tests the new planner's vision filter, not the upstream squad's fallback fog behavior. Fixture sets only initial membership/target/recruitment timing, never movement, attacks, damage, cash or stats. Not paid recruitment, hostile-fire survival, reinforcement, save/reload or full-game strength."
+				}, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception e) { complete = false; Console.WriteLine(e.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (complete ? "PASSED " : "FAILED ") + mode);
 			// The 2000 ms delay comes before exit.
 			Game.RunAfterDelay(2000, Game.Exit);

@@ -198,17 +198,21 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// tick 1; an aborted run records fewer, so the pass flag stays false even if none of
 			// them failed.
 			var expectedChecks = mode == "commander-support-save-write" ? 4 : 8;
-			File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new {
-				mode = mode,
-				passed = error == null && checks.Count == expectedChecks && checks.Values.All(v => v),
-				error = error,
-				tick = tick,
-				map = world.Map.Title,
-				worldTimestep = world.Timestep,
-				checks = checks,
-				nativeSynchronizationOk = !orders.IsOutOfSync,
-				scope = "Real ordinary native opponent harvests, constructs and pays for support before attachment. Native save backend and a fresh-process replay reload; no scripted spawns, cash, movement, guard, damage or serialization substitute. One Judah-opponent save, not all-faction long-game persistence or save during pending Guard orders."
-			}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			try
+			{
+				File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new {
+					mode = mode,
+					passed = error == null && checks.Count == expectedChecks && checks.Values.All(v => v),
+					error = error,
+					tick = tick,
+					map = world.Map.Title,
+					worldTimestep = world.Timestep,
+					checks = checks,
+					nativeSynchronizationOk = !orders.IsOutOfSync,
+					scope = "Real ordinary native opponent harvests, constructs and pays for support before attachment. Native save backend and a fresh-process replay reload; no scripted spawns, cash, movement, guard, damage or serialization substitute. One Judah-opponent save, not all-faction long-game persistence or save during pending Guard orders."
+				}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception e) { error ??= e.ToString(); Console.WriteLine(e.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (error == null ? "FINISHED " : "FAILED ") + mode);
 			Game.RunAfterDelay(2000, Game.Exit);
 		}

@@ -226,13 +226,17 @@ public sealed class CovenantRetreatFixture : IWorldLoaded, ITick
         // a run that ends early through an exception or a missing check reports failure even when
         // every recorded value is true.
         var passed = error is null && checks.Count == 12 + (choke ? 1 : 0) && checks.Values.All(v => v);
-        System.IO.File.WriteAllText(System.Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new
+        try
         {
-            mode, faction, choke, passed, error, tick, map = world.Map.Title, timestep = world.Timestep, checks,
-            fledAt, homeAt, reinforcedAt, combinedAt, reducedAt, damageAt, initialEnemyHP, lowestEnemyHP, maximumAdvanced, maximumCrossed, maximumOverlap,
-            events, samples,
-            timeline = "Controlled native six-fighter withdrawal at 25 percent initial health against eighteen HoldFire spearmen. Three full-health mixed-speed reinforcements are spawned only after physical home return; threats reduce to three only after native recruitment combines all nine. Native timers, recruitment, state changes, movement, pathfinding, weapons and damage are not overridden; no post-spawn healing. Read-only FSM reflection and native fuzzy evaluation observe decisions. Optional neutral two-cell choke. Not paid recruitment, hostile-fire retreat survival, general army merging, save/reload or full-game strength."
-        }, new JsonSerializerOptions { WriteIndented = true }));
+            System.IO.File.WriteAllText(System.Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new
+            {
+                mode, faction, choke, passed, error, tick, map = world.Map.Title, timestep = world.Timestep, checks,
+                fledAt, homeAt, reinforcedAt, combinedAt, reducedAt, damageAt, initialEnemyHP, lowestEnemyHP, maximumAdvanced, maximumCrossed, maximumOverlap,
+                events, samples,
+                timeline = "Controlled native six-fighter withdrawal at 25 percent initial health against eighteen HoldFire spearmen. Three full-health mixed-speed reinforcements are spawned only after physical home return; threats reduce to three only after native recruitment combines all nine. Native timers, recruitment, state changes, movement, pathfinding, weapons and damage are not overridden; no post-spawn healing. Read-only FSM reflection and native fuzzy evaluation observe decisions. Optional neutral two-cell choke. Not paid recruitment, hostile-fire retreat survival, general army merging, save/reload or full-game strength."
+            }, new JsonSerializerOptions { WriteIndented = true }));
+        }
+        catch (System.Exception e) { passed = false; System.Console.WriteLine(e.ToString()); }
         System.Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
         // The delay lets the report and console line be written before the game exits.
         Game.RunAfterDelay(2000, Game.Exit);

@@ -233,21 +233,25 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// and 5 when a siege observer exists (19 at most), so an early Finish from an
 			// exception or a skipped check fails the run even if every recorded value is true.
 			var passed = error == null && checks.Count == 13 + (live ? 1 : 0) + (siegeObserver == null ? 0 : 5) && checks.Values.All(v => v);
-			File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new
+			try
 			{
-				mode, faction, topologyVariant = choke, commandEvidenceMode = live, remnantAssault = remnant,
-				objectivesExecutedAgainstLiveEnemies = passed, error,
-				tick, passiveSiegeObservation = siegeObserver?.Report, map = world.Map.Title, nativeTickMilliseconds = world.Timestep, checks,
-				firstVisibleStructureTick = firstStructureGoal, targetSelectedDuringNearbyArmedContact = selectedDuringArmedContact,
-				firstStructureDamageTick = firstBuildingDamage, artilleryDamageTick = siegePressureAt, structuresClearedTick = clearedAt,
-				siegeSurvivorsAtClear = siegeAtClear, spearAndArcherAssaultSurvivorsAtClear = escortsAtClear, maximumExclusiveMemberships = maximumOverlap,
-				buildingHP = buildings.Select(a => new { a.ActorID, actor = a.Info.Name, hp = health[a].HP }).ToArray(),
-				nativeTargetRoleProbe = roleProbes.Select(kv => new { kv.Key.ActorID, actor = kv.Key.Info.Name, aiFocusPriority = kv.Value.Priority, aiLongRangeApproach = kv.Value.Approach }).ToArray(),
-				siegeShots = siege.Select(a => new { a.ActorID, actor = a.Info.Name, shots = Shots(a) }).ToArray(), samples,
-				topologyNote = (remnant ? "Controlled four-fighter assault: one siege actor, two spears and one archer against two structures and two HoldFire guards. Not a reproduction of home-defense assignments or fog. " :
-					"Controlled ten-fighter native assault with two siege actors against two unarmed remaining structures and six HoldFire shield guards, or three firing archers plus two controlled two-archer reinforcement waves. ") +
-					"Initial membership/target and recruitment timing are seeded; native tactical cadence, objective decisions, weapons, range, damage, movement, collision and pathfinding remain unchanged. Optional neutral two-cell choke. No paid production, full conquest outcome, human difficulty or complete match claim."
-			}, new JsonSerializerOptions { WriteIndented = true }));
+				File.WriteAllText(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"), JsonSerializer.Serialize(new
+				{
+					mode, faction, topologyVariant = choke, commandEvidenceMode = live, remnantAssault = remnant,
+					objectivesExecutedAgainstLiveEnemies = passed, error,
+					tick, passiveSiegeObservation = siegeObserver?.Report, map = world.Map.Title, nativeTickMilliseconds = world.Timestep, checks,
+					firstVisibleStructureTick = firstStructureGoal, targetSelectedDuringNearbyArmedContact = selectedDuringArmedContact,
+					firstStructureDamageTick = firstBuildingDamage, artilleryDamageTick = siegePressureAt, structuresClearedTick = clearedAt,
+					siegeSurvivorsAtClear = siegeAtClear, spearAndArcherAssaultSurvivorsAtClear = escortsAtClear, maximumExclusiveMemberships = maximumOverlap,
+					buildingHP = buildings.Select(a => new { a.ActorID, actor = a.Info.Name, hp = health[a].HP }).ToArray(),
+					nativeTargetRoleProbe = roleProbes.Select(kv => new { kv.Key.ActorID, actor = kv.Key.Info.Name, aiFocusPriority = kv.Value.Priority, aiLongRangeApproach = kv.Value.Approach }).ToArray(),
+					siegeShots = siege.Select(a => new { a.ActorID, actor = a.Info.Name, shots = Shots(a) }).ToArray(), samples,
+					topologyNote = (remnant ? "Controlled four-fighter assault: one siege actor, two spears and one archer against two structures and two HoldFire guards. Not a reproduction of home-defense assignments or fog. " :
+						"Controlled ten-fighter native assault with two siege actors against two unarmed remaining structures and six HoldFire shield guards, or three firing archers plus two controlled two-archer reinforcement waves. ") +
+						"Initial membership/target and recruitment timing are seeded; native tactical cadence, objective decisions, weapons, range, damage, movement, collision and pathfinding remain unchanged. Optional neutral two-cell choke. No paid production, full conquest outcome, human difficulty or complete match claim."
+				}, new JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception exception) { passed = false; Console.WriteLine(exception.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
 			// The two-second delay gives the report and console line time to be written before the
 			// game exits.

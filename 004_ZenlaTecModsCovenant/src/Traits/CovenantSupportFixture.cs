@@ -247,15 +247,19 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// recorded check passed.
 			var complete = error == null && checks.Count == (faction == "babylon" ? 14 : 12) + (choke ? 1 : 0) && checks.Values.All(v => v);
 			var output = System.Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT");
-			System.IO.File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new
+			try
 			{
-				mode, faction, choke, complete, error, tick, map = world.Map.Title,
-				timestep = world.Timestep, checks, fieldAuraTicks, disruptionTicks,
-				hiddenEnemyObserved, detectorRevealedEnemy, overlap, supportMembership,
-				samples, ordersIssued = player.PlayerActor.TraitOrDefault<CovenantSupportBotModule>()?.OrdersIssued,
-				attacks = shots.ToDictionary(kv => kv.Key.Info.Name, kv => kv.Value.Shots),
-				notClaimed = "Prepared native mixed-speed assault with initially wounded infantry. Controlled anchor removals at 650 and combatant cleanup after native field engagement at 1400, not combat casualties; no fixture movement, guard, healing, cash, stat/cost or tactical-cadence overrides. Optional neutral two-cell choke. A real terrain-camouflaged ambusher checks Babylon detection; a HoldFire shield guard checks Egypt disruption. Not paid recruitment, hostile-fire survival, save/reload, full games or AI-strength acceptance."
-			}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+				System.IO.File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new
+				{
+					mode, faction, choke, complete, error, tick, map = world.Map.Title,
+					timestep = world.Timestep, checks, fieldAuraTicks, disruptionTicks,
+					hiddenEnemyObserved, detectorRevealedEnemy, overlap, supportMembership,
+					samples, ordersIssued = player.PlayerActor.TraitOrDefault<CovenantSupportBotModule>()?.OrdersIssued,
+					attacks = shots.ToDictionary(kv => kv.Key.Info.Name, kv => kv.Value.Shots),
+					notClaimed = "Prepared native mixed-speed assault with initially wounded infantry. Controlled anchor removals at 650 and combatant cleanup after native field engagement at 1400, not combat casualties; no fixture movement, guard, healing, cash, stat/cost or tactical-cadence overrides. Optional neutral two-cell choke. A real terrain-camouflaged ambusher checks Babylon detection; a HoldFire shield guard checks Egypt disruption. Not paid recruitment, hostile-fire survival, save/reload, full games or AI-strength acceptance."
+				}, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (System.Exception ex) { complete = false; System.Console.WriteLine(ex.ToString()); }
 			System.Console.WriteLine("COVENANT_PLAYTEST_" + (complete ? "PASSED " : "FAILED ") + mode);
 			Game.RunAfterDelay(2000, Game.Exit);
 		}
