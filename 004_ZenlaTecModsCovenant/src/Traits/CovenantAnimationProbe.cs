@@ -72,6 +72,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT") ??
 					throw new InvalidOperationException("Diagnostic output path is missing");
 				flightRecorder = Path.Combine(Path.GetDirectoryName(output), "animation-flight-recorder.json");
+				Directory.CreateDirectory(Path.GetDirectoryName(output));
 				RecordFlight(0, "constructed");
 			}
 
