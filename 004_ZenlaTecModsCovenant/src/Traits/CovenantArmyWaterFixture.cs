@@ -332,9 +332,12 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// A progress file is written periodically so an aborted run still leaves partial
 			// results beside the final output.
 			if (tick % 250 == 0)
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"))!);
 				File.WriteAllText(Path.Combine(Path.GetDirectoryName(Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT"))!,
 					"progress.json"), System.Text.Json.JsonSerializer.Serialize(new { mode, faction, tick, water.PowerProvided, water.PowerDrained,
 						firstRecovery, replacementRecovery, uncappedRecovery, checks }));
+			}
 			if (tick is 425 or 1325 or 1950 or 3000 or 4100 or 5400) Game.RunAfterTick(Game.TakeScreenshot);
 			if (tick == 4400)
 			{
@@ -389,14 +392,18 @@ namespace ZenlaTec.Mods.Covenant.Traits
 			// recorded, so a run that ends early cannot pass with fewer checks.
 			var passed = error == null && checks.Count >= 33 && checks.Values.All(ok => ok);
 			var output = Environment.GetEnvironmentVariable("COVENANT_TEST_OUTPUT")!;
-			Directory.CreateDirectory(Path.GetDirectoryName(output)!);
-			File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new { mode, faction, passed, tick,
-				map = world.Map.Title, timestep = world.Timestep, error, checks, expectedRoster, firstRecovery,
-				normalStartTick, wellLossTick, replacementRecovery, uncappedRecovery, wellsBeforeExpansion, beyondSixWellQueuedTick, wellReissues = player.PlayerActor.Trait<CovenantWaterRecoveryBotModule>().EmergencyCancellations,
-				pauseProbe = new { slowInfantry, slowVehicle, normalInfantry, normalVehicle,
-					fastInfantry = WorkDone(infantry), fastVehicle = WorkDone(vehicles) },
-				samples, limits = "Controlled native spawn/death, four-passenger boarding/move/unload, owner API transfer, wagon destruction/ejection, deployment and temporary expiry. Paid queues and normal faction AI build and replace wells after scripted army setup and a declared cash grant. Not natural economy progression, actual unit capture, full games or human mix approval." },
-				new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			try
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(output)!);
+				File.WriteAllText(output, System.Text.Json.JsonSerializer.Serialize(new { mode, faction, passed, tick,
+					map = world.Map.Title, timestep = world.Timestep, error, checks, expectedRoster, firstRecovery,
+					normalStartTick, wellLossTick, replacementRecovery, uncappedRecovery, wellsBeforeExpansion, beyondSixWellQueuedTick, wellReissues = player.PlayerActor.Trait<CovenantWaterRecoveryBotModule>().EmergencyCancellations,
+					pauseProbe = new { slowInfantry, slowVehicle, normalInfantry, normalVehicle,
+						fastInfantry = WorkDone(infantry), fastVehicle = WorkDone(vehicles) },
+					samples, limits = "Controlled native spawn/death, four-passenger boarding/move/unload, owner API transfer, wagon destruction/ejection, deployment and temporary expiry. Paid queues and normal faction AI build and replace wells after scripted army setup and a declared cash grant. Not natural economy progression, actual unit capture, full games or human mix approval." },
+					new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+			}
+			catch (Exception ex) { passed = false; Console.WriteLine(ex.ToString()); }
 			Console.WriteLine("COVENANT_PLAYTEST_" + (passed ? "PASSED " : "FAILED ") + mode);
 			// The delay gives the output file and the console line time to finish before the game
 			// exits.
