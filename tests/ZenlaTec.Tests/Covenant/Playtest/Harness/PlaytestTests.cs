@@ -1,7 +1,7 @@
 using System.Text.Json;
 using static ZenlaTec.Tests.Covenant.Traits.GameFixture;
 
-namespace ZenlaTec.Tests.Covenant.Playtest.PA1;
+namespace ZenlaTec.Tests.Covenant.Playtest.Harness;
 
 /// <summary>The playtest harness and the harvest gate fixture run through the game loop as the launcher runs them.</summary>
 [Collection("covenant-game")]
