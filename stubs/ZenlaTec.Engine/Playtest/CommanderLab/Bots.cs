@@ -1,4 +1,4 @@
-// Stand-in for the engine's bot modules, the parts the commander lab fixtures reach (issue 8, PB1).
+// Stand-in for the engine's bot modules, the parts the commander lab fixtures reach.
 using ZenlaTec.Traits;
 namespace ZenlaTec.Mods.Common.Traits
 {

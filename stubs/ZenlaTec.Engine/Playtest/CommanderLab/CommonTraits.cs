@@ -1,4 +1,4 @@
-// Stand-in for the engine's common traits that the commander lab fixtures read (issue 8, PB1):
+// Stand-in for the engine's common traits that the commander lab fixtures read:
 using ZenlaTec.GameRules;
 // camouflage (Cloak) in its plainest form.
 using ZenlaTec.Traits;

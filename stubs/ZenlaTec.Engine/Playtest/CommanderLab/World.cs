@@ -1,4 +1,4 @@
-// Stand-in for the engine's world, map, game and network members that the commander lab fixtures read (issue 8, PB1).
+// Stand-in for the engine's world, map, game and network members that the commander lab fixtures read.
 using ZenlaTec.Effects;
 using ZenlaTec.Traits;
 

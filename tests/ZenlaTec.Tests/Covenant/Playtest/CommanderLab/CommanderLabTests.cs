@@ -20,7 +20,7 @@ public class CommanderLabTests
 
 	static Run Play(string mode, string map, int ticks, params (string Name, string Value)[] environment)
 	{
-		var output = Path.Combine(Path.GetTempPath(), "pb1-" + Guid.NewGuid().ToString("N"), "report.json");
+		var output = Path.Combine(Path.GetTempPath(), "commander-lab-" + Guid.NewGuid().ToString("N"), "report.json");
 		Directory.CreateDirectory(Path.GetDirectoryName(output)!);
 		var variables = environment.Append(("COVENANT_PLAYTEST", mode)).Append(("COVENANT_TEST_OUTPUT", output)).ToArray();
 		var console = Console.Out;

@@ -10,7 +10,7 @@ public class PlaytestTests
     /// <summary>Runs the mode on the map until the fixture exits; returns the report it wrote.</summary>
     static JsonElement RunMode(string mode, string map, int ticks = 3000)
     {
-        var output = Path.Combine(Directory.CreateTempSubdirectory("covenant-pa1-").FullName, "report.json");
+        var output = Path.Combine(Directory.CreateTempSubdirectory("covenant-harness-").FullName, "report.json");
         Environment.SetEnvironmentVariable("COVENANT_PLAYTEST", mode);
         Environment.SetEnvironmentVariable("COVENANT_TEST_OUTPUT", output);
         Environment.SetEnvironmentVariable("COVENANT_RECORD_ECONOMY_TELEMETRY", "1");
