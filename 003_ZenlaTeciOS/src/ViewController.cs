@@ -159,7 +159,7 @@ namespace ZenlaTec.iOS
 		/// <summary>
 		/// Replaces any wizard already shown, so repeated calls never stack cards.
 		/// </summary>
-		public void ShowContentImportWizard(IosContentWizardModel model, Action chooseBase, Action continueGame)
+		public void ShowContentImportWizard(IosContentWizardModel model, Action chooseFiles, Action continueGame)
 		{
 			contentWizard?.RemoveFromSuperview();
 			status.Hidden = true;
@@ -207,7 +207,7 @@ namespace ZenlaTec.iOS
 			};
 			// Choosing files is offered in every state except Importing.
 			if (model.State != IosContentImportState.Importing)
-				buttonRow.AddArrangedSubview(Button(strings.ChooseFiles, chooseBase));
+				buttonRow.AddArrangedSubview(Button(strings.ChooseFiles, chooseFiles));
 			if (continueGame != null)
 				buttonRow.AddArrangedSubview(Button(strings.ContinueGame, continueGame));
 
