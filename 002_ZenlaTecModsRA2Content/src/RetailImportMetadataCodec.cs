@@ -555,39 +555,39 @@ namespace ZenlaTec.Mods.RA2.Content
 
 		static ValidatedMapPlayerMetadata ReadPlayer(MapMetadataReader reader)
 		{
-			var id = reader.ReadRequiredString();
-			var spawnKind = reader.ReadOptionalString();
-			var countryKind = reader.ReadOptionalString();
-			var israelKind = reader.ReadOptionalString();
-			var playableClassified = reader.ReadBoolean();
+			var name = reader.ReadRequiredString();
+			var palette = reader.ReadOptionalString();
+			var bot = reader.ReadOptionalString();
+			var startingUnitsClass = reader.ReadOptionalString();
+			var allowBots = reader.ReadBoolean();
 			var playable = reader.ReadBoolean();
-			var nonCombat = reader.ReadBoolean();
-			var playableModeled = reader.ReadBoolean();
-			var playableEffective = reader.ReadBoolean();
-			var useAsSpawn = reader.ReadBoolean();
-			var alliedStart = reader.ReadBoolean();
-			var factionNames = reader.ReadOptionalString();
-			var factionRandom = reader.ReadBoolean();
+			var required = reader.ReadBoolean();
+			var ownsWorld = reader.ReadBoolean();
+			var spectating = reader.ReadBoolean();
+			var nonCombatant = reader.ReadBoolean();
+			var lockFaction = reader.ReadBoolean();
+			var faction = reader.ReadOptionalString();
+			var lockColor = reader.ReadBoolean();
 			// The bytes are stored in the order red, green, blue, alpha, but FromArgb takes alpha
 			// first.
 			var red = reader.ReadByte();
 			var green = reader.ReadByte();
 			var blue = reader.ReadByte();
 			var alpha = reader.ReadByte();
-			var spawn = reader.ReadCell();
-			var hasSpawnActor = reader.ReadBoolean();
-			var teamKind = reader.ReadInt32();
-			var hasTeam = reader.ReadBoolean();
+			var homeLocation = reader.ReadCell();
+			var lockSpawn = reader.ReadBoolean();
+			var spawn = reader.ReadInt32();
+			var lockTeam = reader.ReadBoolean();
 			var team = reader.ReadInt32();
-			var hasColorRamp = reader.ReadBoolean();
-			var colorRamp = reader.ReadInt32();
-			var designatedFactions = reader.ReadStrings(63);
-			var filteredFactions = reader.ReadStrings(63);
-			return ValidatedMapPlayerMetadata.CreateValidated(id, spawnKind, countryKind, israelKind,
-				playableClassified, playable, nonCombat, playableModeled, playableEffective,
-				useAsSpawn, alliedStart, factionNames, factionRandom,
-				Color.FromArgb(alpha, red, green, blue), spawn, hasSpawnActor, teamKind,
-				hasTeam, team, hasColorRamp, colorRamp, designatedFactions, filteredFactions);
+			var lockHandicap = reader.ReadBoolean();
+			var handicap = reader.ReadInt32();
+			var allies = reader.ReadStrings(63);
+			var enemies = reader.ReadStrings(63);
+			return ValidatedMapPlayerMetadata.CreateValidated(name, palette, bot, startingUnitsClass,
+				allowBots, playable, required, ownsWorld, spectating,
+				nonCombatant, lockFaction, faction, lockColor,
+				Color.FromArgb(alpha, red, green, blue), homeLocation, lockSpawn, spawn,
+				lockTeam, team, lockHandicap, handicap, allies, enemies);
 		}
 
 		/// <summary>
