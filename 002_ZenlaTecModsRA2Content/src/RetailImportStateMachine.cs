@@ -47,18 +47,18 @@ internal sealed class RetailQuarantinedRoot : IDisposable
             return false;
         // Both leases are taken together. If either is already gone, the other is disposed rather
         // than handed out alone.
-        var localLease = Interlocked.Exchange(ref outerLease, null);
+        var localOuter = Interlocked.Exchange(ref outerLease, null);
         var localInner = Interlocked.Exchange(ref innerLease, null);
-        if (localLease is null || localInner is null)
+        if (localOuter is null || localInner is null)
         {
-            localLease?.Dispose();
+            localOuter?.Dispose();
             localInner?.Dispose();
             return false;
         }
 
         // Clearing the owner makes every later consume attempt fail the owner check.
         Interlocked.Exchange(ref owner, null);
-        retainedOuterLease = localLease;
+        retainedOuterLease = localOuter;
         retainedInnerLease = localInner;
         retainedNonce = nonce;
         retainedFaults = Interlocked.Exchange(ref faults, null);
