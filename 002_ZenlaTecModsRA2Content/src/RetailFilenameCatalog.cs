@@ -2,8 +2,8 @@ using System;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Linq;
+using System.Text;
 using ZenlaTec.Mods.Cnc.FileSystem;
-using ZenlaTecSecurityEncoding = System.Text.Encoding;
 
 namespace ZenlaTec.Mods.RA2.Content;
 
@@ -102,7 +102,7 @@ public sealed class RetailFilenameCatalog : IMixFilenameResolver
         var payload = "ra2-retail-filename-catalog\0" + version.ToString(CultureInfo.InvariantCulture) + "\n" +
             string.Concat(rows.Select(row => row + "\n"));
         using var sha256 = System.Security.Cryptography.SHA256.Create();
-        return System.BitConverter.ToString(sha256.ComputeHash(ZenlaTecSecurityEncoding.UTF8.GetBytes(payload)))
+        return System.BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(payload)))
             .Replace("-", string.Empty)
             .ToLowerInvariant();
     }
