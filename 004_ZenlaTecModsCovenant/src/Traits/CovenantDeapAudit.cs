@@ -61,12 +61,12 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 
 	static void EgyptSkirmisherOverrides(IEnumerable<KeyValuePair<string, ActorInfo>> actors, JsonElement job, JsonElement[] changes)
 	{
-		var pct = job.GetProperty("skirmisherHp").GetInt32();
+		var skirmisherHp = job.GetProperty("skirmisherHp").GetInt32();
 		// Here the job field holds an absolute HP rather than a percent. 5500 is the control and
 		// 6500 is the only trial value.
-		if ((pct != 5500 && pct != 6500) || job.TryGetProperty("buildSpeedPercent", out _) || job.TryGetProperty("healthPercent", out _)) throw new InvalidDataException("Only ordinary control or the isolated Desert Skirmisher health trial is declared.");
+		if ((skirmisherHp != 5500 && skirmisherHp != 6500) || job.TryGetProperty("buildSpeedPercent", out _) || job.TryGetProperty("healthPercent", out _)) throw new InvalidDataException("Only ordinary control or the isolated Desert Skirmisher health trial is declared.");
 		var baseline = actors.Single(p => p.Key == "eg_desert_skirmisher").Value.TraitInfo<HealthInfo>().HP;
-		if (baseline != 5500 || changes.Length != (pct != 5500 ? 1 : 0)) throw new InvalidDataException("Require the ordinary Desert Skirmisher baseline and exactly one child-actor field.");
+		if (baseline != 5500 || changes.Length != (skirmisherHp != 5500 ? 1 : 0)) throw new InvalidDataException("Require the ordinary Desert Skirmisher baseline and exactly one child-actor field.");
 		foreach (var c in changes)
 			if (c.GetProperty("actor").GetString() != "eg_desert_skirmisher" || c.GetProperty("field").GetString() != "Health.HP" || c.GetProperty("baseline").GetInt32() != baseline || c.GetProperty("value").GetInt32() != 6500) throw new InvalidDataException("Unexpected Desert Skirmisher actor, field, baseline or health value.");
 	}
