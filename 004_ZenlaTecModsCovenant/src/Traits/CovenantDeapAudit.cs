@@ -281,7 +281,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 			// The override elements are cloned so they remain valid after the JsonDocument is
 			// disposed at the end of the try block.
 			var overrides = doc.RootElement.GetProperty("overrides").EnumerateArray().Select(c => c.Clone()).ToArray();
-			var sound = new List<string>();
+			var failures = new List<string>();
 			var exact = Game.ModData.DefaultRules;
 
 			var experimental = doc.RootElement.TryGetProperty("experiment", out var experiment);
@@ -342,7 +342,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 				// An actor missing from the live rules, or whose traits differ from the patched
 				// baseline, is reported as a failure.
 				if (!world.Map.Rules.Actors.TryGetValue(pair.Key, out var live) || rules!.ToJsonString() != ActorRules(live).ToJsonString())
-					sound.Add("actor:" + pair.Key);
+					failures.Add("actor:" + pair.Key);
 			}
 			foreach (var pair in exact.Weapons)
 			{
@@ -357,11 +357,11 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 					rules = parsed!.ToJsonString();
 				}
 				if (!world.Map.Rules.Weapons.TryGetValue(pair.Key, out var livePair) || rules != WeaponRules(livePair))
-					sound.Add("weapon:" + pair.Key);
+					failures.Add("weapon:" + pair.Key);
 			}
 			// Actors and weapons that exist only in the live rules are also reported as failures.
-			foreach (var key in world.Map.Rules.Actors.Keys.Except(exact.Actors.Keys)) sound.Add("extra-actor:" + key);
-			foreach (var key in world.Map.Rules.Weapons.Keys.Except(exact.Weapons.Keys)) sound.Add("extra-weapon:" + key);
+			foreach (var key in world.Map.Rules.Actors.Keys.Except(exact.Actors.Keys)) failures.Add("extra-actor:" + key);
+			foreach (var key in world.Map.Rules.Weapons.Keys.Except(exact.Weapons.Keys)) failures.Add("extra-weapon:" + key);
 			foreach (var key in new[] { "player", "world" })
 			{
 				// For the world actor, only locomotor traits are compared. For the player actor,
@@ -369,7 +369,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 				Func<System.Text.Json.Nodes.JsonNode, bool> stable = t => key == "world" ? t!["trait"]!.GetValue<string>() == "LocomotorInfo" : t!["trait"]!.GetValue<string>() is not "ShroudInfo" and not "ConquestVictoryConditionsInfo";
 				var exactTraits = ActorRules(exact.Actors[key]).AsArray().Where(stable).Select(t => t!.ToJsonString()).ToArray();
 				var liveTraits = ActorRules(world.Map.Rules.Actors[key]).AsArray().Where(stable).Select(t => t!.ToJsonString()).ToArray();
-				if (!exactTraits.SequenceEqual(liveTraits)) sound.Add(key + ":protected-traits");
+				if (!exactTraits.SequenceEqual(liveTraits)) failures.Add(key + ":protected-traits");
 			}
 			var judah = world.Players.Single(p => p.InternalName == "Judah"); var opposition = world.Players.Single(p => p.InternalName == "Opposition");
 			// Both named players must have fog on and map exploration off.
@@ -377,9 +377,9 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 			var identity = ConfirmationIdentity(world, doc.RootElement);
 			// The run is sound only with no rule differences, the exact shroud settings, a 40 ms
 			// timestep and map identity confirmed.
-			var simulationSound = sound.Count == 0 && shroudExact && world.Timestep == 40 && identity.Sound;
+			var simulationSound = failures.Count == 0 && shroudExact && world.Timestep == 40 && identity.Sound;
 			// The metadata hash covers the raw job bytes as read.
-			Report = new { simulationSound, requestSha256 = doc.RootElement.GetProperty("requestSha256").GetString(), candidateId = doc.RootElement.GetProperty("candidateId").GetString(), caseId = doc.RootElement.GetProperty("caseId").GetString(), metadataSha256 = Convert.ToHexString(SHA256.HashData(raw)).ToLowerInvariant(), overrides, soundFailures = sound, mapEvidence = identity.Report, actualShroud = new[] { judah, opposition }.Select(p => new { p.InternalName, p.Shroud.FogEnabled, p.Shroud.ExploreMapEnabled }).ToArray(), evidenceBoundary = "Native resolved base actors/weapons and actual starting shroud, not human balance or AI equivalence." };
+			Report = new { simulationSound, requestSha256 = doc.RootElement.GetProperty("requestSha256").GetString(), candidateId = doc.RootElement.GetProperty("candidateId").GetString(), caseId = doc.RootElement.GetProperty("caseId").GetString(), metadataSha256 = Convert.ToHexString(SHA256.HashData(raw)).ToLowerInvariant(), overrides, soundFailures = failures, mapEvidence = identity.Report, actualShroud = new[] { judah, opposition }.Select(p => new { p.InternalName, p.Shroud.FogEnabled, p.Shroud.ExploreMapEnabled }).ToArray(), evidenceBoundary = "Native resolved base actors/weapons and actual starting shroud, not human balance or AI equivalence." };
 		}
 		catch (Exception exception) { Report = new { simulationSound = false, error = exception.ToString() }; }
 		var output = Environment.GetEnvironmentVariable("COVENANT_DEAP_AUDIT_OUTPUT");
