@@ -74,10 +74,10 @@ public sealed class CovenantDesertMapsCommand : IUtilityCommand
 			// over.
 			if (desert.Tileset != "DESERT" || desert.RuleDefinitions != null)
 				throw new InvalidDataException("Only plain desert layouts may be imported");
-			var source2 = desert.ActorDefinitions
+			var desertActors = desert.ActorDefinitions
 				.Select(n => new ActorReference(n.Value.Value, n.Value.ToDictionary()))
 				.ToArray();
-			var spawns = source2.Where(a => a.Type == "mpspawn").Select(a => a.Get<LocationInit>().Value).ToArray();
+			var spawns = desertActors.Where(a => a.Type == "mpspawn").Select(a => a.Get<LocationInit>().Value).ToArray();
 			// Must match the plan's player count and stay within 2..8 (the length of Colours).
 			if (spawns.Length != m.GetProperty("players").GetInt32() || spawns.Length is < 2 or > 8)
 				throw new InvalidDataException("Unexpected spawn count");
@@ -105,7 +105,7 @@ public sealed class CovenantDesertMapsCommand : IUtilityCommand
 			};
 			var actors = new List<MiniYamlNode>();
 			var blocked = new HashSet<CPos>();
-			foreach (var a in source2.Where(a => Natural.Contains(a.Type)))
+			foreach (var a in desertActors.Where(a => Natural.Contains(a.Type)))
 			{
 				var c = a.Get<LocationInit>().Value;
 				var info = Game.ModData.DefaultRules.Actors[a.Type];
@@ -158,7 +158,7 @@ public sealed class CovenantDesertMapsCommand : IUtilityCommand
 				actors.Add(Actor(name + "Bow", "ju_slinger", home + new CVec(0, 3), name, name));
 				slots.Add(new { slot = name, source = spawns[i].ToString(), start = home.ToString() });
 			}
-			foreach (var mine in source2.Where(a => a.Type == "mine"))
+			foreach (var mine in desertActors.Where(a => a.Type == "mine"))
 			{
 				var c = mine.Get<LocationInit>().Value;
 				// Mines under a reserved compound are dropped rather than placed inside a base.
@@ -206,7 +206,7 @@ public sealed class CovenantDesertMapsCommand : IUtilityCommand
 				starts = slots,
 				nativeResources = map.AllCells.Count(c => map.Resources[c].Type == 1),
 				reclaimPositions = map.AllCells.Count(c => map.Resources[c].Type == 2),
-				worldTiles = source2.Count(a => !Natural.Contains(a.Type) &&
+				worldTiles = desertActors.Count(a => !Natural.Contains(a.Type) &&
 					a.Type is not ("mpspawn" or "mine" or "gmine"))
 			};
 			File.WriteAllText(Path.Combine(target, "provenance.json"),
