@@ -310,9 +310,9 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				// The squad lookup uses the sample-time owner; a unit can sit in more than one
 				// squad, so team names are sorted and joined for a stable key.
 				var assigned = squads[actor.Owner].Where(s => s.Units.Contains(actor)).ToArray();
-				var assigned2 = assigned.Select(Current).ToArray();
+				var assignedTargets = assigned.Select(Current).ToArray();
 				var team = assigned.Length == 0 ? "unassigned" : string.Join("+", assigned.Select(s => s.Type.ToString()).OrderBy(s => s));
-				var objective = assigned2.Any(a => a?.Info.HasTraitInfo<BuildingInfo>() == true) ? "structure" : assigned2.Any(a => a != null) ? "mobile-or-other" : "none";
+				var objective = assignedTargets.Any(a => a?.Info.HasTraitInfo<BuildingInfo>() == true) ? "structure" : assignedTargets.Any(a => a != null) ? "mobile-or-other" : "none";
 				var current = actor.CurrentActivity?.GetType().Name ?? "idle";
 				var stateKey = team + "|" + current + "|" + state + "|" + objective;
 				totals.States[stateKey] = totals.States.GetValueOrDefault(stateKey) + 1;
@@ -339,7 +339,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 							compatible = compatible.Length,
 							near = near.Length,
 							inRange = inRange.Length,
-							assigned = assigned2.Select(a => a == null ? null : new { id = a.ActorID, type = a.Info.Name, live = a.IsInWorld && !a.IsDead, visible = a.CanBeViewedByPlayer(actor.Owner) }).ToArray(),
+							assigned = assignedTargets.Select(a => a == null ? null : new { id = a.ActorID, type = a.Info.Name, live = a.IsInWorld && !a.IsDead, visible = a.CanBeViewedByPlayer(actor.Owner) }).ToArray(),
 							exampleTarget = example == null ? null : new
 							{
 								id = example.ActorID,
