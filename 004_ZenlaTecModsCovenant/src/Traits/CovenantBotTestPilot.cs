@@ -95,13 +95,13 @@ namespace ZenlaTec.Mods.Covenant.Traits
 						.OrderBy(s => assignments.Values.Count(id => s.Any(a => a.ActorID == id)))
 						.ThenBy(s => (s.Select(a => a.CenterPosition).Average() - support.CenterPosition).LengthSquared)
 						.ThenBy(s => s[0].ActorID).First();
-					var strongland = squad.Where(a => a.Info.TraitInfoOrDefault<BuildableInfo>()?.Queue.Contains("Infantry") == true).ToArray();
+					var infantry = squad.Where(a => a.Info.TraitInfoOrDefault<BuildableInfo>()?.Queue.Contains("Infantry") == true).ToArray();
 					var center = squad.Select(a => a.CenterPosition).Average();
 					// Widening to long keeps large squares from overflowing: a 50000 offset
 					// squares to 2.5e9, above int.MaxValue.
 					long From(Actor a) => (long)(a.CenterPosition.X - center.X) * (a.CenterPosition.X - center.X) +
 						(long)(a.CenterPosition.Y - center.Y) * (a.CenterPosition.Y - center.Y);
-					target = (strongland.Length > 0 ? strongland : squad).OrderBy(From).ThenBy(a => a.ActorID).First();
+					target = (infantry.Length > 0 ? infantry : squad).OrderBy(From).ThenBy(a => a.ActorID).First();
 				}
 				else
 					target = homes.OrderBy(a => (a.CenterPosition - support.CenterPosition).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();
