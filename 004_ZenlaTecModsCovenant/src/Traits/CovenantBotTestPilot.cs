@@ -63,7 +63,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				.Select(s => s.Units.Where(a => Alive(a) && a.Owner == player && a.Info.HasTraitInfo<GuardableInfo>()
 					&& !Info.SupportTypes.Contains(a.Info.Name)).OrderBy(a => a.ActorID).ToArray())
 				.Where(a => a.Length > 0).ToArray();
-			var centeredActors = protections.SelectMany(s => s).ToHashSet();
+			var squadAnchors = protections.SelectMany(s => s).ToHashSet();
 			// Supports that a native squad already holds are left to it, and any stale assignment
 			// for them is dropped below.
 			var supports = world.Actors.Where(a => Alive(a) && a.Owner == player && Info.SupportTypes.Contains(a.Info.Name)
@@ -79,8 +79,8 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				// A kept anchor gets a fresh Guard only when the support is idle, which avoids a
 				// new order on every decision.
 				if (Alive(assigned) && assigned.Owner == player &&
-					(centeredActors.Contains(assigned) ||
-					 (centeredActors.Count == 0 && homes.Contains(assigned))))
+					(squadAnchors.Contains(assigned) ||
+					 (squadAnchors.Count == 0 && homes.Contains(assigned))))
 				{
 					if (support.IsIdle) Guard(bot, support, assigned);
 					continue;
