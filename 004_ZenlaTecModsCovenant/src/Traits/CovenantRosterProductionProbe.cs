@@ -44,11 +44,11 @@ internal sealed class CovenantRosterProductionProbe
     {
         this.world = world;
         this.player = player;
-        var traits = player.PlayerActor.TraitsImplementing<ProductionQueue>().ToArray();
+        var queues = player.PlayerActor.TraitsImplementing<ProductionQueue>().ToArray();
         economy = player.PlayerActor.Trait<PlayerResources>();
-        buildings = traits.Single(q => q.Info.Type == "Building");
-        infantry = traits.Single(q => q.Info.Type == "Infantry");
-        vehicles = traits.Single(q => q.Info.Type == "Vehicle");
+        buildings = queues.Single(q => q.Info.Type == "Building");
+        infantry = queues.Single(q => q.Info.Type == "Infantry");
+        vehicles = queues.Single(q => q.Info.Type == "Vehicle");
     }
     /// <summary>
     /// Only the priest and envoy go to the Infantry queue; every other new unit is assumed to use
