@@ -116,12 +116,12 @@ public sealed class CovenantRetreatFixture : IWorldLoaded, ITick
                 checks["native-fuzzy-wounded-force-outmatched"] = !CanAttack(originals, enemies);
                 if (choke)
                 {
-                    var spare = world.Players.Single(p => p.InternalName == "Neutral");
+                    var neutral = world.Players.Single(p => p.InternalName == "Neutral");
                     // The wall fills column 31 except rows 19 and 20, leaving a two-cell gap;
                     // crossing is counted as X greater than 31.
                     for (var y = 1; y <= 70; y++)
                         if (y is not (19 or 20))
-                            Spawn("ju_wall", new(31, y), spare);
+                            Spawn("ju_wall", new(31, y), neutral);
                 }
             });
         if (manager is null)
