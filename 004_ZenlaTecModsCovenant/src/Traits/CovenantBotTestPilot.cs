@@ -63,7 +63,7 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				.Select(s => s.Units.Where(a => Alive(a) && a.Owner == player && a.Info.HasTraitInfo<GuardableInfo>()
 					&& !Info.SupportTypes.Contains(a.Info.Name)).OrderBy(a => a.ActorID).ToArray())
 				.Where(a => a.Length > 0).ToArray();
-			var centeredActors = protections.SelectMany(s => s).ToHashSet();
+			var squadAnchors = protections.SelectMany(s => s).ToHashSet();
 			// Supports that a native squad already holds are left to it, and any stale assignment
 			// for them is dropped below.
 			var supports = world.Actors.Where(a => Alive(a) && a.Owner == player && Info.SupportTypes.Contains(a.Info.Name)
@@ -79,8 +79,8 @@ namespace ZenlaTec.Mods.Covenant.Traits
 				// A kept anchor gets a fresh Guard only when the support is idle, which avoids a
 				// new order on every decision.
 				if (Alive(assigned) && assigned.Owner == player &&
-					(centeredActors.Contains(assigned) ||
-					 (centeredActors.Count == 0 && homes.Contains(assigned))))
+					(squadAnchors.Contains(assigned) ||
+					 (squadAnchors.Count == 0 && homes.Contains(assigned))))
 				{
 					if (support.IsIdle) Guard(bot, support, assigned);
 					continue;
@@ -95,13 +95,13 @@ namespace ZenlaTec.Mods.Covenant.Traits
 						.OrderBy(s => assignments.Values.Count(id => s.Any(a => a.ActorID == id)))
 						.ThenBy(s => (s.Select(a => a.CenterPosition).Average() - support.CenterPosition).LengthSquared)
 						.ThenBy(s => s[0].ActorID).First();
-					var strongland = squad.Where(a => a.Info.TraitInfoOrDefault<BuildableInfo>()?.Queue.Contains("Infantry") == true).ToArray();
+					var infantry = squad.Where(a => a.Info.TraitInfoOrDefault<BuildableInfo>()?.Queue.Contains("Infantry") == true).ToArray();
 					var center = squad.Select(a => a.CenterPosition).Average();
 					// Widening to long keeps large squares from overflowing: a 50000 offset
 					// squares to 2.5e9, above int.MaxValue.
 					long From(Actor a) => (long)(a.CenterPosition.X - center.X) * (a.CenterPosition.X - center.X) +
 						(long)(a.CenterPosition.Y - center.Y) * (a.CenterPosition.Y - center.Y);
-					target = (strongland.Length > 0 ? strongland : squad).OrderBy(From).ThenBy(a => a.ActorID).First();
+					target = (infantry.Length > 0 ? infantry : squad).OrderBy(From).ThenBy(a => a.ActorID).First();
 				}
 				else
 					target = homes.OrderBy(a => (a.CenterPosition - support.CenterPosition).LengthSquared).ThenBy(a => a.ActorID).FirstOrDefault();

@@ -61,12 +61,12 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 
 	static void EgyptSkirmisherOverrides(IEnumerable<KeyValuePair<string, ActorInfo>> actors, JsonElement job, JsonElement[] changes)
 	{
-		var pct = job.GetProperty("skirmisherHp").GetInt32();
+		var skirmisherHp = job.GetProperty("skirmisherHp").GetInt32();
 		// Here the job field holds an absolute HP rather than a percent. 5500 is the control and
 		// 6500 is the only trial value.
-		if ((pct != 5500 && pct != 6500) || job.TryGetProperty("buildSpeedPercent", out _) || job.TryGetProperty("healthPercent", out _)) throw new InvalidDataException("Only ordinary control or the isolated Desert Skirmisher health trial is declared.");
+		if ((skirmisherHp != 5500 && skirmisherHp != 6500) || job.TryGetProperty("buildSpeedPercent", out _) || job.TryGetProperty("healthPercent", out _)) throw new InvalidDataException("Only ordinary control or the isolated Desert Skirmisher health trial is declared.");
 		var baseline = actors.Single(p => p.Key == "eg_desert_skirmisher").Value.TraitInfo<HealthInfo>().HP;
-		if (baseline != 5500 || changes.Length != (pct != 5500 ? 1 : 0)) throw new InvalidDataException("Require the ordinary Desert Skirmisher baseline and exactly one child-actor field.");
+		if (baseline != 5500 || changes.Length != (skirmisherHp != 5500 ? 1 : 0)) throw new InvalidDataException("Require the ordinary Desert Skirmisher baseline and exactly one child-actor field.");
 		foreach (var c in changes)
 			if (c.GetProperty("actor").GetString() != "eg_desert_skirmisher" || c.GetProperty("field").GetString() != "Health.HP" || c.GetProperty("baseline").GetInt32() != baseline || c.GetProperty("value").GetInt32() != 6500) throw new InvalidDataException("Unexpected Desert Skirmisher actor, field, baseline or health value.");
 	}
@@ -257,7 +257,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 		if (pendingWorld != null && ++pendingTicks == 10) { var w = pendingWorld; pendingWorld = null; RunAudit(w); }
 		// The startup-only probe writes its report at tick 125 and exits after a one-second delay.
 		// Without an absolute output path, it throws from Tick.
-		if (startupOnly && ++startupTicks == 125) { var output = Environment.GetEnvironmentVariable("COVENANT_DEAP_STARTUP_OUTPUT") ?? ""; if (!Path.IsPathFullyQualified(output)) throw new InvalidDataException("Need an absolute startup-only output."); var archer = CovenantAxemanObserver.Find(self.World); archer?.Close(); File.WriteAllText(output, JsonSerializer.Serialize(new { status = "native-startup-only-clean-exit", tick = startupTicks, audit = Report, archer = archer?.Report, evidenceBoundary = "Intentional initial-world probe, not a battle outcome or full-game acceptance." }, new JsonSerializerOptions { WriteIndented = true })); Game.RunAfterDelay(1_000, Game.Exit); }
+		if (startupOnly && ++startupTicks == 125) { var output = Environment.GetEnvironmentVariable("COVENANT_DEAP_STARTUP_OUTPUT") ?? ""; if (!Path.IsPathFullyQualified(output)) throw new InvalidDataException("Need an absolute startup-only output."); var axeman = CovenantAxemanObserver.Find(self.World); axeman?.Close(); File.WriteAllText(output, JsonSerializer.Serialize(new { status = "native-startup-only-clean-exit", tick = startupTicks, audit = Report, archer = axeman?.Report, evidenceBoundary = "Intentional initial-world probe, not a battle outcome or full-game acceptance." }, new JsonSerializerOptions { WriteIndented = true })); Game.RunAfterDelay(1_000, Game.Exit); }
 	}
 	static void EgyptAxemanObservation(IEnumerable<KeyValuePair<string, ActorInfo>> actors, WeaponInfo weapon, JsonElement job, JsonElement[] changes)
 	{
@@ -281,7 +281,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 			// The override elements are cloned so they remain valid after the JsonDocument is
 			// disposed at the end of the try block.
 			var overrides = doc.RootElement.GetProperty("overrides").EnumerateArray().Select(c => c.Clone()).ToArray();
-			var sound = new List<string>();
+			var failures = new List<string>();
 			var exact = Game.ModData.DefaultRules;
 
 			var experimental = doc.RootElement.TryGetProperty("experiment", out var experiment);
@@ -342,7 +342,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 				// An actor missing from the live rules, or whose traits differ from the patched
 				// baseline, is reported as a failure.
 				if (!world.Map.Rules.Actors.TryGetValue(pair.Key, out var live) || rules!.ToJsonString() != ActorRules(live).ToJsonString())
-					sound.Add("actor:" + pair.Key);
+					failures.Add("actor:" + pair.Key);
 			}
 			foreach (var pair in exact.Weapons)
 			{
@@ -357,11 +357,11 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 					rules = parsed!.ToJsonString();
 				}
 				if (!world.Map.Rules.Weapons.TryGetValue(pair.Key, out var livePair) || rules != WeaponRules(livePair))
-					sound.Add("weapon:" + pair.Key);
+					failures.Add("weapon:" + pair.Key);
 			}
 			// Actors and weapons that exist only in the live rules are also reported as failures.
-			foreach (var key in world.Map.Rules.Actors.Keys.Except(exact.Actors.Keys)) sound.Add("extra-actor:" + key);
-			foreach (var key in world.Map.Rules.Weapons.Keys.Except(exact.Weapons.Keys)) sound.Add("extra-weapon:" + key);
+			foreach (var key in world.Map.Rules.Actors.Keys.Except(exact.Actors.Keys)) failures.Add("extra-actor:" + key);
+			foreach (var key in world.Map.Rules.Weapons.Keys.Except(exact.Weapons.Keys)) failures.Add("extra-weapon:" + key);
 			foreach (var key in new[] { "player", "world" })
 			{
 				// For the world actor, only locomotor traits are compared. For the player actor,
@@ -369,7 +369,7 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 				Func<System.Text.Json.Nodes.JsonNode, bool> stable = t => key == "world" ? t!["trait"]!.GetValue<string>() == "LocomotorInfo" : t!["trait"]!.GetValue<string>() is not "ShroudInfo" and not "ConquestVictoryConditionsInfo";
 				var exactTraits = ActorRules(exact.Actors[key]).AsArray().Where(stable).Select(t => t!.ToJsonString()).ToArray();
 				var liveTraits = ActorRules(world.Map.Rules.Actors[key]).AsArray().Where(stable).Select(t => t!.ToJsonString()).ToArray();
-				if (!exactTraits.SequenceEqual(liveTraits)) sound.Add(key + ":protected-traits");
+				if (!exactTraits.SequenceEqual(liveTraits)) failures.Add(key + ":protected-traits");
 			}
 			var judah = world.Players.Single(p => p.InternalName == "Judah"); var opposition = world.Players.Single(p => p.InternalName == "Opposition");
 			// Both named players must have fog on and map exploration off.
@@ -377,9 +377,9 @@ public sealed class CovenantDeapAudit : IWorldLoaded, ITick
 			var identity = ConfirmationIdentity(world, doc.RootElement);
 			// The run is sound only with no rule differences, the exact shroud settings, a 40 ms
 			// timestep and map identity confirmed.
-			var simulationSound = sound.Count == 0 && shroudExact && world.Timestep == 40 && identity.Sound;
+			var simulationSound = failures.Count == 0 && shroudExact && world.Timestep == 40 && identity.Sound;
 			// The metadata hash covers the raw job bytes as read.
-			Report = new { simulationSound, requestSha256 = doc.RootElement.GetProperty("requestSha256").GetString(), candidateId = doc.RootElement.GetProperty("candidateId").GetString(), caseId = doc.RootElement.GetProperty("caseId").GetString(), metadataSha256 = Convert.ToHexString(SHA256.HashData(raw)).ToLowerInvariant(), overrides, soundFailures = sound, mapEvidence = identity.Report, actualShroud = new[] { judah, opposition }.Select(p => new { p.InternalName, p.Shroud.FogEnabled, p.Shroud.ExploreMapEnabled }).ToArray(), evidenceBoundary = "Native resolved base actors/weapons and actual starting shroud, not human balance or AI equivalence." };
+			Report = new { simulationSound, requestSha256 = doc.RootElement.GetProperty("requestSha256").GetString(), candidateId = doc.RootElement.GetProperty("candidateId").GetString(), caseId = doc.RootElement.GetProperty("caseId").GetString(), metadataSha256 = Convert.ToHexString(SHA256.HashData(raw)).ToLowerInvariant(), overrides, soundFailures = failures, mapEvidence = identity.Report, actualShroud = new[] { judah, opposition }.Select(p => new { p.InternalName, p.Shroud.FogEnabled, p.Shroud.ExploreMapEnabled }).ToArray(), evidenceBoundary = "Native resolved base actors/weapons and actual starting shroud, not human balance or AI equivalence." };
 		}
 		catch (Exception exception) { Report = new { simulationSound = false, error = exception.ToString() }; }
 		var output = Environment.GetEnvironmentVariable("COVENANT_DEAP_AUDIT_OUTPUT");
