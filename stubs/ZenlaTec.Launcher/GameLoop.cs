@@ -66,44 +66,44 @@ namespace ZenlaTec.Launcher
 		/// <summary>One line of the human's input turned into orders, as the game's input handlers would.</summary>
 		public static void Input(World world, string text)
 		{
-			var line = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-			var player = world.Players.FirstOrDefault(p => p.InternalName == line[1]) ?? throw new InvalidDataException("Unknown player " + line[1]);
+			var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+			var player = world.Players.FirstOrDefault(p => p.InternalName == words[1]) ?? throw new InvalidDataException("Unknown player " + words[1]);
 			var self = player.PlayerActor;
 			Actor ActorRef(string s) => s[0] == '@' ? world.MapActors.GetValueOrDefault(s[1..]) : s[0] == '#' ? world.GetActorById(uint.Parse(s[1..])) : null;
 			CPos Cell(string s) => CPos.TryParse(s, out var c) ? c : throw new InvalidDataException("Not a cell: " + s);
-			switch (line[2])
+			switch (words[2])
 			{
 				case "power":
-					if (!self.Trait<SupportPowerManager>().Powers.TryGetValue(line[3], out var power))
+					if (!self.Trait<SupportPowerManager>().Powers.TryGetValue(words[3], out var power))
 					{
-						world.Log($"INPUT {player.InternalName} has no power {line[3]}");
+						world.Log($"INPUT {player.InternalName} has no power {words[3]}");
 						return;
 					}
 
 					world.OrderGenerator = null;
 					power.Target();
-					var orders = world.OrderGenerator?.Order(world, Cell(line[4]), default, new MouseInput()).ToArray() ?? Array.Empty<Order>();
+					var orders = world.OrderGenerator?.Order(world, Cell(words[4]), default, new MouseInput()).ToArray() ?? Array.Empty<Order>();
 					if (orders.Length == 0)
-						world.Log($"INPUT {line[3]} at {line[4]}: the power cannot target that cell");
+						world.Log($"INPUT {words[3]} at {words[4]}: the power cannot target that cell");
 					foreach (var o in orders)
 						world.IssueOrder(o);
 					world.OrderGenerator = null;
 					break;
 				case "build":
-					world.IssueOrder(Order.StartProduction(self, line[3], line.Length > 4 ? int.Parse(line[4]) : 1));
+					world.IssueOrder(Order.StartProduction(self, words[3], words.Length > 4 ? int.Parse(words[4]) : 1));
 					break;
 				case "cancel":
-					world.IssueOrder(Order.CancelProduction(self, line[3], 1));
+					world.IssueOrder(Order.CancelProduction(self, words[3], 1));
 					break;
 				case "place":
-					world.IssueOrder(new Order("PlaceBuilding", self, Target.FromCell(world, Cell(line[4])), false) { TargetString = line[3], ExtraData = self.ActorID });
+					world.IssueOrder(new Order("PlaceBuilding", self, Target.FromCell(world, Cell(words[4])), false) { TargetString = words[3], ExtraData = self.ActorID });
 					break;
 				default:
-					var subject = ActorRef(line[3]) ?? throw new InvalidDataException("Unknown actor " + line[3]);
+					var subject = ActorRef(words[3]) ?? throw new InvalidDataException("Unknown actor " + words[3]);
 					if (subject.Owner != player)
 						throw new InvalidDataException($"{subject} does not belong to {player.InternalName}");
-					var target = line.Length < 5 ? Target.Invalid : ActorRef(line[4]) is { } a ? Target.FromActor(a) : Target.FromCell(world, Cell(line[4]));
-					world.IssueOrder(new Order(line[2], subject, target, false));
+					var target = words.Length < 5 ? Target.Invalid : ActorRef(words[4]) is { } a ? Target.FromActor(a) : Target.FromCell(world, Cell(words[4]));
+					world.IssueOrder(new Order(words[2], subject, target, false));
 					break;
 			}
 		}
