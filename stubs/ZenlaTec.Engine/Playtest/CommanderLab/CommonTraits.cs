@@ -1,6 +1,6 @@
 // Stand-in for the engine's common traits that the commander lab fixtures read:
-using ZenlaTec.GameRules;
 // camouflage (Cloak) in its plainest form.
+using ZenlaTec.GameRules;
 using ZenlaTec.Traits;
 
 namespace ZenlaTec.Mods.Common.Traits
